@@ -1,0 +1,605 @@
+using System;
+using System.Linq;
+using System.IO;
+using System.Threading.Tasks;
+using System.Collections;
+using System.Collections.Generic;
+
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.UI;
+
+namespace Beldenix
+{
+    /// <summary>
+    /// Static registry that moves each ad asset from request through URL resolution and download to
+    /// ready, one step per AssetUpdate call.
+    /// </summary>
+    public class BeldenixAdAssets
+    {
+        public BeldenixAdAssets()
+        {
+        }
+
+        /// <summary>
+        /// Created once on the first request with whatever dirPath is at that moment. Later
+        /// SetFilesDirectory calls do not reach it.
+        /// </summary>
+        private static BeldenixAdAssetFileHandler fileHandler = null;
+        private static string dirPath = null;
+
+        private static List<BeldenixAdAsset> adAssets = new List<BeldenixAdAsset>();
+
+        /// <summary>
+        /// Both counters are touched only on the main thread: AssetUpdate, coroutines and
+        /// foreground callbacks.
+        /// </summary>
+        private static int currentAdRequests = 0;
+        private static int currentDownloads = 0;
+
+        internal static bool initialized = false;
+
+        private static void Initialize()
+        {
+            if (fileHandler == null)
+            {
+                fileHandler = new BeldenixAdAssetFileHandler(dirPath);
+            }
+        }
+
+        public static void SetFilesDirectory(string filesDirectory)
+        {
+            dirPath = filesDirectory;
+        }
+
+        /// <summary>
+        /// Creates the directory if missing, otherwise deletes all its files and subdirectories. A
+        /// creation failure returns early. A failure while clearing is only logged and can leave
+        /// some files behind.
+        /// </summary>
+        public static void ResetDirectory()
+        {
+            if (!Directory.Exists(dirPath))
+            {
+                try
+                {
+                    Directory.CreateDirectory(dirPath);
+                    BeldenixDebug.Log("Created ad asset directory: " + dirPath);
+                }
+                catch (Exception e)
+                {
+                    BeldenixDebug.LogError("Failed to create ad asset directory: " + e.Message);
+                    return;
+                }
+            }
+
+            try
+            {
+                string[] files = Directory.GetFiles(dirPath);
+
+                foreach (string file in files)
+                {
+                    File.Delete(file);
+                }
+
+                string[] dirs = Directory.GetDirectories(dirPath);
+
+                foreach (string dir in dirs)
+                {
+                    Directory.Delete(dir, true);
+                }
+
+                BeldenixDebug.Log("Cleared ad asset directory: " + dirPath);
+            }
+            catch (Exception e)
+            {
+                BeldenixDebug.LogWarning("Failed to clear ad asset directory: " + e.Message);
+            }
+        }
+
+        public static BeldenixAdAsset RequestAdAsset(BeldenixAdAsset.AdFormat adFormat, BeldenixAdAsset.StorageKind storage, bool clickable)
+        {
+            return RequestAdAsset(adFormat, new BeldenixAdAsset.AdFormatOverride[] { }, storage, clickable);
+        }
+
+        public static BeldenixAdAsset RequestAdAsset(BeldenixAdAsset.AdFormat adFormat, BeldenixAdAsset.AdFormatOverride[] adFormatOverrides, BeldenixAdAsset.StorageKind storage, bool clickable)
+        {
+            // SetFilesDirectory should have been called before the first request.
+            Initialize();
+
+            BeldenixAdAsset adAsset = new BeldenixAdAsset(adFormat, adFormatOverrides, storage, clickable);
+            adAssets.Add(adAsset);
+
+            return adAsset;
+        }
+
+        public static bool RemoveAdAsset(BeldenixAdAsset adAsset)
+        {
+            // Set before any other check so that queued download callbacks see it and do not mark
+            // the asset ready.
+            adAsset.destroy = true;
+
+            // An asset still in progress (positive status other than AssetReady) is kept and false
+            // is returned. Zero, negative and AssetReady go on to removal.
+            if (adAsset.status > 0 && adAsset.status != BeldenixAdAsset.Status.AssetReady)
+            {
+                return false;
+            }
+
+            if (adAsset.assetDownloadResult != null && adAsset.storage == BeldenixAdAsset.StorageKind.Disk && !string.IsNullOrEmpty(adAsset.assetDownloadResult.assetPath))
+            {
+                try
+                {
+                    // Check if another ad asset is using the same asset file
+                    if (File.Exists(adAsset.assetDownloadResult.assetPath) && !SameAssetExists(adAsset))
+                    {
+                        File.Delete(adAsset.assetDownloadResult.assetPath);
+                        BeldenixDebug.Log("Deleted ad asset file: " + adAsset.assetDownloadResult.assetPath);
+                    }
+                }
+                catch (Exception e)
+                {
+                    BeldenixDebug.LogWarning("Failed to delete ad asset file: " + e.Message);
+                }
+            }
+
+            adAssets.Remove(adAsset);
+            adAsset.Destroy();
+
+            return true;
+        }
+
+        public static void RemoveAllAdAssets(bool stopDownloads = true)
+        {
+            if (stopDownloads && fileHandler != null)
+            {
+                fileHandler.StopAll();
+            }
+
+            // Each pass relies on RemoveAdAsset taking adAssets[0] out of the list.
+            while (adAssets.Count > 0)
+            {
+                BeldenixAdAsset adAsset = adAssets[0];
+                
+                // In-progress assets become Cancelled, which the download catch handler checks to
+                // skip logging an error.
+                if (stopDownloads && adAsset.status >= 0 && adAsset.status != BeldenixAdAsset.Status.AssetReady)
+                {
+                    adAsset.SetStatus(BeldenixAdAsset.Status.Cancelled);
+                }
+                
+                RemoveAdAsset(adAsset);
+            }
+
+            BeldenixDebug.Log("Remaining ad assets: " + adAssets.Count);
+        }
+
+        private static IEnumerator ApiRequest(BeldenixAdAsset adAsset)
+        {
+            WWWForm requestBody = adAsset.BuildRequestBody();
+            BeldenixAdFormat format = adAsset.ResolveFormat();
+
+            string url = BeldenixSDK.CreateApiUrl($"{BeldenixSDK.API_APP_PATH}/{BeldenixSDK.Settings.appId}/spot/request");
+
+            using (UnityWebRequest request = UnityWebRequest.Post(url, requestBody))
+            {
+                request.timeout = BeldenixSDK.API_TIMEOUT_S;
+                request.SetRequestHeader("X-Beldenix-Sdk-Version", BeldenixSDK.GetVersion());
+
+                yield return request.SendWebRequest();
+
+                if (request.result != UnityWebRequest.Result.Success)
+                {
+                    AdRequestFail(adAsset, request.error);
+                }
+                else
+                {
+                    // An HTTP 204 means no ad, and its body is not parsed.
+                    if (request.responseCode == BeldenixSDK.HTTP_STATUS_NO_CONTENT)
+                    {
+                        AdRequestNoAd(adAsset, (int)request.responseCode);
+                    }
+                    else
+                    {
+                        string response = request.downloadHandler.text;
+
+                        AdRequestData adRequestData;
+                        try
+                        {
+                            string jsonInput = response;
+
+                            // JsonUtility needs an object at the top level and cannot read a bare
+                            // array, so a response starting with { or [ is nested under a "root"
+                            // key first.
+                            if (jsonInput.StartsWith("{") || jsonInput.StartsWith("["))
+                            {
+                                jsonInput = "{ \"root\": " + jsonInput + "}";
+                            }
+
+                            string field = "request";
+
+                            if (format == BeldenixAdFormat.MediaSpot)
+                            {
+                                field = "spot";
+                            }
+
+                            // Replace works on the whole text, so every "request": or "spot": key,
+                            // nested ones too, is renamed to "payload" so JsonUtility can map it
+                            // by field name. The same applies to "settings": becoming
+                            // "settingsRoot".
+                            jsonInput = jsonInput.Replace("\"" + field + "\":", "\"payload\":");
+                            jsonInput = jsonInput.Replace("\"settings\":", "\"settingsRoot\":");
+
+                            adRequestData = JsonUtility.FromJson<AdRequestData>(jsonInput);
+                        }
+                        catch (Exception e)
+                        {
+                            BeldenixDebug.LogError($"Ad asset request failed at JSON parsing: {e.Message}\n Raw Response: {response}");
+                            AdRequestFail(adAsset, "Ad request response parsing failure");
+                            yield break;
+                        }
+
+                        // The status code in the body decides the outcome: 0 is success, 204 is no
+                        // ad, any other value is a failure.
+                        if (adRequestData.settingsRoot.statusCode == 0)
+                        {
+                            AdRequestDataPayload adRequestDataPayload = adRequestData.payload;
+
+                            AdRequestSuccess(adAsset, adRequestDataPayload);
+                        }
+                        else if (adRequestData.settingsRoot.statusCode == 204)
+                        {
+                            AdRequestNoAd(adAsset, (int)request.responseCode);
+                        }
+                        else
+                        {
+                            AdRequestFail(adAsset, "Ad request result failure");
+                        }
+                    }
+                }
+            }
+        }
+
+        private static void AdRequestFail(BeldenixAdAsset adAsset, string error)
+        {
+            BeldenixDebug.LogWarning($"AdRequest Failed: {error}");
+
+            currentAdRequests--;
+            adAsset.SetStatus(BeldenixAdAsset.Status.AdRequestFailed);
+        }
+
+        private static void AdRequestNoAd(BeldenixAdAsset adAsset, int responseCode)
+        {
+            BeldenixDebug.LogWarning($"AdRequest No Ad");
+
+            currentAdRequests--;
+            adAsset.SetStatus(BeldenixAdAsset.Status.NoAd);
+        }
+
+        private static void AdRequestSuccess(BeldenixAdAsset adAsset, AdRequestDataPayload response)
+        {
+            BeldenixDebug.Log($"AdRequest Success");
+
+            currentAdRequests--;
+            adAsset.response = response;
+
+            // A server duration is used only if positive. Otherwise it is read from the downloaded
+            // file later.
+            if (adAsset.IsVideo() && adAsset.response.assetDuration > 0)
+            {
+                adAsset.videoDuration = (float)adAsset.response.assetDuration;
+            }
+
+            adAsset.SetStatus(BeldenixAdAsset.Status.AdRequestSuccess);
+        }
+
+        private static void DownloadAsset(BeldenixAdAsset adAsset)
+        {
+            // A memory asset reuses the content, progress and duration of another memory asset
+            // with the same URL and non-empty content.
+            if (adAsset.storage == BeldenixAdAsset.StorageKind.Memory && !adAsset.destroy)
+            {
+                foreach (BeldenixAdAsset otherAdAsset in adAssets)
+                {
+                    if (otherAdAsset == adAsset)
+                    {
+                        continue;
+                    }
+
+                    if (otherAdAsset.assetUrl != null && otherAdAsset.assetUrl == adAsset.assetUrl && otherAdAsset.assetDownloadResult != null && otherAdAsset.storage == BeldenixAdAsset.StorageKind.Memory && otherAdAsset.assetDownloadResult.content != null && otherAdAsset.assetDownloadResult.content.Length > 0)
+                    {
+                        adAsset.assetDownloadProgress = otherAdAsset.assetDownloadProgress;
+                        adAsset.assetDownloadResult = otherAdAsset.assetDownloadResult;
+                        adAsset.assetContent = otherAdAsset.assetContent;
+                        adAsset.videoDuration = otherAdAsset.videoDuration;
+                        adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
+
+                        break;
+                    }
+                }
+            }
+
+            // The download runs off the main thread. Every state change goes back through
+            // BeldenixForegroundRunner. Each branch, including the catch and an unknown storage
+            // kind, decrements currentDownloads exactly once.
+            Task.Run(async () =>
+            {
+                try
+                {
+                    if (adAsset.storage == BeldenixAdAsset.StorageKind.Disk)
+                    {
+                        BeldenixAdAssetFileHandler.AssetDownloadResult res = await fileHandler.Download(adAsset.assetUrl, (progress) =>
+                        {
+                            BeldenixForegroundRunner.Add(() =>
+                            {
+                                adAsset.assetDownloadProgress = progress;
+                            });
+                        }, 30);
+
+                        BeldenixForegroundRunner.Add(() =>
+                        {
+                            adAsset.assetDownloadResult = res;
+
+                            // An asset flagged for destruction during the download ends as
+                            // DownloadFailed, even if the download worked.
+                            if (res.success && !adAsset.destroy)
+                            {
+                                // A video with no positive duration from the server or VAST gets
+                                // it read from the file. Path and URI are set only when that read
+                                // gives more than zero, so a ready video always has a duration.
+                                if (adAsset.IsVideo() && adAsset.videoDuration <= 0f)
+                                {
+                                    // Resolve video duration if needed after download
+                                    BeldenixAdAssetVideo.VideoDuration(res.assetPath, (duration) =>
+                                    {
+                                        if (duration > 0)
+                                        {
+                                            adAsset.videoDuration = (float)duration;
+
+                                            adAsset.assetPath = res.assetPath;
+                                            adAsset.assetUri = res.assetUri;
+                                            adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
+                                        }
+                                        else
+                                        {
+                                            adAsset.SetStatus(BeldenixAdAsset.Status.InvalidAsset);
+                                        }
+                                    });
+                                }
+                                else
+                                {
+                                    adAsset.assetPath = res.assetPath;
+                                    adAsset.assetUri = res.assetUri;
+                                    adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
+                                }
+                            }
+                            else
+                            {
+                                adAsset.SetStatus(BeldenixAdAsset.Status.DownloadFailed);
+                            }
+
+                            // The download slot is freed here, before an asynchronous duration
+                            // read finishes, so the next download may start while this asset is
+                            // still being checked.
+                            currentDownloads--;
+                        });
+                    }
+                    else if (adAsset.storage == BeldenixAdAsset.StorageKind.Memory)
+                    {
+                        BeldenixAdAssetFileHandler.AssetDownloadResult res = await fileHandler.DownloadToMemory(adAsset.assetUrl, (progress) =>
+                        {
+                            BeldenixForegroundRunner.Add(() =>
+                            {
+                                adAsset.assetDownloadProgress = progress;
+                            });
+                        }, 30);
+
+                        BeldenixForegroundRunner.Add(() =>
+                        {
+                            adAsset.assetDownloadResult = res;
+
+                            if (res.success && !adAsset.destroy)
+                            {
+                                if (adAsset.IsVideo() && adAsset.videoDuration <= 0f)
+                                {
+                                    // Resolve video duration if needed after download
+                                    BeldenixAdAssetVideo.VideoDuration(res.content, (duration) =>
+                                    {
+                                        if (duration > 0)
+                                        {
+                                            adAsset.videoDuration = (float)duration;
+
+                                            adAsset.assetContent = res.content;
+                                            adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
+                                        }
+                                        else
+                                        {
+                                            adAsset.SetStatus(BeldenixAdAsset.Status.InvalidAsset);
+                                        }
+                                    });
+                                }
+                                else
+                                {
+                                    adAsset.assetContent = res.content;
+                                    adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
+                                }
+                            }
+                            else
+                            {
+                                adAsset.SetStatus(BeldenixAdAsset.Status.DownloadFailed);
+                            }
+
+                            currentDownloads--;
+                        });
+                    }
+                    else
+                    {
+                        BeldenixForegroundRunner.Add(() =>
+                        {
+                            currentDownloads--;
+                        });
+                    }
+                }
+                catch (Exception e)
+                {
+                    BeldenixForegroundRunner.Add(() =>
+                    {
+                        if (adAsset.status != BeldenixAdAsset.Status.Cancelled)
+                        {
+                            Debug.LogError(String.Format("Download failed: {0}", e.Message));
+                            adAsset.SetStatus(BeldenixAdAsset.Status.DownloadFailed);
+                        }
+
+                        currentDownloads--;
+                    });
+                }
+            });
+        }
+
+        /// <summary>
+        /// Expects adAsset.assetDownloadResult to be non-null; its path is read without a check.
+        /// </summary>
+        internal static bool SameAssetExists(BeldenixAdAsset adAsset)
+        {
+            string path = adAsset.assetDownloadResult.assetPath;
+
+            foreach (BeldenixAdAsset otherAdAsset in adAssets)
+            {
+                if (otherAdAsset == adAsset)
+                {
+                    continue;
+                }
+
+                if (otherAdAsset.assetDownloadResult != null && adAsset.storage == BeldenixAdAsset.StorageKind.Disk && !string.IsNullOrEmpty(otherAdAsset.assetDownloadResult.assetPath) && path == otherAdAsset.assetDownloadResult.assetPath)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Walks the list backwards so that RemoveAdAsset taking out the current item does not skip
+        /// the rest. The bounds check covers the list shrinking during Update or callbacks.
+        /// </summary>
+        internal static void AssetUpdate()
+        {
+            int i = adAssets.Count - 1;
+
+            while (i >= 0)
+            {
+                BeldenixAdAsset adAsset = (i < adAssets.Count) ? adAssets[i] : null;
+
+                if (adAsset == null)
+                {
+                    i--;
+                    continue;
+                }
+
+                adAsset.Update();
+
+                // Start waits here while currentAdRequests is at BeldenixSDK.MaxParallelRequests.
+                // The counter goes up before the coroutine starts and down in exactly one of the
+                // three result handlers.
+                if (adAsset.status == BeldenixAdAsset.Status.Start)
+                {
+                    if (currentAdRequests < BeldenixSDK.MaxParallelRequests)
+                    {
+                        currentAdRequests++;
+
+                        adAsset.SetStatus(BeldenixAdAsset.Status.AdRequest);
+                        BeldenixSDK.sdkInstance.StartCoroutine(ApiRequest(adAsset));
+                    }
+                }
+                else if (adAsset.status == BeldenixAdAsset.Status.AdRequestSuccess)
+                {
+                    // The status changes before the call, so a later frame does not resolve again.
+                    // Image and video URLs resolve at once, VAST resolves through its callback.
+                    adAsset.SetStatus(BeldenixAdAsset.Status.ResolveAssetUrl);
+                    ResolveAssetUrl(adAsset);
+                }
+                else if (adAsset.status == BeldenixAdAsset.Status.AssetUrlResolved)
+                {
+                    // Downloads are capped by the same MaxParallelRequests limit as ad requests,
+                    // but counted separately.
+                    if (currentDownloads < BeldenixSDK.MaxParallelRequests)
+                    {
+                        currentDownloads++;
+
+                        adAsset.SetStatus(BeldenixAdAsset.Status.DownloadAsset);
+                        DownloadAsset(adAsset);
+                    }
+                }
+
+                // Runs Update again so a status set above is handled before the visibility and
+                // removal checks in this same frame.
+                adAsset.Update();
+
+                if (adAsset.status == BeldenixAdAsset.Status.AssetReady)
+                {
+                    // A displayDuration of exactly -1 keeps a ready asset hidden.
+                    adAsset.SetVisible(!(adAsset.displayDuration == -1f));
+                }
+
+                // Any negative status is removed in the same frame it appears.
+                if (adAsset.status < 0)
+                {
+                    RemoveAdAsset(adAsset);
+                }
+
+                i--;
+            }
+        }
+
+
+        private static void ResolveAssetUrl(BeldenixAdAsset adAsset)
+        {
+            if (adAsset.response.mediaType == "vast" || adAsset.response.mediaType == "vast_video")
+            {
+                // A VAST response with empty content falls through to InvalidAsset.
+                if (!string.IsNullOrEmpty(adAsset.response.assetContent))
+                {
+                    adAsset.vastAd = new BeldenixVASTAd(adAsset, (assetUrl) =>
+                    {
+                        if (!string.IsNullOrEmpty(assetUrl))
+                        {
+                            // If the callback runs inside the BeldenixVASTAd constructor,
+                            // adAsset.vastAd is not assigned yet, so the VAST data and duration
+                            // are skipped in that case.
+                            if (adAsset.vastAd != null)
+                            {
+                                adAsset.vastAdData = adAsset.vastAd.vastAdData;
+
+                                // A VAST duration replaces any duration the server response gave.
+                                adAsset.videoDuration = (float)adAsset.vastAdData.videoDuration;
+                            }
+
+                            adAsset.assetUrl = assetUrl;
+                            adAsset.SetStatus(BeldenixAdAsset.Status.AssetUrlResolved);
+                        }
+                        else
+                        {
+                            adAsset.SetStatus(BeldenixAdAsset.Status.InvalidAsset);
+                        }
+                    });
+                    return;
+                }
+            }
+            else if (adAsset.response.mediaType == "video" && !string.IsNullOrEmpty(adAsset.response.assetUrl))
+            {
+                adAsset.assetUrl = adAsset.response.assetUrl;
+                adAsset.SetStatus(BeldenixAdAsset.Status.AssetUrlResolved);
+                return;
+            }
+            else if(adAsset.response.mediaType == "image" && !string.IsNullOrEmpty(adAsset.response.assetUrl))
+            {
+                adAsset.assetUrl = adAsset.response.assetUrl;
+                adAsset.SetStatus(BeldenixAdAsset.Status.AssetUrlResolved);
+                return;
+            }
+
+            adAsset.SetStatus(BeldenixAdAsset.Status.InvalidAsset);
+        }
+    }
+}

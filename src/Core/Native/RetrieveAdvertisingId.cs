@@ -1,0 +1,43 @@
+using System;
+using UnityEngine;
+
+namespace Beldenix.Core.Native
+{
+	/// <summary>
+	/// Advertising ID retrieval
+	/// </summary>
+	public class RetrieveAdvertisingId
+	{
+		/// <summary>
+		/// Request the advertising ID from the device
+		/// </summary>
+		/// <param name="nonStandard">Whether to treat this as a non-standard device - should be false for most cases</param>
+		/// <param name="callback">Callback to pass the AD ID to</param>
+		/// <returns>True if the device advertising ID was retrieved (i.e. the platform is supported)</returns>
+		public static bool requestAdvertisingId (bool nonStandard, Action<string,int,string> callback)
+		{
+			Action<string, int, string> internal_callback = callback;
+			switch (Application.platform) {
+			case RuntimePlatform.IPhonePlayer:
+				return iOSGetAdvertisingId.requestAdvertisingId (nonStandard, internal_callback);
+
+			case RuntimePlatform.Android:
+				return AndroidGetAdvertisingId.requestAdvertisingId(internal_callback);
+
+			case RuntimePlatform.OSXPlayer:
+			case RuntimePlatform.OSXEditor:
+				return MacGetAdvertisingId.requestAdvertisingId(internal_callback);
+
+			default:
+				// Other platforms use Unity's own async request; its return value says whether the
+				// platform supports it.
+				return Application.RequestAdvertisingIdentifierAsync((advertisingId, trackingEnabled, errorMsg) => 
+                    {
+                        // The bool becomes an AdTrackingOptOutOptions value cast to int to fit the
+                        // callback's int argument.
+                        internal_callback(advertisingId, trackingEnabled ? (int)AdTrackingOptOutOptions.TrackingEnabled : (int)AdTrackingOptOutOptions.UserOptOut, errorMsg);
+                    });
+			}
+		}
+	}
+}

@@ -1,0 +1,148 @@
+using System;
+using Beldenix.Core;
+using Beldenix.Core.Native;
+using UnityEngine;
+
+namespace Beldenix.Core.Native
+{
+    internal class IosAdPresenter
+    {
+        /// <summary>
+        /// Requests that the web platform present the supplied URL. This is designed to be a generic way to request
+        /// that internal and external destinations are opened by the application (e.g. appstore://foo, http://example.com, etc.).
+        /// </summary>
+        /// <param name="urlString"></param>
+        /// <param name="originalString"></param>
+        public static void PresentUrl(string urlString, string originalString)
+        {
+            T3c8711f_72.P56.AdPresenter_presentURL(urlString, originalString);
+        }
+    }
+
+    internal class IosAdvertisingIdentifier
+    {
+        /// <summary>
+        /// Initiates a request for the advertising ID.
+        /// </summary>
+        public static bool Request(bool canRequest, Action<string, int, string> callback)
+        {
+            // This always returns true. The identifier arrives later through the handler's
+            // callback, not through the return value.
+            var requestId = T3c8711f_72.P56.AdvertisingIdentifier_request(canRequest);
+            T3c8711f_73.M494("AdvertisingIdentifier", requestId, new IosAdvertisingIdentifierHandler(callback));
+            return true;
+        }
+    }
+
+    internal class IosAdvertisingIdentifierHandler : INativeMessageHandler
+    {
+        private Action<string, int, string> callback;
+
+        public IosAdvertisingIdentifierHandler(Action<string, int, string> callback)
+        {
+            this.callback = callback;
+        }
+
+        /// <summary>
+        /// The reply is expected as "id$number", for example "abc$1" gives ("abc", 1, null). Any
+        /// other number of '$'-separated parts reports "Invalid Result" with a null id. A number
+        /// that fails to parse still delivers the id, with 0.
+        /// </summary>
+        public void HandleNativeMessage(string message)
+        {
+            var parts = message.Split('$');
+            if (parts.Length != 2)
+            {
+                callback(null, 0, "Invalid Result");
+            }
+            else
+            {
+                try
+                {
+                    callback(parts[0], int.Parse(parts[1]), null);
+                }
+                catch
+                {
+                    callback(parts[0], 0, null);
+                }
+            }
+            // Runs after the callback on every path, including the invalid-result one.
+            T3c8711f_73.M495(this);
+        }
+    }
+
+    internal class IosAudio
+    {
+        public static float RequestAudioVolume()
+        {
+            return T3c8711f_72.P56.Audio_requestAudioVolume();
+        }
+    }
+
+    internal class IosMessageDispatcher : T3c8711f_73
+    {
+        public override void Register()
+        {
+            // Native code calls back through this pointer with a string, an int and a string.
+            T3c8711f_72.P56.PluginSetMessageCallback(
+                System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(
+                    new Action<string, int, string>(T3c8711f_73.M497)));
+        }
+    }
+
+    internal class IosSkAdNetwork
+    {
+        public static string[] GetAdNetworkIds()
+        {
+            var ids = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(T3c8711f_72.P56.SKAdNetwork_getAdNetworkIds());
+            // A null native pointer yields an empty array. Otherwise the text is split on commas,
+            // and entries are neither trimmed nor filtered.
+            return ids == null ? new string[0] : ids.Split(',');
+        }
+    }
+
+    internal class IosTcf
+    {
+        public static string GetConsentString()
+        {
+            // Returns null when the native side returns a null pointer.
+            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(T3c8711f_72.P56.TCF_getConsentString());
+        }
+    }
+
+    internal class IosUserAgent
+    {
+        public static bool Request(Action<string, string> callback)
+        {
+            var requestId = T3c8711f_72.P56.UserAgent_request();
+            T3c8711f_73.M494("UserAgent", requestId, new IosUserAgentHandler(callback));
+            return true;
+        }
+    }
+
+    internal class IosUserAgentHandler : INativeMessageHandler
+    {
+        private Action<string, string> callback;
+
+        public IosUserAgentHandler(Action<string, string> callback)
+        {
+            this.callback = callback;
+        }
+
+        public void HandleNativeMessage(string message)
+        {
+            // The user agent is passed through unvalidated, with a null error.
+            callback(message, null);
+            T3c8711f_73.M495(this);
+        }
+    }
+
+    internal class IosVendorIdentifier
+    {
+        public static string GetIdentifier()
+        {
+            // Returns null when the native side returns a null pointer.
+            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(T3c8711f_72.P56.VendorIdentifier_getIdentifier());
+        }
+    }
+}

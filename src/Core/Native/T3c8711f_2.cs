@@ -1,0 +1,93 @@
+using System;
+using Beldenix.Core;
+using Beldenix.Core.Native;
+
+namespace Beldenix.Core.Native
+{
+    internal class AndroidAdvertisingIdentifier
+    {
+        /// <summary>
+        /// Unlike the iOS request, this takes no flag saying whether the request may be made. It
+        /// always returns true, and the result comes through the handler.
+        /// </summary>
+        public static bool Request(Action<string, int, string> callback)
+        {
+            var requestId = T3c8711f_72.P57.AdvertisingIdentifier_request();
+            T3c8711f_73.M494("AdvertisingIdentifier", requestId, new AndroidAdvertisingIdentifierHandler(callback));
+            return true;
+        }
+    }
+
+    internal class AndroidAdvertisingIdentifierHandler : INativeMessageHandler
+    {
+        private Action<string, int, string> callback;
+
+        public AndroidAdvertisingIdentifierHandler(Action<string, int, string> callback)
+        {
+            this.callback = callback;
+        }
+
+        /// <summary>
+        /// Same reply format as the iOS handler: "id$number". A wrong part count reports "Invalid
+        /// Result", and an unparsable number falls back to 0.
+        /// </summary>
+        public void HandleNativeMessage(string message)
+        {
+            var parts = message.Split('$');
+            if (parts.Length != 2)
+            {
+                callback(null, 0, "Invalid Result");
+            }
+            else
+            {
+                try
+                {
+                    callback(parts[0], int.Parse(parts[1]), null);
+                }
+                catch
+                {
+                    callback(parts[0], 0, null);
+                }
+            }
+            T3c8711f_73.M495(this);
+        }
+    }
+
+    internal class AndroidMessageDispatcher : T3c8711f_73
+    {
+        public override void Register()
+        {
+            // Native code calls back through this pointer with a string, an int and a string.
+            T3c8711f_72.P57.PluginSetMessageCallback(
+                System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(
+                    new Action<string, int, string>(T3c8711f_73.M497)));
+        }
+    }
+
+    internal class AndroidUserAgent
+    {
+        public static bool Request(Action<string, string> callback)
+        {
+            var requestId = T3c8711f_72.P57.UserAgent_request();
+            T3c8711f_73.M494("UserAgent", requestId, new AndroidUserAgentHandler(callback));
+            return true;
+        }
+    }
+
+    internal class AndroidUserAgentHandler : INativeMessageHandler
+    {
+        private Action<string, string> callback;
+
+        public AndroidUserAgentHandler(Action<string, string> callback)
+        {
+            this.callback = callback;
+        }
+
+        public void HandleNativeMessage(string message)
+        {
+            // The user agent is passed through unvalidated, with a null error.
+            callback(message, null);
+            T3c8711f_73.M495(this);
+        }
+    }
+}
