@@ -63,7 +63,7 @@ namespace Beldenix {
     internal StorageKind _storage;
     internal bool _clickable;
     internal int _id;
-    internal AdResponse _adResponse;
+    internal BeldenixAdResponse _adResponse;
     internal string _assetUrl;
     internal float _downloadProgress;
     internal AssetDownloader.DownloadRequest _downloadRequest;

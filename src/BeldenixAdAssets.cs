@@ -243,7 +243,7 @@ namespace Beldenix
                         // ad, any other value is a failure.
                         if (adRequestData.settingsRoot.statusCode == 0)
                         {
-                            AdRequestDataPayload adRequestDataPayload = adRequestData.payload;
+                            BeldenixAdResponse adRequestDataPayload = adRequestData.payload;
 
                             AdRequestSuccess(adAsset, adRequestDataPayload);
                         }
@@ -276,7 +276,7 @@ namespace Beldenix
             adAsset.SetStatus(BeldenixAdAsset.Status.NoAd);
         }
 
-        private static void AdRequestSuccess(BeldenixAdAsset adAsset, AdRequestDataPayload response)
+        private static void AdRequestSuccess(BeldenixAdAsset adAsset, BeldenixAdResponse response)
         {
             BeldenixDebug.Log($"AdRequest Success");
 

@@ -38,7 +38,7 @@ namespace Beldenix
         internal VideoPlayer videoPlayer;
 
         private int retryLimit = 5;
-        private T3c8711f_50 vastData;
+        private BeldenixVast vastData;
 
         private int retryCount = 0;
         private int trackingStep;
@@ -56,7 +56,7 @@ namespace Beldenix
         {
             if (videoPlayer == null)
             {
-                videoPlayer = BeldenixSDK.P25.F345.AddComponent<VideoPlayer>();
+                videoPlayer = BeldenixSDK.Instance.gameObject.AddComponent<VideoPlayer>();
 
                 // must be currently set to RenderTexture to allow to use player out of the scene
                 videoPlayer.renderMode = VideoRenderMode.RenderTexture;
@@ -129,11 +129,11 @@ namespace Beldenix
             
             // Media types are matched against the lowercased enum names, so the value must be
             // lowercase to match.
-            if (F58.mediaType == T3c8711f_27.VIDEO.ToString().ToLower())
+            if (F58.mediaType == CreativeType.VIDEO.ToString().ToLower())
             {
                 BeldenixSDK.P26.StartCoroutine(LoadVideo(F58.assetUrl));
             }
-            else if (F58.mediaType == T3c8711f_27.VAST.ToString().ToLower())
+            else if (F58.mediaType == CreativeType.VAST.ToString().ToLower())
             {
                 // VAST is passed as inline content, not as a URL.
                 BeldenixSDK.P26.StartCoroutine(M174(F58.assetContent, null));
@@ -162,7 +162,7 @@ namespace Beldenix
             if (videoPlayer == null)
                 return;
 
-            Camera camera = BeldenixSDK.P29.M215();
+            Camera camera = BeldenixSDK.RenderingEngine.M215();
             if (camera == null)
             {
                 // no camera, no sound
@@ -175,16 +175,16 @@ namespace Beldenix
                 if (camera.orthographic)
                 {
                     // get max view factor
-                    var viewTracker = BeldenixSDK.P27;
+                    var viewTracker = BeldenixSDK.AdBreaks;
                     float maxViewFactor = 0f;
                     foreach (BeldenixPlacement placement in F50)
                     {
                         if (placement != null)
                         {
-                            var placementView = viewTracker.M438(placement);
+                            var placementView = viewTracker.GetPlacementObserver(placement);
                             if (placementView != null)
                             {
-                                float viewFactor = placementView.P42;
+                                float viewFactor = placementView.viewability;
                                 if (viewFactor > maxViewFactor)
                                 {
                                     maxViewFactor = viewFactor;
@@ -384,13 +384,13 @@ namespace Beldenix
             BeldenixDebug.Log("Interact: " + F45);
             // The VAST click-through takes precedence over the format's clickUrl. Click tracking
             // fires even when neither URL is present.
-            if (!String.IsNullOrEmpty(vastData?.F420))
+            if (!String.IsNullOrEmpty(vastData?.MediaClickThrough))
             {
-                Beldenix.Core.Native.T3c8711f_67.M484(vastData.F420, F58.skAdNetwork?.P9);
+                Beldenix.Core.Native.OpenUrl.Open(vastData.MediaClickThrough, F58.skAdNetwork?.Packed);
             }
             else if (!String.IsNullOrEmpty(F58?.clickUrl))
             {
-                Beldenix.Core.Native.T3c8711f_67.M484(F58.clickUrl, F58.skAdNetwork?.P9);
+                Beldenix.Core.Native.OpenUrl.Open(F58.clickUrl, F58.skAdNetwork?.Packed);
             }
             FireClickTracking();
         }
@@ -400,15 +400,15 @@ namespace Beldenix
             if (this.F65) return;
             
             BeldenixDebug.Log("Fire click tracking event for placement id: " + F45);
-            if (vastData != null && vastData.F435 != null)
+            if (vastData != null && vastData.ClickTrackings != null)
             {
-                foreach (string url in vastData.F435)
+                foreach (string url in vastData.ClickTrackings)
                 {
                     BeldenixDebug.Log(" - url: " + url);
 
-                    // Each URL is passed through M429 with F419 and the current playback time (0
+                    // Each URL is passed through ParseUrl with MediaUrl and the current playback time (0
                     // without a player) before sending.
-                    BeldenixSDK.P28.M405(T3c8711f_50.M429(url, vastData.F419,
+                    BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(url, vastData.MediaUrl,
                         this.videoPlayer != null ? this.videoPlayer.time : 0, null));
                 }
             }
@@ -421,11 +421,11 @@ namespace Beldenix
             BeldenixDebug.Log("Fire vast impression event for placement id: " + F45);
             if (vastData != null)
             {
-                foreach (string url in vastData.F436)
+                foreach (string url in vastData.Impressions)
                 {
                     BeldenixDebug.Log(" - url: " + url);
 
-                    BeldenixSDK.P28.M405(T3c8711f_50.M429(url, vastData.F419,
+                    BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(url, vastData.MediaUrl,
                         this.videoPlayer != null ? this.videoPlayer.time : 0, null));
                 }
             }
@@ -436,14 +436,14 @@ namespace Beldenix
             if (this.F65) return;
             
             BeldenixDebug.Log("Fire event '" + eventName + "' for placement id: " + F45);
-            // Event names missing from F438 are skipped silently.
-            if (vastData != null && vastData.F438.ContainsKey(eventName))
+            // Event names missing from Trackings are skipped silently.
+            if (vastData != null && vastData.Trackings.ContainsKey(eventName))
             {
-                foreach (string url in vastData.F438[eventName])
+                foreach (string url in vastData.Trackings[eventName])
                 {
                     BeldenixDebug.Log("- url: " + url);
 
-                    BeldenixSDK.P28.M405(T3c8711f_50.M429(url, vastData.F419,
+                    BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(url, vastData.MediaUrl,
                         this.videoPlayer != null ? this.videoPlayer.time : 0, null));
                 }
             }
@@ -478,14 +478,14 @@ namespace Beldenix
         {
             if (this.F65) return;
             
-            // Only "Player failed to load" errors report the F437 URLs. Other player errors are
+            // Only "Player failed to load" errors report the Errors URLs. Other player errors are
             // ignored.
             if ((message != null) && (message.Contains("Player failed to load"))
-                && (BeldenixSDK.P28 != null)
+                && (BeldenixSDK.HttpProvider != null)
                 && (vastData != null)
-                && (vastData.F437 != null))
+                && (vastData.Errors != null))
             {
-                BeldenixSDK.P28.M404(vastData.F437.ToArray());
+                BeldenixSDK.HttpProvider.EnqueueUrls(vastData.Errors.ToArray());
             }
         }
 
@@ -503,7 +503,7 @@ namespace Beldenix
                 if (localVideoFileName != null)
                 {
                     // The downloaded local copy is deleted together with the player that used it.
-                    T3c8711f_29.M277(localVideoFileName);
+                    FileCaching.DeleteFileFromCache(localVideoFileName);
                     localVideoFileName = null;
                 }
             }
@@ -565,24 +565,24 @@ namespace Beldenix
             {
                 this.isDownloadingFile = true;
 
-                String tempDir = T3c8711f_29.M275();
+                String tempDir = FileCaching.GetCacheFolder();
                 if (tempDir != null)
                 {
                     String extension = Path.GetExtension(assetUrl);
                     // The random number and millisecond make repeated loads of the same URL use
                     // distinct file names, so the old file is not overwritten while in use. The
                     // URL's extension, if any, is kept.
-                    String fileName = T3c8711f_49.M407(
+                    String fileName = SdkUtils.Md5Hash(
                         assetUrl + "~" + UnityEngine.Random.Range(0.0f, 999999.9f) + "~"
                         + DateTime.UtcNow.Millisecond) +
                         (String.IsNullOrEmpty(extension) ? String.Empty : extension);
                     String filePath = Path.Combine(tempDir, fileName);
                     
-                    // If M276 refuses the name, no local file is set and loading ends below.
-                    if (T3c8711f_29.M276(fileName))
+                    // If AddFileToCache refuses the name, no local file is set and loading ends below.
+                    if (FileCaching.AddFileToCache(fileName))
                     {
                         // allowed host check
-                        if (!BeldenixSDK.M396(assetUrl))
+                        if (!BeldenixSDK.IsAssetUrlAllowed(assetUrl))
                         {
                             BeldenixDebug.LogWarning("Video asset url not allowed: " + assetUrl);
                             localVideoFileName = null;
@@ -676,7 +676,7 @@ namespace Beldenix
             if (oldFilePath != null)
             {
                 // The old file is deleted only now that the new source is playing.
-                T3c8711f_29.M277(oldFilePath);
+                FileCaching.DeleteFileFromCache(oldFilePath);
                 oldFilePath = null;
             }
 
@@ -692,7 +692,7 @@ namespace Beldenix
             {
                 // Unload clears localVideoFileName, so this runs only when the file was not
                 // already removed there.
-                T3c8711f_29.M277(localVideoFileName);
+                FileCaching.DeleteFileFromCache(localVideoFileName);
                 localVideoFileName = null;
             }
         }

@@ -13,14 +13,14 @@ namespace Beldenix
         /// </summary>
         [SerializeField] internal string id;
         internal string name;
-        internal T3c8711f_26 type;
-        internal T3c8711f_27[] mediaTypes;
+        internal AdFormat type;
+        internal CreativeType[] mediaTypes;
         internal float width;
         internal float height;
         internal float ratio;
         internal float cornerRadius;
 
-        private BeldenixAdFormat(string id, string name, T3c8711f_26 type, T3c8711f_27[] mediaTypes, float width,
+        private BeldenixAdFormat(string id, string name, AdFormat type, CreativeType[] mediaTypes, float width,
             float height, float cornerRadius = 0f)
         {
             this.id = id;
@@ -40,45 +40,45 @@ namespace Beldenix
         /// </summary>
         public static BeldenixAdFormat[] AdFormats =
         {
-            new BeldenixAdFormat("ckbqmhu0a000001jr82qeei3p", "Video 4:3", T3c8711f_26.VIDEO,
-                new[] {T3c8711f_27.VIDEO, T3c8711f_27.VAST}, 4f, 3f),
-            new BeldenixAdFormat("ckbqmjwo5000101jrg1y2a3hf", "Video 16:9", T3c8711f_26.VIDEO,
-                new[] {T3c8711f_27.VIDEO, T3c8711f_27.VAST}, 16f, 9f),
+            new BeldenixAdFormat("ckbqmhu0a000001jr82qeei3p", "Video 4:3", AdFormat.VIDEO,
+                new[] {CreativeType.VIDEO, CreativeType.VAST}, 4f, 3f),
+            new BeldenixAdFormat("ckbqmjwo5000101jrg1y2a3hf", "Video 16:9", AdFormat.VIDEO,
+                new[] {CreativeType.VIDEO, CreativeType.VAST}, 16f, 9f),
 
-            new BeldenixAdFormat("ckbqmk7h6000201jr92i1ctos", "Medium Rectangle 300:250", T3c8711f_26.BANNER,
-                new[] {T3c8711f_27.IMAGE, T3c8711f_27.HTML}, 300f, 250f),
-            new BeldenixAdFormat("ckbqmku3l000301jr73tu1vt0", "Leaderboard 728:90", T3c8711f_26.BANNER, new[]
+            new BeldenixAdFormat("ckbqmk7h6000201jr92i1ctos", "Medium Rectangle 300:250", AdFormat.BANNER,
+                new[] {CreativeType.IMAGE, CreativeType.HTML}, 300f, 250f),
+            new BeldenixAdFormat("ckbqmku3l000301jr73tu1vt0", "Leaderboard 728:90", AdFormat.BANNER, new[]
             {
-                T3c8711f_27.IMAGE, T3c8711f_27.HTML
+                CreativeType.IMAGE, CreativeType.HTML
             }, 728f, 90f),
-            new BeldenixAdFormat("ckbqml4d0000501jr6dwz5jd2", "Wide Skyscraper 160:600", T3c8711f_26.BANNER, new[]
+            new BeldenixAdFormat("ckbqml4d0000501jr6dwz5jd2", "Wide Skyscraper 160:600", AdFormat.BANNER, new[]
             {
-                T3c8711f_27.IMAGE, T3c8711f_27.HTML
+                CreativeType.IMAGE, CreativeType.HTML
             }, 160f, 600f),
-            new BeldenixAdFormat("ckbqmlcmy000601jr9h1rgjdq", "Half Page 300:600", T3c8711f_26.BANNER, new[]
+            new BeldenixAdFormat("ckbqmlcmy000601jr9h1rgjdq", "Half Page 300:600", AdFormat.BANNER, new[]
             {
-                T3c8711f_27.IMAGE, T3c8711f_27.HTML
+                CreativeType.IMAGE, CreativeType.HTML
             }, 300f, 600f),
-            new BeldenixAdFormat("ckbqmljmx000701jrbmild9ld", "Billboard 970:250", T3c8711f_26.BANNER, new[]
+            new BeldenixAdFormat("ckbqmljmx000701jrbmild9ld", "Billboard 970:250", AdFormat.BANNER, new[]
             {
-                T3c8711f_27.IMAGE, T3c8711f_27.HTML
+                CreativeType.IMAGE, CreativeType.HTML
             }, 970f, 250f),
-            new BeldenixAdFormat("ckbqmlskk000801jr03hv3bfq", "Mobile Leaderboard 320:50", T3c8711f_26.BANNER, new[]
+            new BeldenixAdFormat("ckbqmlskk000801jr03hv3bfq", "Mobile Leaderboard 320:50", AdFormat.BANNER, new[]
             {
-                T3c8711f_27.IMAGE, T3c8711f_27.HTML
+                CreativeType.IMAGE, CreativeType.HTML
             }, 320f, 50f),
-            new BeldenixAdFormat("ckbqmm09f000901jrhudc8dij", "Banner Square 320:320", T3c8711f_26.BANNER, new[]
+            new BeldenixAdFormat("ckbqmm09f000901jrhudc8dij", "Banner Square 320:320", AdFormat.BANNER, new[]
             {
-                T3c8711f_27.IMAGE, T3c8711f_27.HTML
+                CreativeType.IMAGE, CreativeType.HTML
             }, 320f, 320f),
 
-            new BeldenixAdFormat("cl627m8r2000009li6x793ht7", "Audio Medium Rectangle 300:250", T3c8711f_26.AUDIO, new[]
+            new BeldenixAdFormat("cl627m8r2000009li6x793ht7", "Audio Medium Rectangle 300:250", AdFormat.AUDIO, new[]
             {
-                T3c8711f_27.VAST
+                CreativeType.VAST
             }, 300f, 250f, 24f),
-            new BeldenixAdFormat("cl627mgs6000109li0o630gm6", "Audio Leaderboard 728:90", T3c8711f_26.AUDIO, new[]
+            new BeldenixAdFormat("cl627mgs6000109li0o630gm6", "Audio Leaderboard 728:90", AdFormat.AUDIO, new[]
             {
-                T3c8711f_27.VAST
+                CreativeType.VAST
             }, 728f, 90f, 16f)
         };
 
@@ -150,7 +150,7 @@ namespace Beldenix
         /// </summary>
         /// <param name="mediaType">Media type, or null for all ad formats</param>
         /// <returns>The matching ad formats</returns>
-        public static BeldenixAdFormat[] GetAdFormatsByMediaType(T3c8711f_27? mediaType)
+        public static BeldenixAdFormat[] GetAdFormatsByMediaType(CreativeType? mediaType)
         {
             // With null, this returns the shared catalogue array itself, so writing into it
             // changes AdFormats. FindAll returns a new array.
@@ -164,7 +164,7 @@ namespace Beldenix
         /// </summary>
         /// <param name="type">Ad format type</param>
         /// <returns>The matching ad formats</returns>
-        public static BeldenixAdFormat[] GetAdFormatsByType(T3c8711f_26 type)
+        public static BeldenixAdFormat[] GetAdFormatsByType(AdFormat type)
         {
             return Array.FindAll(AdFormats, adFormat => adFormat.type == type);
         }
@@ -175,7 +175,7 @@ namespace Beldenix
         /// <param name="ratio">Width to height ratio</param>
         /// <param name="mediaType">Media type</param>
         /// <returns>The matching ad format, or null if there is none</returns>
-        public static BeldenixAdFormat GetAdFormat(float ratio, T3c8711f_27 mediaType)
+        public static BeldenixAdFormat GetAdFormat(float ratio, CreativeType mediaType)
         {
             // Returns the first match in catalogue order, within 0.01. For example, 1.78 matches
             // Video 16:9 (1.778). Ratio 1.2 with IMAGE gives Medium Rectangle, and with VAST gives
@@ -235,7 +235,7 @@ namespace Beldenix
         /// <returns>true for a video format, otherwise false</returns>
         public bool IsVideo()
         {
-            return this.type == T3c8711f_26.VIDEO;
+            return this.type == AdFormat.VIDEO;
         }
 
         /// <summary>
@@ -244,7 +244,7 @@ namespace Beldenix
         /// <returns>true for an audio format, otherwise false</returns>
         public bool IsAudio()
         {
-            return this.type == T3c8711f_26.AUDIO;
+            return this.type == AdFormat.AUDIO;
         }
         
         /// <summary>
@@ -253,7 +253,7 @@ namespace Beldenix
         /// <returns>true for a banner format, otherwise false</returns>
         public bool IsBanner()
         {
-            return this.type == T3c8711f_26.BANNER;
+            return this.type == AdFormat.BANNER;
         }
         
         /// <summary>
@@ -287,22 +287,22 @@ namespace Beldenix
         /// Gets the media types of the ad format that can be shown.
         /// </summary>
         /// <returns>The valid media types</returns>
-        public T3c8711f_27[] GetValidMediaTypes()
+        public CreativeType[] GetValidMediaTypes()
         {
             // IMAGE is never returned. HTML is returned only while BeldenixSDK.F387 is set.
             // UNKNOWN, VIDEO and VAST always pass.
             return Array.FindAll(this.mediaTypes, mediaType =>
             {
-                if (mediaType == T3c8711f_27.UNKNOWN)
+                if (mediaType == CreativeType.UNKNOWN)
                     return true;
 
-                if (mediaType == T3c8711f_27.VIDEO)
+                if (mediaType == CreativeType.VIDEO)
                     return true;
 
-                if (mediaType == T3c8711f_27.HTML && BeldenixSDK.F387)
+                if (mediaType == CreativeType.HTML && BeldenixSDK.F387)
                     return true;
 
-                if (mediaType == T3c8711f_27.VAST)
+                if (mediaType == CreativeType.VAST)
                     return true;
 
                 return false;

@@ -18,7 +18,7 @@ namespace Beldenix {
         internal const string HtmlHeader = "<!DOCTYPE html><html><head><meta charset=\"UTF-8\"><meta name = \"viewport\" content=\"width=device-width, initial-scale=1.0\"><style> html { overflow-x: hidden; overflow-y: hidden; } * { margin:0; padding:0; } </style></head><body>";
         internal const string HtmlFooter = "</body></html>";
 
-        internal Native_UnityWebview webview;
+        internal IAdWebView webview;
         internal int webviewWidth;
         internal int webviewHeight;
         
@@ -28,11 +28,11 @@ namespace Beldenix {
         internal bool isLoading;
 
         internal bool isUpdated;
-        internal BeldenixBannerType bannerType;
+        internal CreativeType bannerType;
         internal int width;
         internal int height;
 
-        internal BeldenixAdData adData;
+        internal BeldenixSkAdNetwork adData;
 
         internal BeldenixBannerAd() {
         }
@@ -47,13 +47,13 @@ namespace Beldenix {
         /// </summary>
         internal Texture CurrentTexture {
             get {
-                if (bannerType == BeldenixBannerType.Image && texture != null)
+                if (bannerType == CreativeType.IMAGE && texture != null)
                 {
                     return texture;
                 }
-                else if (bannerType == BeldenixBannerType.HTML && webview != null)
+                else if (bannerType == CreativeType.HTML && webview != null)
                 {
-                    return webview.P54;
+                    return webview.Texture;
                 }
                 else
                 {
@@ -111,7 +111,7 @@ namespace Beldenix {
             }
         }
 
-        internal void LoadFromUrl(string url, BeldenixBannerType type, int width, int height) {
+        internal void LoadFromUrl(string url, CreativeType type, int width, int height) {
             this.url = url;
             this.html = null;
             this.bannerType = type;
@@ -120,7 +120,7 @@ namespace Beldenix {
             Load();
         }
 
-        internal void LoadFromHtml(string html, BeldenixBannerType type, int width, int height) {
+        internal void LoadFromHtml(string html, CreativeType type, int width, int height) {
             this.url = null;
             this.html = html;
             this.bannerType = type;
@@ -134,11 +134,11 @@ namespace Beldenix {
         /// has html or a url. Anything else reports an error.
         /// </summary>
         internal void Load() {
-            if (bannerType == BeldenixBannerType.Image && string.IsNullOrEmpty(url) == false)
+            if (bannerType == CreativeType.IMAGE && string.IsNullOrEmpty(url) == false)
             {
                 BeldenixSDK.P26.StartCoroutine(LoadImageRoutine());
             }
-            else if (bannerType == BeldenixBannerType.HTML)
+            else if (bannerType == CreativeType.HTML)
             {
                 LoadWebview();
             }
@@ -149,7 +149,7 @@ namespace Beldenix {
         }
 
         internal bool IsHtml() {
-            return (bannerType == BeldenixBannerType.HTML);
+            return (bannerType == CreativeType.HTML);
         }
 
         private IEnumerator LoadImageRoutine() {
@@ -231,7 +231,7 @@ namespace Beldenix {
                 this.webviewWidth = this.width;
                 this.webviewHeight = this.height;
 
-                webview = Native_WebviewFactory.Create(this.width, this.height);
+                webview = WebViewFactory.Create(this.width, this.height);
 
                 webview.SetUserAgent(BeldenixSDK.F356);
 
@@ -271,7 +271,7 @@ namespace Beldenix {
             // the previous ad's value from carrying over.
             if (adData != null)
             {
-                webview.SetSkAdNetworkData(adData.P9);
+                webview.SetSkAdNetworkData(adData.Packed);
             }
             else
             {

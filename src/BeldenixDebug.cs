@@ -16,7 +16,7 @@ namespace Beldenix
 
             // Info messages need the most verbose level. Error messages pass at Error and every
             // level above it.
-            if (BeldenixSDK.LogLevel < BeldenixLogLevel.Info)
+            if (BeldenixSDK.LogLevel < BeldenixLogLevel.Debug)
             {
                 return;
             }

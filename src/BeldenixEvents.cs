@@ -25,7 +25,7 @@ namespace Beldenix
         /// </summary>
         internal static void OnReady(BeldenixReadyEventArgs args)
         {
-            ActionExtensions.Raise(ReadyEvent, args);
+            ActionExtensions.Notify(ReadyEvent, args);
         }
 
         /// <summary>
@@ -125,32 +125,32 @@ namespace Beldenix
         /// </summary>
         private static void OnPlacementVisible(BeldenixPlacement placement)
         {
-            ActionExtensions.Raise(PlacementVisibleEvent, placement);
+            ActionExtensions.Notify(PlacementVisibleEvent, placement);
         }
 
         private static void OnPlacementViewable(BeldenixPlacement placement)
         {
-            ActionExtensions.Raise(PlacementViewableEvent, placement);
+            ActionExtensions.Notify(PlacementViewableEvent, placement);
         }
 
         private static void OnPlacementLoaded(BeldenixPlacement placement)
         {
-            ActionExtensions.Raise(PlacementLoadedEvent, placement);
+            ActionExtensions.Notify(PlacementLoadedEvent, placement);
         }
 
         private static void OnPlacementClicked(BeldenixPlacement placement)
         {
-            ActionExtensions.Raise(PlacementClickedEvent, placement);
+            ActionExtensions.Notify(PlacementClickedEvent, placement);
         }
 
         private static void OnPlacementNoAd(BeldenixPlacement placement)
         {
-            ActionExtensions.Raise(PlacementNoAdEvent, placement);
+            ActionExtensions.Notify(PlacementNoAdEvent, placement);
         }
 
         private static void OnPlacementFailed(BeldenixPlacement placement)
         {
-            ActionExtensions.Raise(PlacementFailedEvent, placement);
+            ActionExtensions.Notify(PlacementFailedEvent, placement);
         }
 
         /// <summary>
@@ -191,37 +191,37 @@ namespace Beldenix
 
         private static void OnAdContentViewable(BeldenixAdContentInfo adContentInfo)
         {
-            ActionExtensions.Raise(AdContentViewableEvent, adContentInfo);
+            ActionExtensions.Notify(AdContentViewableEvent, adContentInfo);
         }
 
         private static void OnAdContentVisible(BeldenixAdContentInfo adContent)
         {
-            ActionExtensions.Raise(AdContentVisibleEvent, adContent);
+            ActionExtensions.Notify(AdContentVisibleEvent, adContent);
         }
 
         private static void OnAdContentLoaded(BeldenixAdContentInfo adContentInfo)
         {
-            ActionExtensions.Raise(AdContentLoadedEvent, adContentInfo);
+            ActionExtensions.Notify(AdContentLoadedEvent, adContentInfo);
         }
 
         private static void OnAdContentClicked(BeldenixAdContentInfo adContent)
         {
-            ActionExtensions.Raise(AdContentClickedEvent, adContent);
+            ActionExtensions.Notify(AdContentClickedEvent, adContent);
         }
 
         private static void OnAdContentNoAd(BeldenixAdContentInfo adContent)
         {
-            ActionExtensions.Raise(AdContentNoAdEvent, adContent);
+            ActionExtensions.Notify(AdContentNoAdEvent, adContent);
         }
 
         private static void OnAdContentFailed(BeldenixAdContentInfo adContent)
         {
-            ActionExtensions.Raise(AdContentFailedEvent, adContent);
+            ActionExtensions.Notify(AdContentFailedEvent, adContent);
         }
 
         private static void OnLoadAudioAd(BeldenixAudioAdInfo audioAdInfo)
         {
-            ActionExtensions.Raise(LoadAudioAdEvent, audioAdInfo);
+            ActionExtensions.Notify(LoadAudioAdEvent, audioAdInfo);
         }
 
         /// <summary>
@@ -235,17 +235,17 @@ namespace Beldenix
 
         private static void OnAudioAdReadyToPlay(BeldenixAudioAdInfo audioAdInfo)
         {
-            ActionExtensions.Raise(AudioAdReadyToPlayEvent, audioAdInfo);
+            ActionExtensions.Notify(AudioAdReadyToPlayEvent, audioAdInfo);
         }
 
         private static void OnPlayAudioAd(BeldenixAudioAdInfo audioAdInfo)
         {
-            ActionExtensions.Raise(PlayAudioAdEvent, audioAdInfo);
+            ActionExtensions.Notify(PlayAudioAdEvent, audioAdInfo);
         }
 
         private static void OnAudioAdIncompletePlaythrough(BeldenixAudioAdInfo audioAdInfo)
         {
-            ActionExtensions.Raise(AudioAdIncompletePlaythroughEvent, audioAdInfo);
+            ActionExtensions.Notify(AudioAdIncompletePlaythroughEvent, audioAdInfo);
         }
 
         private static void OnFinishAudioAd(BeldenixAudioAdInfo audioAdInfo, bool completed)
@@ -255,12 +255,12 @@ namespace Beldenix
 
         private static void OnAdRequest(BeldenixAdRequestData adRequestData)
         {
-            ActionExtensions.Raise(AdRequestEvent, adRequestData);
+            ActionExtensions.Notify(AdRequestEvent, adRequestData);
         }
 
         private static void OnImpression(BeldenixImpressionData impressionData)
         {
-            ActionExtensions.Raise(ImpressionEvent, impressionData);
+            ActionExtensions.Notify(ImpressionEvent, impressionData);
         }
 
         /// <summary>

@@ -117,13 +117,13 @@ namespace Beldenix
         /// is kept. amount 0 gives d = 5, a nearly flat arc. amount 10 or more gives d = 1/π ≈
         /// 0.318 and t spanning ±π/2, a half cylinder whose edges sit at x = ±0.318 and z = ±0.318.
         /// </summary>
-        public static Vector3 GenerateCurvedVertex(Vector3 vertex, float amount, MeshCurveAxis axis, MeshCurveSide direction)
+        public static Vector3 GenerateCurvedVertex(Vector3 vertex, float amount, Axis axis, Curvature direction)
         {
             float d = Remap(0f, 10f, 5f, 1f / Mathf.PI, amount);
             float R = 1 / d;
 
             float t = 0;
-            if (axis == MeshCurveAxis.Y)
+            if (axis == Axis.Y)
             {
                 // arc along Y axis
                 t = Remap(-0.5f, 0.5f, -R / 2, R / 2,
@@ -138,7 +138,7 @@ namespace Beldenix
                 vertex.y = Mathf.Sin(t) * d;
             }
             // Depth grows from 0 at the centre toward the edges. Concave flips its sign.
-            vertex.z = ((d - Mathf.Cos(t) * d)) * (direction == MeshCurveSide.Concave ? -1 : 1);
+            vertex.z = ((d - Mathf.Cos(t) * d)) * (direction == Curvature.CONCAVE ? -1 : 1);
 
             return vertex;
         }

@@ -16,16 +16,16 @@ namespace Beldenix {
         /// Native setup and ticking run only on supported platforms.
         /// </summary>
         private void Awake() {
-            if (Native_PlatformSupport.IsSupported() == true)
+            if (MessageHandler.methodSupported() == true)
             {
-                Native_System.Initialize();
+                DisposableMessageHandler.registerPlatformHandler();
             }
         }
         
         private void Update() {
-            if (Native_PlatformSupport.IsSupported() == true)
+            if (MessageHandler.methodSupported() == true)
             {
-                Native_System.Tick();
+                DisposableMessageHandler.pollMessages();
             }
         }
 

@@ -18,7 +18,7 @@ namespace Beldenix {
             #if ( UNITY_IOS || UNITY_TVOS ) && !UNITY_EDITOR
             allowed = BeldenixAPI_iOS.BeldenixCheckAssetUrl(url);
             #elif UNITY_ANDROID && !UNITY_EDITOR
-            allowed = P25.BeldenixCheckAssetUrl(url);
+            allowed = Instance.BeldenixCheckAssetUrl(url);
             #endif
 
             return allowed;

@@ -46,9 +46,9 @@ namespace Beldenix
         public string MediaClickThrough;
         public double Duration = -1;
         public string MediaUrl;
-        public BeldenixAssetType MediaType;
+        public CreativeType MediaType;
 
-        public BeldenixAssetType CreativeType;
+        public CreativeType CreativeType;
         public string CreativeMimeType;
         public string CreativeUrl;
         public string CreativeHtmlContents;
@@ -65,7 +65,7 @@ namespace Beldenix
         public bool IsInline;
         public string VastAdTagUri;
 
-        public BeldenixVast(string assetContent, float targetWidth, float targetHeight, BeldenixAssetType mediaType)
+        public BeldenixVast(string assetContent, float targetWidth, float targetHeight, CreativeType mediaType)
         {
             // This must run before LoadXml. The XPath queries below use unprefixed names, which do
             // not match elements in a default namespace.
@@ -104,7 +104,7 @@ namespace Beldenix
             // media file is found.
             this.MediaUrl = ParseMediaUrl(mediaType);
 
-            if (mediaType == BeldenixAssetType.VIDEO)
+            if (mediaType == CreativeType.VIDEO)
             {
                 this.MediaClickThrough = ParseString("//Linear[1]/VideoClicks/ClickThrough");
                 this.ClickTrackings = ParseStringArray("//Linear[1]/VideoClicks/ClickTracking");
@@ -183,9 +183,9 @@ namespace Beldenix
             }
         }
 
-        private string ParseMediaUrl(BeldenixAssetType mediaType)
+        private string ParseMediaUrl(CreativeType mediaType)
         {
-            if (mediaType == BeldenixAssetType.AUDIO)
+            if (mediaType == CreativeType.AUDIO)
             {
                 // Builds one filter, e.g. MediaFile[@type="audio/mp3" or @type="audio/mpeg" ...],
                 // so only listed types become candidates.
@@ -197,7 +197,7 @@ namespace Beldenix
 
                 return finalMediaFile.InnerText.Trim();
             }
-            else if (mediaType == BeldenixAssetType.VIDEO)
+            else if (mediaType == CreativeType.VIDEO)
             {
                 // Only MP4 files are considered for video.
                 XmlNodeList urlList = this.mDoc.SelectNodes(@"//Linear[1]/MediaFiles/MediaFile[@type=""video/mp4""]");
@@ -311,7 +311,7 @@ namespace Beldenix
             if (imgList != null && imgList.Count > 0)
             {
                 XmlNode finalCreative = PickSuitableCreativeImage(imgList);
-                CreativeType = BeldenixAssetType.IMAGE;
+                CreativeType = CreativeType.IMAGE;
                 // creativeType is preferred; type is used when creativeType is missing or empty.
                 // The XPath above guarantees that one of the two matched.
                 CreativeMimeType = (finalCreative.Attributes["creativeType"] != null && !string.IsNullOrEmpty(finalCreative.Attributes["creativeType"].InnerText)) ? finalCreative.Attributes["creativeType"].InnerText : finalCreative.Attributes["type"].InnerText;
@@ -330,7 +330,7 @@ namespace Beldenix
             if (htmlList != null && htmlList.Count > 0)
             {
                 XmlNode finalCreative = PickSuitableCreativeHtml(htmlList);
-                CreativeType = BeldenixAssetType.HTML;
+                CreativeType = CreativeType.HTML;
                 CreativeMimeType = "text/html";
                 CreativeUrl = null;
                 CreativeHtmlContents = finalCreative.InnerText.Trim();

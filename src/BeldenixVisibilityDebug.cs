@@ -11,7 +11,7 @@ namespace Beldenix
         /// <summary>
         /// Set only while the SDK is running. OnGUI draws nothing while this is null.
         /// </summary>
-        private BeldenixAdBreak<BeldenixPlacement> adBreak;
+        private PlacementObserver<BeldenixPlacement> adBreak;
 
         [Range(0, 100)]
         public float windowDistance = 20;
@@ -114,7 +114,7 @@ namespace Beldenix
             BeldenixSDK.ReadyEvent -= OnSDKReady;
             BeldenixSDK.StopEvent += OnSDKStop;
 
-            adBreak = BeldenixSDK.AdBreaks.GetAdBreak(GetComponent<BeldenixPlacement>());
+            adBreak = BeldenixSDK.AdBreaks.GetPlacementObserver(GetComponent<BeldenixPlacement>());
         }
 
         private void OnSDKStop()
@@ -130,7 +130,7 @@ namespace Beldenix
             if (!Application.isEditor) return;
             if (adBreak == null) return;
 
-            Camera camera = BeldenixSDK.Tracking.GetCameraToUseForTracking();
+            Camera camera = BeldenixSDK.RenderingEngine.M215();
             if (camera == null) return;
 
             float distance = Vector3.Distance(camera.transform.position, transform.position);
@@ -138,7 +138,7 @@ namespace Beldenix
 
             // Draws only while the camera looks at the placement and is nearer than
             // windowDistance.
-            if (BeldenixSceneCameraPicker.IsCameraLookingAt(camera, placement.gameObject) && distance < windowDistance)
+            if (BeldenixFunctions.IsVisible(camera, placement.gameObject) && distance < windowDistance)
             {
                 Vector2 mousePos = camera.WorldToScreenPoint (transform.position);
                 // The window is at least 400 px wide. A 1920-wide screen gives 384, so 400 is
@@ -159,12 +159,12 @@ namespace Beldenix
                 posX += cellSpacing;
                 posY += cellSpacing + 30;
 
-                DrawTitle("Size", adBreak.sizeFactor, adBreak.hasReachMinimalSize());
-                DrawTitle("Visibility", adBreak.visibilityFactor, adBreak.HasBeenSeenLongEnough());
-                DrawTitle("Angle", adBreak.angleFactor, adBreak.IsWithinViewingAngle());
+                DrawTitle("Size", adBreak.square, adBreak.IsAdClicksNotTooSmall());
+                DrawTitle("Visibility", adBreak.viewability, adBreak.IsAdClicksViewable());
+                DrawTitle("Angle", adBreak.visibility, adBreak.IsAdClicksVisible());
 
                 DrawLineSeparator();
-                DrawBar(adBreak.screenPercentage, Mathf.Round(adBreak.screenPercentage * 100) + "%");
+                DrawBar(adBreak.square, Mathf.Round(adBreak.square * 100) + "%");
             }
         }
 

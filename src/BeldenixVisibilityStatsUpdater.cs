@@ -61,7 +61,7 @@ namespace Beldenix
 				return;
 			}
 	
-			gCamera = BeldenixSDK.RenderingEngine.GetCamera();
+			gCamera = BeldenixSDK.RenderingEngine.M215();
 			if (gCamera == null) // waiting for camera being initialized 
 			{
 				return;
@@ -86,7 +86,7 @@ namespace Beldenix
 							new float[][] { new float[GetCapacityPoints], new float[GetCapacityPoints] };
 					}
 
-					var tmpPoints = placement.GetSamplePoints(gCamera, DEFAULT_WIDTH_POINTS_AMOUNT, DEFAULT_HEIGHT_POINTS_AMOUNT);
+					var tmpPoints = BeldenixFunctions.GenerateWarpCorners(gCamera, placement, DEFAULT_HEIGHT_POINTS_AMOUNT, DEFAULT_WIDTH_POINTS_AMOUNT);
 					for (var j = 0; j < GetCapacityPoints; j++)
 					{
 						points[i * GetCapacityPoints + j] = tmpPoints[j];
@@ -95,7 +95,7 @@ namespace Beldenix
 					DrawPlacementDebugPoints(placement);
 				}
 			}
-			BeldenixSDK.RenderingEngine.ComputePointsVisibility(points);
+			BeldenixSDK.RenderingEngine.M223(points);
 			BeldenixSDK.RenderingEngine.ReceiveComputePointsVisibilityEvent += OnPointsVisibilityReceived;
 			_notProcessedYet = true;
 		}
@@ -151,7 +151,7 @@ namespace Beldenix
 					// visibility, which can be fractional.
 					if (placement.IsCanvasPlacement())
 					{
-						if (ADUtils.CheckIfRayHitPlacement(gCamera, placement, points[visIndex], _cameraRays))
+						if (BeldenixFunctions.IsVisible(gCamera, placement, points[visIndex], _cameraRays))
 						{
 							livePointsCount++;
 						}
@@ -163,7 +163,7 @@ namespace Beldenix
 						
 						if (BeldenixSDK.showDebugPoints)
 						{
-							if (ADUtils.IsInsideScreen(gCamera, points[visIndex]))
+							if (BeldenixFunctions.IsVisible(gCamera, points[visIndex]))
 							{
 								if (pointsInvVisibility <= 0.75f)
 								{
@@ -181,7 +181,7 @@ namespace Beldenix
 				}
 
 				// Orthographic cameras and canvas ads are treated as fully visible.
-				var visibility = camOrthoEnabled || placement.IsCanvasPlacement() ? 1.0f : ADUtils.CalculeVisibility(gCamera, placement.gameObject);
+				var visibility = camOrthoEnabled || placement.IsCanvasPlacement() ? 1.0f : BeldenixFunctions.CalculateScreenNormalWeight(gCamera, placement.gameObject);
 
 				var square = GetAdVisibilityToScreenSize(gCamera, placement);
 				// For example, 12 live points out of 16 gives 0.75.
@@ -212,7 +212,7 @@ namespace Beldenix
 				lastUpdate = Time.unscaledTime;
 			}
 			
-			gCamera = BeldenixSDK.RenderingEngine.GetCamera();
+			gCamera = BeldenixSDK.RenderingEngine.M215();
 			if (gCamera != null)
 			{
 				var camOrthoEnabled = gCamera.orthographic;
@@ -225,20 +225,20 @@ namespace Beldenix
 					}
 					var container = containers[i];
 					int livePointsCount = 0;
-					var visibility = camOrthoEnabled || placement.IsCanvasPlacement() ? 1.0f : ADUtils.CalculeVisibility(gCamera, placement.gameObject);
+					var visibility = camOrthoEnabled || placement.IsCanvasPlacement() ? 1.0f : BeldenixFunctions.CalculateScreenNormalWeight(gCamera, placement.gameObject);
 					
-					var checkPoints = placement.GetSamplePoints(gCamera, DEFAULT_WIDTH_POINTS_AMOUNT, DEFAULT_HEIGHT_POINTS_AMOUNT);
+					var checkPoints = BeldenixFunctions.GenerateWarpCorners(gCamera, placement, DEFAULT_HEIGHT_POINTS_AMOUNT, DEFAULT_WIDTH_POINTS_AMOUNT);
 					foreach (var point in checkPoints)
 					{
 						// When visibility is zero, no rays are cast and every point counts as
 						// hidden.
-						var isPlacementHitedByRay = visibility > 0 && ADUtils.CheckIfRayHitPlacement(gCamera, placement, point, _cameraRays);
+						var isPlacementHitedByRay = visibility > 0 && BeldenixFunctions.IsVisible(gCamera, placement, point, _cameraRays);
 						if (isPlacementHitedByRay)
 						{
 							livePointsCount++;
 						}
 						
-						if (!camOrthoEnabled && BeldenixSDK.showDebugPoints && !placement.IsCanvasPlacement() && ADUtils.IsInsideScreen(gCamera, point))
+						if (!camOrthoEnabled && BeldenixSDK.showDebugPoints && !placement.IsCanvasPlacement() && BeldenixFunctions.IsVisible(gCamera, point))
 						{
 							Debug.DrawLine(gCamera.transform.position, point, isPlacementHitedByRay ? Color.green : Color.red, Time.unscaledTime - lastUpdate);
 						}
@@ -267,7 +267,7 @@ namespace Beldenix
 				// camera's pixel area.
 				return Mathf.Min((adWidth * adHeight)/(camera.pixelWidth * camera.pixelHeight * MAX_AD_SQUARE_TO_SCREEN_SQUARE_RATIO), 1.0f);
 			}
-			return Mathf.Min(ADUtils.CalculateSpriteVisibility(camera, placement.gameObject, _points) / 
+			return Mathf.Min(BeldenixFunctions.CalculateVisibleArea(camera, placement.gameObject, _points) / 
 							 (camera.pixelWidth*camera.pixelHeight * MAX_AD_SQUARE_TO_SCREEN_SQUARE_RATIO), 1.0f);
 		}
 		

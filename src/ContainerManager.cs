@@ -43,12 +43,12 @@ namespace Beldenix
 		/// <summary>
 		/// Fired after ad content enters in viewing state
 		/// </summary>
-		public event Action<AdContent> AdContentVisibleEvent;
+		public event Action<T3c8711f_3> AdContentVisibleEvent;
 		
 		/// <summary>
 		/// Fired when ad content has been viewed long enough to count as viewable
 		/// </summary>
-		public event Action<AdContent> AdContentViewableEvent;
+		public event Action<T3c8711f_3> AdContentViewableEvent;
 
 		private void Awake()
 		{
@@ -213,11 +213,11 @@ namespace Beldenix
 			PlacementViewableEvent.Notify(placement);
 		}
 		
-		public void OnAdContentProgressStart(AdContent content) {
+		public void OnAdContentProgressStart(T3c8711f_3 content) {
 			AdContentVisibleEvent.Notify(content);
 		}
 		
-		public void OnAdContentProgressEnd(AdContent content) {
+		public void OnAdContentProgressEnd(T3c8711f_3 content) {
 			content.OnViewable();
 			AdContentViewableEvent.Notify(content);
 		}

@@ -18,7 +18,7 @@ namespace Beldenix
                 // in that case.
                 if (instance == null)
                 {
-                    instance = BeldenixSDK.P25.F345.AddComponent<DelayedCall>();
+                    instance = BeldenixSDK.Instance.gameObject.AddComponent<DelayedCall>();
                 }
                 return instance;
             }

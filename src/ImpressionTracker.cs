@@ -10,7 +10,7 @@ namespace Beldenix
     /// Buffers revenue data from native code or from tracking responses and raises ImpressionEvent
     /// from Update. It also sends queued tracking URLs a few at a time.
     /// </summary>
-    internal class ImpressionTracker : MonoBehaviour, Beldenix.Core.Native.T3c8711f_70
+    internal class ImpressionTracker : MonoBehaviour, Beldenix.Core.Native.INativeMessageHandler
     {
         private List<BeldenixImpressionData> impressionDataList = new List<BeldenixImpressionData>();
         private Action<BeldenixImpressionData> impressionEventCallback; // ImpressionEvent
@@ -39,7 +39,7 @@ namespace Beldenix
                 {
                     case RuntimePlatform.Android:
                     case RuntimePlatform.IPhonePlayer:
-                        Beldenix.Core.Native.T3c8711f_73.M494("Impression", 0, this);
+                        Beldenix.Core.Native.DisposableMessageHandler.RegisterReusableCallback("Impression", 0, this);
                         break;
                     default:
                         break;
@@ -55,7 +55,7 @@ namespace Beldenix
                 {
                     case RuntimePlatform.Android:
                     case RuntimePlatform.IPhonePlayer:
-                        Beldenix.Core.Native.T3c8711f_73.M495(this);
+                        Beldenix.Core.Native.DisposableMessageHandler.UnregisterReusableCallback(this);
                         break;
                     default:
                         break;
@@ -88,7 +88,7 @@ namespace Beldenix
                 {
                     T3c8711f_37.M366("PLACEMENT", "IMPRESSION id=" + impressionData.placementId + " gameId=" + impressionData.gameId + " countryCode=" + impressionData.countryCode + " currency=" + impressionData.currency + " netRevenue=" + impressionData.netRevenue + " lineItemType=" + impressionData.lineItemType + " platform=" + impressionData.platform + " adFormat=" + (impressionData.adFormat != null ? impressionData.adFormat.GetId() : null));
                 }
-                Beldenix.Extensions.T3c8711f_56.M469(impressionEventCallback, impressionData);
+                Beldenix.Extensions.ActionExtensions.Notify(impressionEventCallback, impressionData);
             }
             // flushPending starts true, so the first Update flushes at once.
             bool shouldFlush = flushPending || Time.unscaledTime - lastFlushTime >= flushInterval;
@@ -132,7 +132,7 @@ namespace Beldenix
                 if (nativeImpressionData != null)
                 {
                     // A missing adFormatId gives a null adFormat and skips the lookup.
-                    impressionDataList.Add(new BeldenixImpressionData(nativeImpressionData.placementId, nativeImpressionData.gameId, nativeImpressionData.countryCode, nativeImpressionData.currency, nativeImpressionData.netRevenue, nativeImpressionData.lineItemType, nativeImpressionData.platform, nativeImpressionData.adFormatId != null ? BeldenixAdFormat.M181(nativeImpressionData.adFormatId) : null));
+                    impressionDataList.Add(new BeldenixImpressionData(nativeImpressionData.placementId, nativeImpressionData.gameId, nativeImpressionData.countryCode, nativeImpressionData.currency, nativeImpressionData.netRevenue, nativeImpressionData.lineItemType, nativeImpressionData.platform, nativeImpressionData.adFormatId != null ? BeldenixAdFormat.GetAdFormat(nativeImpressionData.adFormatId) : null));
                 }
             }
             catch
@@ -205,7 +205,7 @@ namespace Beldenix
                 ImpressionResponse impressionResponse = JsonUtility.FromJson<ImpressionResponse>(rawData);
                 if (impressionResponse != null && impressionResponse.data != null)
                 {
-                    BeldenixImpressionData impressionData = new BeldenixImpressionData(impressionResponse.data.placementId, impressionResponse.data.gameId, impressionResponse.data.countryCode, impressionResponse.data.currency, impressionResponse.data.netRevenue, impressionResponse.data.lineItemType, impressionResponse.data.platform, impressionResponse.data.adFormatId != null ? BeldenixAdFormat.M181(impressionResponse.data.adFormatId) : null);
+                    BeldenixImpressionData impressionData = new BeldenixImpressionData(impressionResponse.data.placementId, impressionResponse.data.gameId, impressionResponse.data.countryCode, impressionResponse.data.currency, impressionResponse.data.netRevenue, impressionResponse.data.lineItemType, impressionResponse.data.platform, impressionResponse.data.adFormatId != null ? BeldenixAdFormat.GetAdFormat(impressionResponse.data.adFormatId) : null);
                     if (T3c8711f_37.P24)
                     {
                         T3c8711f_37.M366("IMPRESSION", "add impression data id=" + impressionData.placementId + " gameId=" + impressionData.gameId + " countryCode=" + impressionData.countryCode + " currency=" + impressionData.currency + " netRevenue=" + impressionData.netRevenue + " lineItemType=" + impressionData.lineItemType + " platform=" + impressionData.platform + " adFormat=" + (impressionData.adFormat != null ? impressionData.adFormat.GetId() : null));

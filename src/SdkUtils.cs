@@ -113,7 +113,7 @@ namespace Beldenix
         /// between the bent grid lines on either side of it. This makes off-grid vertices follow
         /// the same facets as an n-by-n grid.
         /// </summary>
-        public static Mesh BendMesh(Mesh mesh, float radius, T3c8711f_24 horizontal, T3c8711f_25 vertical, float offsetZ = 0f, int meshSquareNumber = -1)
+        public static Mesh BendMesh(Mesh mesh, float radius, Axis horizontal, Curvature vertical, float offsetZ = 0f, int meshSquareNumber = -1)
         {
             Vector3[] vertices = mesh.vertices;
             // The cell is the grid spacing in the unit square; for example, 4 gives 0.25. It is
@@ -123,10 +123,10 @@ namespace Beldenix
             {
                 if (meshSquareNumber == -1)
                 {
-                    Vector3 convertedVector3 = T3c8711f_30.M283(vertices[i], radius, horizontal, vertical);
+                    Vector3 convertedVector3 = BeldenixFunctions.GenerateCurvedVertex(vertices[i], radius, horizontal, vertical);
                     vertices[i] = new Vector3(convertedVector3.x, convertedVector3.y, convertedVector3.z + offsetZ);
                 }
-                else if (horizontal == T3c8711f_24.X)
+                else if (horizontal == Axis.X)
                 {
                     Vector3 previous = vertices[i];
                     // Grid lines here sit at -0.5 plus multiples of the cell. For example, with
@@ -140,11 +140,11 @@ namespace Beldenix
 
                     Vector3 vertex1 = new Vector3(previous.x, downer, previous.z);
                     Vector3 vertex2 = new Vector3(previous.x, upper, previous.z);
-                    Vector3 convertedVertex1 = T3c8711f_30.M283(vertex1, radius, horizontal, vertical);
-                    Vector3 convertedVertex2 = T3c8711f_30.M283(vertex2, radius, horizontal, vertical);
+                    Vector3 convertedVertex1 = BeldenixFunctions.GenerateCurvedVertex(vertex1, radius, horizontal, vertical);
+                    Vector3 convertedVertex2 = BeldenixFunctions.GenerateCurvedVertex(vertex2, radius, horizontal, vertical);
                     vertices[i] = new Vector3(convertedVertex1.x + (convertedVertex2.x - convertedVertex1.x) * rate, convertedVertex1.y + (convertedVertex2.y - convertedVertex1.y) * rate, convertedVertex1.z + (convertedVertex2.z - convertedVertex1.z) * rate + offsetZ);
                 }
-                else if (horizontal == T3c8711f_24.Y)
+                else if (horizontal == Axis.Y)
                 {
                     Vector3 previous = vertices[i];
                     // Here lines are taken at plain multiples of the cell. For example, with cell
@@ -155,8 +155,8 @@ namespace Beldenix
 
                     Vector3 vertex1 = new Vector3(left, previous.y, previous.z);
                     Vector3 vertex2 = new Vector3(right, previous.y, previous.z);
-                    Vector3 convertedVertex1 = T3c8711f_30.M283(vertex1, radius, horizontal, vertical);
-                    Vector3 convertedVertex2 = T3c8711f_30.M283(vertex2, radius, horizontal, vertical);
+                    Vector3 convertedVertex1 = BeldenixFunctions.GenerateCurvedVertex(vertex1, radius, horizontal, vertical);
+                    Vector3 convertedVertex2 = BeldenixFunctions.GenerateCurvedVertex(vertex2, radius, horizontal, vertical);
                     vertices[i] = new Vector3(convertedVertex1.x + (convertedVertex2.x - convertedVertex1.x) * rate, convertedVertex1.y + (convertedVertex2.y - convertedVertex1.y) * rate, convertedVertex1.z + (convertedVertex2.z - convertedVertex1.z) * rate + offsetZ);
                 }
             }
@@ -170,7 +170,7 @@ namespace Beldenix
         /// Builds a flat (n+1)-by-(n+1) vertex grid from -0.5 to 0.5 on x and y, row by row with x
         /// varying fastest. For example, n = 2 gives 9 vertices, 8 triangles and 24 indices.
         /// </summary>
-        public static Mesh CreateMesh(int meshSquareNumber, float radian, T3c8711f_24 horizontal, T3c8711f_25 vertical)
+        public static Mesh CreateMesh(int meshSquareNumber, float radian, Axis horizontal, Curvature vertical)
         {
             Mesh mesh = new Mesh();
             mesh.name = "BeldenixMesh";
@@ -237,7 +237,7 @@ namespace Beldenix
         /// with a main mesh of cornerMeshSquareNumber cells. A cornerPosition with no match keeps
         /// the 0..1 extents.
         /// </summary>
-        public static Mesh CreateCornerMesh(Mesh mesh, int cornerMeshSquareNumber, float radius, T3c8711f_24 horizontal, T3c8711f_25 vertical, T3c8711f_28 cornerPosition, float screenSizeX, float screenSizeY, float xyCoefficient)
+        public static Mesh CreateCornerMesh(Mesh mesh, int cornerMeshSquareNumber, float radius, Axis horizontal, Curvature vertical, Corner cornerPosition, float screenSizeX, float screenSizeY, float xyCoefficient)
         {
             if (mesh == null)
             {
@@ -264,28 +264,28 @@ namespace Beldenix
             float startY = 0;
             float endX = 1f;
             float endY = 1f;
-            if (cornerPosition == T3c8711f_28.TOP_LEFT)
+            if (cornerPosition == Corner.TOP_LEFT)
             {
                 startX = -0.5f;
                 startY = 0.5f - cornerSizeY;
                 endX = -0.5f + cornerSizeX;
                 endY = 0.5f;
             }
-            else if (cornerPosition == T3c8711f_28.TOP_RIGHT)
+            else if (cornerPosition == Corner.TOP_RIGHT)
             {
                 startX = 0.5f - cornerSizeX;
                 startY = 0.5f - cornerSizeY;
                 endX = 0.5f;
                 endY = 0.5f;
             }
-            else if (cornerPosition == T3c8711f_28.BOTTOM_RIGHT)
+            else if (cornerPosition == Corner.BOTTOM_RIGHT)
             {
                 startX = 0.5f - cornerSizeX;
                 startY = -0.5f;
                 endX = 0.5f;
                 endY = -0.5f + cornerSizeY;
             }
-            else if (cornerPosition == T3c8711f_28.BOTTOM_LEFT)
+            else if (cornerPosition == Corner.BOTTOM_LEFT)
             {
                 startX = -0.5f;
                 startY = -0.5f;

@@ -60,14 +60,14 @@ namespace Beldenix
         {
             // F384 set to None turns pooling off for everything; Force applies it to every
             // placement whatever UseAdContentPool says.
-            if (adContent == null || BeldenixSDK.F384 == T3c8711f_12.None)
+            if (adContent == null || BeldenixSDK.F384 == OverrideMode.None)
             {
                 return false;
             }
 
             foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
             {
-                if (placement.UseAdContentPool || BeldenixSDK.F384 == T3c8711f_12.Force)
+                if (placement.UseAdContentPool || BeldenixSDK.F384 == OverrideMode.Force)
                 {
                     if (placement.F294 == adContent)
                     {
@@ -152,7 +152,7 @@ namespace Beldenix
             {
                 if (placement != null)
                 {
-                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != T3c8711f_12.None) || BeldenixSDK.F384 == T3c8711f_12.Force)
+                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) || BeldenixSDK.F384 == OverrideMode.Force)
                     {
                         if (placement.M306() && placement.adFormat != null && !placement.adFormat.IsAudio())
                         {
@@ -195,7 +195,7 @@ namespace Beldenix
                               " main=" + ((placement.F294 != null) ? (string.Empty + placement.F294.F73 + "/" + placement.F294.F70) : ".") +
                               " override=" + ((placement.F295 != null) ? (string.Empty + placement.F295.F73) : ".") +
                               " resolved=" + ((placement.F280 != null) ? (string.Empty + placement.F280.F73) : ".") +
-                              " format=" + BeldenixAdFormat.M182(placement.adFormat.id) +
+                              " format=" + BeldenixAdFormat.GetAdFormatCode(placement.adFormat.id) +
                               " channel=" + placement.adChannelNumber +
                               " texture=" + (placement.F292 != null) +
                               " renderer=" + placement.M334() +
@@ -330,7 +330,7 @@ namespace Beldenix
 
                 if (T3c8711f_37.P24)
                 {
-                    string log = BeldenixAdFormat.M182(format) + "[";
+                    string log = BeldenixAdFormat.GetAdFormatCode(format) + "[";
                     foreach (int useOurAdItemImage in formatContainers[format].F222)
                     {
                         log = log + " " + useOurAdItemImage + " ";
@@ -445,8 +445,8 @@ namespace Beldenix
                 {
                     if (placement != null && placement.F282)
                     {
-                        if ((placement.UseAdContentPool && BeldenixSDK.F384 != T3c8711f_12.None) ||
-                            BeldenixSDK.F384 == T3c8711f_12.Force)
+                        if ((placement.UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) ||
+                            BeldenixSDK.F384 == OverrideMode.Force)
                         {
                             if (placement.M306() && placement.adFormat != null && !placement.adFormat.IsAudio())
                             {
@@ -472,7 +472,7 @@ namespace Beldenix
                 {
                     // A placement is pooled when UseAdContentPool is set and F384 is not None, or
                     // when F384 is Force. It also needs M306() and a non-audio format.
-                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != T3c8711f_12.None) || BeldenixSDK.F384 == T3c8711f_12.Force)
+                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) || BeldenixSDK.F384 == OverrideMode.Force)
                     {
                         if (placement.M306() && placement.adFormat != null && !placement.adFormat.IsAudio())
                         {
@@ -938,8 +938,8 @@ namespace Beldenix
             {
                 if (placement != null)
                 {
-                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != T3c8711f_12.None) ||
-                        BeldenixSDK.F384 == T3c8711f_12.Force)
+                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) ||
+                        BeldenixSDK.F384 == OverrideMode.Force)
                     {
                         /* count only placements that are using pools */
                         if (placement.M306() && placement.adFormat != null && placement.adFormat.id == format)

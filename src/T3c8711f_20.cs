@@ -77,9 +77,9 @@ namespace Beldenix
             }
 
             // The flag ensures the global callbacks are added once and lets OnDestroy remove
-            // exactly what was added. When T3c8711f_31.M292() is true, nothing is registered and
+            // exactly what was added. When BeldenixRenderPipelineUtil.IsUsingCustomRenderPipeline() is true, nothing is registered and
             // RenderVisibilityCamera invokes F215 instead.
-            if (!T3c8711f_31.M292() && !cameraCallbacksRegistered)
+            if (!BeldenixRenderPipelineUtil.IsUsingCustomRenderPipeline() && !cameraCallbacksRegistered)
             {
                 cameraCallbacksRegistered = true;
                 Camera.onPreRender += OnCameraPreRender;
@@ -182,7 +182,7 @@ namespace Beldenix
             // calls.
             visibilityCamera.enabled = false;
 
-            if (!T3c8711f_31.M292() && !useFallback)
+            if (!BeldenixRenderPipelineUtil.IsUsingCustomRenderPipeline() && !useFallback)
             {
                 CommandBuffer cmd = new CommandBuffer();
                 // After transparent geometry is drawn, kernel 0 runs as a single thread group on
@@ -237,7 +237,7 @@ namespace Beldenix
         //indirect rendering via camera
         private void RenderVisibilityCamera()
         {
-            if (T3c8711f_31.M292())
+            if (BeldenixRenderPipelineUtil.IsUsingCustomRenderPipeline())
             {
                 if (F215 != null)
                 {
@@ -257,7 +257,7 @@ namespace Beldenix
             {
                 // Runs the handlers queued for the tracked camera's next render.
                 // RenderAfterMainCameraPreRender removes itself, so each request renders once.
-                Extensions.T3c8711f_56.M468(preRenderHandlers);
+                Extensions.ActionExtensions.Notify(preRenderHandlers);
             }
             else if (camera == visibilityCamera)
             {
@@ -269,7 +269,7 @@ namespace Beldenix
         {
             if (camera == trackedCamera)
             {
-                Extensions.T3c8711f_56.M468(postRenderHandlers);
+                Extensions.ActionExtensions.Notify(postRenderHandlers);
             }
             else if (camera == visibilityCamera)
             {
@@ -314,7 +314,7 @@ namespace Beldenix
                 }
 
                 ToggleBackgroundColor();
-                BeldenixSDK.P26.M139(T3c8711f_49.M408(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
+                BeldenixSDK.P26.M139(SdkUtils.GetColorTexture(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
 
                 if (F218 != null)
                 {
@@ -343,7 +343,7 @@ namespace Beldenix
             // Runs inside Render() before drawing, so the backgroundColor used by
             // ReadVisibilityResults matches this render.
             ToggleBackgroundColor();
-            BeldenixSDK.P26.M139(T3c8711f_49.M408(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
+            BeldenixSDK.P26.M139(SdkUtils.GetColorTexture(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
         }
 
         private void OnVisibilityCameraPostRender()
@@ -390,7 +390,7 @@ namespace Beldenix
                             float backgroundG = backgroundColor[1];
                             float backgroundB = backgroundColor[2];
 
-                            float backgroundHue = T3c8711f_49.M409(backgroundR, backgroundG, backgroundB);
+                            float backgroundHue = SdkUtils.GetHue(backgroundR, backgroundG, backgroundB);
 
                             for (int i = 0; i < results.Length; i++)
                             {
@@ -398,7 +398,7 @@ namespace Beldenix
                                 float g = pointsVisibilityData[dataIndex + 1];
                                 float b = pointsVisibilityData[dataIndex + 2];
 
-                                float hue = T3c8711f_49.M409(r, g, b);
+                                float hue = SdkUtils.GetHue(r, g, b);
                                 // Mean absolute channel difference in 0..1. Differences up to 0.15
                                 // map to 0, and 0.55 or more map to 1. Pixel (0,0,0) against
                                 // (1,0,1) gives 0.667, then (0.667 - 0.15) * 2.5 = 1.29, clamped
@@ -435,7 +435,7 @@ namespace Beldenix
                                 dataIndex += 3; //Rgb uses 3 floats so add 3 in each iteration.
                             }
 
-                            Extensions.T3c8711f_56.M469<float[]>(ReceiveComputePointsVisibilityEvent, results);
+                            Extensions.ActionExtensions.Notify<float[]>(ReceiveComputePointsVisibilityEvent, results);
                             requestedBuffer.Release();
                             // Clears outputBuffer only if no newer request has replaced it, so a
                             // late callback never drops a pending request's buffer.
@@ -450,7 +450,7 @@ namespace Beldenix
                             {
                                 results[i] = 0.0f;
                             }
-                            Extensions.T3c8711f_56.M469<float[]>(ReceiveComputePointsVisibilityEvent, results);
+                            Extensions.ActionExtensions.Notify<float[]>(ReceiveComputePointsVisibilityEvent, results);
                             requestedBuffer.Release();
                             if (isCurrentBuffer)
                             {
@@ -468,7 +468,7 @@ namespace Beldenix
                         results[i] = 0;
                     }
 
-                    Extensions.T3c8711f_56.M469<float[]>(ReceiveComputePointsVisibilityEvent, results);
+                    Extensions.ActionExtensions.Notify<float[]>(ReceiveComputePointsVisibilityEvent, results);
                     requestedBuffer.Release();
                     outputBuffer = null;
                 }
@@ -523,7 +523,7 @@ namespace Beldenix
             // The command buffer is attached at CameraEvent.AfterForwardAlpha, which only runs on
             // the forward path.
             visibilityCamera.renderingPath = RenderingPath.Forward;
-            if(!T3c8711f_31.M291())
+            if(!BeldenixRenderPipelineUtil.IsUsingUniversalRenderPipeline())
             {
                 visibilityCamera.stereoTargetEye = StereoTargetEyeMask.None;
             }
@@ -623,7 +623,7 @@ namespace Beldenix
 
         /// <summary>
         /// Backed by plain delegate fields so OnCameraPreRender and OnCameraPostRender can pass the
-        /// handlers to T3c8711f_56.M468.
+        /// handlers to ActionExtensions.Notify.
         /// </summary>
         private event Action MainCameraPreRenderEventBuildIn
         {

@@ -26,7 +26,8 @@ namespace Beldenix
     VIDEO,
     HTML,
     VAST,
-    AUDIO
+    AUDIO,
+    UNKNOWN
   }
   /// <summary>
   /// NONE is 0, and the corners are numbered clockwise starting at the top left.

@@ -11,15 +11,15 @@ namespace Beldenix
     public sealed partial class T3c8711f_4 : T3c8711f_3
     {
         private static T3c8711f_4 F78;
-        private T3c8711f_50 F77;
+        private BeldenixVast F77;
         private int F79 = 5;
         private int F80;
         private int F81;
         private bool F82;
         private bool F83;
         private bool F84;
-        private T3c8711f_18 F85;
-        private T3c8711f_17 F86;
+        private BeldenixBannerAd F85;
+        private BeldenixAudioAd F86;
         internal float F87 = -1f;
         internal bool F88;
         internal bool F89;
@@ -188,7 +188,7 @@ namespace Beldenix
                 if (x is T3c8711f_4)
                 {
                     T3c8711f_4 placement = (T3c8711f_4)x;
-                    if (placement.F86 != null && placement.F86.F174 == true)
+                    if (placement.F86 != null && placement.F86.isPlaying == true)
                     {
                         placement.M87(false);
                     }
@@ -198,7 +198,7 @@ namespace Beldenix
 
         internal override void CreateVisibilityStats()
         {
-            F51 = null;
+            placementFields = null;
         }
 
         /// <summary>
@@ -261,17 +261,17 @@ namespace Beldenix
 
             if (F85 != null)
             {
-                F85.M197(true);
+                F85.UpdateWebview(true);
             }
 
             if (F86 != null)
             {
                 // F89 is used once. Below the F75 volume (0.3) the ad is cancelled instead of
                 // played. F99 then lets a later M59 request clear F98 again.
-                if (F89 && P5 && !F86.F174)
+                if (F89 && P5 && !F86.isPlaying)
                 {
                     F89 = false;
-                    if (BeldenixSDK.P31 < F75)
+                    if (GetVolume.CurrentVolume < F75)
                     {
                         if (F98 == false)
                         {
@@ -288,12 +288,12 @@ namespace Beldenix
                     }
                 }
 
-                if (F86.F174 && F86.F181 != null)
+                if (F86.isPlaying && F86.audioSource != null)
                 {
                     // Muting works on the source volume every frame, so the clip keeps its
                     // position.
-                    F86.F181.volume = F97 ? 0f : 1f;
-                    F96 = F86.F181.time;
+                    F86.audioSource.volume = F97 ? 0f : 1f;
+                    F96 = F86.audioSource.time;
                     // F95 is the clip length. M81 marks content loaded only when it is above zero.
                     // Example: 7.5 s into a 30 s clip gives 0.25.
                     float progressRatio = F96 / F95;
@@ -341,15 +341,15 @@ namespace Beldenix
                     }
                 }
 
-                F86.M190();
+                F86.UpdatePlaybackState();
 
                 // F67 is true before playback first starts or while audio plays, and additionally
                 // only when P4 is false or F53 is true.
-                F67 = (F102 == false || (F86 != null && F86.F174) == true) && (P4 == false || F53 == true);
+                F67 = (F102 == false || (F86 != null && F86.isPlaying) == true) && (P4 == false || F53 == true);
 
-                if (F86 != null && F86.F174 == true)
+                if (F86 != null && F86.isPlaying == true)
                 {
-                    float newVolumeRatio = BeldenixSDK.P31;
+                    float newVolumeRatio = GetVolume.CurrentVolume;
                     if (F97)
                         newVolumeRatio = 0f;
 
@@ -394,7 +394,7 @@ namespace Beldenix
             // A slot that is playing is never checked for expiry, so it cannot expire mid-clip.
             if (this.P5)
             {
-                if (this.F86 == null || this.F86.F174 == false)
+                if (this.F86 == null || this.F86.isPlaying == false)
                 {
                     base.UpdateExpiredStatus();
                 }
@@ -423,13 +423,13 @@ namespace Beldenix
 
             // The companion click URL from F77 takes priority over the slot's clickUrl. Companion
             // click tracking fires even when neither URL is set.
-            if (!string.IsNullOrEmpty(this.F77?.F429))
+            if (!string.IsNullOrEmpty(this.F77?.CreativeClickThrough))
             {
-                T3c8711f_67.M484(this.F77.F429, this.F58.skAdNetwork?.P9);
+                OpenUrl.Open(this.F77.CreativeClickThrough, this.F58.skAdNetwork?.Packed);
             }
             else if (!string.IsNullOrEmpty(this.F58?.clickUrl))
             {
-                T3c8711f_67.M484(this.F58.clickUrl, this.F58.skAdNetwork?.P9);
+                OpenUrl.Open(this.F58.clickUrl, this.F58.skAdNetwork?.Packed);
             }
 
             M70();
@@ -504,12 +504,12 @@ namespace Beldenix
 
             BeldenixDebug.Log("Fire event '" + eventName + "' for placement id: " + F45);
 
-            if (F77 != null && F77.F438.ContainsKey(eventName))
+            if (F77 != null && F77.Trackings.ContainsKey(eventName))
             {
-                foreach (string trackEventUrl in F77.F438[eventName])
+                foreach (string trackEventUrl in F77.Trackings[eventName])
                 {
                     BeldenixDebug.Log(" - url: " + trackEventUrl);
-                    BeldenixSDK.P28.M405(T3c8711f_50.M429(trackEventUrl, F77.F419, this.F96, null));
+                    BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(trackEventUrl, F77.MediaUrl, this.F96, null));
                 }
             }
         }
@@ -523,12 +523,12 @@ namespace Beldenix
 
             BeldenixDebug.Log("Fire companion event '" + eventName + "' for placement id: " + F45);
 
-            if (F77 != null && F77.F431.ContainsKey(eventName))
+            if (F77 != null && F77.CreativeTrackings.ContainsKey(eventName))
             {
-                foreach (string trackEventUrl in F77.F431[eventName])
+                foreach (string trackEventUrl in F77.CreativeTrackings[eventName])
                 {
                     BeldenixDebug.Log(" - url: " + trackEventUrl);
-                    BeldenixSDK.P28.M405(T3c8711f_50.M429(trackEventUrl, F77.F419, this.F96, null));
+                    BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(trackEventUrl, F77.MediaUrl, this.F96, null));
                 }
             }
         }
@@ -542,12 +542,12 @@ namespace Beldenix
 
             BeldenixDebug.Log("Fire click tracking event (companion) for placement id: " + F45);
 
-            if (F77 != null && F77.F430 != null)
+            if (F77 != null && F77.CreativeClickTrackings != null)
             {
-                foreach (string trackEventUrl in F77.F430)
+                foreach (string trackEventUrl in F77.CreativeClickTrackings)
                 {
                     BeldenixDebug.Log(" - url: " + trackEventUrl);
-                    BeldenixSDK.P28.M405(T3c8711f_50.M429(trackEventUrl, F77.F419, this.F96, null));
+                    BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(trackEventUrl, F77.MediaUrl, this.F96, null));
                 }
             }
         }
@@ -563,10 +563,10 @@ namespace Beldenix
 
             if (F77 != null)
             {
-                foreach (string impressionUrl in F77.F436)
+                foreach (string impressionUrl in F77.Impressions)
                 {
                     BeldenixDebug.Log(" - url: " + impressionUrl);
-                    BeldenixSDK.P28.M405(T3c8711f_50.M429(impressionUrl, F77.F419, this.F96, null));
+                    BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(impressionUrl, F77.MediaUrl, this.F96, null));
                 }
             }
         }
@@ -607,7 +607,7 @@ namespace Beldenix
 
             // While audio plays, the reload is deferred through F82, and M87 starts it once
             // playback ends.
-            if (F86 == null || F86.F174 == false)
+            if (F86 == null || F86.isPlaying == false)
             {
                 M72();
             }
@@ -628,7 +628,7 @@ namespace Beldenix
 
             // Loading needs a pending request (F88), no other slot holding F78, volume at least
             // F75 (0.3), and no audio playing.
-            bool ret = (baseCanLoad && (F78 == null || F78 == this) && (F88 == true && BeldenixSDK.P31 >= F75 && (F86 == null || F86.F174 == false)));
+            bool ret = (baseCanLoad && (F78 == null || F78 == this) && (F88 == true && GetVolume.CurrentVolume >= F75 && (F86 == null || F86.isPlaying == false)));
 
             if (!ret)
             {
@@ -644,11 +644,11 @@ namespace Beldenix
                         {
                             BeldenixSDK.P26.M126(M82(), BeldenixCancelAudioAdReason.AnotherAudioAdActive);
                         }
-                        else if (F86 != null && F86.F174 == true)
+                        else if (F86 != null && F86.isPlaying == true)
                         {
                             BeldenixSDK.P26.M126(M82(), BeldenixCancelAudioAdReason.CurrentAudioAdPlayingAudio);
                         }
-                        else if (BeldenixSDK.P31 < F75)
+                        else if (GetVolume.CurrentVolume < F75)
                         {
                             BeldenixSDK.P26.M126(M82(), BeldenixCancelAudioAdReason.AudioVolumeTooLowOrMuted);
                         }
@@ -701,7 +701,7 @@ namespace Beldenix
             }
 
             // A timeout is ignored while audio plays.
-            if (F86 == null || F86.F174 == false)
+            if (F86 == null || F86.isPlaying == false)
             {
                 SetContentFailed();
             }
@@ -730,7 +730,7 @@ namespace Beldenix
 
             // Only the VAST media type, compared with the lower-cased enum name, is loaded. Any
             // other type only stores a cancel reason.
-            if (F58.mediaType == T3c8711f_27.VAST.ToString().ToLower())
+            if (F58.mediaType == CreativeType.VAST.ToString().ToLower())
             {
                 BeldenixSDK.P26.StartCoroutine(M73(F58.assetContent, null));
             }
@@ -755,7 +755,7 @@ namespace Beldenix
             }
 
             // A companion needs either a URL in the VAST data or companionAssetUrl from F58.
-            if (String.IsNullOrEmpty(F77.F424) && String.IsNullOrEmpty(F58.companionAssetUrl))
+            if (String.IsNullOrEmpty(F77.CreativeUrl) && String.IsNullOrEmpty(F58.companionAssetUrl))
             {
                 BeldenixDebug.LogError("Cannot load companion banner without a vast document with a valid companion asset!");
                 M61(BeldenixCancelAudioAdReason.InvalidData);
@@ -766,7 +766,7 @@ namespace Beldenix
             // subscribe twice. M76 detaches them.
             if (F85 == null)
             {
-                F85 = new T3c8711f_18();
+                F85 = new BeldenixBannerAd();
 
                 F85.BannerLoadedEvent += M75;
                 F85.BannerErrorEvent += M78;
@@ -774,28 +774,28 @@ namespace Beldenix
                 F85.BannerBecameInvalidEvent += M79;
             }
 
-            if (!string.IsNullOrEmpty(F77.F424))
+            if (!string.IsNullOrEmpty(F77.CreativeUrl))
             {
                 // GIF companions are wrapped in an HTML page. HtmlEncode keeps quotes in the URL
                 // from ending the src attribute.
-                if (F77.F422 == T3c8711f_27.IMAGE && !String.IsNullOrEmpty(F77.F423) && F77.F423.ToLower() == "image/gif")
+                if (F77.CreativeType == CreativeType.IMAGE && !String.IsNullOrEmpty(F77.CreativeMimeType) && F77.CreativeMimeType.ToLower() == "image/gif")
                 {
-                    string html = "<!DOCTYPE html><html><head><meta charset=\"UTF-8\"><meta name = \"viewport\" content=\"width=device-width, initial-scale=1.0\"><style> html { overflow-x: hidden; overflow-y: hidden; } * { margin:0; padding:0; } </style></head><body><img style=\"display:block\" src=\"" + WebUtility.HtmlEncode(F77.F424) + "\" /></body></html>";
+                    string html = "<!DOCTYPE html><html><head><meta charset=\"UTF-8\"><meta name = \"viewport\" content=\"width=device-width, initial-scale=1.0\"><style> html { overflow-x: hidden; overflow-y: hidden; } * { margin:0; padding:0; } </style></head><body><img style=\"display:block\" src=\"" + WebUtility.HtmlEncode(F77.CreativeUrl) + "\" /></body></html>";
 
-                    F85.M199(html, T3c8711f_27.HTML, F77.F426, F77.F427);
+                    F85.LoadFromHtml(html, CreativeType.HTML, F77.CreativeWidth, F77.CreativeHeight);
                 }
                 else
                 {
-                    F85.M198(F77.F424, F77.F422, F77.F426, F77.F427);
+                    F85.LoadFromUrl(F77.CreativeUrl, F77.CreativeType, F77.CreativeWidth, F77.CreativeHeight);
                 }
             }
-            else if (!string.IsNullOrEmpty(F77.F425) && F77.F422 == T3c8711f_27.HTML)
+            else if (!string.IsNullOrEmpty(F77.CreativeHtmlContents) && F77.CreativeType == CreativeType.HTML)
             {
-                F85.M199(F77.F425, F77.F422, F77.F426, F77.F427);
+                F85.LoadFromHtml(F77.CreativeHtmlContents, F77.CreativeType, F77.CreativeWidth, F77.CreativeHeight);
             }
             else
             {
-                F85.M198(F58.companionAssetUrl, T3c8711f_27.IMAGE, F77.F426, F77.F427);
+                F85.LoadFromUrl(F58.companionAssetUrl, CreativeType.IMAGE, F77.CreativeWidth, F77.CreativeHeight);
             }
         }
 
@@ -815,12 +815,12 @@ namespace Beldenix
                 {
                     M76();
                 }
-                else if (F85.P11 != null)
+                else if (F85.CurrentTexture != null)
                 {
                     BeldenixDebug.Log("Companion banner loaded loadingAudioContent.");
                     if (F84 == false)
                     {
-                        M50(F85.P11);
+                        M50(F85.CurrentTexture);
                         F67 = true;
                         M67(false);
 
@@ -850,7 +850,7 @@ namespace Beldenix
                 F85.BannerErrorEvent -= M78;
                 F85.BannerHtmlClickVisited -= M64;
                 F85.BannerBecameInvalidEvent -= M79;
-                F85.M195();
+                F85.Clear();
 
                 F85 = null;
             }
@@ -863,7 +863,7 @@ namespace Beldenix
                 F86.AudioLoadedEvent -= M81;
                 F86.AudioErrorEvent -= M85;
                 F86.AudioPlayFinishedEvent -= M86;
-                F86.M189();
+                F86.Clear();
 
                 F86 = null;
             }
@@ -912,14 +912,14 @@ namespace Beldenix
             // Handlers are attached only when the player is created. M77 detaches them.
             if (F86 == null)
             {
-                F86 = new T3c8711f_17();
+                F86 = new BeldenixAudioAd();
 
                 F86.AudioLoadedEvent += M81;
                 F86.AudioErrorEvent += M85;
                 F86.AudioPlayFinishedEvent += M86;
             }
 
-            F86.M191(F77.F419, F77.F440);
+            F86.Load(F77.MediaUrl, F77.AudioType);
         }
 
         private void M81()
@@ -937,10 +937,10 @@ namespace Beldenix
                 {
                     M77();
                 }
-                else if (F86.F180 != null)
+                else if (F86.audioClip != null)
                 {
                     // A clip of zero length is treated as invalid data and is never marked loaded.
-                    F95 = F86.F180.length;
+                    F95 = F86.audioClip.length;
                     F96 = 0f;
 
                     if (F95 > 0f)
@@ -950,9 +950,9 @@ namespace Beldenix
                         {
                             // The companion texture is applied if it is already available, so
                             // audio need not wait for it.
-                            if (F85 != null && F85.P11 != null)
+                            if (F85 != null && F85.CurrentTexture != null)
                             {
-                                M50(F85.P11);
+                                M50(F85.CurrentTexture);
                             }
 
                             if (F66 == false)
@@ -992,11 +992,11 @@ namespace Beldenix
         {
             BeldenixAudioAdInfo ret = new BeldenixAudioAdInfo();
 
-            ret.F182 = F90;
+            ret.isRewardedAd = F90;
 
             Vector2 size = new Vector2(F46.GetWidth(), F46.GetHeight());
 
-            ret.F183 = size;
+            ret.companionSize = size;
 
             return ret;
         }
@@ -1005,11 +1005,11 @@ namespace Beldenix
         {
             BeldenixAudioAdInfo ret = new BeldenixAudioAdInfo();
 
-            ret.F182 = F92;
+            ret.isRewardedAd = F92;
 
             Vector2 size = new Vector2(F46.GetWidth(), F46.GetHeight());
 
-            ret.F183 = size;
+            ret.companionSize = size;
 
             return ret;
         }
@@ -1020,12 +1020,12 @@ namespace Beldenix
             {
                 // F94 starts at the volume when playback begins. Update can only lower it from
                 // there.
-                F94 = BeldenixSDK.P31;
-                F86.M194();
+                F94 = GetVolume.CurrentVolume;
+                F86.Play();
                 BeldenixSDK.P26.M127(M83());
                 // creativeView fires once per load (LoadContent clears F103), and only when a
                 // companion texture exists and M49() is positive.
-                if (this.F85 != null && this.F85.P11 != null && this.M49() > 0 && !this.F103)
+                if (this.F85 != null && this.F85.CurrentTexture != null && this.M49() > 0 && !this.F103)
                 {
                     this.F103 = true;
                     this.M69("creativeView");

@@ -8,7 +8,7 @@ namespace Beldenix
 {
     public sealed class T3c8711f_5 : T3c8711f_3
     {
-        private T3c8711f_18 F105;
+        private BeldenixBannerAd F105;
 
         internal T3c8711f_5(string placementId, string adFormatId, int adChannelNumber, bool isPoolAdContent) : base(placementId, adFormatId, adChannelNumber, isPoolAdContent)
         {
@@ -21,7 +21,7 @@ namespace Beldenix
             // Handlers are attached once per banner instance. M92 detaches them.
             if (F105 == null)
             {
-                F105 = new T3c8711f_18();
+                F105 = new BeldenixBannerAd();
 
                 F105.BannerLoadedEvent += M88;
                 F105.BannerErrorEvent += M89;
@@ -29,23 +29,23 @@ namespace Beldenix
                 F105.BannerBecameInvalidEvent += M90;
             }
 
-            F105.F197 = F58.skAdNetwork;
+            F105.adData = F58.skAdNetwork;
 
             // mediaType is compared with lower-cased enum names. HTML prefers inline content to a
             // URL, and any other type fails at once.
-            if (F58.mediaType == T3c8711f_27.IMAGE.ToString().ToLower())
+            if (F58.mediaType == CreativeType.IMAGE.ToString().ToLower())
             {
-                F105.M198(F58.assetUrl, T3c8711f_27.IMAGE, F58.width, F58.height);
+                F105.LoadFromUrl(F58.assetUrl, CreativeType.IMAGE, F58.width, F58.height);
             }
-            else if (F58.mediaType == T3c8711f_27.HTML.ToString().ToLower())
+            else if (F58.mediaType == CreativeType.HTML.ToString().ToLower())
             {
                 if (!string.IsNullOrEmpty(F58.assetContent))
                 {
-                    F105.M199(F58.assetContent, T3c8711f_27.HTML, F58.width, F58.height);
+                    F105.LoadFromHtml(F58.assetContent, CreativeType.HTML, F58.width, F58.height);
                 }
                 else
                 {
-                    F105.M198(F58.assetUrl, T3c8711f_27.HTML, F58.width, F58.height);
+                    F105.LoadFromUrl(F58.assetUrl, CreativeType.HTML, F58.width, F58.height);
                 }
             }
             else
@@ -63,13 +63,13 @@ namespace Beldenix
 
             base.Update();
 
-            if (F105 != null && F105.F186 != null && M40() && F105.M201())
+            if (F105 != null && F105.webview != null && M40() && F105.IsHtml())
             {
                 bool forceUpdate = M41();
-                // The banner redraws until F193 is set, and again whenever M41 forces it.
-                if (!F105.F193 || forceUpdate)
+                // The banner redraws until isUpdated is set, and again whenever M41 forces it.
+                if (!F105.isUpdated || forceUpdate)
                 {
-                    F105.M197(forceUpdate);
+                    F105.UpdateWebview(forceUpdate);
                 }
             }
         }
@@ -88,9 +88,9 @@ namespace Beldenix
                 {
                     M92();
                 }
-                else if (F105.P11 != null)
+                else if (F105.CurrentTexture != null)
                 {
-                    M50(F105.P11);
+                    M50(F105.CurrentTexture);
                     SetContentLoaded(true);
                 }
                 else
@@ -143,13 +143,13 @@ namespace Beldenix
                     case "image":
                         if (!string.IsNullOrEmpty(F58.clickUrl))
                         {
-                            T3c8711f_67.M484(F58.clickUrl, F58.skAdNetwork?.P9);
+                            OpenUrl.Open(F58.clickUrl, F58.skAdNetwork?.Packed);
                         }
                         break;
                     case "html":
-                        if (F105 != null && F105.F186 != null)
+                        if (F105 != null && F105.webview != null)
                         {
-                            F105.F186.Click(hitPoint);
+                            F105.webview.Click(hitPoint);
                         }
                         break;
                     default:
@@ -193,7 +193,7 @@ namespace Beldenix
                 F105.BannerErrorEvent -= M89;
                 F105.BannerHtmlClickVisited -= M91;
                 F105.BannerBecameInvalidEvent -= M90;
-                F105.M195();
+                F105.Clear();
 
                 F105 = null;
             }
@@ -210,7 +210,7 @@ namespace Beldenix
 
             if (F105 != null)
             {
-                F105.M212();
+                F105.SetViewable();
             }
         }
 

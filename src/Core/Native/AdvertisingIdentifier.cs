@@ -11,13 +11,13 @@ namespace Beldenix.Core.Native
 		{
 			var advertisingIdentifier = new AndroidJavaClass("com.beldenix.nativeplugin.AdvertisingIdentifier");
 			var requestId = advertisingIdentifier.CallStatic<int>("requestIdentifier");
-			NativeCallbackManager.RegisterCallback("AdvertisingIdentifier", requestId, new AdvertisingIdentifierCallback(callback));
+			DisposableMessageHandler.RegisterReusableCallback("AdvertisingIdentifier", requestId, new AdvertisingIdentifierCallback(callback));
 			return true;
 		}
 #endif
 	}
 
-	internal class AdvertisingIdentifierCallback : UnityNativeCallback
+	internal class AdvertisingIdentifierCallback : INativeMessageHandler
 	{
 		private Action<string, int, string> callback;
 
@@ -53,7 +53,7 @@ namespace Beldenix.Core.Native
 				}
 			}
 			
-			NativeCallbackManager.RemoveCallback(this);
+			DisposableMessageHandler.UnregisterReusableCallback(this);
 		}
 	}
 }

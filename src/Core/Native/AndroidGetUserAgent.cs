@@ -27,7 +27,7 @@ namespace Beldenix.Core.Native
 		/// <summary>
 		/// Container for the callback that will be called by the Java code when the userAgent is retrieved
 		/// </summary>
-		class UserAgentRetriever : IAndroidMessageCallback {
+		class UserAgentRetriever : INativeMessageHandler {
 			private Action<string,string> callback;
 
 			public UserAgentRetriever (Action<string,string> callback) 

@@ -28,7 +28,7 @@ namespace Beldenix.Core.Native
 		/// <summary>
 		/// Helper class to receive callback messages from the java implementation of the request method
 		/// </summary>
-		class AVCallback : IAndroidMessageCallback {
+		class AVCallback : INativeMessageHandler {
 			private Action<bool> callback;
 			public AVCallback(Action<bool> callback)
 			{

@@ -11,7 +11,7 @@ namespace Beldenix.Core.Native
 		/// Keyed by getId(type, id). Each key holds at most one callback, and a callback stays
 		/// until it unregisters itself.
 		/// </summary>
-		private Dictionary<string,IAndroidMessageCallback> reusableCallbacks;
+		private Dictionary<string,INativeMessageHandler> reusableCallbacks;
 
 		/// <summary>
 		/// A struct to store a native message, in order to pass it onto Unity
@@ -35,7 +35,7 @@ namespace Beldenix.Core.Native
 		/// </summary>
 		public DisposableMessageHandler ()
 		{
-			reusableCallbacks = new Dictionary<string, IAndroidMessageCallback> ();
+			reusableCallbacks = new Dictionary<string, INativeMessageHandler> ();
 			// The queue is static but only created here, so the singleton must exist before
 			// DispatchMessage or pollMessages run.
 			handlerMessages = new Queue<HandlerMessage> ();
@@ -64,7 +64,7 @@ namespace Beldenix.Core.Native
 		{
 			switch (Application.platform) {
 			case RuntimePlatform.IPhonePlayer:
-				return new iOSMessageHandler ();
+				return new IosMessageDispatcher ();
             case RuntimePlatform.Android:
                 return new AndroidMessageHandler ();
                 case RuntimePlatform.OSXPlayer:
@@ -81,7 +81,7 @@ namespace Beldenix.Core.Native
         /// Register a single message callback
         /// </summary>
         /// <param name="callback">Callback to call when a message for the given handler type/id is received</param>
-        public static void RegisterReusableCallback (string handlerType, int handlerId, IAndroidMessageCallback callback)
+        public static void RegisterReusableCallback (string handlerType, int handlerId, INativeMessageHandler callback)
         {
             // Dictionary.Add throws if this type and id are already registered.
             _m.reusableCallbacks.Add (getId (handlerType, handlerId), callback);
@@ -91,12 +91,12 @@ namespace Beldenix.Core.Native
         /// Unregister a callback
         /// </summary>
         /// <param name="callback">Callback to unregister</param>
-        public static void UnregisterReusableCallback (IAndroidMessageCallback callback)
+        public static void UnregisterReusableCallback (INativeMessageHandler callback)
         {
             string key = null;
             // Matches by reference and removes only the first entry found. It can be called from
             // HandleNativeMessage, because pollMessages does not enumerate the dictionary.
-            foreach (KeyValuePair<string,IAndroidMessageCallback> dictionaryEntry in _m.reusableCallbacks)
+            foreach (KeyValuePair<string,INativeMessageHandler> dictionaryEntry in _m.reusableCallbacks)
             {
                 if (dictionaryEntry.Value == callback)
                 {

@@ -16,7 +16,7 @@ namespace Beldenix.Core.Native
 		{
 			switch (Application.platform) {
 			case RuntimePlatform.IPhonePlayer:
-				return iOSGetConsentString.requestConsentString ();
+				return IosTcf.GetConsentString ();
 			case RuntimePlatform.Android:
 				return AndroidGetConsentString.requestConsentString ();
 			}

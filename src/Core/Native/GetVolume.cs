@@ -83,7 +83,7 @@ namespace Beldenix.Core.Native
 			switch (UnityEngine.Application.platform)
 			{
 			case UnityEngine.RuntimePlatform.IPhonePlayer:
-				return iOSGetMusicVolume.requestMusicVolume ();
+				return IosAudio.RequestAudioVolume ();
 			case UnityEngine.RuntimePlatform.Android:
 				return AndroidGetAudioVolume.requestAudioVolume ();
 			}

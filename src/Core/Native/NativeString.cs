@@ -15,7 +15,7 @@ namespace Beldenix.Core.Native
 		{
 			switch (Application.platform) {
 			case RuntimePlatform.IPhonePlayer:
-				return iOSNativeString.requestString ();
+				return IosVendorIdentifier.GetIdentifier ();
 			}
 			// Non-iOS platforms get an empty string, never null.
 			return string.Empty;

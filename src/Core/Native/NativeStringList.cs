@@ -15,7 +15,7 @@ namespace Beldenix.Core.Native
 		{
 			switch (Application.platform) {
 			case RuntimePlatform.IPhonePlayer:
-				return iOSNativeStringList.requestStrings ();
+				return IosSkAdNetwork.GetAdNetworkIds ();
 			}
 			// Non-iOS platforms get a new empty array, never null, so callers can iterate without
 			// checks.

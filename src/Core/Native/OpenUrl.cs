@@ -9,7 +9,7 @@ namespace Beldenix.Core.Native
 			// Only iOS uses nativeAppInstallUrl; every other platform opens url alone.
 			switch (Application.platform) {
 			case RuntimePlatform.IPhonePlayer:
-				iOSOpenUrl.requestOpenUrl (url, nativeAppInstallUrl);
+				IosAdPresenter.PresentUrl (url, nativeAppInstallUrl);
 				break;
 			default:
                 // Everything else

@@ -19,10 +19,10 @@ namespace Beldenix.Core.Native
 			Action<string, int, string> internal_callback = callback;
 			switch (Application.platform) {
 			case RuntimePlatform.IPhonePlayer:
-				return iOSGetAdvertisingId.requestAdvertisingId (nonStandard, internal_callback);
+				return IosAdvertisingIdentifier.Request (nonStandard, internal_callback);
 
 			case RuntimePlatform.Android:
-				return AndroidGetAdvertisingId.requestAdvertisingId(internal_callback);
+				return AndroidAdvertisingIdentifier.Request(internal_callback);
 
 			case RuntimePlatform.OSXPlayer:
 			case RuntimePlatform.OSXEditor:

@@ -19,7 +19,7 @@ namespace Beldenix.Core.Native
 			// userAgent is null.
 			switch(Application.platform) {
 			case RuntimePlatform.IPhonePlayer:
-				return iOSGetUserAgent.requestUserAgent (callback);
+				return IosUserAgent.Request (callback);
 			case RuntimePlatform.Android:
 				return AndroidGetUserAgent.requestUserAgent (callback);
 			case RuntimePlatform.OSXPlayer:

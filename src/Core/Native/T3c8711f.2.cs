@@ -15,7 +15,7 @@ namespace Beldenix.Core.Native
         /// <param name="originalString"></param>
         public static void PresentUrl(string urlString, string originalString)
         {
-            T3c8711f_72.P56.AdPresenter_presentURL(urlString, originalString);
+            MessageHandler.s_iosNativeInterface.AdPresenter_presentURL(urlString, originalString);
         }
     }
 
@@ -28,8 +28,8 @@ namespace Beldenix.Core.Native
         {
             // This always returns true. The identifier arrives later through the handler's
             // callback, not through the return value.
-            var requestId = T3c8711f_72.P56.AdvertisingIdentifier_request(canRequest);
-            T3c8711f_73.M494("AdvertisingIdentifier", requestId, new IosAdvertisingIdentifierHandler(callback));
+            var requestId = MessageHandler.s_iosNativeInterface.AdvertisingIdentifier_request(canRequest);
+            DisposableMessageHandler.RegisterReusableCallback("AdvertisingIdentifier", requestId, new IosAdvertisingIdentifierHandler(callback));
             return true;
         }
     }
@@ -67,7 +67,7 @@ namespace Beldenix.Core.Native
                 }
             }
             // Runs after the callback on every path, including the invalid-result one.
-            T3c8711f_73.M495(this);
+            DisposableMessageHandler.UnregisterReusableCallback(this);
         }
     }
 
@@ -75,18 +75,18 @@ namespace Beldenix.Core.Native
     {
         public static float RequestAudioVolume()
         {
-            return T3c8711f_72.P56.Audio_requestAudioVolume();
+            return MessageHandler.s_iosNativeInterface.Audio_requestAudioVolume();
         }
     }
 
-    internal class IosMessageDispatcher : T3c8711f_73
+    internal class IosMessageDispatcher : DisposableMessageHandler
     {
         public override void Register()
         {
             // Native code calls back through this pointer with a string, an int and a string.
-            T3c8711f_72.P56.PluginSetMessageCallback(
+            MessageHandler.s_iosNativeInterface.PluginSetMessageCallback(
                 System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(
-                    new Action<string, int, string>(T3c8711f_73.M497)));
+                    new Action<string, int, string>(DisposableMessageHandler.DispatchMessage)));
         }
     }
 
@@ -94,7 +94,7 @@ namespace Beldenix.Core.Native
     {
         public static string[] GetAdNetworkIds()
         {
-            var ids = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(T3c8711f_72.P56.SKAdNetwork_getAdNetworkIds());
+            var ids = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(MessageHandler.s_iosNativeInterface.SKAdNetwork_getAdNetworkIds());
             // A null native pointer yields an empty array. Otherwise the text is split on commas,
             // and entries are neither trimmed nor filtered.
             return ids == null ? new string[0] : ids.Split(',');
@@ -106,7 +106,7 @@ namespace Beldenix.Core.Native
         public static string GetConsentString()
         {
             // Returns null when the native side returns a null pointer.
-            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(T3c8711f_72.P56.TCF_getConsentString());
+            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(MessageHandler.s_iosNativeInterface.TCF_getConsentString());
         }
     }
 
@@ -114,8 +114,8 @@ namespace Beldenix.Core.Native
     {
         public static bool Request(Action<string, string> callback)
         {
-            var requestId = T3c8711f_72.P56.UserAgent_request();
-            T3c8711f_73.M494("UserAgent", requestId, new IosUserAgentHandler(callback));
+            var requestId = MessageHandler.s_iosNativeInterface.UserAgent_request();
+            DisposableMessageHandler.RegisterReusableCallback("UserAgent", requestId, new IosUserAgentHandler(callback));
             return true;
         }
     }
@@ -133,7 +133,7 @@ namespace Beldenix.Core.Native
         {
             // The user agent is passed through unvalidated, with a null error.
             callback(message, null);
-            T3c8711f_73.M495(this);
+            DisposableMessageHandler.UnregisterReusableCallback(this);
         }
     }
 
@@ -142,7 +142,7 @@ namespace Beldenix.Core.Native
         public static string GetIdentifier()
         {
             // Returns null when the native side returns a null pointer.
-            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(T3c8711f_72.P56.VendorIdentifier_getIdentifier());
+            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(MessageHandler.s_iosNativeInterface.VendorIdentifier_getIdentifier());
         }
     }
 }

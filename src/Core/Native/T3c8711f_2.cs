@@ -12,8 +12,8 @@ namespace Beldenix.Core.Native
         /// </summary>
         public static bool Request(Action<string, int, string> callback)
         {
-            var requestId = T3c8711f_72.P57.AdvertisingIdentifier_request();
-            T3c8711f_73.M494("AdvertisingIdentifier", requestId, new AndroidAdvertisingIdentifierHandler(callback));
+            var requestId = MessageHandler.s_androidNativeInterface.AdvertisingIdentifier_request();
+            DisposableMessageHandler.RegisterReusableCallback("AdvertisingIdentifier", requestId, new AndroidAdvertisingIdentifierHandler(callback));
             return true;
         }
     }
@@ -49,18 +49,18 @@ namespace Beldenix.Core.Native
                     callback(parts[0], 0, null);
                 }
             }
-            T3c8711f_73.M495(this);
+            DisposableMessageHandler.UnregisterReusableCallback(this);
         }
     }
 
-    internal class AndroidMessageDispatcher : T3c8711f_73
+    internal class AndroidMessageDispatcher : DisposableMessageHandler
     {
         public override void Register()
         {
             // Native code calls back through this pointer with a string, an int and a string.
-            T3c8711f_72.P57.PluginSetMessageCallback(
+            MessageHandler.s_androidNativeInterface.PluginSetMessageCallback(
                 System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(
-                    new Action<string, int, string>(T3c8711f_73.M497)));
+                    new Action<string, int, string>(DisposableMessageHandler.DispatchMessage)));
         }
     }
 
@@ -68,8 +68,8 @@ namespace Beldenix.Core.Native
     {
         public static bool Request(Action<string, string> callback)
         {
-            var requestId = T3c8711f_72.P57.UserAgent_request();
-            T3c8711f_73.M494("UserAgent", requestId, new AndroidUserAgentHandler(callback));
+            var requestId = MessageHandler.s_androidNativeInterface.UserAgent_request();
+            DisposableMessageHandler.RegisterReusableCallback("UserAgent", requestId, new AndroidUserAgentHandler(callback));
             return true;
         }
     }
@@ -87,7 +87,7 @@ namespace Beldenix.Core.Native
         {
             // The user agent is passed through unvalidated, with a null error.
             callback(message, null);
-            T3c8711f_73.M495(this);
+            DisposableMessageHandler.UnregisterReusableCallback(this);
         }
     }
 }
