@@ -696,5 +696,65 @@ namespace Beldenix
                 localVideoFileName = null;
             }
         }
+
+        /// <summary>
+        /// Coroutine. Parses the VAST document, follows wrappers (their tracking is merged into the
+        /// inline ad) up to retryLimit, then loads the media file.
+        /// </summary>
+        private IEnumerator M174(string assetContent, BeldenixVast wrapper)
+        {
+            if (this.F65) yield break;
+
+            BeldenixVast vast = null;
+            try
+            {
+                vast = new BeldenixVast(assetContent, F58.width, F58.height, CreativeType.VIDEO);
+            }
+            catch (Exception e)
+            {
+                BeldenixDebug.LogWarning("Invalid VAST document: " + e.Message);
+            }
+
+            if (vast == null)
+            {
+                this.SetContentFailed();
+                yield break;
+            }
+
+            if (wrapper != null)
+            {
+                vast.MergeWith(wrapper);
+            }
+
+            if (vast.IsWrapper && !String.IsNullOrEmpty(vast.VastAdTagUri))
+            {
+                if (++retryCount > retryLimit)
+                {
+                    BeldenixDebug.LogWarning("Too many VAST wrappers");
+                    this.SetContentFailed();
+                    yield break;
+                }
+
+                using (UnityWebRequest request = UnityWebRequest.Get(vast.VastAdTagUri))
+                {
+                    yield return request.SendWebRequest();
+
+                    if (this.F65) yield break;
+
+                    if (request.isNetworkError || request.isHttpError)
+                    {
+                        BeldenixDebug.LogWarning("Failed to load VAST wrapper: " + request.error);
+                        this.SetContentFailed();
+                        yield break;
+                    }
+
+                    yield return M174(request.downloadHandler.text, vast);
+                }
+                yield break;
+            }
+
+            vastData = vast;
+            yield return LoadVideo(vast.MediaUrl);
+        }
     }
 }

@@ -4,6 +4,10 @@ using Beldenix.Extensions;
 using Beldenix.AdRetrieveAPI;
 using Beldenix.Network;
 using Beldenix.Core.Native;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
 
 namespace Beldenix {
     public sealed partial class BeldenixSDK : MonoBehaviour {
@@ -22,6 +26,182 @@ namespace Beldenix {
             #endif
 
             return allowed;
+        }
+
+        internal const string API_APP_PATH = "/api/v1/apps";
+        internal const int API_TIMEOUT_S = 10;
+        internal const int HTTP_STATUS_NO_CONTENT = 204;
+        internal const string VERSION = "1.0.0";
+        internal static int MaxParallelRequests = 2;
+
+        /// <summary>
+        /// Loaded from the BeldenixSettings asset on start unless the game set it before.
+        /// </summary>
+        public static BeldenixSettings Settings;
+        public static BeldenixLogLevel LogLevel = BeldenixLogLevel.Warning;
+
+        public static IBeldenixInputBackend inputBackend = new BeldenixInputBackend();
+        public static EventSystem override_eventSystem;
+        public static bool autoFollowPlacements = true;
+        public static bool backgroundAwareVisibility;
+        public static bool showDebugPoints;
+        public static bool UseSlowVisibilityComputing;
+        /// <summary>
+        /// Multiplier of every video ad volume.
+        /// </summary>
+        public static float P35 = 1f;
+
+        internal static BeldenixSDK Instance;
+        internal static bool IsInitialized { get; private set; }
+        internal static event Action ReadyEvent;
+        internal static event Action StopEvent;
+
+        internal static BeldenixContentManager P26;
+        internal static BeldenixContentManager Placements => P26;
+        internal static ImpressionTracker HttpProvider;
+        internal static ImpressionTracker ConfigSync => HttpProvider;
+        internal static T3c8711f_20 RenderingEngine;
+        internal static ContainerManager AdBreaks;
+        internal static readonly BeldenixPlacementManager api = new BeldenixPlacementManager();
+        internal static BeldenixPlacementManager placementManager => api;
+
+        // Chosen main camera, device user agent, compute visibility off, visibility render undo.
+        internal static Camera F354;
+        internal static string F356 = "Beldenix/" + VERSION;
+        internal static bool F375;
+        internal static int F376;
+        // Values taken from the synced SdkSettings (ApplyConfig).
+        internal static bool F379 = true;
+        internal static int F380 = DefaultPoolUnusedContentTtl;
+        internal static bool F381;
+        internal static bool F383;
+        internal static OverrideMode F384 = OverrideMode.Default;
+        internal static bool F387;
+        internal static Dictionary<string, int> F399 = new Dictionary<string, int>();
+        internal static int P34;
+        internal static bool R485;
+        private const int DefaultPoolUnusedContentTtl = 10;
+
+        internal static string GetVersion() {
+            return VERSION;
+        }
+
+        internal static string CreateApiUrl(string path) {
+            return Settings.apiBaseUrl.TrimEnd('/') + path;
+        }
+
+        /// <summary>
+        /// Asks the audio slot that best fits maxSize for an audio ad; with autoPlay it plays as
+        /// soon as it is ready. The callback gets true only for a completed playthrough. Returns
+        /// false when no audio placement exists.
+        /// </summary>
+        public static bool RequestAudioAd(Vector2 maxSize, bool autoPlay, bool isVoluntary = false, Action<bool> callback = null) {
+            return IsInitialized && T3c8711f_4.M59(maxSize, autoPlay, isVoluntary, callback);
+        }
+
+        /// <summary>
+        /// Stops every audio ad that is playing.
+        /// </summary>
+        public static void StopAudioAd() {
+            if (IsInitialized)
+            {
+                T3c8711f_4.M60();
+            }
+        }
+
+        /// <summary>
+        /// Starts the SDK: the parts are created on this GameObject, the config is synced, then the
+        /// SDK is ready.
+        /// </summary>
+        private void OnEnable() {
+            Instance = this;
+            if (Settings == null)
+            {
+                Settings = BeldenixSettings.Load();
+            }
+            LogLevel = Settings.logLevel;
+
+            P26 = gameObject.AddComponent<BeldenixContentManager>();
+            HttpProvider = gameObject.AddComponent<ImpressionTracker>();
+            RenderingEngine = gameObject.AddComponent<T3c8711f_20>();
+            AdBreaks = gameObject.AddComponent<ContainerManager>();
+            gameObject.AddComponent<BeldenixInputManager>();
+            gameObject.AddComponent<BeldenixMonoBehaviour>();
+            gameObject.AddComponent<BeldenixDebugModeWindow>();
+
+            WebView.requestWebviewAvailability(available => F387 = available);
+            RetrieveUserAgent.requestUserAgent((userAgent, error) => {
+                if (userAgent != null)
+                {
+                    F356 = userAgent;
+                }
+            });
+            StartCoroutine(Initialize());
+        }
+
+        private IEnumerator Initialize() {
+            yield return BeldenixConfigSync.Sync(ApplyConfig);
+
+            IsInitialized = true;
+            foreach (BeldenixPlacement placement in BeldenixPlacement.F293.ToArray())
+            {
+                placement.Register();
+            }
+            BeldenixDebug.Log("SDK ready");
+            ReadyEvent.Notify();
+            BeldenixEvents.OnReady(new BeldenixReadyEventArgs());
+        }
+
+        /// <summary>
+        /// Takes the values the SDK reads from the synced settings; the per-format maxima come only
+        /// from the entries the server sent.
+        /// </summary>
+        internal static void ApplyConfig(SdkSettings settings, ConfigEntry[] entries) {
+            F379 = !settings.disableSizeMismatchWebTextureReCreate;
+            F380 = settings.poolUnusedContentTtl > 0 ? settings.poolUnusedContentTtl : DefaultPoolUnusedContentTtl;
+            F381 = settings.defaultVideoTextureFormat;
+            F384 = Enum.TryParse(settings.adContentPool, true, out OverrideMode mode) ? mode : OverrideMode.Default;
+            P34 = settings.maxActiveAdContents;
+            R485 = settings.forbidInsecureHttp;
+            F399.Clear();
+            foreach (ConfigEntry entry in entries)
+            {
+                if (entry.key.StartsWith("maxActiveAdContents_") && int.TryParse(entry.value, out int max))
+                {
+                    F399[entry.key.Substring("maxActiveAdContents_".Length)] = max;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stops the SDK: placements leave it, StopEvent is raised, then the parts are destroyed.
+        /// </summary>
+        private void OnDisable() {
+            StopAllCoroutines();
+            bool wasInitialized = IsInitialized;
+            IsInitialized = false;
+            foreach (BeldenixPlacement placement in BeldenixPlacement.F293.ToArray())
+            {
+                placement.Unregister();
+            }
+            if (wasInitialized)
+            {
+                StopEvent.Notify();
+            }
+
+            Destroy(P26);
+            Destroy(HttpProvider);
+            Destroy(RenderingEngine);
+            Destroy(AdBreaks);
+            Destroy(GetComponent<BeldenixInputManager>());
+            Destroy(GetComponent<BeldenixMonoBehaviour>());
+            Destroy(GetComponent<BeldenixDebugModeWindow>());
+        }
+
+        private void Update() {
+            BeldenixMainThreadDispatcher.SingleFrameUpdate();
+            BeldenixAdAssets.AssetUpdate();
+            GetVolume.refreshVolume();
         }
     }
 }

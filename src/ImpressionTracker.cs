@@ -236,10 +236,15 @@ namespace Beldenix
 
         IEnumerator ExecuteCallback(string url)
         {
-            // The response body is discarded, and using disposes the request once it completes.
+            // A JSON answer may carry impression data; any other body is discarded. Using disposes
+            // the request once it completes.
             using (UnityWebRequest www = UnityWebRequest.Get(url))
             {
                 yield return www.SendWebRequest();
+                if (IsJson(www.GetResponseHeader("Content-Type")))
+                {
+                    HandleTrackingResponse(www.downloadHandler.text);
+                }
             }
         }
     }

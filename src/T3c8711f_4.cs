@@ -740,6 +740,71 @@ namespace Beldenix
             }
         }
 
+        /// <summary>
+        /// Coroutine. Parses the VAST audio document, follows wrappers (at most F79, counted in
+        /// F80), then loads the companion banner (M74) and the audio (M80); the content is loaded
+        /// when both are (M75, M81). A document without audio stores InvalidData.
+        /// </summary>
+        private System.Collections.IEnumerator M73(string assetContent, BeldenixVast wrapper)
+        {
+            if (F65)
+            {
+                yield break;
+            }
+
+            BeldenixVast vast = null;
+            try
+            {
+                vast = new BeldenixVast(assetContent, F46.GetWidth(), F46.GetHeight(), CreativeType.AUDIO);
+            }
+            catch (Exception e)
+            {
+                BeldenixDebug.LogWarning("Invalid VAST document: " + e.Message);
+            }
+
+            if (vast != null && wrapper != null)
+            {
+                vast.MergeWith(wrapper);
+            }
+
+            if (vast != null && vast.IsWrapper && !string.IsNullOrEmpty(vast.VastAdTagUri) && F80++ < F79)
+            {
+                using (UnityWebRequest request = UnityWebRequest.Get(vast.VastAdTagUri))
+                {
+                    yield return request.SendWebRequest();
+
+                    if (F65)
+                    {
+                        yield break;
+                    }
+
+                    if (request.isNetworkError || request.isHttpError)
+                    {
+                        M61(BeldenixCancelAudioAdReason.NetworkError);
+                        SetContentFailed();
+                        yield break;
+                    }
+
+                    yield return M73(request.downloadHandler.text, vast);
+                }
+                yield break;
+            }
+
+            if (vast == null || string.IsNullOrEmpty(vast.MediaUrl))
+            {
+                M61(BeldenixCancelAudioAdReason.InvalidData);
+                SetContentFailed();
+                yield break;
+            }
+
+            F77 = vast;
+            F81 = 0;
+            F83 = true;
+            F84 = true;
+            M74();
+            M80();
+        }
+
         private void M74()
         {
             if (F65)

@@ -1,0 +1,9 @@
+namespace Beldenix
+{
+    /// <summary>
+    /// Argument of BeldenixEvents.ReadyEvent.
+    /// </summary>
+    public class BeldenixReadyEventArgs
+    {
+    }
+}
