@@ -28,6 +28,15 @@ namespace Beldenix {
             return allowed;
         }
 
+        #if UNITY_ANDROID && !UNITY_EDITOR
+        internal bool BeldenixCheckAssetUrl(string url) {
+            using (AndroidJavaClass bridge = new AndroidJavaClass("com.beldenix.nativeplugin.BeldenixAPI"))
+            {
+                return bridge.CallStatic<bool>("checkAssetUrl", url);
+            }
+        }
+        #endif
+
         internal const string API_APP_PATH = "/api/v1/apps";
         internal const int API_TIMEOUT_S = 10;
         internal const int HTTP_STATUS_NO_CONTENT = 204;

@@ -1,0 +1,122 @@
+using System;
+using Beldenix.Extensions;
+using UnityEngine;
+
+namespace Beldenix.Core.Native
+{
+    /// <summary>
+    /// The macOS web view: a web view of the macOS plugin that draws its page into Texture. Its
+    /// page events come back through the native message handler as ("WebView", id, event).
+    /// </summary>
+    internal class T3c8711f_98 : IAdWebView, INativeMessageHandler
+    {
+        private int webViewId;
+        private Texture2D texture;
+        private bool destroyed;
+
+        public Texture2D Texture
+        {
+            get
+            {
+                return texture;
+            }
+        }
+
+        public event Action PageLoadedEvent;
+        public event Action PageErrorEvent;
+        public event Action PageClickVisitedEvent;
+        public event Action DestroyEvent;
+
+        public T3c8711f_98(int width, int height)
+        {
+            texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
+            webViewId = MessageHandler.s_macNativeInterface.WebView_create(width, height);
+            DisposableMessageHandler.RegisterReusableCallback("WebView", webViewId, this);
+        }
+
+        /// <summary>
+        /// The page is drawn into the texture only when asked, not every frame.
+        /// </summary>
+        public void Update()
+        {
+            if (!destroyed)
+            {
+                MessageHandler.s_macNativeInterface.WebView_update(webViewId, texture);
+            }
+        }
+
+        public void Destroy()
+        {
+            if (!destroyed)
+            {
+                MessageHandler.s_macNativeInterface.WebView_destroy(webViewId);
+                Release();
+            }
+        }
+
+        public void SetUserAgent(string userAgent)
+        {
+            MessageHandler.s_macNativeInterface.WebView_setUserAgent(webViewId, userAgent);
+        }
+
+        public void SetSkAdNetworkData(string skAdNetworkDataString)
+        {
+            MessageHandler.s_macNativeInterface.WebView_setSkAdNetworkData(webViewId, skAdNetworkDataString);
+        }
+
+        public void LoadUrl(string url)
+        {
+            MessageHandler.s_macNativeInterface.WebView_loadUrl(webViewId, url);
+        }
+
+        public void LoadHtml(string html)
+        {
+            MessageHandler.s_macNativeInterface.WebView_loadHtml(webViewId, html);
+        }
+
+        public void SetViewable(bool viewable)
+        {
+            MessageHandler.s_macNativeInterface.WebView_setViewable(webViewId, viewable);
+        }
+
+        public void Click(Vector2 point)
+        {
+            MessageHandler.s_macNativeInterface.WebView_click(webViewId, point.x, point.y);
+        }
+
+        /// <summary>
+        /// Page events of this web view, reached from pollMessages on the main thread.
+        /// </summary>
+        public void HandleNativeMessage(string message)
+        {
+            switch (message)
+            {
+                case "loaded":
+                    PageLoadedEvent.SafeInvoke();
+                    break;
+                case "error":
+                    PageErrorEvent.SafeInvoke();
+                    break;
+                case "clickVisited":
+                    PageClickVisitedEvent.SafeInvoke();
+                    break;
+                case "destroyed":
+                    // The plugin dropped the web view by itself.
+                    if (!destroyed)
+                    {
+                        Release();
+                    }
+                    break;
+            }
+        }
+
+        private void Release()
+        {
+            destroyed = true;
+            DisposableMessageHandler.UnregisterReusableCallback(this);
+            UnityEngine.Object.Destroy(texture);
+            texture = null;
+            DestroyEvent.SafeInvoke();
+        }
+    }
+}
