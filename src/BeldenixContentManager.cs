@@ -49,8 +49,8 @@ namespace Beldenix
         private void Start()
         {
             ContainerManager views = BeldenixSDK.AdBreaks;
-            views.PlacementVisibleEvent += placement => PlacementVisibleEvent.Notify(placement);
-            views.PlacementViewableEvent += placement => PlacementViewableEvent.Notify(placement);
+            views.PlacementVisibleEvent += placement => OnPlacementSeen(PlacementVisibleEvent, placement);
+            views.PlacementViewableEvent += placement => OnPlacementSeen(PlacementViewableEvent, placement);
             views.AdContentVisibleEvent += OnContentVisible;
             views.AdContentViewableEvent += OnContentViewable;
         }
@@ -176,14 +176,36 @@ namespace Beldenix
             }
         }
 
+        /// <summary>
+        /// Placements are measured before their ad loads; only one that shows a loaded ad is
+        /// reported.
+        /// </summary>
+        private static void OnPlacementSeen(Action<BeldenixPlacement> placementEvent, BeldenixPlacement placement)
+        {
+            if (placement.F280 != null && placement.F280.P5)
+            {
+                placementEvent.Notify(placement);
+            }
+        }
+
         private void OnContentVisible(T3c8711f_3 content)
         {
+            if (!content.P5)
+            {
+                return;
+            }
+
             SendTracking(content.F58?.trackingVisibleUrls);
             AdContentVisibleEvent.Notify(content.Info());
         }
 
         private void OnContentViewable(T3c8711f_3 content)
         {
+            if (!content.P5)
+            {
+                return;
+            }
+
             SendTracking(content.F58?.trackingViewableUrls);
             AdContentViewableEvent.Notify(content.Info());
         }

@@ -127,6 +127,8 @@ namespace Beldenix
 
             F282 = false;
             BeldenixSDK.api.Remove(this);
+            F294 = null;
+            F295 = null;
             M313();
             if (ownContent != null)
             {

@@ -56,17 +56,23 @@ public static class Program
         Tap(bannerOnScreen);
         Tap(new Vector2(640f, 660f));
 
-        Console.WriteLine("-- audio ad");
-        Console.WriteLine("RequestAudioAd: " + BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), true, false, done => Console.WriteLine("audio callback: " + done)));
+        Console.WriteLine("-- audio ad, played through, then muted while playing");
+        bool? finished = null;
+        Console.WriteLine("RequestAudioAd (voluntary): " + BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), true, true, done => finished = done));
+        EngineHost.RunUntil(() => finished != null, 15f);
+        Console.WriteLine("audio callback: " + finished);
+        finished = null;
+        BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), true, false, done => finished = done);
         EngineHost.RunUntil(() => audio.progress > 0f, 15f);
         Tap(audio.transform.GetChild(0).position);
         Console.WriteLine("muted: " + audio.muted);
-        Tap(audio.transform.GetChild(0).position);
-        EngineHost.Run(2f);
+        EngineHost.RunUntil(() => finished != null, 15f);
+        Console.WriteLine("audio callback: " + finished);
 
         Console.WriteLine("-- debug mode gesture");
         DebugGesture();
-        Console.WriteLine("debug mode: " + BeldenixDebugModeWindow.showDebugMode + ", diagnostic lines: " + T3c8711f_37.lines.Count);
+        BeldenixDebug.Log("diagnostic line");
+        Console.WriteLine("debug mode: " + BeldenixDebugModeWindow.showDebugMode + ", diagnostic log: " + string.Join(" | ", T3c8711f_37.lines));
         BeldenixDebugModeWindow.showDebugMode = false;
 
         AdAssets();
