@@ -36,7 +36,9 @@ namespace Beldenix {
 
     [SkipRename]
     public enum Status {
+      // A new asset starts in None, which is also Start: AssetUpdate sends its ad request from here.
       None = 0,
+      Start = None,
       AdRequest = 1,
       AdRequestSuccess = 2,
       ResolveAssetUrl = 3,
@@ -83,6 +85,13 @@ namespace Beldenix {
     internal bool _trackedViewable;
     internal string _assetFilepath;
     internal byte[] _assetData;
+    internal BeldenixDownloader.DownloadResult assetDownloadResult;
+    internal BeldenixVASTAd vastAd;
+    internal BeldenixVast vastAdData;
+    // Set by RemoveAdAsset; a download that ends after it leaves the asset DownloadFailed.
+    internal bool destroy;
+    // Only exactly -1 keeps a ready asset hidden; the default shows it.
+    internal float displayDuration = 0f;
 
     internal List<Status> pending = new List<Status>();
     internal float lastClick = -1;
@@ -130,12 +139,12 @@ namespace Beldenix {
     /// <summary>
     /// Gets the ad format's width.
     /// </summary>
-    public float AdFormatWidth => BeldenixAdFormat.GetAdFormatById(_adType).GetWidth();
+    public float AdFormatWidth => BeldenixAdFormat.GetAdFormat(_adType).GetWidth();
 
     /// <summary>
     /// Gets the ad format's height.
     /// </summary>
-    public float AdFormatHeight => BeldenixAdFormat.GetAdFormatById(_adType).GetHeight();
+    public float AdFormatHeight => BeldenixAdFormat.GetAdFormat(_adType).GetHeight();
 
     /// <summary>
     /// Gets the video duration.
@@ -183,9 +192,9 @@ namespace Beldenix {
 
       // Open native URL if not empty, otherwise the click URL.
       if (!string.IsNullOrEmpty(_safeToMeasure?.nativeClickThroughUrl)) {
-        Native.OpenUrl(_safeToMeasure.nativeClickThroughUrl, _adResponse.skAdNetwork?.productId);
+        OpenUrl.Open(_safeToMeasure.nativeClickThroughUrl, _adResponse.skAdNetwork?.Packed);
       } else if (!string.IsNullOrEmpty(_adResponse?.clickUrl)) {
-        Native.OpenUrl(_adResponse.clickUrl, _adResponse.skAdNetwork?.productId);
+        OpenUrl.Open(_adResponse.clickUrl, _adResponse.skAdNetwork?.Packed);
       }
 
       // Send click-through tracking request
@@ -193,7 +202,7 @@ namespace Beldenix {
 
       // Send tracking clicked urls
       if (_adResponse?.trackingClickedUrls != null) {
-        BeldenixSDK.HttpProvider.Get(_adResponse.trackingClickedUrls.ToArray());
+        BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingClickedUrls.ToArray());
       }
     }
 
@@ -239,7 +248,7 @@ namespace Beldenix {
         if (!_trackedVisibleSent) {
           _trackedVisibleSent = true;
           if (_adResponse?.trackingVisibleUrls != null)
-            BeldenixSDK.HttpProvider.Get(_adResponse.trackingVisibleUrls.ToArray());
+            BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingVisibleUrls.ToArray());
           TrackingEvent("visible");
         }
 
@@ -252,7 +261,7 @@ namespace Beldenix {
             if (Time.unscaledTime - lastViewX >= viewableThreshold) {
               _trackedViewable = true;
               if (_adResponse?.trackingViewableUrls != null) {
-                BeldenixSDK.HttpProvider.Get(_adResponse.trackingViewableUrls.ToArray());
+                BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingViewableUrls.ToArray());
               }
 
               TrackingEvent("viewable");
@@ -286,7 +295,7 @@ namespace Beldenix {
       if (_safeToMeasure != null && _safeToMeasure.clickTrackingUrls != null) {
         foreach (var trackingUrl in _safeToMeasure.clickTrackingUrls) {
           BeldenixDebug.Log(" - url: " + trackingUrl);
-          BeldenixSDK.HttpProvider.Get(SafeToMeasure.ReplaceTrackingMacros(trackingUrl,
+          BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(trackingUrl,
             _safeToMeasure.assetUrl, _videoPosition, null));
         }
       }
@@ -296,7 +305,7 @@ namespace Beldenix {
       if (_safeToMeasure != null) {
         foreach (var trackingUrl in _safeToMeasure.impressionMeasurementUrls) {
           BeldenixDebug.Log(" - url: " + trackingUrl);
-          BeldenixSDK.HttpProvider.Get(SafeToMeasure.ReplaceTrackingMacros(trackingUrl,
+          BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(trackingUrl,
             _safeToMeasure.assetUrl, _videoPosition, null));
         }
       }
@@ -307,9 +316,9 @@ namespace Beldenix {
       _trackedStart = true;
       EmitImpressionMeasurementRequests();
       if (_adResponse?.trackingLoadedUrls != null)
-        BeldenixSDK.HttpProvider.Get(_adResponse.trackingLoadedUrls.ToArray());
+        BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingLoadedUrls.ToArray());
       if (_adResponse?.trackingStartUrls != null)
-        BeldenixSDK.HttpProvider.Get(_adResponse.trackingStartUrls.ToArray());
+        BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingStartUrls.ToArray());
       TrackingEvent("start");
     }
 
@@ -317,7 +326,7 @@ namespace Beldenix {
       if (_trackedFirstQuartile || !IsVideo()) return;
       _trackedFirstQuartile = true;
       if (_adResponse?.trackingFirstQuartileUrls != null)
-        BeldenixSDK.HttpProvider.Get(_adResponse.trackingFirstQuartileUrls.ToArray());
+        BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingFirstQuartileUrls.ToArray());
       TrackingEvent("firstQuartile");
     }
 
@@ -325,7 +334,7 @@ namespace Beldenix {
       if (_trackedMidpoint || !IsVideo()) return;
       _trackedMidpoint = true;
       if (_adResponse?.trackingMidPointUrls != null)
-        BeldenixSDK.HttpProvider.Get(_adResponse.trackingMidPointUrls.ToArray());
+        BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingMidPointUrls.ToArray());
       TrackingEvent("midpoint");
     }
 
@@ -333,7 +342,7 @@ namespace Beldenix {
       if (_trackedThirdQuartile || !IsVideo()) return;
       _trackedThirdQuartile = true;
       if (_adResponse?.trackingThirdQuartileUrls != null)
-        BeldenixSDK.HttpProvider.Get(_adResponse.trackingThirdQuartileUrls.ToArray());
+        BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingThirdQuartileUrls.ToArray());
       TrackingEvent("thirdQuartile");
     }
 
@@ -341,7 +350,7 @@ namespace Beldenix {
       if (_trackedComplete || !IsVideo()) return;
       _trackedComplete = true;
       if (_adResponse?.trackingCompleteUrls != null)
-        BeldenixSDK.HttpProvider.Get(_adResponse.trackingCompleteUrls.ToArray());
+        BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingCompleteUrls.ToArray());
       TrackingEvent("complete");
     }
 
@@ -349,7 +358,7 @@ namespace Beldenix {
       if (_safeToMeasure != null && _safeToMeasure.trackingUrls.ContainsKey(eventName)) {
         foreach (var trackingUrl in _safeToMeasure.trackingUrls[eventName]) {
           BeldenixDebug.Log(" - url: " + trackingUrl);
-          BeldenixSDK.HttpProvider.Get(SafeToMeasure.ReplaceTrackingMacros(trackingUrl,
+          BeldenixSDK.HttpProvider.EnqueueUrl(BeldenixVast.ParseUrl(trackingUrl,
             _safeToMeasure.assetUrl, _videoPosition, null));
         }
       }
@@ -367,7 +376,7 @@ namespace Beldenix {
       while (pending.Count > 0) {
         var status = pending[0];
         pending.RemoveAt(0);
-        StatusChangeEvent.SafeInvoke(status);
+        StatusChangeEvent.Notify(status);
       }
     }
 
@@ -381,6 +390,23 @@ namespace Beldenix {
     internal void ReleaseInternalEvents() {
       // Release all events subscribers
       StatusChangeEvent = null;
+    }
+
+    internal BeldenixAdFormat ResolveFormat() {
+      return BeldenixAdFormat.GetAdFormat(_adType);
+    }
+
+    internal WWWForm BuildRequestBody() {
+      var form = new WWWForm();
+      form.AddField("adFormatId", _adType);
+
+      // Overrides go as their names joined by commas, e.g. "VideoMedia,ImageMedia"; none, no field.
+      if (_adFormatOverrides != null && _adFormatOverrides.Length > 0) {
+        form.AddField("adFormatOverrides", string.Join(",", _adFormatOverrides.Select(o => o.ToString())));
+      }
+
+      form.AddField("sdkVersion", BeldenixSDK.GetVersion());
+      return form;
     }
     
     #endregion
@@ -457,7 +483,7 @@ namespace Beldenix {
     internal bool OpenLandingUrl() {
       var attempt = false;
       if (!string.IsNullOrEmpty(_safeToMeasure?.nativeClickThroughUrl)) {
-        Native.OpenUrl(_safeToMeasure.nativeClickThroughUrl, _asset._adResponse.skAdNetwork?.productId);
+        OpenUrl.Open(_safeToMeasure.nativeClickThroughUrl, _asset._adResponse.skAdNetwork?.Packed);
         attempt = true;
       }
 
@@ -469,8 +495,8 @@ namespace Beldenix {
       if (_safeToMeasure != null && _safeToMeasure.clickTrackingUrls != null) {
         foreach (var trackingUrl in _safeToMeasure.clickTrackingUrls) {
           BeldenixDebug.Log(" - url: " + trackingUrl);
-          BeldenixSDK.HttpProvider.Get(
-            SafeToMeasure.ReplaceTrackingMacros(trackingUrl, _safeToMeasure.assetUrl, 0d, null));
+          BeldenixSDK.HttpProvider.EnqueueUrl(
+            BeldenixVast.ParseUrl(trackingUrl, _safeToMeasure.assetUrl, 0d, null));
         }
       }
     }
@@ -479,8 +505,8 @@ namespace Beldenix {
       if (_safeToMeasure != null) {
         foreach (var trackingUrl in _safeToMeasure.impressionMeasurementUrls) {
           BeldenixDebug.Log(" - url: " + trackingUrl);
-          BeldenixSDK.HttpProvider.Get(
-            SafeToMeasure.ReplaceTrackingMacros(trackingUrl, _safeToMeasure.assetUrl, 0d, null));
+          BeldenixSDK.HttpProvider.EnqueueUrl(
+            BeldenixVast.ParseUrl(trackingUrl, _safeToMeasure.assetUrl, 0d, null));
         }
       }
     }
@@ -489,8 +515,8 @@ namespace Beldenix {
       if (_safeToMeasure != null && _safeToMeasure.trackingUrls.ContainsKey(eventName)) {
         foreach (var trackingUrl in _safeToMeasure.trackingUrls[eventName]) {
           BeldenixDebug.Log("- url: " + trackingUrl);
-          BeldenixSDK.HttpProvider.Get(
-            SafeToMeasure.ReplaceTrackingMacros(trackingUrl, _safeToMeasure.assetUrl, 0d, null));
+          BeldenixSDK.HttpProvider.EnqueueUrl(
+            BeldenixVast.ParseUrl(trackingUrl, _safeToMeasure.assetUrl, 0d, null));
         }
       }
     }
@@ -513,7 +539,7 @@ namespace Beldenix {
 
       var webRequest = UnityWebRequest.Get(assetContent);
       using (webRequest) {
-        webRequest.SetRequestHeader("User-Agent", Native.UserAgent() + "; beldenix/" + BeldenixSDK.Version() + " (" +
+        webRequest.SetRequestHeader("User-Agent", Native.UserAgent() + "; beldenix/" + BeldenixSDK.GetVersion() + " (" +
                                                   Native.Platform().ToLower() + ")");
 
         yield return webRequest.SendWebRequest();

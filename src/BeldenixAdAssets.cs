@@ -25,7 +25,7 @@ namespace Beldenix
         /// Created once on the first request with whatever dirPath is at that moment. Later
         /// SetFilesDirectory calls do not reach it.
         /// </summary>
-        private static BeldenixAdAssetFileHandler fileHandler = null;
+        private static BeldenixDownloader fileHandler = null;
         private static string dirPath = null;
 
         private static List<BeldenixAdAsset> adAssets = new List<BeldenixAdAsset>();
@@ -43,7 +43,7 @@ namespace Beldenix
         {
             if (fileHandler == null)
             {
-                fileHandler = new BeldenixAdAssetFileHandler(dirPath);
+                fileHandler = new BeldenixDownloader(dirPath);
             }
         }
 
@@ -121,20 +121,20 @@ namespace Beldenix
 
             // An asset still in progress (positive status other than AssetReady) is kept and false
             // is returned. Zero, negative and AssetReady go on to removal.
-            if (adAsset.status > 0 && adAsset.status != BeldenixAdAsset.Status.AssetReady)
+            if (adAsset._status > 0 && adAsset._status != BeldenixAdAsset.Status.AssetReady)
             {
                 return false;
             }
 
-            if (adAsset.assetDownloadResult != null && adAsset.storage == BeldenixAdAsset.StorageKind.Disk && !string.IsNullOrEmpty(adAsset.assetDownloadResult.assetPath))
+            if (adAsset.assetDownloadResult != null && adAsset._storage == BeldenixAdAsset.StorageKind.Disk && !string.IsNullOrEmpty(adAsset.assetDownloadResult.FilePath))
             {
                 try
                 {
                     // Check if another ad asset is using the same asset file
-                    if (File.Exists(adAsset.assetDownloadResult.assetPath) && !SameAssetExists(adAsset))
+                    if (File.Exists(adAsset.assetDownloadResult.FilePath) && !SameAssetExists(adAsset))
                     {
-                        File.Delete(adAsset.assetDownloadResult.assetPath);
-                        BeldenixDebug.Log("Deleted ad asset file: " + adAsset.assetDownloadResult.assetPath);
+                        File.Delete(adAsset.assetDownloadResult.FilePath);
+                        BeldenixDebug.Log("Deleted ad asset file: " + adAsset.assetDownloadResult.FilePath);
                     }
                 }
                 catch (Exception e)
@@ -144,7 +144,7 @@ namespace Beldenix
             }
 
             adAssets.Remove(adAsset);
-            adAsset.Destroy();
+            adAsset.ReleaseInternalEvents();
 
             return true;
         }
@@ -153,17 +153,17 @@ namespace Beldenix
         {
             if (stopDownloads && fileHandler != null)
             {
-                fileHandler.StopAll();
+                fileHandler.CancelAllDownloads();
             }
 
-            // Each pass relies on RemoveAdAsset taking adAssets[0] out of the list.
-            while (adAssets.Count > 0)
+            // Walks a copy, because without stopDownloads RemoveAdAsset keeps an asset still in
+            // progress in the list. It only flags it destroy, so a download that ends after this
+            // leaves it DownloadFailed and AssetUpdate removes it then.
+            foreach (BeldenixAdAsset adAsset in adAssets.ToList())
             {
-                BeldenixAdAsset adAsset = adAssets[0];
-                
                 // In-progress assets become Cancelled, which the download catch handler checks to
                 // skip logging an error.
-                if (stopDownloads && adAsset.status >= 0 && adAsset.status != BeldenixAdAsset.Status.AssetReady)
+                if (stopDownloads && adAsset._status >= 0 && adAsset._status != BeldenixAdAsset.Status.AssetReady)
                 {
                     adAsset.SetStatus(BeldenixAdAsset.Status.Cancelled);
                 }
@@ -281,13 +281,13 @@ namespace Beldenix
             BeldenixDebug.Log($"AdRequest Success");
 
             currentAdRequests--;
-            adAsset.response = response;
+            adAsset._adResponse = response;
 
             // A server duration is used only if positive. Otherwise it is read from the downloaded
             // file later.
-            if (adAsset.IsVideo() && adAsset.response.assetDuration > 0)
+            if (adAsset.IsVideo() && adAsset._adResponse.assetDuration > 0)
             {
-                adAsset.videoDuration = (float)adAsset.response.assetDuration;
+                adAsset._videoDuration = (float)adAsset._adResponse.assetDuration;
             }
 
             adAsset.SetStatus(BeldenixAdAsset.Status.AdRequestSuccess);
@@ -297,7 +297,7 @@ namespace Beldenix
         {
             // A memory asset reuses the content, progress and duration of another memory asset
             // with the same URL and non-empty content.
-            if (adAsset.storage == BeldenixAdAsset.StorageKind.Memory && !adAsset.destroy)
+            if (adAsset._storage == BeldenixAdAsset.StorageKind.Memory && !adAsset.destroy)
             {
                 foreach (BeldenixAdAsset otherAdAsset in adAssets)
                 {
@@ -306,12 +306,12 @@ namespace Beldenix
                         continue;
                     }
 
-                    if (otherAdAsset.assetUrl != null && otherAdAsset.assetUrl == adAsset.assetUrl && otherAdAsset.assetDownloadResult != null && otherAdAsset.storage == BeldenixAdAsset.StorageKind.Memory && otherAdAsset.assetDownloadResult.content != null && otherAdAsset.assetDownloadResult.content.Length > 0)
+                    if (otherAdAsset._assetUrl != null && otherAdAsset._assetUrl == adAsset._assetUrl && otherAdAsset.assetDownloadResult != null && otherAdAsset._storage == BeldenixAdAsset.StorageKind.Memory && otherAdAsset.assetDownloadResult.Data != null && otherAdAsset.assetDownloadResult.Data.Length > 0)
                     {
-                        adAsset.assetDownloadProgress = otherAdAsset.assetDownloadProgress;
+                        adAsset._downloadProgress = otherAdAsset._downloadProgress;
                         adAsset.assetDownloadResult = otherAdAsset.assetDownloadResult;
-                        adAsset.assetContent = otherAdAsset.assetContent;
-                        adAsset.videoDuration = otherAdAsset.videoDuration;
+                        adAsset._assetData = otherAdAsset._assetData;
+                        adAsset._videoDuration = otherAdAsset._videoDuration;
                         adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
 
                         break;
@@ -320,44 +320,44 @@ namespace Beldenix
             }
 
             // The download runs off the main thread. Every state change goes back through
-            // BeldenixForegroundRunner. Each branch, including the catch and an unknown storage
-            // kind, decrements currentDownloads exactly once.
+            // BeldenixMainThreadDispatcher. Each branch, including the catch and an unknown
+            // storage kind, decrements currentDownloads exactly once.
             Task.Run(async () =>
             {
                 try
                 {
-                    if (adAsset.storage == BeldenixAdAsset.StorageKind.Disk)
+                    if (adAsset._storage == BeldenixAdAsset.StorageKind.Disk)
                     {
-                        BeldenixAdAssetFileHandler.AssetDownloadResult res = await fileHandler.Download(adAsset.assetUrl, (progress) =>
+                        BeldenixDownloader.DownloadResult res = await fileHandler.DownloadCompleteFile(adAsset._assetUrl, (progress) =>
                         {
-                            BeldenixForegroundRunner.Add(() =>
+                            BeldenixMainThreadDispatcher.Enqueue(() =>
                             {
-                                adAsset.assetDownloadProgress = progress;
+                                adAsset._downloadProgress = progress;
                             });
                         }, 30);
 
-                        BeldenixForegroundRunner.Add(() =>
+                        BeldenixMainThreadDispatcher.Enqueue(() =>
                         {
                             adAsset.assetDownloadResult = res;
 
                             // An asset flagged for destruction during the download ends as
                             // DownloadFailed, even if the download worked.
-                            if (res.success && !adAsset.destroy)
+                            if (res.Success && !adAsset.destroy)
                             {
                                 // A video with no positive duration from the server or VAST gets
                                 // it read from the file. Path and URI are set only when that read
                                 // gives more than zero, so a ready video always has a duration.
-                                if (adAsset.IsVideo() && adAsset.videoDuration <= 0f)
+                                if (adAsset.IsVideo() && adAsset._videoDuration <= 0f)
                                 {
                                     // Resolve video duration if needed after download
-                                    BeldenixAdAssetVideo.VideoDuration(res.assetPath, (duration) =>
+                                    ResolveVideoDuration.ResolveFromPath(res.FilePath, (duration) =>
                                     {
                                         if (duration > 0)
                                         {
-                                            adAsset.videoDuration = (float)duration;
+                                            adAsset._videoDuration = (float)duration;
 
-                                            adAsset.assetPath = res.assetPath;
-                                            adAsset.assetUri = res.assetUri;
+                                            adAsset._filePath = res.FilePath;
+                                            adAsset._assetFilepath = res.RelativeFilePath;
                                             adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
                                         }
                                         else
@@ -368,8 +368,8 @@ namespace Beldenix
                                 }
                                 else
                                 {
-                                    adAsset.assetPath = res.assetPath;
-                                    adAsset.assetUri = res.assetUri;
+                                    adAsset._filePath = res.FilePath;
+                                    adAsset._assetFilepath = res.RelativeFilePath;
                                     adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
                                 }
                             }
@@ -384,32 +384,32 @@ namespace Beldenix
                             currentDownloads--;
                         });
                     }
-                    else if (adAsset.storage == BeldenixAdAsset.StorageKind.Memory)
+                    else if (adAsset._storage == BeldenixAdAsset.StorageKind.Memory)
                     {
-                        BeldenixAdAssetFileHandler.AssetDownloadResult res = await fileHandler.DownloadToMemory(adAsset.assetUrl, (progress) =>
+                        BeldenixDownloader.DownloadResult res = await fileHandler.DownloadFile(adAsset._assetUrl, (progress) =>
                         {
-                            BeldenixForegroundRunner.Add(() =>
+                            BeldenixMainThreadDispatcher.Enqueue(() =>
                             {
-                                adAsset.assetDownloadProgress = progress;
+                                adAsset._downloadProgress = progress;
                             });
                         }, 30);
 
-                        BeldenixForegroundRunner.Add(() =>
+                        BeldenixMainThreadDispatcher.Enqueue(() =>
                         {
                             adAsset.assetDownloadResult = res;
 
-                            if (res.success && !adAsset.destroy)
+                            if (res.Success && !adAsset.destroy)
                             {
-                                if (adAsset.IsVideo() && adAsset.videoDuration <= 0f)
+                                if (adAsset.IsVideo() && adAsset._videoDuration <= 0f)
                                 {
                                     // Resolve video duration if needed after download
-                                    BeldenixAdAssetVideo.VideoDuration(res.content, (duration) =>
+                                    ResolveVideoDuration.ResolveFromBytes(res.Data, (duration) =>
                                     {
                                         if (duration > 0)
                                         {
-                                            adAsset.videoDuration = (float)duration;
+                                            adAsset._videoDuration = (float)duration;
 
-                                            adAsset.assetContent = res.content;
+                                            adAsset._assetData = res.Data;
                                             adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
                                         }
                                         else
@@ -420,7 +420,7 @@ namespace Beldenix
                                 }
                                 else
                                 {
-                                    adAsset.assetContent = res.content;
+                                    adAsset._assetData = res.Data;
                                     adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
                                 }
                             }
@@ -434,7 +434,7 @@ namespace Beldenix
                     }
                     else
                     {
-                        BeldenixForegroundRunner.Add(() =>
+                        BeldenixMainThreadDispatcher.Enqueue(() =>
                         {
                             currentDownloads--;
                         });
@@ -442,9 +442,9 @@ namespace Beldenix
                 }
                 catch (Exception e)
                 {
-                    BeldenixForegroundRunner.Add(() =>
+                    BeldenixMainThreadDispatcher.Enqueue(() =>
                     {
-                        if (adAsset.status != BeldenixAdAsset.Status.Cancelled)
+                        if (adAsset._status != BeldenixAdAsset.Status.Cancelled)
                         {
                             Debug.LogError(String.Format("Download failed: {0}", e.Message));
                             adAsset.SetStatus(BeldenixAdAsset.Status.DownloadFailed);
@@ -461,7 +461,7 @@ namespace Beldenix
         /// </summary>
         internal static bool SameAssetExists(BeldenixAdAsset adAsset)
         {
-            string path = adAsset.assetDownloadResult.assetPath;
+            string path = adAsset.assetDownloadResult.FilePath;
 
             foreach (BeldenixAdAsset otherAdAsset in adAssets)
             {
@@ -470,7 +470,7 @@ namespace Beldenix
                     continue;
                 }
 
-                if (otherAdAsset.assetDownloadResult != null && adAsset.storage == BeldenixAdAsset.StorageKind.Disk && !string.IsNullOrEmpty(otherAdAsset.assetDownloadResult.assetPath) && path == otherAdAsset.assetDownloadResult.assetPath)
+                if (otherAdAsset.assetDownloadResult != null && adAsset._storage == BeldenixAdAsset.StorageKind.Disk && !string.IsNullOrEmpty(otherAdAsset.assetDownloadResult.FilePath) && path == otherAdAsset.assetDownloadResult.FilePath)
                 {
                     return true;
                 }
@@ -481,7 +481,8 @@ namespace Beldenix
 
         /// <summary>
         /// Walks the list backwards so that RemoveAdAsset taking out the current item does not skip
-        /// the rest. The bounds check covers the list shrinking during Update or callbacks.
+        /// the rest. The bounds check covers the list shrinking during FireStatusChange or
+        /// callbacks.
         /// </summary>
         internal static void AssetUpdate()
         {
@@ -497,29 +498,29 @@ namespace Beldenix
                     continue;
                 }
 
-                adAsset.Update();
+                adAsset.FireStatusChange();
 
                 // Start waits here while currentAdRequests is at BeldenixSDK.MaxParallelRequests.
                 // The counter goes up before the coroutine starts and down in exactly one of the
                 // three result handlers.
-                if (adAsset.status == BeldenixAdAsset.Status.Start)
+                if (adAsset._status == BeldenixAdAsset.Status.Start)
                 {
                     if (currentAdRequests < BeldenixSDK.MaxParallelRequests)
                     {
                         currentAdRequests++;
 
                         adAsset.SetStatus(BeldenixAdAsset.Status.AdRequest);
-                        BeldenixSDK.sdkInstance.StartCoroutine(ApiRequest(adAsset));
+                        BeldenixSDK.Instance.StartCoroutine(ApiRequest(adAsset));
                     }
                 }
-                else if (adAsset.status == BeldenixAdAsset.Status.AdRequestSuccess)
+                else if (adAsset._status == BeldenixAdAsset.Status.AdRequestSuccess)
                 {
                     // The status changes before the call, so a later frame does not resolve again.
                     // Image and video URLs resolve at once, VAST resolves through its callback.
                     adAsset.SetStatus(BeldenixAdAsset.Status.ResolveAssetUrl);
                     ResolveAssetUrl(adAsset);
                 }
-                else if (adAsset.status == BeldenixAdAsset.Status.AssetUrlResolved)
+                else if (adAsset._status == BeldenixAdAsset.Status.AssetUrlResolved)
                 {
                     // Downloads are capped by the same MaxParallelRequests limit as ad requests,
                     // but counted separately.
@@ -532,18 +533,18 @@ namespace Beldenix
                     }
                 }
 
-                // Runs Update again so a status set above is handled before the visibility and
-                // removal checks in this same frame.
-                adAsset.Update();
+                // Runs FireStatusChange again so a status set above is raised before the visibility
+                // and removal checks in this same frame.
+                adAsset.FireStatusChange();
 
-                if (adAsset.status == BeldenixAdAsset.Status.AssetReady)
+                if (adAsset._status == BeldenixAdAsset.Status.AssetReady)
                 {
                     // A displayDuration of exactly -1 keeps a ready asset hidden.
                     adAsset.SetVisible(!(adAsset.displayDuration == -1f));
                 }
 
                 // Any negative status is removed in the same frame it appears.
-                if (adAsset.status < 0)
+                if (adAsset._status < 0)
                 {
                     RemoveAdAsset(adAsset);
                 }
@@ -555,10 +556,10 @@ namespace Beldenix
 
         private static void ResolveAssetUrl(BeldenixAdAsset adAsset)
         {
-            if (adAsset.response.mediaType == "vast" || adAsset.response.mediaType == "vast_video")
+            if (adAsset._adResponse.mediaType == "vast" || adAsset._adResponse.mediaType == "vast_video")
             {
                 // A VAST response with empty content falls through to InvalidAsset.
-                if (!string.IsNullOrEmpty(adAsset.response.assetContent))
+                if (!string.IsNullOrEmpty(adAsset._adResponse.assetContent))
                 {
                     adAsset.vastAd = new BeldenixVASTAd(adAsset, (assetUrl) =>
                     {
@@ -572,10 +573,10 @@ namespace Beldenix
                                 adAsset.vastAdData = adAsset.vastAd.vastAdData;
 
                                 // A VAST duration replaces any duration the server response gave.
-                                adAsset.videoDuration = (float)adAsset.vastAdData.videoDuration;
+                                adAsset._videoDuration = (float)adAsset.vastAdData.Duration;
                             }
 
-                            adAsset.assetUrl = assetUrl;
+                            adAsset._assetUrl = assetUrl;
                             adAsset.SetStatus(BeldenixAdAsset.Status.AssetUrlResolved);
                         }
                         else
@@ -586,15 +587,15 @@ namespace Beldenix
                     return;
                 }
             }
-            else if (adAsset.response.mediaType == "video" && !string.IsNullOrEmpty(adAsset.response.assetUrl))
+            else if (adAsset._adResponse.mediaType == "video" && !string.IsNullOrEmpty(adAsset._adResponse.assetUrl))
             {
-                adAsset.assetUrl = adAsset.response.assetUrl;
+                adAsset._assetUrl = adAsset._adResponse.assetUrl;
                 adAsset.SetStatus(BeldenixAdAsset.Status.AssetUrlResolved);
                 return;
             }
-            else if(adAsset.response.mediaType == "image" && !string.IsNullOrEmpty(adAsset.response.assetUrl))
+            else if(adAsset._adResponse.mediaType == "image" && !string.IsNullOrEmpty(adAsset._adResponse.assetUrl))
             {
-                adAsset.assetUrl = adAsset.response.assetUrl;
+                adAsset._assetUrl = adAsset._adResponse.assetUrl;
                 adAsset.SetStatus(BeldenixAdAsset.Status.AssetUrlResolved);
                 return;
             }

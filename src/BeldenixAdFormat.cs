@@ -81,6 +81,7 @@ namespace Beldenix
                 CreativeType.VAST
             }, 728f, 90f, 16f)
         };
+        internal static readonly BeldenixAdFormat MediaSpot = new BeldenixAdFormat("mediaspot", "Media Spot", AdFormat.VIDEO, new CreativeType[0], 1f, 1f); // not in AdFormats
 
         /// <summary>
         /// Finds an ad format by its id.

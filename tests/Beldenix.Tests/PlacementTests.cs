@@ -1,0 +1,105 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Beldenix.Tests
+{
+    public class PlacementTests
+    {
+        [Fact]
+        public void BannerLoadsItsImageOntoTheRendererWithLoadedEventsAndTracking()
+        {
+            TestHost.NewScene();
+            BeldenixPlacement banner = TestHost.Quad("Banner", TestHost.Banner, Vector3.zero);
+            TestHost.StartSdk();
+            Assert.True(TestHost.WaitFor("PlacementLoaded:Banner"));
+            EngineHost.Frame();
+            Texture texture = banner.GetComponent<Renderer>().material.mainTexture;
+            Assert.Equal(300, texture.width);
+            Assert.Equal(250, texture.height);
+            Assert.Contains("AdContentLoaded:" + TestHost.Banner, TestHost.Events);
+            Assert.Contains("AdRequest:" + TestHost.Banner, TestHost.Events);
+            Assert.True(TestHost.WaitForRequest("/track/loaded?ad=banner"));
+        }
+
+        [Fact]
+        public void NoAdAndFailedRequestsRaiseTheirEvents()
+        {
+            TestHost.NewScene();
+            TestHost.Quad("Billboard", TestHost.NoAdFormat, Vector3.zero);
+            TestHost.StartSdk();
+            Assert.True(TestHost.WaitFor("PlacementNoAd:Billboard"));
+            Assert.Contains("AdContentNoAd:" + TestHost.NoAdFormat, TestHost.Events);
+            Assert.DoesNotContain(TestHost.Events, e => e.StartsWith("PlacementFailed"));
+
+            TestHost.NewScene();
+            TestHost.Quad("Banner", TestHost.Banner, Vector3.zero);
+            TestHost.StartSdk(TestHost.Server.BaseUrl + "/missing");
+            Assert.True(TestHost.WaitFor("PlacementFailed:Banner"));
+            Assert.DoesNotContain(TestHost.Events, e => e.StartsWith("PlacementNoAd"));
+        }
+
+        [Fact]
+        public void HtmlBannerRunsInTheDesktopWebViewAndItsClickReportsTheVisitedLink()
+        {
+            TestHost.NewScene();
+            BeldenixPlacement html = TestHost.CanvasPlacement<BeldenixPlacement>("Html", TestHost.Html, new Vector2(640f, 600f), new Vector2(728f, 90f));
+            TestHost.StartSdk();
+            Assert.True(TestHost.WaitFor("PlacementLoaded:Html"));
+            Assert.Equal(728, html.rawImage.texture.width);
+
+            TestHost.Tap(new Vector2(640f, 600f));
+            Assert.True(TestHost.WaitFor("AdContentClicked:" + TestHost.Html));
+            Assert.Equal(new[] { TestHost.Server.BaseUrl + "/click/html" }, TestHost.OpenedUrls);
+            Assert.Contains("PlacementClicked:Html", TestHost.Events);
+            Assert.True(TestHost.WaitForRequest("/track/clicked?ad=html"));
+        }
+
+        [Fact]
+        public void VisiblePlacementBecomesVisibleThenViewableWithTrackingWhileOneFacingAwayDoesNot()
+        {
+            TestHost.NewScene();
+            TestHost.Quad("Front", TestHost.Banner, new Vector3(-1f, 0f, 0f));
+            BeldenixPlacement back = TestHost.Quad("Back", TestHost.Banner, new Vector3(1f, 0f, 0f));
+            back.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            TestHost.StartSdk();
+            Assert.True(TestHost.WaitFor("PlacementVisible:Front"));
+            Assert.True(TestHost.WaitFor("PlacementViewable:Front", 5f));
+            int visible = TestHost.Events.IndexOf("PlacementVisible:Front");
+            Assert.True(visible < TestHost.Events.IndexOf("PlacementViewable:Front"));
+            Assert.Contains("AdContentViewable:" + TestHost.Banner, TestHost.Events);
+            Assert.True(TestHost.WaitForRequest("/track/viewable?ad=banner"));
+            Assert.NotEmpty(TestHost.Requests("/track/visible?ad=banner"));
+            Assert.DoesNotContain(TestHost.Events, e => e.EndsWith(":Back") && e.StartsWith("PlacementVis"));
+        }
+
+        [Fact]
+        public void TapOnA3DPlacementOpensTheClickUrlAndSendsClickTracking()
+        {
+            Camera camera = TestHost.NewScene();
+            BeldenixPlacement banner = TestHost.Quad("Banner", TestHost.Banner, new Vector3(1f, 0.5f, 0f));
+            TestHost.StartSdk();
+            Assert.True(TestHost.WaitFor("PlacementLoaded:Banner"));
+
+            TestHost.Tap(new Vector2(100f, 100f));
+            Assert.Empty(TestHost.OpenedUrls);
+
+            TestHost.Tap(camera.WorldToScreenPoint(banner.transform.position));
+            Assert.Equal(new[] { TestHost.Server.BaseUrl + "/click/banner" }, TestHost.OpenedUrls);
+            Assert.Contains("PlacementClicked:Banner", TestHost.Events);
+            Assert.Contains("AdContentClicked:" + TestHost.Banner, TestHost.Events);
+            Assert.True(TestHost.WaitForRequest("/track/clicked?ad=banner"));
+        }
+
+        [Fact]
+        public void PixelCoordinatesOfAHitCountFromTheTopLeftOfTheAd()
+        {
+            TestHost.NewScene();
+            BeldenixPlacement banner = TestHost.Quad("Banner", TestHost.Banner, Vector3.zero);
+            banner.transform.localScale = new Vector3(2f, 1f, 1f);
+            Vector2 pixel = banner.CalculatePixelCoordinates(new Vector3(-0.5f, 0.25f, 0f));
+            Assert.Equal(75f, pixel.x, 3);
+            Assert.Equal(62.5f, pixel.y, 3);
+        }
+    }
+}

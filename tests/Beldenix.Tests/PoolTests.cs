@@ -1,0 +1,76 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Beldenix.Tests
+{
+    public class PoolTests
+    {
+        private static BeldenixPlacement[] Banners(int count, bool pooled, int channel = 0)
+        {
+            return Enumerable.Range(0, count).Select(i =>
+            {
+                BeldenixPlacement placement = TestHost.Quad("Banner" + i, TestHost.Banner, new Vector3(i - 1f, 0f, 0f), pooled);
+                placement.adChannelNumber = channel;
+                return placement;
+            }).ToArray();
+        }
+
+        private static int BannerContents()
+        {
+            return BeldenixSDK.P26.F108.Count(c => c.F46.GetId() == TestHost.Banner);
+        }
+
+        [Fact]
+        public void PlacementsOfOneFormatShareThePooledContentsUpToTheFormatsMaximum()
+        {
+            TestHost.NewScene();
+            BeldenixPlacement[] banners = Banners(3, true);
+            TestHost.StartSdk();
+            Assert.True(EngineHost.RunUntil(() => banners.All(TestHost.Loaded), 10f));
+            Assert.Equal(2, BannerContents());
+            Assert.Equal(2, banners.Select(b => b.F294).Distinct().Count());
+            Assert.All(banners, b => Assert.NotNull(b.GetComponent<Renderer>().material.mainTexture));
+        }
+
+        [Fact]
+        public void WithoutAnExplicitMaximumTheGlobalOneIsSharedAndChannelsCountOnce()
+        {
+            TestHost.NewScene();
+            TestHost.StartSdk();
+            BeldenixSDK.F399.Clear();
+            BeldenixSDK.P34 = 2;
+            Banners(3, true);
+            EngineHost.Run(0.3f);
+            Assert.Equal(2, BannerContents());
+
+            TestHost.NewScene();
+            TestHost.StartSdk();
+            BeldenixSDK.F399.Clear();
+            BeldenixSDK.P34 = 10;
+            BeldenixPlacement[] channel = Banners(2, true, 5);
+            Banners(1, true);
+            EngineHost.Run(0.3f);
+            Assert.Equal(2, BannerContents());
+            Assert.Same(channel[0].F294, channel[1].F294);
+        }
+
+        [Fact]
+        public void OverrideModeNoneGivesEachPlacementItsOwnContentAndForcePoolsEvenUnpooledOnes()
+        {
+            TestHost.NewScene();
+            TestHost.StartSdk();
+            BeldenixSDK.F384 = OverrideMode.None;
+            Banners(3, true);
+            EngineHost.Run(0.3f);
+            Assert.Equal(3, BannerContents());
+
+            TestHost.NewScene();
+            TestHost.StartSdk();
+            BeldenixSDK.F384 = OverrideMode.Force;
+            Banners(3, false);
+            EngineHost.Run(0.3f);
+            Assert.Equal(2, BannerContents());
+        }
+    }
+}
