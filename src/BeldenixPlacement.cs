@@ -75,10 +75,6 @@ namespace Beldenix
             exists = true;
             F293.Add(this);
             F296 = true;
-            if (BeldenixSDK.IsInitialized)
-            {
-                Register();
-            }
         }
 
         private void OnDisable()
@@ -105,6 +101,7 @@ namespace Beldenix
             }
 
             F282 = true;
+            F296 = true;
             renderable = false;
             if (!IsPooled())
             {
@@ -126,6 +123,7 @@ namespace Beldenix
             }
 
             F282 = false;
+            F296 = true;
             BeldenixSDK.api.Remove(this);
             F294 = null;
             F295 = null;
@@ -143,8 +141,16 @@ namespace Beldenix
                 ((UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) || BeldenixSDK.F384 == OverrideMode.Force);
         }
 
+        /// <summary>
+        /// A placement enabled while the SDK runs registers on its first Update, once its fields
+        /// are set.
+        /// </summary>
         private void Update()
         {
+            if (!F282 && BeldenixSDK.IsInitialized)
+            {
+                Register();
+            }
             if (!F282)
             {
                 return;

@@ -17,7 +17,7 @@ namespace Beldenix.Tests
             Assert.True(EngineHost.RunUntil(() => result != null, 10f));
             Assert.True(result);
             Assert.Equal(new[] { "AdRequest:" + TestHost.Audio, "LoadAudioAd", "AudioAdReadyToPlay", "PlayAudioAd", "FinishAudioAd:True" },
-                TestHost.Events.FindAll(e => !e.StartsWith("Impression")));
+                TestHost.Events.FindAll(e => e != "Ready" && !e.StartsWith("Impression")));
             Assert.Equal(300, slot.rawImage.texture.width);
             foreach (string url in new[] { "/track/impression?ad=vast-audio", "/track/vast-audio-start", "/track/vast-audio-firstQuartile", "/track/vast-audio-midpoint", "/track/vast-audio-thirdQuartile", "/track/vast-audio-complete", "/track/companion-view" })
             {
@@ -38,19 +38,18 @@ namespace Beldenix.Tests
         }
 
         [Fact]
-        public void TheSlotWhoseShapeIsClosestIsPickedAndAnotherActiveSlotCancelsTheRequest()
+        public void TheSlotWhoseShapeIsClosestIsPickedAndALaterRequestOnAnotherSlotCancelsIt()
         {
             TestHost.NewScene();
             TestHost.CanvasPlacement<BeldenixPlacementAudio>("Square", TestHost.Audio, new Vector2(300f, 300f), new Vector2(300f, 250f));
             BeldenixPlacementAudio wide = TestHost.CanvasPlacement<BeldenixPlacementAudio>("Wide", "cl627mgs6000109li0o630gm6", new Vector2(900f, 300f), new Vector2(728f, 90f));
             TestHost.StartSdk();
-            Assert.True(BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), false));
-            Assert.True(TestHost.WaitFor("AudioAdReadyToPlay"));
-
-            TestHost.Events.Clear();
             Assert.True(BeldenixSDK.RequestAudioAd(new Vector2(320f, 50f), false));
             Assert.True(((T3c8711f_4)wide.F280).F88);
+            Assert.True(BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), false));
+            Assert.True(TestHost.WaitFor("AudioAdReadyToPlay"));
             Assert.True(TestHost.WaitFor("CancelAudioAd:AnotherAudioAdActive", 5f));
+            Assert.DoesNotContain("AdRequest:cl627mgs6000109li0o630gm6", TestHost.Events);
         }
 
         [Fact]

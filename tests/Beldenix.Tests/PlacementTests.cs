@@ -46,6 +46,7 @@ namespace Beldenix.Tests
             BeldenixPlacement html = TestHost.CanvasPlacement<BeldenixPlacement>("Html", TestHost.Html, new Vector2(640f, 600f), new Vector2(728f, 90f));
             TestHost.StartSdk();
             Assert.True(TestHost.WaitFor("PlacementLoaded:Html"));
+            EngineHost.Frame();
             Assert.Equal(728, html.rawImage.texture.width);
 
             TestHost.Tap(new Vector2(640f, 600f));

@@ -28,6 +28,7 @@ namespace Beldenix.Tests
             BeldenixPlacement[] banners = Banners(3, true);
             TestHost.StartSdk();
             Assert.True(EngineHost.RunUntil(() => banners.All(TestHost.Loaded), 10f));
+            EngineHost.Frame();
             Assert.Equal(2, BannerContents());
             Assert.Equal(2, banners.Select(b => b.F294).Distinct().Count());
             Assert.All(banners, b => Assert.NotNull(b.GetComponent<Renderer>().material.mainTexture));
