@@ -101,6 +101,18 @@ namespace Beldenix.Tests
         }
 
         [Fact]
+        public void MaterialVariantsAreCachedPerShaderAndNoRenderPipelineIsActive()
+        {
+            Material material = new Material(Shader.Find("Unlit/Texture")) { name = "ad" };
+            Material variant = BeldenixMaterialCache.GetVariant(material, "Beldenix/Curved", null);
+            Assert.Same(variant, BeldenixMaterialCache.GetVariant(material, "Beldenix/Curved", null));
+            Assert.Equal("Beldenix/Curved", variant.shader.name);
+            Assert.NotSame(variant, BeldenixMaterialCache.GetVariant(material, "Beldenix/Flat", null));
+            Assert.False(BeldenixRenderPipelineUtil.IsUsingCustomRenderPipeline());
+            Assert.False(BeldenixRenderPipelineUtil.IsUsingUniversalRenderPipeline());
+        }
+
+        [Fact]
         public void VideoDurationsQueuesDispatcherAndDelayedCalls()
         {
             TestHost.NewScene();

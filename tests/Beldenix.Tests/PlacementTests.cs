@@ -75,6 +75,53 @@ namespace Beldenix.Tests
         }
 
         [Fact]
+        public void RaycastVisibilityCountsAnOccludedPlacementAsNotViewable()
+        {
+            TestHost.NewScene();
+            BeldenixSDK.UseSlowVisibilityComputing = true;
+            try
+            {
+                TestHost.Quad("Open", TestHost.Banner, new Vector3(-1f, 0f, 0f));
+                TestHost.Quad("Hidden", TestHost.Banner, new Vector3(1f, 0f, 0f));
+                GameObject wall = new GameObject("Wall");
+                wall.transform.position = new Vector3(1f, 0f, -1f);
+                wall.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.1f);
+                TestHost.StartSdk();
+                Assert.True(TestHost.WaitFor("PlacementViewable:Open", 6f));
+                Assert.DoesNotContain(TestHost.Events, e => e.StartsWith("PlacementVis") && e.EndsWith(":Hidden"));
+            }
+            finally
+            {
+                BeldenixSDK.UseSlowVisibilityComputing = false;
+            }
+        }
+
+        [Fact]
+        public void ObserverThresholdsAreStrictAndTheEndNeedsOneSecondOfValidViewing()
+        {
+            PlacementObserver<string> observer = new PlacementObserver<string>("ad");
+            int starts = 0, ends = 0;
+            observer.ProgressStartEvent += s => starts++;
+            observer.ProgressEndEvent += s => ends++;
+            observer.StartReceivingStats();
+            observer.UpdatePlacementStatus(0.2f, 0.5f, 0.5f);
+            observer.UpdatePlacementProgressCapture(2f, 1f);
+            observer.UpdatePlacementStatus(0.5f, 0.015f, 0.5f);
+            observer.UpdatePlacementProgressCapture(2f, 1f);
+            observer.UpdatePlacementStatus(0.5f, 0.5f, 0.25f);
+            observer.UpdatePlacementProgressCapture(2f, 1f);
+            Assert.Equal(0, starts);
+
+            observer.UpdatePlacementStatus(0.21f, 0.016f, 0.26f);
+            observer.UpdatePlacementProgressCapture(0.6f, 1f);
+            observer.UpdatePlacementProgressCapture(0.6f, 2f);
+            Assert.Equal((1, 0), (starts, ends));
+            observer.UpdatePlacementProgressCapture(0.5f, 1f);
+            observer.UpdatePlacementProgressCapture(5f, 1f);
+            Assert.Equal((1, 1), (starts, ends));
+        }
+
+        [Fact]
         public void TapOnA3DPlacementOpensTheClickUrlAndSendsClickTracking()
         {
             Camera camera = TestHost.NewScene();

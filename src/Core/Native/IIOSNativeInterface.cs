@@ -9,7 +9,7 @@ namespace Beldenix.Core.Native
     /// Marshal.PtrToStringAnsi; a null pointer stands for no value. Requests that answer later
     /// return an id, and the answer arrives through the message callback under that id.
     /// </summary>
-    public interface IIOSNativeInterface
+    public interface IIOSNativeInterface : INativeWebViewInterface
     {
         void AdPresenter_presentURL(string urlString, string originalString);
 
@@ -31,35 +31,6 @@ namespace Beldenix.Core.Native
         int UserAgent_request();
 
         IntPtr VendorIdentifier_getIdentifier();
-
-        /// <summary>
-        /// Creates a web view of the given size and returns its id. Its page events arrive through
-        /// the message callback as ("WebView", id, event), the event being "loaded", "error",
-        /// "clickVisited" or "destroyed".
-        /// </summary>
-        int WebView_create(int width, int height);
-
-        void WebView_loadUrl(int webViewId, string url);
-
-        void WebView_loadHtml(int webViewId, string html);
-
-        void WebView_setUserAgent(int webViewId, string userAgent);
-
-        void WebView_setSkAdNetworkData(int webViewId, string skAdNetworkData);
-
-        void WebView_setViewable(int webViewId, bool viewable);
-
-        /// <summary>
-        /// The point is the one the placement's tap gives to IAdWebView.Click.
-        /// </summary>
-        void WebView_click(int webViewId, float x, float y);
-
-        /// <summary>
-        /// Draws the current page into the web view's texture.
-        /// </summary>
-        void WebView_update(int webViewId, Texture2D texture);
-
-        void WebView_destroy(int webViewId);
 
         /// <summary>
         /// Hands a message to the web views' pages.

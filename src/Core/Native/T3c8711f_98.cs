@@ -6,10 +6,12 @@ namespace Beldenix.Core.Native
 {
     /// <summary>
     /// The macOS web view: a web view of the macOS plugin that draws its page into Texture. Its
-    /// page events come back through the native message handler as ("WebView", id, event).
+    /// page events come back through the native message handler as ("WebView", id, event). The iOS
+    /// web view is the same over the iOS plugin.
     /// </summary>
     internal class T3c8711f_98 : IAdWebView, INativeMessageHandler
     {
+        private readonly INativeWebViewInterface plugin;
         private int webViewId;
         private Texture2D texture;
         private bool destroyed;
@@ -27,10 +29,15 @@ namespace Beldenix.Core.Native
         public event Action PageClickVisitedEvent;
         public event Action DestroyEvent;
 
-        public T3c8711f_98(int width, int height)
+        public T3c8711f_98(int width, int height) : this(MessageHandler.s_macNativeInterface, width, height)
         {
+        }
+
+        protected T3c8711f_98(INativeWebViewInterface plugin, int width, int height)
+        {
+            this.plugin = plugin;
             texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
-            webViewId = MessageHandler.s_macNativeInterface.WebView_create(width, height);
+            webViewId = plugin.WebView_create(width, height);
             DisposableMessageHandler.RegisterReusableCallback("WebView", webViewId, this);
         }
 
@@ -41,7 +48,7 @@ namespace Beldenix.Core.Native
         {
             if (!destroyed)
             {
-                MessageHandler.s_macNativeInterface.WebView_update(webViewId, texture);
+                plugin.WebView_update(webViewId, texture);
             }
         }
 
@@ -49,39 +56,39 @@ namespace Beldenix.Core.Native
         {
             if (!destroyed)
             {
-                MessageHandler.s_macNativeInterface.WebView_destroy(webViewId);
+                plugin.WebView_destroy(webViewId);
                 Release();
             }
         }
 
         public void SetUserAgent(string userAgent)
         {
-            MessageHandler.s_macNativeInterface.WebView_setUserAgent(webViewId, userAgent);
+            plugin.WebView_setUserAgent(webViewId, userAgent);
         }
 
         public void SetSkAdNetworkData(string skAdNetworkDataString)
         {
-            MessageHandler.s_macNativeInterface.WebView_setSkAdNetworkData(webViewId, skAdNetworkDataString);
+            plugin.WebView_setSkAdNetworkData(webViewId, skAdNetworkDataString);
         }
 
         public void LoadUrl(string url)
         {
-            MessageHandler.s_macNativeInterface.WebView_loadUrl(webViewId, url);
+            plugin.WebView_loadUrl(webViewId, url);
         }
 
         public void LoadHtml(string html)
         {
-            MessageHandler.s_macNativeInterface.WebView_loadHtml(webViewId, html);
+            plugin.WebView_loadHtml(webViewId, html);
         }
 
         public void SetViewable(bool viewable)
         {
-            MessageHandler.s_macNativeInterface.WebView_setViewable(webViewId, viewable);
+            plugin.WebView_setViewable(webViewId, viewable);
         }
 
         public void Click(Vector2 point)
         {
-            MessageHandler.s_macNativeInterface.WebView_click(webViewId, point.x, point.y);
+            plugin.WebView_click(webViewId, point.x, point.y);
         }
 
         /// <summary>
