@@ -103,6 +103,34 @@ namespace Beldenix.Tests
             Assert.True(BeldenixDebugModeWindow.showDebugMode);
         }
 
+        [Fact]
+        public void VisibilityDebugShowsThePlacementsObserverInTheEditorOnly()
+        {
+            List<string> exceptions = new List<string>();
+            Application.LogCallback capture = (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text); };
+            Application.logMessageReceived += capture;
+            System.Reflection.FieldInfo adBreak = typeof(BeldenixVisibilityDebug).GetField("adBreak", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            try
+            {
+                TestHost.NewScene();
+                BeldenixVisibilityDebug player = TestHost.Quad("Player", TestHost.Banner, Vector3.zero).gameObject.AddComponent<BeldenixVisibilityDebug>();
+                EngineHost.Frame();
+                Application.isEditor = true;
+                BeldenixPlacement placement = TestHost.Quad("Editor", TestHost.Banner, Vector3.one);
+                BeldenixVisibilityDebug editor = placement.gameObject.AddComponent<BeldenixVisibilityDebug>();
+                TestHost.StartSdk();
+                EngineHost.Run(0.3f);
+                Assert.Same(BeldenixSDK.AdBreaks.GetPlacementObserver(placement), adBreak.GetValue(editor));
+                Assert.Null(adBreak.GetValue(player));
+                Assert.Empty(exceptions);
+            }
+            finally
+            {
+                Application.isEditor = false;
+                Application.logMessageReceived -= capture;
+            }
+        }
+
         /// <summary>
         /// Double tap, lower triple, lower close, higher taps, then taps alternating between the
         /// left and right quarters (or, broken, in the middle).
