@@ -2,15 +2,13 @@
 // only what the SDK and its example host call. Answers come from this machine (OS, clock, files)
 // or from what the host sets; setters and events marked "stand-in" are not Unity API.
 using System;
-using System.Globalization;
 using System.IO;
 
 namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13
     }
 
     public enum SystemLanguage
@@ -20,17 +18,13 @@ namespace UnityEngine
         Greek = 16, Hebrew = 17, Hungarian = 18, Icelandic = 19, Indonesian = 20, Italian = 21, Japanese = 22,
         Korean = 23, Latvian = 24, Lithuanian = 25, Norwegian = 26, Polish = 27, Portuguese = 28, Romanian = 29,
         Russian = 30, SerboCroatian = 31, Slovak = 32, Slovenian = 33, Spanish = 34, Swedish = 35, Thai = 36,
-        Turkish = 37, Ukrainian = 38, Vietnamese = 39, ChineseSimplified = 40, ChineseTraditional = 41, Unknown = 42
+        Turkish = 37, Ukrainian = 38, Vietnamese = 39, ChineseSimplified = 40, ChineseTraditional = 41
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { HideInHierarchy = 1, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute
@@ -50,14 +44,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class RangeAttribute : Attribute
     {
-        public readonly float min;
-        public readonly float max;
-
-        public RangeAttribute(float min, float max)
-        {
-            this.min = min;
-            this.max = max;
-        }
+        public RangeAttribute(float min, float max) { }
     }
 
     public static class Application
@@ -73,8 +60,8 @@ namespace UnityEngine
 
         private static readonly string s_root = Path.Combine(Path.GetTempPath(), "BeldenixUnityHost");
 
-        /// <summary>This machine's player by default; the setter is stand-in API for the host.</summary>
-        public static RuntimePlatform platform { get; set; } =
+        /// <summary>This machine's player.</summary>
+        public static RuntimePlatform platform { get; } =
             OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer :
             OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
@@ -85,29 +72,14 @@ namespace UnityEngine
 
         public static string unityVersion { get { return "2022.3.20f1"; } }
 
-        /// <summary>The bundle identifier; the setter is stand-in API for the host.</summary>
-        public static string identifier { get; set; } = "com.beldenix.host";
+        /// <summary>The bundle identifier.</summary>
+        public static string identifier { get; } = "com.beldenix.host";
 
         public static string temporaryCachePath { get { return Folder("Cache"); } }
 
         public static string persistentDataPath { get { return Folder("Data"); } }
 
         public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
-
-        /// <summary>The OS user-interface language (English when it names none of these).</summary>
-        public static SystemLanguage systemLanguage
-        {
-            get
-            {
-                for (CultureInfo c = CultureInfo.CurrentUICulture; !string.IsNullOrEmpty(c.Name); c = c.Parent)
-                {
-                    if (c.Name == "zh-Hans" || c.Name == "zh-CN" || c.Name == "zh-SG") return SystemLanguage.ChineseSimplified;
-                    if (c.Name == "zh-Hant" || c.Name == "zh-TW" || c.Name == "zh-HK") return SystemLanguage.ChineseTraditional;
-                    if (c.Name.Length <= 3 && Enum.TryParse(c.EnglishName, out SystemLanguage lang)) return lang;
-                }
-                return SystemLanguage.English;
-            }
-        }
 
         /// <summary>Prints "Application.OpenURL: url" and raises urlOpened; nothing is opened.</summary>
         public static void OpenURL(string url)
@@ -190,8 +162,6 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; private set; }
 
-        public static bool GetMouseButton(int button) { return button == 0 && s_pressed; }
-
         public static bool GetMouseButtonDown(int button) { return button == 0 && s_down; }
 
         public static bool GetMouseButtonUp(int button) { return button == 0 && s_up; }
@@ -221,13 +191,9 @@ namespace UnityEngine
     {
         private readonly byte[] m_bytes;
 
-        public TextAsset(string text) { m_bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
-
         internal TextAsset(byte[] bytes) { m_bytes = bytes; }
 
         public string text { get { return System.Text.Encoding.UTF8.GetString(m_bytes); } }
-
-        public byte[] bytes { get { return m_bytes; } }
     }
 
     public static class Resources

@@ -5,9 +5,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
+    public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20, AUDIOQUEUE = 24 }
 
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
     public sealed class AudioClip : Object
     {
@@ -20,8 +20,6 @@ namespace UnityEngine
         public int samples { get; private set; }
 
         public int frequency { get; private set; }
-
-        public int channels { get; private set; }
 
         /// <summary>Reads a RIFF/WAVE header (fmt and data chunks); null when the data is not WAV.</summary>
         internal static AudioClip FromWav(byte[] data, string name)
@@ -45,7 +43,7 @@ namespace UnityEngine
                     if (channels <= 0 || rate <= 0 || bits <= 0) return null;
                     long available = Math.Min(size, data.Length - body); // a streamed header may claim more
                     int frameBytes = channels * ((bits + 7) / 8);
-                    return new AudioClip { name = name, channels = channels, frequency = rate, samples = (int)(available / frameBytes) };
+                    return new AudioClip { name = name, frequency = rate, samples = (int)(available / frameBytes) };
                 }
                 pos = body + size + (size & 1);
             }
@@ -92,8 +90,6 @@ namespace UnityEngine
             if (m_time >= clip.length) m_time = 0f;
             isPlaying = true;
         }
-
-        public void Pause() { isPlaying = false; }
 
         public void Stop()
         {

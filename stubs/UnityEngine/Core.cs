@@ -44,8 +44,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object x, Object y) { return !(x == y); }
 
-        public static implicit operator bool(Object o) { return !IsNull(o); }
-
         public override bool Equals(object other)
         {
             if (other is Object o) return this == o;
@@ -90,21 +88,13 @@ namespace UnityEngine
         public Transform transform { get { return m_transform; } }
 
         /// <summary>Physics.Raycast tests (layerMask &amp; (1 &lt;&lt; layer)) != 0.</summary>
-        public int layer { get; set; }
+        public int layer { get; }
 
         public bool activeSelf { get { return m_activeSelf; } }
 
         public bool activeInHierarchy
         {
             get { return m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy); }
-        }
-
-        public void SetActive(bool value)
-        {
-            if (m_activeSelf == value) return;
-            bool was = activeInHierarchy;
-            m_activeSelf = value;
-            Engine.ActiveChanged(this, was);
         }
 
         // The object's Transform is replaced by a RectTransform (keeping its local pose, parent and
@@ -141,19 +131,6 @@ namespace UnityEngine
             {
                 if (!t.gameObject.activeInHierarchy) continue;
                 T found = t.gameObject.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return default(T);
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            if (!activeInHierarchy) return default(T);
-            T found = GetComponent<T>();
-            if (found != null) return found;
-            foreach (Transform child in m_transform.m_children)
-            {
-                found = child.gameObject.GetComponentInChildren<T>();
                 if (found != null) return found;
             }
             return default(T);
@@ -204,8 +181,6 @@ namespace UnityEngine
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
 
         public T GetComponentInParent<T>() { return m_gameObject.GetComponentInParent<T>(); }
-
-        public T GetComponentInChildren<T>() { return m_gameObject.GetComponentInChildren<T>(); }
 
         /// <summary>Engine messages for built-in components (cameras, players, event systems).</summary>
         internal virtual void Message(Msg msg) { }
@@ -311,15 +286,11 @@ namespace UnityEngine
             get { return m_parent == null ? m_localScale : Vector3.Mul(m_parent.lossyScale, m_localScale); }
         }
 
-        internal Vector3 forward { get { return rotation * Vector3.forward; } }
-
         public Transform parent
         {
             get { return m_parent; }
             set { SetParent(value); }
         }
-
-        public int childCount { get { return m_children.Count; } }
 
         public Transform GetChild(int index) { return m_children[index]; }
 
@@ -380,7 +351,6 @@ namespace UnityEngine
         internal readonly MonoBehaviour m_owner;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         private object m_waitOn;
-        private float m_resumeAt;
         internal bool m_done;
         internal int m_lastStepFrame = -1;
 
@@ -396,7 +366,6 @@ namespace UnityEngine
             {
                 switch (m_waitOn)
                 {
-                    case WaitForSeconds _: return Time.time >= m_resumeAt;
                     case AsyncOperation op: return op.isDone;
                     case Coroutine co: return co.m_done;
                     default: return true; // null (and anything else): the next frame
@@ -440,18 +409,9 @@ namespace UnityEngine
                     continue;
                 }
                 m_waitOn = current;
-                if (current is WaitForSeconds w) m_resumeAt = Time.time + w.m_seconds;
                 return;
             }
         }
-    }
-
-    /// <summary>Waits in real time here (there is no time scale).</summary>
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_seconds;
-
-        public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
 
     public abstract class CustomYieldInstruction : IEnumerator
@@ -471,7 +431,7 @@ namespace UnityEngine
 
         public WaitForSecondsRealtime(float time) { waitTime = time; }
 
-        public float waitTime { get; set; }
+        public float waitTime { get; }
 
         public override bool keepWaiting
         {
@@ -497,8 +457,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-
-        public float progress { get { return isDone ? 1f : 0f; } }
     }
 
     // ---- Engine internals ------------------------------------------------------------------------
@@ -703,9 +661,7 @@ namespace Unity.Collections
 
         internal NativeArray(T[] items) { m_items = items; }
 
-        public T this[int index] { get { return m_items[index]; } set { m_items[index] = value; } }
-
-        public int Length { get { return m_items.Length; } }
+        public T this[int index] { get { return m_items[index]; } }
 
         public void Dispose() { }
     }

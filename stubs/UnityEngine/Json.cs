@@ -34,11 +34,6 @@ namespace UnityEngine
             }
         }
 
-        public static string ToJson(object obj)
-        {
-            return obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), s_options);
-        }
-
         private static void UnityFieldsOnly(JsonTypeInfo info)
         {
             if (info.Kind != JsonTypeInfoKind.Object) return;

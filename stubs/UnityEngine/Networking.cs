@@ -34,9 +34,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-
-        public UnityWebRequest webRequest { get; private set; }
+        internal UnityWebRequestAsyncOperation() { }
     }
 
     public class UnityWebRequest : IDisposable
@@ -63,7 +61,7 @@ namespace UnityEngine.Networking
             this.url = url;
         }
 
-        public string url { get; set; }
+        public string url { get; }
         public string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; }
 
@@ -73,7 +71,6 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone { get; private set; }
         public bool isNetworkError { get { return result == Result.ConnectionError; } }
         public bool isHttpError { get { return result == Result.ProtocolError; } }
 
@@ -110,7 +107,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (m_operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; cannot begin another request");
-            m_operation = new UnityWebRequestAsyncOperation(this);
+            m_operation = new UnityWebRequestAsyncOperation();
             if (timeout > 0) m_cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
             Task.Run(Execute);
             return m_operation;
@@ -213,7 +210,6 @@ namespace UnityEngine.Networking
                 result = outcome;
                 error = message;
                 handler?.Complete(body, outcome == Result.Success);
-                isDone = true;
                 m_operation.isDone = true;
             });
         }
@@ -311,8 +307,6 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandlerTexture : DownloadHandler
     {
         private Texture2D m_texture;
-
-        public DownloadHandlerTexture() { }
 
         public DownloadHandlerTexture(bool readable) { }
 

@@ -16,7 +16,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
 
         /// <summary>Distance along the (normalised) ray to where it enters the collider, or -1.</summary>
         internal virtual float Intersect(Vector3 origin, Vector3 direction) { return -1f; }
@@ -24,7 +24,7 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
 
         public Vector3 size { get; set; } = Vector3.one;
 

@@ -12,15 +12,15 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1 }
 
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1 }
 
-    public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
+    public enum StereoTargetEyeMask { None = 0, Both = 3 }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7 }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, RGB565 = 4, Default = 7 }
+    public enum RenderTextureFormat { RGB565 = 4, Default = 7 }
 
     public sealed class Camera : Behaviour
     {
@@ -49,9 +49,9 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
+        public float depth { get; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public RenderTexture targetTexture { get; set; }
+        public RenderTexture targetTexture { get; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
         public bool allowHDR { get; set; } = true;
@@ -153,18 +153,6 @@ namespace UnityEngine
         private Material m_shared;
         private bool m_instanced;
 
-        public bool enabled { get; set; } = true;
-
-        public Material sharedMaterial
-        {
-            get { return m_shared; }
-            set
-            {
-                m_shared = value;
-                m_instanced = false;
-            }
-        }
-
         /// <summary>Like Unity, the first read makes this renderer its own copy of the shared material.</summary>
         public Material material
         {
@@ -252,9 +240,9 @@ namespace UnityEngine
         internal int m_width;
         internal int m_height;
 
-        public virtual int width { get { return m_width; } set { m_width = value; } }
+        public virtual int width { get { return m_width; } }
 
-        public virtual int height { get { return m_height; } set { m_height = value; } }
+        public virtual int height { get { return m_height; } }
     }
 
     public class Texture2D : Texture
@@ -267,10 +255,7 @@ namespace UnityEngine
         {
             m_width = width;
             m_height = height;
-            format = textureFormat;
         }
-
-        public TextureFormat format { get; private set; }
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -285,13 +270,6 @@ namespace UnityEngine
                 throw new ArgumentException("Array size must be at least width*height");
             }
             colors.CopyTo(Pixels, 0);
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Math.Clamp(x, 0, Math.Max(0, m_width - 1));
-            y = Math.Clamp(y, 0, Math.Max(0, m_height - 1));
-            return m_pixels == null || m_pixels.Length == 0 ? default(Color) : m_pixels[y * m_width + x];
         }
 
         /// <summary>There is no GPU to upload to: the pixels stay as set.</summary>
@@ -349,13 +327,7 @@ namespace UnityEngine
         {
             m_width = width;
             m_height = height;
-            this.depth = depth;
-            this.format = format;
         }
-
-        public int depth { get; set; }
-
-        public RenderTextureFormat format { get; set; }
 
         public void Release() { }
     }
@@ -384,13 +356,10 @@ namespace UnityEngine
         public ComputeBuffer(int count, int stride)
         {
             this.count = count;
-            this.stride = stride;
             m_data = new byte[(long)count * stride];
         }
 
-        public int count { get; private set; }
-
-        public int stride { get; private set; }
+        public int count { get; }
 
         /// <summary>Keeps a copy of the array's bytes (an array of blittable values).</summary>
         public void SetData(Array data)
@@ -419,22 +388,18 @@ namespace UnityEngine.Rendering
 {
     using Unity.Collections;
 
-    public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeForwardOpaque = 6, AfterForwardOpaque = 7, BeforeForwardAlpha = 16, AfterForwardAlpha = 17, AfterEverything = 20 }
+    public enum CameraEvent { AfterForwardAlpha = 17 }
 
-    public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2 }
+    public enum BuiltinRenderTextureType { CurrentActive = 1 }
 
     public struct RenderTargetIdentifier
     {
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) { this.type = type; }
-
-        internal BuiltinRenderTextureType type { get; }
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { }
     }
 
     /// <summary>Records nothing: there is no GPU to run it on.</summary>
     public class CommandBuffer : IDisposable
     {
-        public string name { get; set; }
-
         public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
 
         public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, string name, RenderTargetIdentifier rt) { }
@@ -456,10 +421,6 @@ namespace UnityEngine.Rendering
         {
             m_data = data;
         }
-
-        public bool done { get { return true; } }
-
-        public bool hasError { get { return m_data == null; } }
 
         /// <summary>The buffer's bytes as they were when the request was made, read as T.</summary>
         public NativeArray<T> GetData<T>(int layer) where T : struct

@@ -6,15 +6,15 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Bold = 1 }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperRight = 2, MiddleCenter = 4 }
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public RenderMode renderMode { get; } = RenderMode.ScreenSpaceOverlay;
     }
 
     public sealed class GUIStyleState
@@ -61,7 +61,7 @@ namespace UnityEngine.UI
     {
         public RectTransform rectTransform { get { return transform as RectTransform; } }
 
-        public bool raycastTarget { get; set; } = true;
+        public bool raycastTarget { get; } = true;
     }
 
     public class RawImage : Graphic
