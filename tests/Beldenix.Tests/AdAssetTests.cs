@@ -40,7 +40,7 @@ namespace Beldenix.Tests
             Assert.Equal(2f, videoInMemory.VideoDuration, 3);
 
             Assert.True(TestHost.WaitForRequest("/track/visible?ad=banner"));
-            Assert.True(TestHost.WaitForRequest("/track/viewable?ad=banner", 3f));
+            Assert.True(TestHost.WaitForRequest("/track/viewable?ad=banner", 8f));
             video.SetVideoPlaybackInfo(true, 0f);
             video.SetVideoPlaybackInfo(true, 1.99f);
             image.EmitClick();

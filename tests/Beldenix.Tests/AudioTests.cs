@@ -48,7 +48,7 @@ namespace Beldenix.Tests
             Assert.True(((T3c8711f_4)wide.F280).F88);
             Assert.True(BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), false));
             Assert.True(TestHost.WaitFor("AudioAdReadyToPlay"));
-            Assert.True(TestHost.WaitFor("CancelAudioAd:AnotherAudioAdActive", 5f));
+            Assert.True(TestHost.WaitFor("CancelAudioAd:AnotherAudioAdActive"));
             Assert.DoesNotContain("AdRequest:cl627mgs6000109li0o630gm6", TestHost.Events);
         }
 

@@ -65,7 +65,7 @@ namespace Beldenix.Tests
             back.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             TestHost.StartSdk();
             Assert.True(TestHost.WaitFor("PlacementVisible:Front"));
-            Assert.True(TestHost.WaitFor("PlacementViewable:Front", 5f));
+            Assert.True(TestHost.WaitFor("PlacementViewable:Front"));
             int visible = TestHost.Events.IndexOf("PlacementVisible:Front");
             Assert.True(visible < TestHost.Events.IndexOf("PlacementViewable:Front"));
             Assert.Contains("AdContentViewable:" + TestHost.Banner, TestHost.Events);
@@ -87,7 +87,7 @@ namespace Beldenix.Tests
                 wall.transform.position = new Vector3(1f, 0f, -1f);
                 wall.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.1f);
                 TestHost.StartSdk();
-                Assert.True(TestHost.WaitFor("PlacementViewable:Open", 6f));
+                Assert.True(TestHost.WaitFor("PlacementViewable:Open"));
                 Assert.DoesNotContain(TestHost.Events, e => e.StartsWith("PlacementVis") && e.EndsWith(":Hidden"));
             }
             finally

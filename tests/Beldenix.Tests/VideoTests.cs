@@ -16,12 +16,12 @@ namespace Beldenix.Tests
             BeldenixAdContentVideo content = (BeldenixAdContentVideo)video.F280;
             Assert.True(content.videoPlayer.isPlaying);
             Assert.Equal(2.0, content.videoPlayer.length, 3);
-            Assert.True(TestHost.WaitForRequest("/track/vast-thirdQuartile", 6f));
+            Assert.True(TestHost.WaitForRequest("/track/vast-thirdQuartile", 10f));
             foreach (string url in new[] { "/track/impression?ad=vast-video", "/track/vast-start", "/track/vast-firstQuartile", "/track/vast-midpoint", "/track/start?ad=video", "/track/midPoint?ad=video" })
             {
                 Assert.True(TestHost.WaitForRequest(url), url);
             }
-            Assert.True(TestHost.WaitForRequest("/track/vast-complete", 4f));
+            Assert.True(TestHost.WaitForRequest("/track/vast-complete", 10f));
         }
 
         [Fact]

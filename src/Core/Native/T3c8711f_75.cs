@@ -17,8 +17,6 @@ namespace Beldenix.Core.Native
     /// </summary>
     internal class T3c8711f_75 : IAdWebView
     {
-        private static readonly HttpClient httpClient = new HttpClient();
-
         private static readonly Regex firstLink = new Regex("<a\\s[^>]*?href\\s*=\\s*[\"']([^\"']*)[\"']", RegexOptions.IgnoreCase);
 
         private Texture2D texture;
@@ -117,7 +115,7 @@ namespace Beldenix.Core.Native
                         {
                             request.Headers.TryAddWithoutValidation("User-Agent", agent);
                         }
-                        using (HttpResponseMessage response = await httpClient.SendAsync(request))
+                        using (HttpResponseMessage response = await BeldenixHttpSingleton.Client.SendAsync(request))
                         {
                             response.EnsureSuccessStatusCode();
                             string html = await response.Content.ReadAsStringAsync();
