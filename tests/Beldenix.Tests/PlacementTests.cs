@@ -40,6 +40,29 @@ namespace Beldenix.Tests
         }
 
         [Fact]
+        public void AnAdAsksAgainAfterItsRefreshIntervalWhileItStaysShown()
+        {
+            string inventory = VideoTests.CopyInventory();
+            string ad = System.IO.Path.Combine(inventory, "ads", TestHost.Banner + ".json");
+            System.IO.File.WriteAllText(ad, System.IO.File.ReadAllText(ad).Replace("\"refreshInterval\": 0", "\"refreshInterval\": 1"));
+            Beldenix.AdServerStandIn.AdServer server = Beldenix.AdServerStandIn.AdServer.Start(0, inventory);
+            try
+            {
+                TestHost.NewScene();
+                BeldenixPlacement banner = TestHost.Quad("Banner", TestHost.Banner, Vector3.zero);
+                TestHost.StartSdk(server.BaseUrl);
+                Assert.True(TestHost.WaitFor("PlacementLoaded:Banner"));
+                Assert.True(EngineHost.RunUntil(() => TestHost.Events.Count(e => e == "PlacementLoaded:Banner") == 2, 5f));
+                Assert.Equal(2, TestHost.Events.Count(e => e == "AdRequest:" + TestHost.Banner));
+                Assert.True(TestHost.Loaded(banner));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public void HtmlBannerRunsInTheDesktopWebViewAndItsClickReportsTheVisitedLink()
         {
             TestHost.NewScene();
