@@ -162,9 +162,18 @@ namespace Beldenix
             AdContentLoadedEvent.Notify(content.Info());
             foreach (BeldenixPlacement placement in content.F50.ToArray())
             {
-                placement.OnContentLoaded();
-                PlacementLoadedEvent.Notify(placement);
+                OnPlacementLoaded(placement);
             }
+        }
+
+        /// <summary>
+        /// A placement shows a loaded content: when it loads, or when the placement takes it
+        /// already loaded.
+        /// </summary>
+        internal void OnPlacementLoaded(BeldenixPlacement placement)
+        {
+            placement.OnContentLoaded();
+            PlacementLoadedEvent.Notify(placement);
         }
 
         internal void OnContentFailed(T3c8711f_3 content, bool noAd)

@@ -208,7 +208,7 @@ namespace Beldenix
                 content.F50.Add(this);
                 if (content.P5)
                 {
-                    OnContentLoaded();
+                    BeldenixSDK.Placements.OnPlacementLoaded(this);
                 }
             }
         }

@@ -90,6 +90,7 @@ namespace Beldenix {
         internal static int P34;
         internal static bool R485;
         private const int DefaultPoolUnusedContentTtl = 10;
+        private Coroutine initialization;
 
         internal static string GetVersion() {
             return VERSION;
@@ -145,7 +146,7 @@ namespace Beldenix {
                     F356 = userAgent;
                 }
             });
-            StartCoroutine(Initialize());
+            initialization = StartCoroutine(Initialize());
         }
 
         private IEnumerator Initialize() {
@@ -184,9 +185,10 @@ namespace Beldenix {
 
         /// <summary>
         /// Stops the SDK: placements leave it, StopEvent is raised, then the parts are destroyed.
+        /// Only the start is stopped: the ad assets' requests run on this component too.
         /// </summary>
         private void OnDisable() {
-            StopAllCoroutines();
+            StopCoroutine(initialization);
             bool wasInitialized = IsInitialized;
             IsInitialized = false;
             foreach (BeldenixPlacement placement in BeldenixPlacement.F293.ToArray())

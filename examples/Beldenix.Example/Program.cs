@@ -51,6 +51,11 @@ public static class Program
         }
         EngineHost.Run(3f);
 
+        Console.WriteLine("-- a late pooled banner takes a loaded ad");
+        BeldenixPlacement late = Quad("Banner C", "ckbqmk7h6000201jr92i1ctos", new Vector3(2.5f, -1.2f, 0f), true);
+        EngineHost.RunUntil(() => late.F280 != null && late.F280.P5, 5f);
+        EngineHost.Run(0.5f);
+
         Console.WriteLine("-- tap the 3D banner and the HTML banner");
         Vector3 bannerOnScreen = camera.WorldToScreenPoint(banner.transform.position);
         Tap(bannerOnScreen);
@@ -78,11 +83,16 @@ public static class Program
         AdAssets();
         Downloader(api);
 
-        Console.WriteLine("-- stop and start again");
+        Console.WriteLine("-- stop and start again while an ad asset asks the server");
+        BeldenixAdAsset asking = Asset(BeldenixAdAsset.AdFormat.Video4x3, BeldenixAdAsset.StorageKind.Memory);
+        EngineHost.Frame();
         sdk.GetComponent<BeldenixSDK>().enabled = false;
         EngineHost.Frame();
         sdk.GetComponent<BeldenixSDK>().enabled = true;
         EngineHost.RunUntil(() => banner.F280 != null && banner.F280.P5, 20f);
+        BeldenixAdAsset later = Asset(BeldenixAdAsset.AdFormat.Banner300x250, BeldenixAdAsset.StorageKind.Memory);
+        EngineHost.RunUntil(() => asking.IsReady() && later.IsReady(), 20f);
+        BeldenixAdAssets.RemoveAllAdAssets();
         EngineHost.Run(1f);
         Console.WriteLine("done");
         return 0;

@@ -225,6 +225,11 @@ namespace UnityEngine
             return co;
         }
 
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null && routine.m_owner == this) routine.m_done = true;
+        }
+
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in Engine.Coroutines)

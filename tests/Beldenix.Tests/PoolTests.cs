@@ -32,6 +32,14 @@ namespace Beldenix.Tests
             Assert.Equal(2, BannerContents());
             Assert.Equal(2, banners.Select(b => b.F294).Distinct().Count());
             Assert.All(banners, b => Assert.NotNull(b.GetComponent<Renderer>().material.mainTexture));
+
+            // A placement that takes a content already loaded reports it once too.
+            BeldenixPlacement late = TestHost.Quad("Late", TestHost.Banner, new Vector3(0f, 1f, 0f), true);
+            Assert.True(EngineHost.RunUntil(() => TestHost.Loaded(late), 5f));
+            EngineHost.Run(0.5f);
+            Assert.Equal(2, BannerContents());
+            Assert.All(banners, b => Assert.Contains("PlacementLoaded:" + b.name, TestHost.Events));
+            Assert.Single(TestHost.Events, "PlacementLoaded:Late");
         }
 
         [Fact]

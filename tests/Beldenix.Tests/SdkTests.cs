@@ -21,6 +21,10 @@ namespace Beldenix.Tests
             bool stopped = false;
             System.Action onStop = () => stopped = true;
             BeldenixSDK.StopEvent += onStop;
+            // Ad assets still asking the server when the SDK stops finish after the next start.
+            BeldenixAdAsset[] assets = { BeldenixAdAssets.RequestAdAsset(BeldenixAdAsset.AdFormat.Banner300x250, BeldenixAdAsset.StorageKind.Memory, true),
+                BeldenixAdAssets.RequestAdAsset(BeldenixAdAsset.AdFormat.Video4x3, BeldenixAdAsset.StorageKind.Memory, true) };
+            EngineHost.Frame();
             sdk.GetComponent<BeldenixSDK>().enabled = false;
             BeldenixSDK.StopEvent -= onStop;
             EngineHost.Frame();
@@ -32,6 +36,9 @@ namespace Beldenix.Tests
             Assert.True(EngineHost.RunUntil(() => TestHost.Loaded(banner), 10f));
             EngineHost.Run(0.2f);
             Assert.Single(TestHost.Events.Where(e => e == "PlacementLoaded:Banner"));
+            assets = assets.Append(BeldenixAdAssets.RequestAdAsset(BeldenixAdAsset.AdFormat.Banner300x250, BeldenixAdAsset.StorageKind.Memory, true)).ToArray();
+            Assert.True(EngineHost.RunUntil(() => assets.All(a => a.IsReady()), 10f));
+            BeldenixAdAssets.RemoveAllAdAssets();
         }
 
         [Fact]
