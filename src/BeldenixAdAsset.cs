@@ -568,6 +568,8 @@ namespace Beldenix {
               _safeToMeasure.assetUrl = responseString;
             }
           }
+          // Any other content type, or none, resolves nothing.
+          failure = _safeToMeasure == null;
         }
 
         if (failure) {

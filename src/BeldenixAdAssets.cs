@@ -296,7 +296,7 @@ namespace Beldenix
         private static void DownloadAsset(BeldenixAdAsset adAsset)
         {
             // A memory asset reuses the content, progress and duration of another memory asset
-            // with the same URL and non-empty content.
+            // with the same URL and non-empty content, and then downloads nothing.
             if (adAsset._storage == BeldenixAdAsset.StorageKind.Memory && !adAsset.destroy)
             {
                 foreach (BeldenixAdAsset otherAdAsset in adAssets)
@@ -314,7 +314,8 @@ namespace Beldenix
                         adAsset._videoDuration = otherAdAsset._videoDuration;
                         adAsset.SetStatus(BeldenixAdAsset.Status.AssetReady);
 
-                        break;
+                        currentDownloads--;
+                        return;
                     }
                 }
             }

@@ -601,9 +601,14 @@ namespace Beldenix
 
                         yield return req.SendWebRequest();
 
-                        if (this.F65) yield break;
+                        if (this.F65)
+                        {
+                            req.Dispose();
+                            dH.Dispose();
+                            yield break;
+                        }
 
-                        if (!req.isNetworkError)
+                        if (!req.isNetworkError && !req.isHttpError)
                         {
                             // downloaded without error
                             localVideoFileName = fileName;

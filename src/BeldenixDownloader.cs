@@ -126,9 +126,9 @@ namespace Beldenix
                 try
                 {
                     // The sources stay in the dictionaries until their download completes. The
-                    // Complete methods then dispose them a second time, inside try/catch.
+                    // Complete methods then dispose them, so a running transfer still reads its
+                    // token and ends as cancelled.
                     cts.Cancel();
-                    cts.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -565,8 +565,17 @@ namespace Beldenix
             {
                 // The completion source is registered before the first await so that later callers
                 // for this URL find it and wait. Every exit path after this point must pass
-                // through CompleteDownload, or those callers would wait forever.
-                _completeActiveDownloads[url] = completionSource;
+                // through CompleteDownload, or those callers would wait forever. A caller that
+                // registered first since the lookup above is waited for instead.
+                if (!_completeActiveDownloads.TryGetValue(url, out existingTask))
+                {
+                    _completeActiveDownloads[url] = completionSource;
+                }
+            }
+
+            if (existingTask != null)
+            {
+                return await existingTask.Task;
             }
 
             // Create a unique cancellation token source with timeout for this download
@@ -780,7 +789,16 @@ namespace Beldenix
             TaskCompletionSource<DownloadResult> completionSource = new TaskCompletionSource<DownloadResult>();
             lock (_fastActiveDownloads)
             {
-                _fastActiveDownloads[url] = completionSource;
+                // A caller that registered first since the lookup above is waited for instead.
+                if (!_fastActiveDownloads.TryGetValue(url, out existingTask))
+                {
+                    _fastActiveDownloads[url] = completionSource;
+                }
+            }
+
+            if (existingTask != null)
+            {
+                return await existingTask.Task;
             }
 
             // Create a unique cancellation token source with timeout for this download

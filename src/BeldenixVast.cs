@@ -298,7 +298,7 @@ namespace Beldenix
             else
             {
                 // Plain seconds, so "15" gives 15.
-                return double.TryParse(source, out outDuration);
+                return double.TryParse(source, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out outDuration);
             }
         }
 
@@ -404,7 +404,7 @@ namespace Beldenix
 
         /// <summary>
         /// Searches within a bitrate window and widens it when nothing fits: 320..960, then
-        /// 1..1960, 1..2960, up to 1..10960. A last pass covers 1..99999999 with fallback off. A
+        /// 1..1960, 1..2960, up to 1..10960. A last pass covers 0..99999999 with fallback off. A
         /// missing bitrate reads as 99999, so such files can only be chosen in that last pass.
         /// </summary>
         private XmlNode PickSuitableMediaFile(XmlNodeList nodeList, int targetAssetBitRateMin = -1, int targetAssetBitRateMax = -1, bool fallback = true)
@@ -453,7 +453,7 @@ namespace Beldenix
                 } 
                 else if (fallback) 
                 {
-                    finalAsset = PickSuitableMediaFile(nodeList, 1, 99999999, false);
+                    finalAsset = PickSuitableMediaFile(nodeList, 0, 99999999, false);
                 }
             }
 

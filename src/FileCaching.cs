@@ -63,7 +63,7 @@ namespace Beldenix {
 			if (PrepareCacheFolder())
 			{
 				// Every add rewrites the whole list file.
-				cachedList[fileName] = DateTime.UtcNow.Millisecond; // save cache time
+				cachedList[fileName] = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds(); // save cache time
 				return WriteCachedList();
 			}
 			return false;

@@ -109,6 +109,7 @@ namespace Beldenix
             {
                 remaining--;
                 string url = urlQueue.Dequeue();
+                activeRequestCount++;
                 StartCoroutine(ExecuteCallback(url));
             }
             bool queueEmpty = urlQueue.Count == 0;
@@ -241,6 +242,7 @@ namespace Beldenix
             using (UnityWebRequest www = UnityWebRequest.Get(url))
             {
                 yield return www.SendWebRequest();
+                activeRequestCount--;
                 if (IsJson(www.GetResponseHeader("Content-Type")))
                 {
                     HandleTrackingResponse(www.downloadHandler.text);

@@ -93,34 +93,34 @@ namespace Beldenix
             foreach (List<T3c8711f_3> container in adContentsByFormat.Values)
             {
                 container.Remove(adContent);
+            }
 
-                // Iterating a copy keeps the loop valid if F293 changes while M313 stops a
-                // channel.
-                List<BeldenixPlacement> placements = new List<BeldenixPlacement>();
-                foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+            // Iterating a copy keeps the loop valid if F293 changes while M313 stops a
+            // channel.
+            List<BeldenixPlacement> placements = new List<BeldenixPlacement>();
+            foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+            {
+                placements.Add(placement);
+            }
+            
+            // M313 is called while F280 still matches, before F294 and F295 are cleared.
+            foreach (BeldenixPlacement placement in placements)
+            {
+                /* remove all references to requested ad content */
+                if (placement.F280 == adContent)
                 {
-                    placements.Add(placement);
+                    /* stop channel */
+                    placement.M313();
                 }
-                
-                // M313 is called while F280 still matches, before F294 and F295 are cleared.
-                foreach (BeldenixPlacement placement in placements)
+
+                if (placement.F294 == adContent)
                 {
-                    /* remove all references to requested ad content */
-                    if (placement.F280 == adContent)
-                    {
-                        /* stop channel */
-                        placement.M313();
-                    }
+                    placement.F294 = null;
+                }
 
-                    if (placement.F294 == adContent)
-                    {
-                        placement.F294 = null;
-                    }
-
-                    if (placement.F295 == adContent)
-                    {
-                        placement.F295 = null;
-                    }
+                if (placement.F295 == adContent)
+                {
+                    placement.F295 = null;
                 }
             }
         }

@@ -135,8 +135,8 @@ namespace Beldenix
 
                 float dist = content.M44(position);
                 // Starting at -1 lets the first non-negative distance win; the strict > keeps the
-                // first of equal distances.
-                if (dist > minDistance)
+                // first of equal distances. A positive maxDistance skips contents beyond it.
+                if (dist > minDistance && (maxDistance <= 0 || dist <= maxDistance))
                 {
                     ret = content;
                     minDistance = dist;

@@ -138,7 +138,8 @@ namespace Beldenix
                 }
 
                 // A new pending request is queued unless the slot already holds loaded audio for
-                // the same voluntary flag. In that case the callback joins the active request.
+                // the same voluntary flag. In that case the callback joins the active request, and
+                // the active callback it replaces gets false.
                 if (pickedContent.P5 == false || pickedContent.P4 || pickedContent.F86 == null || pickedContent.F92 != isVoluntary)
                 {
                     BeldenixSDK.P26.M98(pickedContent);
@@ -160,6 +161,12 @@ namespace Beldenix
                 }
                 else
                 {
+                    if (pickedContent.F93 != null)
+                    {
+                        Action<bool> callvackToCall = pickedContent.F93;
+                        pickedContent.F93 = null;
+                        callvackToCall(false);
+                    }
                     pickedContent.F93 = callback;
                 }
 
@@ -277,7 +284,7 @@ namespace Beldenix
                         {
                             F98 = true;
                             F99 = true;
-                            BeldenixSDK.P26.M126(M82(), BeldenixCancelAudioAdReason.AudioVolumeTooLowOrMuted);
+                            BeldenixSDK.P26.M126(M83(), BeldenixCancelAudioAdReason.AudioVolumeTooLowOrMuted);
                             BeldenixSDK.P26.M129(M83(), false);
                             M62();
                         }

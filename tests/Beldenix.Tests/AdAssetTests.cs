@@ -38,6 +38,10 @@ namespace Beldenix.Tests
             Assert.Equal(new FileInfo(image.FilePath).Length, imageInMemory.Data.Length);
             Assert.Equal(2f, video.VideoDuration, 3);
             Assert.Equal(2f, videoInMemory.VideoDuration, 3);
+            int fetched = TestHost.Requests("/assets/banner-300x250.png").Count;
+            BeldenixAdAsset sameInMemory = Request(BeldenixAdAsset.AdFormat.Banner300x250, BeldenixAdAsset.StorageKind.Memory, new List<BeldenixAdAsset.Status>());
+            Assert.True(EngineHost.RunUntil(() => sameInMemory.IsReady(), 5f));
+            Assert.False(EngineHost.RunUntil(() => TestHost.Requests("/assets/banner-300x250.png").Count > fetched, 1f));
 
             Assert.True(TestHost.WaitForRequest("/track/visible?ad=banner"));
             Assert.True(TestHost.WaitForRequest("/track/viewable?ad=banner", 8f));

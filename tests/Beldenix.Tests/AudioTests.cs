@@ -12,8 +12,11 @@ namespace Beldenix.Tests
             TestHost.NewScene();
             BeldenixPlacementAudio slot = TestHost.CanvasPlacement<BeldenixPlacementAudio>("Audio", TestHost.Audio, new Vector2(640f, 360f), new Vector2(300f, 250f));
             TestHost.StartSdk();
-            bool? result = null;
+            bool? replaced = null, result = null;
+            Assert.True(BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), false, true, done => replaced = done));
+            Assert.True(TestHost.WaitFor("AudioAdReadyToPlay"));
             Assert.True(BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), true, true, done => result = done));
+            Assert.False(replaced);
             Assert.True(EngineHost.RunUntil(() => result != null, 10f));
             Assert.True(result);
             Assert.Equal(new[] { "AdRequest:" + TestHost.Audio, "LoadAudioAd", "AudioAdReadyToPlay", "PlayAudioAd", "FinishAudioAd:True" },

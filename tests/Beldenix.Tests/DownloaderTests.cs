@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -36,6 +37,33 @@ namespace Beldenix.Tests
             Assert.Equal(0, downloader.GetCacheSize());
 
             Assert.False(Task.Run(() => downloader.DownloadFile(TestHost.Server.BaseUrl + "/assets/missing.png")).Result.Success);
+        }
+
+        [Fact]
+        public void CallersThatAskForOneUrlAtOnceAllGetItsResult()
+        {
+            BeldenixDownloader downloader = new BeldenixDownloader(Path.Combine(Path.GetTempPath(), "beldenix-test-cache-" + System.Guid.NewGuid().ToString("N")));
+            for (int round = 0; round < 50; round++)
+            {
+                string url = TestHost.Server.BaseUrl + "/assets/banner-300x250.png?v=" + round;
+                Task<BeldenixDownloader.DownloadResult>[] calls = new Task<BeldenixDownloader.DownloadResult>[8];
+                using (Barrier start = new Barrier(calls.Length))
+                {
+                    Thread[] threads = new Thread[calls.Length];
+                    for (int i = 0; i < calls.Length; i++)
+                    {
+                        int n = i;
+                        threads[i] = new Thread(() => { start.SignalAndWait(); calls[n] = n % 2 == 0 ? downloader.DownloadFile(url) : downloader.DownloadCompleteFile(url); });
+                        threads[i].Start();
+                    }
+                    foreach (Thread thread in threads)
+                    {
+                        thread.Join();
+                    }
+                }
+                Assert.True(Task.WaitAll(calls, 10000));
+                Assert.All(calls, call => Assert.True(call.Result.Success, call.Result.Error));
+            }
         }
     }
 }

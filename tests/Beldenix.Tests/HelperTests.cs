@@ -21,6 +21,8 @@ namespace Beldenix.Tests
             Assert.Equal("http://127.0.0.1:1/click/vast-video", video.MediaClickThrough);
             Assert.Single(video.Impressions);
             Assert.Contains("thirdQuartile", video.Trackings.Keys);
+            BeldenixVast noBitrate = new BeldenixVast("<VAST><Ad><InLine><Creatives><Creative><Linear><MediaFiles><MediaFile type=\"video/mp4\" bitrate=\"0\" width=\"640\" height=\"360\">http://127.0.0.1:1/zero.mp4</MediaFile></MediaFiles></Linear></Creative></Creatives></InLine></Ad></VAST>", 640f, 360f, CreativeType.VIDEO);
+            Assert.Equal("http://127.0.0.1:1/zero.mp4", noBitrate.MediaUrl);
 
             BeldenixVast audio = new BeldenixVast(Asset("vast-audio.xml"), 300f, 250f, CreativeType.AUDIO);
             Assert.Equal(AudioType.WAV, audio.AudioType);
