@@ -17,7 +17,7 @@ namespace Beldenix.Core.Native
 		{
 			// Needs setCallback_Android to have run first, since s_androidNativeInterface stays
 			// null until then.
-			MessageHandler.s_androidNativeInterface.PluginSetMessageCallback (Marshal.GetFunctionPointerForDelegate<Action<string, int, string>>(DispatchMessage));
+			MessageHandler.s_androidNativeInterface.PluginSetMessageCallback (Marshal.GetFunctionPointerForDelegate (s_dispatchMessage));
 		}
 	}
 }

@@ -31,6 +31,17 @@ namespace Beldenix.Core.Native
 		private static Queue<HandlerMessage> handlerMessages;
 
 		/// <summary>
+		/// The native message callback's signature; a generic delegate such as Action cannot be
+		/// marshaled to a function pointer
+		/// </summary>
+		internal delegate void NativeMessageCallback (string handlerType, int handlerId, string message);
+
+		/// <summary>
+		/// The delegate whose function pointer the plugins keep, held here so it is never collected
+		/// </summary>
+		internal static readonly NativeMessageCallback s_dispatchMessage = DispatchMessage;
+
+		/// <summary>
 		/// Constructor
 		/// </summary>
 		public DisposableMessageHandler ()
@@ -128,11 +139,14 @@ namespace Beldenix.Core.Native
 		/// <param name="handlerType">Type of message - used to identify the callback to call</param>
 		/// <param name="handlerId">When the message has multiple callbacks, this is used to specify precisely which callback to call</param>
 		/// <param name="message">The message to pass</param>
-		[AOT.MonoPInvokeCallback(typeof(System.Action<string, int, string>))]
+		[AOT.MonoPInvokeCallback(typeof(NativeMessageCallback))]
 		public static void DispatchMessage (string handlerType, int handlerId, string message)
 		{
 			// Only queues the message; callbacks run later on whichever thread calls pollMessages.
-			handlerMessages.Enqueue(new HandlerMessage (handlerType, handlerId, message));
+			lock (handlerMessages)
+			{
+				handlerMessages.Enqueue(new HandlerMessage (handlerType, handlerId, message));
+			}
 		}
 
 		/// <summary>
@@ -141,9 +155,18 @@ namespace Beldenix.Core.Native
 		/// </summary>
 		public static void pollMessages()
 		{
-			while (handlerMessages.Count > 0)
+			while (true)
 			{
-				HandlerMessage message = handlerMessages.Dequeue ();
+				HandlerMessage message;
+				// The native thread enqueues while this runs; the callbacks run outside the lock.
+				lock (handlerMessages)
+				{
+					if (handlerMessages.Count == 0)
+					{
+						break;
+					}
+					message = handlerMessages.Dequeue ();
+				}
 				// With remoteDebug off, RemoteDebug messages take the normal lookup and are
 				// dropped unless a callback is registered under that key.
 				if (remoteDebug && message.handlerType == "RemoteDebug") {

@@ -21,7 +21,7 @@ namespace Beldenix.Core.Native
             {
                 return;
             }
-            MessageHandler.s_macNativeInterface.PluginSetMessageCallback(Marshal.GetFunctionPointerForDelegate<Action<string, int, string>>(DispatchMessage));
+            MessageHandler.s_macNativeInterface.PluginSetMessageCallback(Marshal.GetFunctionPointerForDelegate(s_dispatchMessage));
         }
     }
 }

@@ -86,7 +86,7 @@ namespace Beldenix.Core.Native
             // Native code calls back through this pointer with a string, an int and a string.
             MessageHandler.s_iosNativeInterface.PluginSetMessageCallback(
                 System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(
-                    new Action<string, int, string>(DisposableMessageHandler.DispatchMessage)));
+                    DisposableMessageHandler.s_dispatchMessage));
         }
     }
 

@@ -60,7 +60,7 @@ namespace Beldenix.Core.Native
             // Native code calls back through this pointer with a string, an int and a string.
             MessageHandler.s_androidNativeInterface.PluginSetMessageCallback(
                 System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(
-                    new Action<string, int, string>(DisposableMessageHandler.DispatchMessage)));
+                    DisposableMessageHandler.s_dispatchMessage));
         }
     }
 
