@@ -9,6 +9,11 @@ namespace Beldenix.Core.Native
 	class AndroidTestWebviewAvailability
 	{
 		/// <summary>
+		/// The callback of the last request, registered under the fixed id 0
+		/// </summary>
+		private static AVCallback s_lastCallback;
+
+		/// <summary>
 		/// Get the android webview availability
 		/// </summary>
 		/// <param name="callback">Callback to receive whether the webview is available</param>
@@ -16,8 +21,11 @@ namespace Beldenix.Core.Native
 		public static bool requestWebviewAvailability(Action<bool> callback)
 		{
 			// Registered before the Java call under the fixed id 0, so the reply is found at the
-			// next poll. A second request before the reply arrives throws on the duplicate key.
-			AndroidMessageHandler.RegisterReusableCallback("TestWebview", 0, new AVCallback(callback));
+			// next poll. A callback still under that id (its reply not yet in, or it threw) gives
+			// way to this one, which gets the next reply.
+			AndroidMessageHandler.UnregisterReusableCallback(s_lastCallback);
+			s_lastCallback = new AVCallback(callback);
+			AndroidMessageHandler.RegisterReusableCallback("TestWebview", 0, s_lastCallback);
 
 			AndroidJavaClass bridge = new AndroidJavaClass("com.beldenix.nativeplugin.WebTexture");
 			bridge.CallStatic("testWebviewAvailability");

@@ -68,8 +68,9 @@ namespace Beldenix.Core.Native
 					m_currentVolume = 0f;
 				}
 			}
-			else
+			else if (!startingUp)
 			{
+				// Within startup the last fetch's value stands, so iOS keeps reporting 0.
 				m_currentVolume = m_lastVolume;
 			}
 		}
