@@ -43,14 +43,9 @@ namespace Beldenix.Core.Native
 			}
 			else
 			{
-				try
-				{
-					callback.Invoke(results[0], Int32.Parse(results[1]), null);
-				}
-				catch
-				{
-					callback.Invoke(results[0], 0, null);
-				}
+				// A number that fails to parse gives 0.
+				Int32.TryParse(results[1], out int number);
+				callback.Invoke(results[0], number, null);
 			}
 			
 			DisposableMessageHandler.UnregisterReusableCallback(this);

@@ -40,14 +40,8 @@ namespace Beldenix.Core.Native
             }
             else
             {
-                try
-                {
-                    callback(parts[0], int.Parse(parts[1]), null);
-                }
-                catch
-                {
-                    callback(parts[0], 0, null);
-                }
+                int.TryParse(parts[1], out int number);
+                callback(parts[0], number, null);
             }
             DisposableMessageHandler.UnregisterReusableCallback(this);
         }
