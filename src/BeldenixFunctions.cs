@@ -162,7 +162,7 @@ namespace Beldenix
 
         /// <summary>
         /// Corners are clamped to the pixel rect before the area is taken. The result is the sum of
-        /// the shoelace areas of corner triangles (0,1,2) and (0,3,1). buffer must hold at least
+        /// the shoelace areas of corner triangles (0,1,2) and (2,3,1). buffer must hold at least
         /// four entries.
         /// </summary>
         public static float CalculateVisibleArea(Camera camera, GameObject screen, Vector3[] buffer)
@@ -180,9 +180,9 @@ namespace Beldenix
                     buffer[1].x * (buffer[2].y - buffer[0].y) +
                     buffer[2].x * (buffer[0].y - buffer[1].y)
                 ) + 0.5f * Mathf.Abs(
-                    buffer[0].x * (buffer[3].y - buffer[1].y) +
-                    buffer[3].x * (buffer[1].y - buffer[0].y) +
-                    buffer[1].x * (buffer[0].y - buffer[3].y)
+                    buffer[2].x * (buffer[3].y - buffer[1].y) +
+                    buffer[3].x * (buffer[1].y - buffer[2].y) +
+                    buffer[1].x * (buffer[2].y - buffer[3].y)
                 );
         }
 

@@ -16,7 +16,7 @@ namespace Beldenix {
 		void Awake () {
 			if (serialized) {
 				GetComponent<MeshFilter>().mesh = DeserializeMesh();
-			} else if (vertices != null) {
+			} else if (vertices == null) {
 				SerializeMesh();
 			}
 		}

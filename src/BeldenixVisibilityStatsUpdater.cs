@@ -129,6 +129,7 @@ namespace Beldenix
 				
 				if (placement == null || placement.gameObject == null)
 				{
+					visIndex += GetCapacityPoints;
 					continue;
 				}
 

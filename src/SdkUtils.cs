@@ -147,10 +147,10 @@ namespace Beldenix
                 else if (horizontal == Axis.Y)
                 {
                     Vector3 previous = vertices[i];
-                    // Here lines are taken at plain multiples of the cell. For example, with cell
-                    // 0.25 and x 0.1: left is 0, right is 0.25 and rate is 0.4.
-                    float left = Mathf.Floor((previous.x) / (meshSizeOfCell)) * meshSizeOfCell;
-                    float right = Mathf.Ceil((previous.x) / (meshSizeOfCell)) * meshSizeOfCell;
+                    // Grid lines sit at -0.5 plus multiples of the cell, as above. For example, with
+                    // cell 0.25 and x 0.1: left is 0, right is 0.25 and rate is 0.4.
+                    float left = Mathf.Floor((previous.x + 0.5f) / (meshSizeOfCell)) * meshSizeOfCell - 0.5f;
+                    float right = Mathf.Ceil((previous.x + 0.5f) / (meshSizeOfCell)) * meshSizeOfCell - 0.5f;
                     float rate = (right != left) ? (previous.x - left) / (right - left) : 0;
 
                     Vector3 vertex1 = new Vector3(left, previous.y, previous.z);

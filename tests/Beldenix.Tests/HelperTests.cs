@@ -87,6 +87,9 @@ namespace Beldenix.Tests
             Mesh mesh = SdkUtils.CreateMesh(2, 0f, Axis.X, Curvature.CONCAVE);
             Assert.Equal(9, mesh.vertices.Length);
             Assert.Equal(24, mesh.triangles.Length);
+            Vector3 onLine = new Vector3(-1f / 6f, 0f, 0f);
+            Mesh bent = SdkUtils.BendMesh(new Mesh { vertices = new[] { onLine } }, 10f, Axis.Y, Curvature.CONVEX, 0f, 3);
+            Assert.Equal(BeldenixFunctions.GenerateCurvedVertex(onLine, 10f, Axis.Y, Curvature.CONVEX).z, bent.vertices[0].z, 3);
             Assert.Equal(60f, SdkUtils.GetHue(1f, 1f, 0f), 3);
             Assert.Equal(0f, SdkUtils.GetHue(0.5f, 0.5f, 0.5f), 3);
             Assert.Same(SdkUtils.GetColorTexture(1f, 0f, 1f), SdkUtils.GetColorTexture(1f, 0f, 1f));
@@ -98,6 +101,19 @@ namespace Beldenix.Tests
             Assert.True(BeldenixFunctions.IsVisible(camera, quad));
             quad.transform.position = new Vector3(0f, 0f, -10f);
             Assert.False(BeldenixFunctions.IsVisible(camera, quad));
+            quad.transform.position = Vector3.zero;
+            quad.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
+            Vector3[] corners = new Vector3[4];
+            float area = BeldenixFunctions.CalculateVisibleArea(camera, quad, corners);
+            // Tilted about x, the quad is seen as a trapezoid with a top edge shorter or longer than its bottom.
+            Assert.Equal((corners[0].x - corners[1].x + corners[2].x - corners[3].x) / 2f * Mathf.Abs(corners[0].y - corners[2].y), area, 1f);
+
+            quad.AddComponent<MeshFilter>().sharedMesh = mesh;
+            BeldenixMeshSerializer serializer = quad.AddComponent<BeldenixMeshSerializer>();
+            quad.GetComponent<MeshFilter>().sharedMesh = null;
+            // A later load runs Awake again and rebuilds the mesh from what the first Awake stored.
+            typeof(BeldenixMeshSerializer).GetMethod("Awake", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(serializer, null);
+            Assert.Equal(9, quad.GetComponent<MeshFilter>().sharedMesh.vertices.Length);
         }
 
         [Fact]

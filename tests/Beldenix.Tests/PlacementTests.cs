@@ -112,6 +112,16 @@ namespace Beldenix.Tests
                 TestHost.StartSdk();
                 Assert.True(TestHost.WaitFor("PlacementViewable:Open"));
                 Assert.DoesNotContain(TestHost.Events, e => e.StartsWith("PlacementVis") && e.EndsWith(":Hidden"));
+
+                // The SDK here measures by raycasts, so this updater's points query is the only one out.
+                // A placement destroyed while it is out must not shift the values of the ones after it.
+                BeldenixPlacement gone = TestHost.Quad("Gone", TestHost.Banner, new Vector3(-10f, -10f, 0f));
+                BeldenixPlacement canvas = TestHost.CanvasPlacement<BeldenixPlacement>("Canvas", TestHost.Banner, new Vector2(640f, 360f), new Vector2(300f, 250f));
+                PlacementObserver<BeldenixPlacement>[] observers = { new PlacementObserver<BeldenixPlacement>(gone), new PlacementObserver<BeldenixPlacement>(canvas) };
+                new BeldenixVisibilityStatsUpdater().ComputePlacementsVisibilityPerSecond(new[] { gone, canvas }, observers);
+                Object.DestroyImmediate(gone.gameObject);
+                Assert.True(EngineHost.RunUntil(() => observers[1].square > 0f, 5f));
+                Assert.Equal(1f, observers[1].viewability);
             }
             finally
             {
