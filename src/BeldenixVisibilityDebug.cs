@@ -125,6 +125,12 @@ namespace Beldenix
             adBreak = null;
         }
 
+        private void OnDestroy()
+        {
+            BeldenixSDK.ReadyEvent -= OnSDKReady;
+            BeldenixSDK.StopEvent -= OnSDKStop;
+        }
+
         private void OnGUI()
         {
             if (!Application.isEditor) return;

@@ -218,6 +218,13 @@ namespace Beldenix
                 screenPoints[i] = visibilityCamera.WorldToScreenPoint(points[i]);
             }
 
+            // A set inputBuffer belongs to a request that was never rendered and read, so nothing
+            // else releases its buffers.
+            if (inputBuffer != null)
+            {
+                inputBuffer.Release();
+                outputBuffer.Release();
+            }
             // Strides match the kernel layout: two floats (screen x, y) in and three floats (RGB)
             // out per point. Two points give 16 bytes in and 24 bytes out.
             inputBuffer = new ComputeBuffer(pointCount, sizeof(float) * 2);
@@ -360,6 +367,7 @@ namespace Beldenix
             if (inputBuffer != null)
             {
                 inputBuffer.Release();
+                inputBuffer = null;
             }
 
             if (outputBuffer != null)
@@ -367,6 +375,9 @@ namespace Beldenix
                 // Captured because a later M223 call can replace outputBuffer before this readback
                 // completes.
                 ComputeBuffer requestedBuffer = outputBuffer;
+                // Copied because a later helper render can toggle backgroundColor before this
+                // readback completes.
+                float[] requestedColor = (float[])backgroundColor.Clone();
                 //Based on: https://docs.unity3d.com/ScriptReference/Rendering.AsyncGPUReadback.html
                 if (!useFallback && SystemInfo.supportsAsyncGPUReadback)
                 {
@@ -386,9 +397,9 @@ namespace Beldenix
                             //Index in pointsVisibilityData float array
                             int dataIndex = 0;
 
-                            float backgroundR = backgroundColor[0];
-                            float backgroundG = backgroundColor[1];
-                            float backgroundB = backgroundColor[2];
+                            float backgroundR = requestedColor[0];
+                            float backgroundG = requestedColor[1];
+                            float backgroundB = requestedColor[2];
 
                             float backgroundHue = SdkUtils.GetHue(backgroundR, backgroundG, backgroundB);
 
@@ -607,6 +618,14 @@ namespace Beldenix
                 Camera.onPostRender -= OnCameraPostRender;
             }
 
+            if (inputBuffer != null)
+            {
+                inputBuffer.Release();
+            }
+            if (outputBuffer != null)
+            {
+                outputBuffer.Release();
+            }
         }
 
         /// <summary>

@@ -52,8 +52,8 @@ namespace Beldenix
 
 		public int M240()
 		{
-			// With no values yet, this returns -999999999, and M241 returns 999999999.
-			int maxValue = -999999999;
+			// With no values yet, this returns int.MinValue, and M241 returns int.MaxValue.
+			int maxValue = int.MinValue;
 			foreach(int value in F222)
 			{
 				if (value > maxValue)
@@ -67,7 +67,7 @@ namespace Beldenix
 
 		public int M241()
 		{
-			int minValue = 999999999;
+			int minValue = int.MaxValue;
 			foreach(int value in F222)
 			{
 				if(value < minValue)
