@@ -23,7 +23,7 @@ namespace Beldenix.Tests
             Assert.False(available);
             OpenUrl.Open("http://127.0.0.1/landing", "ignored");
             Assert.Equal(new[] { "http://127.0.0.1/landing" }, TestHost.OpenedUrls);
-            Assert.IsType<T3c8711f_75>(WebViewFactory.Create(320, 50));
+            Assert.IsType<FallbackWebView>(WebViewFactory.Create(320, 50));
         }
 
         [Fact]

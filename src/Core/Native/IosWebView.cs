@@ -3,16 +3,16 @@ namespace Beldenix.Core.Native
     /// <summary>
     /// The iOS web view: the macOS one over the iOS plugin, with the plugin-wide web view settings.
     /// </summary>
-    internal class T3c8711f_92 : T3c8711f_98
+    internal class IosWebView : MacWebView
     {
-        public T3c8711f_92(int width, int height) : base(MessageHandler.s_iosNativeInterface, width, height)
+        public IosWebView(int width, int height) : base(MessageHandler.s_iosNativeInterface, width, height)
         {
         }
 
         /// <summary>
         /// Send
         /// </summary>
-        internal static void M523(string message)
+        internal static void Send(string message)
         {
             MessageHandler.s_iosNativeInterface.WebView_send(message);
         }
@@ -20,7 +20,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// Hands the option over to the plugin; it applies to web views created afterwards.
         /// </summary>
-        internal static void M524(bool value)
+        internal static void SetOption(bool value)
         {
             MessageHandler.s_iosNativeInterface.WebView_setOption(value);
         }
@@ -28,7 +28,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// Hands the current WebViewFactory settings over to the plugin after they changed.
         /// </summary>
-        internal static void M525()
+        internal static void Configure()
         {
             MessageHandler.s_iosNativeInterface.WebView_configure(WebViewFactory.MraidEnabled, WebViewFactory.LogEnabled, WebViewFactory.ConfigString);
         }
@@ -36,7 +36,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// SetEnabled
         /// </summary>
-        internal static void M526(bool enabled)
+        internal static void SetEnabled(bool enabled)
         {
             MessageHandler.s_iosNativeInterface.WebView_setEnabled(enabled);
         }
@@ -44,7 +44,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// SetBool
         /// </summary>
-        internal static void M527(string key, bool value)
+        internal static void SetBool(string key, bool value)
         {
             MessageHandler.s_iosNativeInterface.WebView_setBool(key, value);
         }
@@ -52,7 +52,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// SetString
         /// </summary>
-        internal static void M528(string key, string value)
+        internal static void SetString(string key, string value)
         {
             MessageHandler.s_iosNativeInterface.WebView_setString(key, value);
         }
@@ -60,7 +60,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// SetDouble (floats and ints are widened to it)
         /// </summary>
-        internal static void M529(string key, double value)
+        internal static void SetDouble(string key, double value)
         {
             MessageHandler.s_iosNativeInterface.WebView_setDouble(key, value);
         }

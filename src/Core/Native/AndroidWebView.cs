@@ -9,7 +9,7 @@ namespace Beldenix.Core.Native
     /// Its page events come back through the native message handler as ("WebTexture", id, event),
     /// the event being "loaded", "error", "clickVisited" or "destroyed".
     /// </summary>
-    internal class T3c8711f_66 : IAdWebView, INativeMessageHandler
+    internal class AndroidWebView : IAdWebView, INativeMessageHandler
     {
         private const string BridgeClass = "com.beldenix.nativeplugin.WebTexture";
 
@@ -36,7 +36,7 @@ namespace Beldenix.Core.Native
         /// <param name="width">Width of the page and of the texture</param>
         /// <param name="height">Height of the page and of the texture</param>
         /// <param name="webViewId">Id of a Java web view to take over, or -1 to create a new one</param>
-        public T3c8711f_66(int width, int height, int webViewId)
+        public AndroidWebView(int width, int height, int webViewId)
         {
             texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
             // The Java side picks the id, so registration can only follow this call. Replies wait
@@ -48,7 +48,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// Send
         /// </summary>
-        internal static void M477(string message)
+        internal static void Send(string message)
         {
             CallStatic("send", message);
         }
@@ -56,7 +56,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// SetEnabled
         /// </summary>
-        internal static void M478(bool enabled)
+        internal static void SetEnabled(bool enabled)
         {
             CallStatic("setEnabled", enabled);
         }
@@ -64,7 +64,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// SetBool
         /// </summary>
-        internal static void M479(string key, bool value)
+        internal static void SetBool(string key, bool value)
         {
             CallStatic("setBool", key, value);
         }
@@ -72,7 +72,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// SetString
         /// </summary>
-        internal static void M480(string key, string value)
+        internal static void SetString(string key, string value)
         {
             CallStatic("setString", key, value);
         }
@@ -80,7 +80,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// SetDouble (floats and ints are widened to it)
         /// </summary>
-        internal static void M481(string key, double value)
+        internal static void SetDouble(string key, double value)
         {
             CallStatic("setDouble", key, value);
         }
@@ -88,7 +88,7 @@ namespace Beldenix.Core.Native
         /// <summary>
         /// Hands the current WebViewFactory settings over to the plugin after they changed.
         /// </summary>
-        internal static void M482()
+        internal static void Configure()
         {
             CallStatic("configure", WebViewFactory.MraidEnabled, WebViewFactory.LogEnabled, WebViewFactory.ConfigString);
         }

@@ -15,7 +15,7 @@ namespace Beldenix.Core.Native
     /// raised on the main thread through BeldenixMainThreadDispatcher, never from inside the call
     /// that caused it.
     /// </summary>
-    internal class T3c8711f_75 : IAdWebView
+    internal class FallbackWebView : IAdWebView
     {
         private static readonly Regex firstLink = new Regex("<a\\s[^>]*?href\\s*=\\s*[\"']([^\"']*)[\"']", RegexOptions.IgnoreCase);
 
@@ -45,7 +45,7 @@ namespace Beldenix.Core.Native
         public event Action PageClickVisitedEvent;
         public event Action DestroyEvent;
 
-        public T3c8711f_75(int width, int height)
+        public FallbackWebView(int width, int height)
         {
             texture = new Texture2D(width, height);
         }

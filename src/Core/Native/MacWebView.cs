@@ -9,7 +9,7 @@ namespace Beldenix.Core.Native
     /// page events come back through the native message handler as ("WebView", id, event). The iOS
     /// web view is the same over the iOS plugin.
     /// </summary>
-    internal class T3c8711f_98 : IAdWebView, INativeMessageHandler
+    internal class MacWebView : IAdWebView, INativeMessageHandler
     {
         private readonly INativeWebViewInterface plugin;
         private int webViewId;
@@ -29,11 +29,11 @@ namespace Beldenix.Core.Native
         public event Action PageClickVisitedEvent;
         public event Action DestroyEvent;
 
-        public T3c8711f_98(int width, int height) : this(MessageHandler.s_macNativeInterface, width, height)
+        public MacWebView(int width, int height) : this(MessageHandler.s_macNativeInterface, width, height)
         {
         }
 
-        protected T3c8711f_98(INativeWebViewInterface plugin, int width, int height)
+        protected MacWebView(INativeWebViewInterface plugin, int width, int height)
         {
             this.plugin = plugin;
             texture = new Texture2D(width, height, TextureFormat.RGBA32, false);

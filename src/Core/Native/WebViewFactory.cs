@@ -78,16 +78,16 @@ namespace Beldenix.Core.Native
             {
                 case RuntimePlatform.IPhonePlayer:
                     // The current option is handed over before the web view is constructed.
-                    T3c8711f_92.M524(IosOption);
-                    return new T3c8711f_92(width, height);
+                    IosWebView.SetOption(IosOption);
+                    return new IosWebView(width, height);
                 case RuntimePlatform.Android:
-                    return new T3c8711f_66(width, height, -1);
+                    return new AndroidWebView(width, height, -1);
                 case RuntimePlatform.OSXEditor:
                 case RuntimePlatform.OSXPlayer:
-                    return new T3c8711f_98(width, height);
+                    return new MacWebView(width, height);
                 // Any platform other than iOS, Android and macOS gets this web view.
                 default:
-                    return new T3c8711f_75(width, height);
+                    return new FallbackWebView(width, height);
             }
         }
 
@@ -143,10 +143,10 @@ namespace Beldenix.Core.Native
                 switch (Application.platform)
                 {
                     case RuntimePlatform.IPhonePlayer:
-                        T3c8711f_92.M525();
+                        IosWebView.Configure();
                         break;
                     case RuntimePlatform.Android:
-                        T3c8711f_66.M482();
+                        AndroidWebView.Configure();
                         break;
                 }
             }
@@ -160,10 +160,10 @@ namespace Beldenix.Core.Native
             switch (Application.platform)
             {
                 case RuntimePlatform.IPhonePlayer:
-                    T3c8711f_92.M523(message);
+                    IosWebView.Send(message);
                     break;
                 case RuntimePlatform.Android:
-                    T3c8711f_66.M477(message);
+                    AndroidWebView.Send(message);
                     break;
             }
         }
@@ -176,10 +176,10 @@ namespace Beldenix.Core.Native
             switch (Application.platform)
             {
                 case RuntimePlatform.IPhonePlayer:
-                    T3c8711f_92.M526(enabled);
+                    IosWebView.SetEnabled(enabled);
                     break;
                 case RuntimePlatform.Android:
-                    T3c8711f_66.M478(enabled);
+                    AndroidWebView.SetEnabled(enabled);
                     break;
             }
         }
@@ -189,10 +189,10 @@ namespace Beldenix.Core.Native
             switch (Application.platform)
             {
                 case RuntimePlatform.IPhonePlayer:
-                    T3c8711f_92.M527(key, value);
+                    IosWebView.SetBool(key, value);
                     break;
                 case RuntimePlatform.Android:
-                    T3c8711f_66.M479(key, value);
+                    AndroidWebView.SetBool(key, value);
                     break;
             }
         }
@@ -202,10 +202,10 @@ namespace Beldenix.Core.Native
             switch (Application.platform)
             {
                 case RuntimePlatform.IPhonePlayer:
-                    T3c8711f_92.M528(key, value);
+                    IosWebView.SetString(key, value);
                     break;
                 case RuntimePlatform.Android:
-                    T3c8711f_66.M480(key, value);
+                    AndroidWebView.SetString(key, value);
                     break;
             }
         }
@@ -215,10 +215,10 @@ namespace Beldenix.Core.Native
             switch (Application.platform)
             {
                 case RuntimePlatform.IPhonePlayer:
-                    T3c8711f_92.M529(key, value);
+                    IosWebView.SetDouble(key, value);
                     break;
                 case RuntimePlatform.Android:
-                    T3c8711f_66.M481(key, value);
+                    AndroidWebView.SetDouble(key, value);
                     break;
             }
         }
