@@ -16,17 +16,16 @@ namespace Beldenix.Core.Native
 		/// <returns>True if the device advertising ID was retrieved (i.e. the platform is supported)</returns>
 		public static bool requestAdvertisingId (bool nonStandard, Action<string,int,string> callback)
 		{
-			Action<string, int, string> internal_callback = callback;
 			switch (Application.platform) {
 			case RuntimePlatform.IPhonePlayer:
-				return IosAdvertisingIdentifier.Request (nonStandard, internal_callback);
+				return IosAdvertisingIdentifier.Request (nonStandard, callback);
 
 			case RuntimePlatform.Android:
-				return AndroidAdvertisingIdentifier.Request(internal_callback);
+				return AndroidAdvertisingIdentifier.Request(callback);
 
 			case RuntimePlatform.OSXPlayer:
 			case RuntimePlatform.OSXEditor:
-				return MacGetAdvertisingId.requestAdvertisingId(internal_callback);
+				return MacGetAdvertisingId.requestAdvertisingId(callback);
 
 			default:
 				// Other platforms use Unity's own async request; its return value says whether the
@@ -35,7 +34,7 @@ namespace Beldenix.Core.Native
                     {
                         // The bool becomes an AdTrackingOptOutOptions value cast to int to fit the
                         // callback's int argument.
-                        internal_callback(advertisingId, trackingEnabled ? (int)AdTrackingOptOutOptions.TrackingEnabled : (int)AdTrackingOptOutOptions.UserOptOut, errorMsg);
+                        callback(advertisingId, trackingEnabled ? (int)AdTrackingOptOutOptions.TrackingEnabled : (int)AdTrackingOptOutOptions.UserOptOut, errorMsg);
                     });
 			}
 		}
