@@ -162,7 +162,7 @@ namespace Beldenix
             if (videoPlayer == null)
                 return;
 
-            Camera camera = BeldenixSDK.RenderingEngine.M215();
+            Camera camera = BeldenixSDK.RenderingEngine.GetCamera();
             if (camera == null)
             {
                 // no camera, no sound

@@ -21,7 +21,7 @@ namespace Beldenix
         {
             Vector3 vx = CURVE_VERTICES[1] - CURVE_VERTICES[0];
             Vector3 vy = CURVE_VERTICES[2] - CURVE_VERTICES[0];
-            Vector3[] list = new Vector3[columns * rows];
+            Vector3[] samplePoints = new Vector3[columns * rows];
             int index = 0;
             for (int i = 0; i < rows; ++i)
             {
@@ -36,11 +36,11 @@ namespace Beldenix
                             placement.meshBendAmount, placement.meshBendAxis,
                             placement.meshBendDirection);
                     }
-                    list[index] = placement.transform.TransformPoint(vertex);
+                    samplePoints[index] = placement.transform.TransformPoint(vertex);
                     ++index;
                 }
             }
-            return list;
+            return samplePoints;
         }
 
         /// <summary>
@@ -71,11 +71,11 @@ namespace Beldenix
             {
                 if (!BeldenixSDK.backgroundAwareVisibility)
                 {
-                    float pdistance = Vector3.Distance(worldPos, camera.transform.position);
-                    int num = Physics.RaycastNonAlloc(camera.transform.position, worldPos - camera.transform.position, raycastBuffer,
-                        pdistance, BeldenixPreferences.instance.visibilityLayerMask);
+                    float pointDistance = Vector3.Distance(worldPos, camera.transform.position);
+                    int hitCount = Physics.RaycastNonAlloc(camera.transform.position, worldPos - camera.transform.position, raycastBuffer,
+                        pointDistance, BeldenixPreferences.instance.visibilityLayerMask);
 
-                    if (num < 1)
+                    if (hitCount < 1)
                     {
                         return true;
                     }
@@ -83,7 +83,7 @@ namespace Beldenix
                     {
                         float closest = float.PositiveInfinity;
                         int closestIndex = -1;
-                        for (int j = 0; j < num; ++j)
+                        for (int j = 0; j < hitCount; ++j)
                         {
                             if (raycastBuffer[j].distance < closest)
                             {
@@ -205,8 +205,8 @@ namespace Beldenix
 
         public static bool IsVisible(Camera camera, Vector3 position)
         {
-            Vector3 viewportPos = camera.WorldToScreenPoint(position);
-            return viewportPos.z > 0 && viewportPos.x >= 0 && viewportPos.y >= 0 && viewportPos.x < camera.pixelWidth && viewportPos.y < camera.pixelHeight;
+            Vector3 screenPos = camera.WorldToScreenPoint(position);
+            return screenPos.z > 0 && screenPos.x >= 0 && screenPos.y >= 0 && screenPos.x < camera.pixelWidth && screenPos.y < camera.pixelHeight;
         }
 
         /// <summary>

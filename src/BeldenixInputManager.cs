@@ -100,11 +100,11 @@ namespace Beldenix
         /// </summary>
         void PollForDebugMode()
         {
-        	IBeldenixInputBackend i = BeldenixSDK.inputBackend;
-            if (i.PointerJustPressed() && secretBuffer != null)
+        	IBeldenixInputBackend backend = BeldenixSDK.inputBackend;
+            if (backend.PointerJustPressed() && secretBuffer != null)
             {
                 // touch buffer
-                Vector2 pos = i.PointerPosition();
+                Vector2 pos = backend.PointerPosition();
                 secretBuffer.Add(new Vector3(pos.x, pos.y, Time.unscaledTime));
                 while (secretBuffer.Count > 20)
                 {
@@ -118,7 +118,7 @@ namespace Beldenix
                     {
                         int w = maincamera.pixelWidth;
                         int h = maincamera.pixelHeight;
-                        int i2 = 0;
+                        int tapIndex = 0;
 
                         // always have a little bit of lower margin
                         // so not confused with normal double and triple taps
@@ -127,97 +127,97 @@ namespace Beldenix
                         // double + triple tap
                         // 0.4 is maximum interval, but 20x more forgiving in editor
                         float maxDeltaSeconds = 0.4f * (Application.isEditor ? 20 : 1);
-                        Vector3 t2 = secretBuffer[i2];
-                        Vector3 t3 = secretBuffer[i2 + 1];
-                        while (i2 < 3)
+                        Vector3 tap = secretBuffer[tapIndex];
+                        Vector3 nextTap = secretBuffer[tapIndex + 1];
+                        while (tapIndex < 3)
                         {
-                            if (Mathf.Abs(t3.x - t2.x) > boxSize) { return; }
-                            if (Mathf.Abs(t3.y - t2.y) > boxSize) { return; }
-                            if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds) { return; }
-                            i2++;
-                            t2 = t3;
-                            t3 = secretBuffer[i2 + 1];
+                            if (Mathf.Abs(nextTap.x - tap.x) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.y - tap.y) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds) { return; }
+                            tapIndex++;
+                            tap = nextTap;
+                            nextTap = secretBuffer[tapIndex + 1];
                         }
 
-                        if (Mathf.Abs(t3.x - t2.x) > boxSize) { return; }
+                        if (Mathf.Abs(nextTap.x - tap.x) > boxSize) { return; }
                         // The first tap of the next group must be more than boxSize lower.
-                        if (t3.y - t2.y >= -boxSize) { return; } // 2nd tap must be at least "boxSize" lower than the 1st one; only makes sense for portrait
-                        if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds * 2) { return; }
+                        if (nextTap.y - tap.y >= -boxSize) { return; } // 2nd tap must be at least "boxSize" lower than the 1st one; only makes sense for portrait
+                        if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds * 2) { return; }
 
                         // triple tap
-                        i2 = 4;
-                        t2 = secretBuffer[i2];
-                        t3 = secretBuffer[i2 + 1];
-                        while (i2 < 7)
+                        tapIndex = 4;
+                        tap = secretBuffer[tapIndex];
+                        nextTap = secretBuffer[tapIndex + 1];
+                        while (tapIndex < 7)
                         {
-                            if (Mathf.Abs(t3.x - t2.x) > boxSize) { return; }
-                            if (Mathf.Abs(t3.y - t2.y) > boxSize) { return; }
-                            if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds) { return; }
-                            i2++;
-                            t2 = t3;
-                            t3 = secretBuffer[i2 + 1];
+                            if (Mathf.Abs(nextTap.x - tap.x) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.y - tap.y) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds) { return; }
+                            tapIndex++;
+                            tap = nextTap;
+                            nextTap = secretBuffer[tapIndex + 1];
                         }
 
-                        if (Mathf.Abs(t3.x - t2.x) > boxSize) { return; }
-                        if (t3.y - t2.y >= -boxSize) { return; } // 2nd tap must be at least "boxSize" lower than the 1st one; only makes sense for portrait
-                        if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds * 2) { return; }
+                        if (Mathf.Abs(nextTap.x - tap.x) > boxSize) { return; }
+                        if (nextTap.y - tap.y >= -boxSize) { return; } // 2nd tap must be at least "boxSize" lower than the 1st one; only makes sense for portrait
+                        if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds * 2) { return; }
 
                         // close taps
-                        i2 = 8;
-                        t2 = secretBuffer[i2];
-                        t3 = secretBuffer[i2 + 1];
-                        while (i2 < 11)
+                        tapIndex = 8;
+                        tap = secretBuffer[tapIndex];
+                        nextTap = secretBuffer[tapIndex + 1];
+                        while (tapIndex < 11)
                         {
-                            if (Mathf.Abs(t3.x - t2.x) > boxSize) { return; }
-                            if (Mathf.Abs(t3.y - t2.y) > boxSize) { return; }
-                            if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds) { return; }
-                            i2++;
-                            t2 = t3;
-                            t3 = secretBuffer[i2 + 1];
+                            if (Mathf.Abs(nextTap.x - tap.x) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.y - tap.y) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds) { return; }
+                            tapIndex++;
+                            tap = nextTap;
+                            nextTap = secretBuffer[tapIndex + 1];
                         }
 
-                        if (Mathf.Abs(t3.x - t2.x) > boxSize) { return; }
+                        if (Mathf.Abs(nextTap.x - tap.x) > boxSize) { return; }
                         // Here the next group must start more than boxSize higher.
-                        if (t3.y - t2.y <= boxSize) { return; } // "close taps" must not move a lot on portrait
-                        if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds * 2) { return; }
+                        if (nextTap.y - tap.y <= boxSize) { return; } // "close taps" must not move a lot on portrait
+                        if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds * 2) { return; }
 
                         // transition to further away taps
-                        i2 = 12;
-                        t2 = secretBuffer[i2];
-                        t3 = secretBuffer[i2 + 1];
-                        while (i2 < 15)
+                        tapIndex = 12;
+                        tap = secretBuffer[tapIndex];
+                        nextTap = secretBuffer[tapIndex + 1];
+                        while (tapIndex < 15)
                         {
-                            if (Mathf.Abs(t3.x - t2.x) > boxSize) { return; }
-                            if (Mathf.Abs(t3.y - t2.y) > boxSize) { return; }
-                            if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds) { return; }
-                            i2++;
-                            t2 = t3;
-                            t3 = secretBuffer[i2 + 1];
+                            if (Mathf.Abs(nextTap.x - tap.x) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.y - tap.y) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds) { return; }
+                            tapIndex++;
+                            tap = nextTap;
+                            nextTap = secretBuffer[tapIndex + 1];
                         }
                         // Between the fourth and fifth groups only the time gap is checked.
-                        if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds * 2) { return; }
+                        if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds * 2) { return; }
 
                         // case 4, 5 - diagonal landscape taps
-                        i2 = 16;
-                        t2 = secretBuffer[i2];
-                        t3 = secretBuffer[i2 + 1];
+                        tapIndex = 16;
+                        tap = secretBuffer[tapIndex];
+                        nextTap = secretBuffer[tapIndex + 1];
                         // The last four taps must alternate between the left and right quarters of
                         // the width, never the middle half, while staying within boxSize
                         // vertically.
-                        if (t2.x >= w * 0.25 && t2.x <= w * 0.75) { return; }
-                        while (i2 < 19)
+                        if (tap.x >= w * 0.25 && tap.x <= w * 0.75) { return; }
+                        while (tapIndex < 19)
                         {
-                            if (t3.x >= w * 0.25 && t3.x <= w * 0.75) { return; }
-                            if (t3.x < w * 0.25 && t2.x < w * 0.25) { return; }
-                            if (t3.x > w * 0.75 && t2.x > w * 0.75) { return; }
-                            if (Mathf.Abs(t3.y - t2.y) > boxSize) { return; }
-                            if (Mathf.Abs(t3.z - t2.z) > maxDeltaSeconds) { return; }
-                            i2++;
-                            t2 = t3;
+                            if (nextTap.x >= w * 0.25 && nextTap.x <= w * 0.75) { return; }
+                            if (nextTap.x < w * 0.25 && tap.x < w * 0.25) { return; }
+                            if (nextTap.x > w * 0.75 && tap.x > w * 0.75) { return; }
+                            if (Mathf.Abs(nextTap.y - tap.y) > boxSize) { return; }
+                            if (Mathf.Abs(nextTap.z - tap.z) > maxDeltaSeconds) { return; }
+                            tapIndex++;
+                            tap = nextTap;
                             // Stops the read past index 19, the last buffered tap.
-                            if (i2 < 19)
+                            if (tapIndex < 19)
                             {
-                                t3 = secretBuffer[i2 + 1];
+                                nextTap = secretBuffer[tapIndex + 1];
                             }
                         }
 
@@ -236,18 +236,18 @@ namespace Beldenix
         /// </summary>
         internal void HandlePlacementClicks()
         {
-        	IBeldenixInputBackend i = BeldenixSDK.inputBackend;
+        	IBeldenixInputBackend backend = BeldenixSDK.inputBackend;
         	
         	// detect placement clicks
-            if (i.PointerJustPressed())
+            if (backend.PointerJustPressed())
             {
                 pressTime = Time.unscaledTime;
-                startDragPos = i.PointerPosition();
+                startDragPos = backend.PointerPosition();
             }
 
-            if (i.PointerJustReleased())
+            if (backend.PointerJustReleased())
             {
-                Vector3 endDragPos = i.PointerPosition();
+                Vector3 endDragPos = backend.PointerPosition();
 
                 // check distance
                 if (Time.unscaledTime - pressTime < maximumTapTime
@@ -267,7 +267,7 @@ namespace Beldenix
                     	bool canvasesContainedInvalidRefs = false;
     	            	List<RaycastResult> raycastResults = new List<RaycastResult>();
     	                PointerEventData pointerEventData = new PointerEventData(eventSys);
-    	                pointerEventData.position = i.PointerPosition();
+    	                pointerEventData.position = backend.PointerPosition();
     	                for (int f = 0; f < canvases.Count; ++f)
     	                {
     	                	Canvas canvas = canvases[f];
@@ -335,17 +335,17 @@ namespace Beldenix
 
                     // run physics on main camera
                     Ray ray = cam.ScreenPointToRay(endDragPos);
-                    RaycastHit hitpoint;
-                    if (Physics.Raycast(ray, out hitpoint, Mathf.Infinity, BeldenixPreferences.instance.interactionLayerMask))
+                    RaycastHit hit;
+                    if (Physics.Raycast(ray, out hit, Mathf.Infinity, BeldenixPreferences.instance.interactionLayerMask))
                     {
-                        BeldenixPlacement placement = hitpoint.collider.GetComponent<BeldenixPlacement>();
+                        BeldenixPlacement placement = hit.collider.GetComponent<BeldenixPlacement>();
                         if (placement != null &&
                             !placement.IsScreenSpaceCanvas() &&
                             placement.clickInteraction)
                         {
                             // World-space placements get the hit converted to the placement's
                             // pixel coordinates.
-                            Vector2 pixelCoordinate = placement.CalculatePixelCoordinates(hitpoint.point);
+                            Vector2 pixelCoordinate = placement.CalculatePixelCoordinates(hit.point);
                             placement.Interact(pixelCoordinate);
                         }
                     }

@@ -25,7 +25,7 @@ namespace Beldenix
 
         internal Camera GetMainBeldenixCamera()
         {
-            return BeldenixSDK.RenderingEngine != null ? BeldenixSDK.RenderingEngine.M215() : null;
+            return BeldenixSDK.RenderingEngine != null ? BeldenixSDK.RenderingEngine.GetCamera() : null;
         }
     }
 }

@@ -58,8 +58,8 @@ namespace Beldenix
                 if (renderPipelineObject != _cachedRenderPipelineObject)
                 {
                     // field has changed or first call
-                    string some = "" + renderPipelineObject;
-                    _usingURP = some.Contains("UniversalRenderPipelineAsset");
+                    string pipelineName = "" + renderPipelineObject;
+                    _usingURP = pipelineName.Contains("UniversalRenderPipelineAsset");
                 }
                 return _usingURP;
             }

@@ -69,7 +69,7 @@ namespace Beldenix {
         internal static BeldenixContentManager Placements => P26;
         internal static ImpressionTracker HttpProvider;
         internal static ImpressionTracker ConfigSync => HttpProvider;
-        internal static T3c8711f_20 RenderingEngine;
+        internal static BeldenixRenderingEngine RenderingEngine;
         internal static ContainerManager AdBreaks;
         internal static readonly BeldenixPlacementManager api = new BeldenixPlacementManager();
         internal static BeldenixPlacementManager placementManager => api;
@@ -133,7 +133,7 @@ namespace Beldenix {
 
             P26 = gameObject.AddComponent<BeldenixContentManager>();
             HttpProvider = gameObject.AddComponent<ImpressionTracker>();
-            RenderingEngine = gameObject.AddComponent<T3c8711f_20>();
+            RenderingEngine = gameObject.AddComponent<BeldenixRenderingEngine>();
             AdBreaks = gameObject.AddComponent<ContainerManager>();
             gameObject.AddComponent<BeldenixInputManager>();
             gameObject.AddComponent<BeldenixMonoBehaviour>();

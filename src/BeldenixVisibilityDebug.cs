@@ -136,7 +136,7 @@ namespace Beldenix
             if (!Application.isEditor) return;
             if (adBreak == null) return;
 
-            Camera camera = BeldenixSDK.RenderingEngine.M215();
+            Camera camera = BeldenixSDK.RenderingEngine.GetCamera();
             if (camera == null) return;
 
             float distance = Vector3.Distance(camera.transform.position, transform.position);
@@ -146,15 +146,15 @@ namespace Beldenix
             // windowDistance.
             if (BeldenixFunctions.IsVisible(camera, placement.gameObject) && distance < windowDistance)
             {
-                Vector2 mousePos = camera.WorldToScreenPoint (transform.position);
+                Vector2 screenPos = camera.WorldToScreenPoint (transform.position);
                 // The window is at least 400 px wide. A 1920-wide screen gives 384, so 400 is
                 // used; a 2560-wide screen gives 512.
                 windowWidth = Mathf.Max(Screen.width / 5, 400);
-                posX = mousePos.x - (windowWidth/2f) + windowOffsetX;
+                posX = screenPos.x - (windowWidth/2f) + windowOffsetX;
                 // WorldToScreenPoint counts y from the bottom and GUI counts from the top, hence
                 // the flip. The window sits half its width left of and above the placement, plus
                 // the offsets.
-                posY = Screen.height - mousePos.y - (windowWidth/2f) + windowOffsetY;
+                posY = Screen.height - screenPos.y - (windowWidth/2f) + windowOffsetY;
 
                 // This changes the shared skin, so every later default box also uses size 30.
                 GUI.skin.box.fontSize = 30;

@@ -61,7 +61,7 @@ namespace Beldenix
 				return;
 			}
 	
-			gCamera = BeldenixSDK.RenderingEngine.M215();
+			gCamera = BeldenixSDK.RenderingEngine.GetCamera();
 			if (gCamera == null) // waiting for camera being initialized 
 			{
 				return;
@@ -86,16 +86,16 @@ namespace Beldenix
 							new float[][] { new float[GetCapacityPoints], new float[GetCapacityPoints] };
 					}
 
-					var tmpPoints = BeldenixFunctions.GenerateWarpCorners(gCamera, placement, DEFAULT_HEIGHT_POINTS_AMOUNT, DEFAULT_WIDTH_POINTS_AMOUNT);
+					var samplePoints = BeldenixFunctions.GenerateWarpCorners(gCamera, placement, DEFAULT_HEIGHT_POINTS_AMOUNT, DEFAULT_WIDTH_POINTS_AMOUNT);
 					for (var j = 0; j < GetCapacityPoints; j++)
 					{
-						points[i * GetCapacityPoints + j] = tmpPoints[j];
+						points[i * GetCapacityPoints + j] = samplePoints[j];
 					}
 
 					DrawPlacementDebugPoints(placement);
 				}
 			}
-			BeldenixSDK.RenderingEngine.M223(points);
+			BeldenixSDK.RenderingEngine.ComputePointsVisibility(points);
 			BeldenixSDK.RenderingEngine.ReceiveComputePointsVisibilityEvent += OnPointsVisibilityReceived;
 			_notProcessedYet = true;
 		}
@@ -213,7 +213,7 @@ namespace Beldenix
 				lastUpdate = Time.unscaledTime;
 			}
 			
-			gCamera = BeldenixSDK.RenderingEngine.M215();
+			gCamera = BeldenixSDK.RenderingEngine.GetCamera();
 			if (gCamera != null)
 			{
 				var camOrthoEnabled = gCamera.orthographic;

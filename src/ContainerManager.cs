@@ -21,7 +21,7 @@ namespace Beldenix
 
 		private BeldenixVisibilityStatsUpdater _visibilityStatsUpdater;
 
-		private float _lastUpdateTime;
+		private float _nextUpdateTime;
 		private int _frameCounter;
 
 		private bool _useSlowVisibilityComputing;
@@ -87,7 +87,7 @@ namespace Beldenix
 			// counted, unless debug rendering forces a pass every frame. For example, at 60 fps
 			// the 7-frame gate (about 0.117 s) is reached after the 0.1 s gate.
 			if (_placements != null && (BeldenixPreferences.instance.debugRenderingEngine || 
-										(Time.unscaledTime > _lastUpdateTime && _frameCounter > _FrameRatio)))
+										(Time.unscaledTime > _nextUpdateTime && _frameCounter > _FrameRatio)))
 			{
 				var cpuPlacementsCount = _placements.Count;
 				
@@ -121,7 +121,7 @@ namespace Beldenix
 
 				// The next pass can come no sooner than 0.1 s of unscaled time later.
 				var updatedTime = Time.unscaledTime + UpdateInterval;
-				_lastUpdateTime = updatedTime;
+				_nextUpdateTime = updatedTime;
 					
 				_frameCounter = 0;
 			}

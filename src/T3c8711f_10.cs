@@ -15,7 +15,7 @@ namespace Beldenix
         /// Static and never cleared here: once a format has a container, later calls only grow or
         /// adjust it.
         /// </summary>
-        internal static Dictionary<string, T3c8711f_21> formatContainers = new Dictionary<string, T3c8711f_21>();
+        internal static Dictionary<string, MinMaxRingBuffer> formatContainers = new Dictionary<string, MinMaxRingBuffer>();
 
         /* timestamps */
         private float lastPoolCheckTime = 0;
@@ -241,12 +241,12 @@ namespace Beldenix
                 int maxNumContents = GetMaxActiveAdContents(format);
 
                 /* shrink pool when above its current limit */
-                if (formatContainers.ContainsKey(format) && formatContainers[format].M240() <= numContents)
+                if (formatContainers.ContainsKey(format) && formatContainers[format].GetMax() <= numContents)
                 {
-                    // Shrinking needs both: more contents than M240() and a computed max not above
-                    // it. E.g. M240()=3, 5 contents, computed max 2: the two lowest-priority
+                    // Shrinking needs both: more contents than GetMax() and a computed max not above
+                    // it. E.g. GetMax()=3, 5 contents, computed max 2: the two lowest-priority
                     // contents are removed.
-                    int explicitMaxNumContentsForFormat = formatContainers[format].M240();
+                    int explicitMaxNumContentsForFormat = formatContainers[format].GetMax();
                     if (numContents > explicitMaxNumContentsForFormat && maxNumContents <= explicitMaxNumContentsForFormat)
                     {
                         /* sort to keep used ad contents (and kill unused ones) */
@@ -307,31 +307,31 @@ namespace Beldenix
                 // A format seen for the first time gets a container sized to its computed max.
                 if (!formatContainers.ContainsKey(format))
                 {
-                    formatContainers[format] = new T3c8711f_21(BeldenixSDK.F380);
-                    formatContainers[format].M239(maxNumContents);
+                    formatContainers[format] = new MinMaxRingBuffer(BeldenixSDK.F380);
+                    formatContainers[format].Fill(maxNumContents);
                 } 
                 else
                 {
-                    if (maxNumContents > formatContainers[format].M241())
+                    if (maxNumContents > formatContainers[format].GetMin())
                     {
                         /* release overused ad contents before growing */
                         ReleaseOverusedAdContents(format, maxNumContents);
                         // Over-shared main contents are released first, so the placements they
                         // free are spread across the larger pool on reassignment.
-                        formatContainers[format].M239(maxNumContents);
+                        formatContainers[format].Fill(maxNumContents);
                     }
                     else
                     {
-                        // Taken when the computed max does not exceed M241(), including when it
+                        // Taken when the computed max does not exceed GetMin(), including when it
                         // shrinks.
-                        formatContainers[format].M238(maxNumContents);
+                        formatContainers[format].Add(maxNumContents);
                     }
                 }
 
                 if (T3c8711f_37.P24)
                 {
                     string log = BeldenixAdFormat.GetAdFormatCode(format) + "[";
-                    foreach (int useOurAdItemImage in formatContainers[format].F222)
+                    foreach (int useOurAdItemImage in formatContainers[format].values)
                     {
                         log = log + " " + useOurAdItemImage + " ";
                     }
@@ -492,7 +492,7 @@ namespace Beldenix
             // Both assignment passes and the channel de-duplication in GetMaxActiveAdContents walk
             // orderedPlacements in this order, so it decides which placement creates content and
             // which reuses it.
-            T3c8711f_36.M354(orderedPlacements, new Vector3(0f,0f,0f));
+            PlacementSorter.SortByWorldPosition(orderedPlacements, new Vector3(0f,0f,0f));
         }
 
         /* assign ad contents to placements */
@@ -577,15 +577,15 @@ namespace Beldenix
 
                     if (!formatContainers.ContainsKey(format))
                     {
-                        formatContainers[format] = new T3c8711f_21(BeldenixSDK.F380);
-                        formatContainers[format].M239(maxNumContents);
+                        formatContainers[format] = new MinMaxRingBuffer(BeldenixSDK.F380);
+                        formatContainers[format].Fill(maxNumContents);
                     }
                     else
                     {
                         // Here the container only grows; shrinking is left to UpdatePoolSizes.
-                        if (maxNumContents > formatContainers[format].M241())
+                        if (maxNumContents > formatContainers[format].GetMin())
                         {
-                            formatContainers[format].M239(maxNumContents);
+                            formatContainers[format].Fill(maxNumContents);
                         }
                     }
 

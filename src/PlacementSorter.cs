@@ -8,12 +8,12 @@ namespace Beldenix
     /// Orders placements by their place in the world, so the pool's order does not depend on the
     /// order they registered in.
     /// </summary>
-    internal static class T3c8711f_36
+    internal static class PlacementSorter
     {
         /// <summary>
         /// Stable sort by distance to origin, then x, y, z and rotation; nulls go last.
         /// </summary>
-        internal static void M354(List<BeldenixPlacement> placements, Vector3 origin)
+        internal static void SortByWorldPosition(List<BeldenixPlacement> placements, Vector3 origin)
         {
             List<BeldenixPlacement> sorted = placements
                 .OrderBy(p => p == null)

@@ -11,7 +11,7 @@ namespace Beldenix
     /// ReceiveComputePointsVisibilityEvent. Scores run from 0 to 1, and every point gets 0 when the
     /// compute path is unavailable or the readback fails.
     /// </summary>
-    internal class T3c8711f_20 : MonoBehaviour
+    internal class BeldenixRenderingEngine : MonoBehaviour
     {
         /// <summary>
         /// Length in pixels of the helper camera's shorter side. The longer side is scaled by the
@@ -67,7 +67,7 @@ namespace Beldenix
                     kernelIndex = -1;
                 }
                 // Kernel index 0 is hard-coded in CreateCameraHack and in the SetBuffer calls of
-                // M223. Any other index switches to the fallback, which reports zeros. That
+                // ComputePointsVisibility. Any other index switches to the fallback, which reports zeros. That
                 // includes -1, set when loading or the kernel lookup threw.
                 if (kernelIndex != 0 /*Key value for CheckVisibility Kernel*/ && !useFallback)
                 {
@@ -78,7 +78,7 @@ namespace Beldenix
 
             // The flag ensures the global callbacks are added once and lets OnDestroy remove
             // exactly what was added. When BeldenixRenderPipelineUtil.IsUsingCustomRenderPipeline() is true, nothing is registered and
-            // RenderVisibilityCamera invokes F215 instead.
+            // RenderVisibilityCamera invokes CustomPipelineRenderRequested instead.
             if (!BeldenixRenderPipelineUtil.IsUsingCustomRenderPipeline() && !cameraCallbacksRegistered)
             {
                 cameraCallbacksRegistered = true;
@@ -87,16 +87,16 @@ namespace Beldenix
             }
         }
 
-        internal Camera M215()
+        internal Camera GetCamera()
         {
             return trackedCamera;
         }
 
-        internal Camera M216()
+        internal Camera GetVisibilityCamera()
         {
             return visibilityCamera;
         }
-        internal Material M217()
+        internal Material GetVisibilityMaterial()
         {
             return visibilityMaterial;
         }
@@ -105,7 +105,7 @@ namespace Beldenix
         /// Reports a pending request once and clears it. ReadVisibilityResults also clears the
         /// flag.
         /// </summary>
-        internal bool M218()
+        internal bool ConsumeComputeRequest()
         {
             if (computeRequested)
             {
@@ -115,7 +115,7 @@ namespace Beldenix
             return false;
         }
 
-        internal ComputeShader M219()
+        internal ComputeShader GetVisibilityComputeShader()
         {
             return visibilityComputeShader;
         }
@@ -124,7 +124,7 @@ namespace Beldenix
         {
             // Runs every frame while no camera is tracked, so a newly enabled camera is picked up
             // without waiting a full interval.
-            if (Time.unscaledTime >= nextUpdateTime || M215() == null)
+            if (Time.unscaledTime >= nextUpdateTime || GetCamera() == null)
             {
                 nextUpdateTime = Time.unscaledTime + updateInterval;
 
@@ -186,7 +186,7 @@ namespace Beldenix
             {
                 CommandBuffer cmd = new CommandBuffer();
                 // After transparent geometry is drawn, kernel 0 runs as a single thread group on
-                // the current target. Its input and output buffers are bound later, at each M223
+                // the current target. Its input and output buffers are bound later, at each ComputePointsVisibility
                 // request.
                 cmd.SetComputeTextureParam(visibilityComputeShader, 0, "screen", new RenderTargetIdentifier(BuiltinRenderTextureType.CurrentActive));
                 cmd.DispatchCompute(visibilityComputeShader, 0, 1, 1, 1);
@@ -196,7 +196,7 @@ namespace Beldenix
 
         //Computes visibility of a given point, this computation is computationally intensive and must NOT be called every frame
         //Subscribe to the ReceiveComputePointsVisibilityEvent to receive the result
-        public void M223(Vector3[] points)
+        public void ComputePointsVisibility(Vector3[] points)
         {
             // Must not run every frame, and callers must pass at least one point because Unity
             // rejects a ComputeBuffer with count zero. Points are projected with the small helper
@@ -246,9 +246,9 @@ namespace Beldenix
         {
             if (BeldenixRenderPipelineUtil.IsUsingCustomRenderPipeline())
             {
-                if (F215 != null)
+                if (CustomPipelineRenderRequested != null)
                 {
-                    F215();
+                    CustomPipelineRenderRequested();
                 }
             }
             else
@@ -311,30 +311,30 @@ namespace Beldenix
             }
         }
 
-        internal void M229(Camera beldenixCamera)
+        internal void OnCustomPipelinePreRender(Camera beldenixCamera)
         {
-            if (beldenixCamera != null && beldenixCamera == M215() /*We should not update renderSettings non-instantly or manipulate a camera we don't own*/ )
+            if (beldenixCamera != null && beldenixCamera == GetCamera() /*We should not update renderSettings non-instantly or manipulate a camera we don't own*/ )
             {
-                if (F216 != null)
+                if (CustomPipelineBeforeRender != null)
                 {
-                    F216();
+                    CustomPipelineBeforeRender();
                 }
 
                 ToggleBackgroundColor();
                 BeldenixSDK.P26.M139(SdkUtils.GetColorTexture(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
 
-                if (F218 != null)
+                if (CustomPipelineRenderCamera != null)
                 {
-                    F218(visibilityCamera);
+                    CustomPipelineRenderCamera(visibilityCamera);
                 }
             }
         }
 
-        internal void M230(Camera beldenixCamera)
+        internal void OnCustomPipelinePostRender(Camera beldenixCamera)
         {
-            if (beldenixCamera != null && beldenixCamera == M215() /*We should not update renderSettings non-instantly or manipulate a camera we don't own*/ )
+            if (beldenixCamera != null && beldenixCamera == GetCamera() /*We should not update renderSettings non-instantly or manipulate a camera we don't own*/ )
             {
-                F217();
+                CustomPipelineAfterRender();
 
                 if(BeldenixSDK.F376 == 1 || BeldenixSDK.F376 == 2)
                 {
@@ -372,7 +372,7 @@ namespace Beldenix
 
             if (outputBuffer != null)
             {
-                // Captured because a later M223 call can replace outputBuffer before this readback
+                // Captured because a later ComputePointsVisibility call can replace outputBuffer before this readback
                 // completes.
                 ComputeBuffer requestedBuffer = outputBuffer;
                 // Copied because a later helper render can toggle backgroundColor before this
@@ -487,7 +487,7 @@ namespace Beldenix
             else
             {
                 // outputBuffer is null once results are delivered, so a helper render without a
-                // preceding M223 ends here.
+                // preceding ComputePointsVisibility ends here.
                 BeldenixDebug.LogError("BeldenixVisibilityCamera was not programmatically rendered");
             }
         }
@@ -631,10 +631,10 @@ namespace Beldenix
         /// <summary>
         /// Static hooks, shared by every instance of this component.
         /// </summary>
-        internal static Action F215;
-        internal static Action F216;
-        internal static Action F217;
-        internal static Action<Camera> F218;
+        internal static Action CustomPipelineRenderRequested;
+        internal static Action CustomPipelineBeforeRender;
+        internal static Action CustomPipelineAfterRender;
+        internal static Action<Camera> CustomPipelineRenderCamera;
 
         private bool cameraCallbacksRegistered = false;
         private Action preRenderHandlers;
