@@ -32,9 +32,7 @@ namespace Beldenix
 
     	void Update ()
     	{
-            IBeldenixInputBackend i = BeldenixSDK.inputBackend;
-
-            i.Update();
+            BeldenixSDK.inputBackend.Update();
 
             PollForDebugMode();
             
@@ -59,7 +57,7 @@ namespace Beldenix
             {
                 Canvas canvas = canvases[i];
                 // Destroyed canvases compare equal to null through Unity's overloaded equality.
-                if ((UnityEngine.Object)canvas == null)
+                if (canvas == null)
                 {
                     if (removeIndices == null)
                     {
@@ -271,7 +269,7 @@ namespace Beldenix
     	                for (int f = 0; f < canvases.Count; ++f)
     	                {
     	                	Canvas canvas = canvases[f];
-    	                	if ((UnityEngine.Object)canvas == null)
+    	                	if (canvas == null)
     	                	{
     	                		canvasesContainedInvalidRefs = true;
     	                		continue;

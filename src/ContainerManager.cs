@@ -120,8 +120,7 @@ namespace Beldenix
 				}
 
 				// The next pass can come no sooner than 0.1 s of unscaled time later.
-				var updatedTime = Time.unscaledTime + UpdateInterval;
-				_nextUpdateTime = updatedTime;
+				_nextUpdateTime = Time.unscaledTime + UpdateInterval;
 					
 				_frameCounter = 0;
 			}
@@ -131,8 +130,7 @@ namespace Beldenix
 		internal PlacementObserver<BeldenixPlacement> GetPlacementObserver(BeldenixPlacement placement)
 		{
 			if (_observerMap.ContainsKey(placement.GetInstanceID())){
-				var observer = _observerMap[placement.GetInstanceID()];
-				return observer;
+				return _observerMap[placement.GetInstanceID()];
 			}
 			return null;
 		}
