@@ -60,7 +60,7 @@ namespace Beldenix {
     internal Status _status;
     internal AdFormat _adFormat;
     internal AdFormatOverride[] _adFormatOverrides;
-    internal string _adType;
+    internal string _adFormatId;
     internal bool _requested;
     internal StorageKind _storage;
     internal bool _clickable;
@@ -95,7 +95,7 @@ namespace Beldenix {
 
     internal List<Status> pending = new List<Status>();
     internal float lastClick = -1;
-    internal float lastViewX = -1;
+    internal float visibleSince = -1;
 
     internal BeldenixAdAsset(AdFormat adFormat, AdFormatOverride[] adFormatOverrides, StorageKind storage,
       bool clickable) {
@@ -107,31 +107,31 @@ namespace Beldenix {
       _adFormatOverrides = adFormatOverrides;
       switch (adFormat) {
         case AdFormat.Video4x3:
-          _adType = "ckbqmhu0a000001jr82qeei3p";
+          _adFormatId = "ckbqmhu0a000001jr82qeei3p";
           break;
         case AdFormat.Video16x9:
-          _adType = "ckbqmjwo5000101jrg1y2a3hf";
+          _adFormatId = "ckbqmjwo5000101jrg1y2a3hf";
           break;
         case AdFormat.Banner300x250:
-          _adType = "ckbqmk7h6000201jr92i1ctos";
+          _adFormatId = "ckbqmk7h6000201jr92i1ctos";
           break;
         case AdFormat.Banner728x90:
-          _adType = "ckbqmku3l000301jr73tu1vt0";
+          _adFormatId = "ckbqmku3l000301jr73tu1vt0";
           break;
         case AdFormat.Banner160x600:
-          _adType = "ckbqml4d0000501jr6dwz5jd2";
+          _adFormatId = "ckbqml4d0000501jr6dwz5jd2";
           break;
         case AdFormat.Banner300x600:
-          _adType = "ckbqmlcmy000601jr9h1rgjdq";
+          _adFormatId = "ckbqmlcmy000601jr9h1rgjdq";
           break;
         case AdFormat.Banner970x250:
-          _adType = "ckbqmljmx000701jrbmild9ld";
+          _adFormatId = "ckbqmljmx000701jrbmild9ld";
           break;
         case AdFormat.Banner320x50:
-          _adType = "ckbqmlskk000801jr03hv3bfq";
+          _adFormatId = "ckbqmlskk000801jr03hv3bfq";
           break;
         case AdFormat.Banner320x320:
-          _adType = "ckbqmm09f000901jrhudc8dij";
+          _adFormatId = "ckbqmm09f000901jrhudc8dij";
           break;
       }
     }
@@ -139,12 +139,12 @@ namespace Beldenix {
     /// <summary>
     /// Gets the ad format's width.
     /// </summary>
-    public float AdFormatWidth => BeldenixAdFormat.GetAdFormat(_adType).GetWidth();
+    public float AdFormatWidth => BeldenixAdFormat.GetAdFormat(_adFormatId).GetWidth();
 
     /// <summary>
     /// Gets the ad format's height.
     /// </summary>
-    public float AdFormatHeight => BeldenixAdFormat.GetAdFormat(_adType).GetHeight();
+    public float AdFormatHeight => BeldenixAdFormat.GetAdFormat(_adFormatId).GetHeight();
 
     /// <summary>
     /// Gets the video duration.
@@ -252,13 +252,13 @@ namespace Beldenix {
           TrackingEvent("visible");
         }
 
-        if (lastViewX == -1) {
-          lastViewX = Time.unscaledTime;
+        if (visibleSince == -1) {
+          visibleSince = Time.unscaledTime;
         } else {
           if (!_trackedViewable) {
             var viewableThreshold = IsVideo() ? 2f : 1f; // in secs
 
-            if (Time.unscaledTime - lastViewX >= viewableThreshold) {
+            if (Time.unscaledTime - visibleSince >= viewableThreshold) {
               _trackedViewable = true;
               if (_adResponse?.trackingViewableUrls != null) {
                 BeldenixSDK.HttpProvider.EnqueueUrls(_adResponse.trackingViewableUrls.ToArray());
@@ -269,7 +269,7 @@ namespace Beldenix {
           }
         }
       } else {
-        lastViewX = -1;
+        visibleSince = -1;
       }
     }
 
@@ -393,12 +393,12 @@ namespace Beldenix {
     }
 
     internal BeldenixAdFormat ResolveFormat() {
-      return BeldenixAdFormat.GetAdFormat(_adType);
+      return BeldenixAdFormat.GetAdFormat(_adFormatId);
     }
 
     internal WWWForm BuildRequestBody() {
       var form = new WWWForm();
-      form.AddField("adFormatId", _adType);
+      form.AddField("adFormatId", _adFormatId);
 
       // Overrides go as their names joined by commas, e.g. "VideoMedia,ImageMedia"; none, no field.
       if (_adFormatOverrides != null && _adFormatOverrides.Length > 0) {

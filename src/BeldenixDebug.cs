@@ -1,5 +1,5 @@
 using UnityEngine;
-using static Beldenix.T3c8711f_37;
+using static Beldenix.BeldenixDiagnosticLog;
 
 namespace Beldenix
 {
@@ -7,11 +7,11 @@ namespace Beldenix
     {
         public static void Log(string message)
         {            
-            // When P24 is set, M366 receives every message. LogLevel filters only the Unity
+            // When IsEnabled is set, Info receives every message. LogLevel filters only the Unity
             // console output.
-            if (P24)
+            if (IsEnabled)
             {
-                M366("BELDENIX", message);
+                Info("BELDENIX", message);
             }
 
             // Info messages need the most verbose level. Error messages pass at Error and every
@@ -25,9 +25,9 @@ namespace Beldenix
 
         public static void LogWarning(string message)
         {            
-            if (P24)
+            if (IsEnabled)
             {
-                M367("BELDENIX", message);
+                Warning("BELDENIX", message);
             }
 
             if (BeldenixSDK.LogLevel < BeldenixLogLevel.Warning)
@@ -39,9 +39,9 @@ namespace Beldenix
 
         public static void LogError(string message)
         {            
-            if (P24)
+            if (IsEnabled)
             {
-                M368("BELDENIX", message);
+                Error("BELDENIX", message);
             }
 
             if (BeldenixSDK.LogLevel < BeldenixLogLevel.Error)

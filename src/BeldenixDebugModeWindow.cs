@@ -19,7 +19,7 @@ namespace Beldenix
 
             GUI.Box(new Rect(0, 0, Screen.width, Screen.height / 2f), "Beldenix debug mode");
             float y = 24f;
-            foreach (string line in T3c8711f_37.lines)
+            foreach (string line in BeldenixDiagnosticLog.lines)
             {
                 GUI.Label(new Rect(8f, y, Screen.width - 16f, 20f), line, GUI.skin.box);
                 y += 20f;

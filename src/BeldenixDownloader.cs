@@ -103,17 +103,17 @@ namespace Beldenix
             // Every dictionary is copied under its own lock, and tokens are cancelled only after
             // all locks are released. Code triggered by Cancel therefore never runs while one of
             // these locks is held.
-            List<CancellationTokenSource> completeCts = new List<CancellationTokenSource>();
+            List<CancellationTokenSource> allCts = new List<CancellationTokenSource>();
             List<string> tempFiles = new List<string>();
 
             lock (_completeDownloadCancellations)
             {
-                completeCts.AddRange(_completeDownloadCancellations.Values);
+                allCts.AddRange(_completeDownloadCancellations.Values);
             }
 
             lock (_fastDownloadCancellations)
             {
-                completeCts.AddRange(_fastDownloadCancellations.Values);
+                allCts.AddRange(_fastDownloadCancellations.Values);
             }
 
             lock (_activeTempFilePaths)
@@ -121,7 +121,7 @@ namespace Beldenix
                 tempFiles.AddRange(_activeTempFilePaths.Values);
             }
 
-            foreach (var cts in completeCts)
+            foreach (var cts in allCts)
             {
                 try
                 {
@@ -144,9 +144,9 @@ namespace Beldenix
                 CleanupTempFile(tempFile);
             }
 
-            if (completeCts.Count > 0 || tempFiles.Count > 0)
+            if (allCts.Count > 0 || tempFiles.Count > 0)
             {
-                BeldenixDebug.Log($"[BeldenixDownloader] Cancelled {completeCts.Count} downloads and cleaned up {tempFiles.Count} temp files");
+                BeldenixDebug.Log($"[BeldenixDownloader] Cancelled {allCts.Count} downloads and cleaned up {tempFiles.Count} temp files");
             }
         }
 

@@ -19,11 +19,11 @@ namespace Beldenix
         public Dictionary<string, List<string>> Trackings;
 
         /// <summary>
-        /// PickSuitableMediaFile uses MEDIA_MAX_BITRATE as the lower bound and MEDIA_MIN_BITRATE as
+        /// PickSuitableMediaFile uses MEDIA_MIN_BITRATE as the lower bound and MEDIA_MAX_BITRATE as
         /// the upper bound, so the default bitrate window is 320..960.
         /// </summary>
-        private const int MEDIA_MIN_BITRATE = 960;
-        private const int MEDIA_MAX_BITRATE = 320;
+        private const int MEDIA_MAX_BITRATE = 960;
+        private const int MEDIA_MIN_BITRATE = 320;
         /// <summary>
         /// Ratios within 0.025 of the target count as a match. A 1280x720 file (1.7778) matches a
         /// 16:9 target; 1024x768 (1.3333) does not. A candidate also wins if its ratio is closer
@@ -172,14 +172,14 @@ namespace Beldenix
             Impressions.AddRange(vast.Impressions);
             Errors.AddRange(vast.Errors);
 
-            foreach (string _Event in vast.Trackings.Keys) {
+            foreach (string trackingEvent in vast.Trackings.Keys) {
                 // An event new to this instance gets a fresh list; an existing one is extended.
-                List<string> list = Trackings.ContainsKey(_Event) ? Trackings[_Event] : null;
+                List<string> list = Trackings.ContainsKey(trackingEvent) ? Trackings[trackingEvent] : null;
                 if (list == null) {
                     list = new List<string>();
-                    Trackings[_Event] = list;
+                    Trackings[trackingEvent] = list;
                 }
-                list.AddRange(vast.Trackings[_Event]);
+                list.AddRange(vast.Trackings[trackingEvent]);
             }
         }
 
@@ -409,8 +409,8 @@ namespace Beldenix
         /// </summary>
         private XmlNode PickSuitableMediaFile(XmlNodeList nodeList, int targetAssetBitRateMin = -1, int targetAssetBitRateMax = -1, bool fallback = true)
         {
-            if (targetAssetBitRateMin == -1) targetAssetBitRateMin = MEDIA_MAX_BITRATE;
-            if (targetAssetBitRateMax == -1) targetAssetBitRateMax = MEDIA_MIN_BITRATE;
+            if (targetAssetBitRateMin == -1) targetAssetBitRateMin = MEDIA_MIN_BITRATE;
+            if (targetAssetBitRateMax == -1) targetAssetBitRateMax = MEDIA_MAX_BITRATE;
             int finalAssetBitRateWeight = -1;
             // Starting at 99999 makes the first in-window file with a finite ratio always count as
             // closer. A pass therefore finds nothing mainly when no bitrate falls in the window.
@@ -619,12 +619,12 @@ namespace Beldenix
                     if (potentialParent == null || IsChild(node, potentialParent)) {
                         // Every call passes an XPath with [@event] and eventName "event", so the
                         // attribute is present. Keys are case-sensitive.
-                        string _event = node.Attributes[eventName].Value;
+                        string trackingEvent = node.Attributes[eventName].Value;
                         string value = node.InnerText.Trim();
-                        if (!values.ContainsKey(_event)) {
-                            values.Add(_event, new List<string>());
+                        if (!values.ContainsKey(trackingEvent)) {
+                            values.Add(trackingEvent, new List<string>());
                         }
-                        values[_event].Add(value);
+                        values[trackingEvent].Add(value);
                     }
                 }
             }

@@ -118,8 +118,8 @@ namespace Beldenix {
 			{
 				if (File.Exists(listFilePath))
 				{
-					string lines = File.ReadAllText(listFilePath);
-					string[] splitLines = lines.Split('\n');
+					string text = File.ReadAllText(listFilePath);
+					string[] splitLines = text.Split('\n');
 					foreach (string line in splitLines)
 					{
 						// 1650074256 path/to/12f3df7a0_317.mp4

@@ -84,9 +84,9 @@ namespace Beldenix
                 // The item is removed before dispatch, so it is never raised twice, even if the
                 // callback throws.
                 impressionDataList.RemoveAt(firstIndex);
-                if (T3c8711f_37.P24)
+                if (BeldenixDiagnosticLog.IsEnabled)
                 {
-                    T3c8711f_37.M366("PLACEMENT", "IMPRESSION id=" + impressionData.placementId + " gameId=" + impressionData.gameId + " countryCode=" + impressionData.countryCode + " currency=" + impressionData.currency + " netRevenue=" + impressionData.netRevenue + " lineItemType=" + impressionData.lineItemType + " platform=" + impressionData.platform + " adFormat=" + (impressionData.adFormat != null ? impressionData.adFormat.GetId() : null));
+                    BeldenixDiagnosticLog.Info("PLACEMENT", "IMPRESSION id=" + impressionData.placementId + " gameId=" + impressionData.gameId + " countryCode=" + impressionData.countryCode + " currency=" + impressionData.currency + " netRevenue=" + impressionData.netRevenue + " lineItemType=" + impressionData.lineItemType + " platform=" + impressionData.platform + " adFormat=" + (impressionData.adFormat != null ? impressionData.adFormat.GetId() : null));
                 }
                 Beldenix.Extensions.ActionExtensions.Notify(impressionEventCallback, impressionData);
             }
@@ -110,7 +110,7 @@ namespace Beldenix
                 remaining--;
                 string url = urlQueue.Dequeue();
                 activeRequestCount++;
-                StartCoroutine(ExecuteCallback(url));
+                StartCoroutine(SendTrackingRequest(url));
             }
             bool queueEmpty = urlQueue.Count == 0;
             // While a backlog remains, the interval drops to zero and the next frame flushes
@@ -190,12 +190,12 @@ namespace Beldenix
             bool isJsonObject = !string.IsNullOrEmpty(rawData) && rawData.StartsWith("{");
             if (!isJsonObject)
             {
-                if (T3c8711f_37.P24)
+                if (BeldenixDiagnosticLog.IsEnabled)
                 {
-                    T3c8711f_37.M366("IMPRESSION", "IGNORE rawData=" + string.IsNullOrEmpty(rawData));
+                    BeldenixDiagnosticLog.Info("IMPRESSION", "IGNORE rawData=" + string.IsNullOrEmpty(rawData));
                     if (!string.IsNullOrEmpty(rawData))
                     {
-                        T3c8711f_37.M366("IMPRESSION", "IGNORE rawDataWithBrace=" + rawData.StartsWith("{"));
+                        BeldenixDiagnosticLog.Info("IMPRESSION", "IGNORE rawDataWithBrace=" + rawData.StartsWith("{"));
                     }
                 }
                 return;
@@ -207,35 +207,35 @@ namespace Beldenix
                 if (impressionResponse != null && impressionResponse.data != null)
                 {
                     BeldenixImpressionData impressionData = new BeldenixImpressionData(impressionResponse.data.placementId, impressionResponse.data.gameId, impressionResponse.data.countryCode, impressionResponse.data.currency, impressionResponse.data.netRevenue, impressionResponse.data.lineItemType, impressionResponse.data.platform, impressionResponse.data.adFormatId != null ? BeldenixAdFormat.GetAdFormat(impressionResponse.data.adFormatId) : null);
-                    if (T3c8711f_37.P24)
+                    if (BeldenixDiagnosticLog.IsEnabled)
                     {
-                        T3c8711f_37.M366("IMPRESSION", "add impression data id=" + impressionData.placementId + " gameId=" + impressionData.gameId + " countryCode=" + impressionData.countryCode + " currency=" + impressionData.currency + " netRevenue=" + impressionData.netRevenue + " lineItemType=" + impressionData.lineItemType + " platform=" + impressionData.platform + " adFormat=" + (impressionData.adFormat != null ? impressionData.adFormat.GetId() : null));
+                        BeldenixDiagnosticLog.Info("IMPRESSION", "add impression data id=" + impressionData.placementId + " gameId=" + impressionData.gameId + " countryCode=" + impressionData.countryCode + " currency=" + impressionData.currency + " netRevenue=" + impressionData.netRevenue + " lineItemType=" + impressionData.lineItemType + " platform=" + impressionData.platform + " adFormat=" + (impressionData.adFormat != null ? impressionData.adFormat.GetId() : null));
                     }
                     impressionDataList.Add(impressionData);
                 }
                 else
                 {
-                    if (T3c8711f_37.P24)
+                    if (BeldenixDiagnosticLog.IsEnabled)
                     {
-                        T3c8711f_37.M366("IMPRESSION", "INVALID TRACKING RESPONSE adTrackingResponseNotNull=" + (impressionResponse != null));
+                        BeldenixDiagnosticLog.Info("IMPRESSION", "INVALID TRACKING RESPONSE adTrackingResponseNotNull=" + (impressionResponse != null));
                         if (impressionResponse != null)
                         {
-                            T3c8711f_37.M366("IMPRESSION", "INVALID TRACKING RESPONSE dataNotNull=" + (impressionResponse.data != null));
+                            BeldenixDiagnosticLog.Info("IMPRESSION", "INVALID TRACKING RESPONSE dataNotNull=" + (impressionResponse.data != null));
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                if (T3c8711f_37.P24)
+                if (BeldenixDiagnosticLog.IsEnabled)
                 {
-                    T3c8711f_37.M366("IMPRESSION", "ERROR Exception=" + (e != null ? e.Message : "Null"));
+                    BeldenixDiagnosticLog.Info("IMPRESSION", "ERROR Exception=" + (e != null ? e.Message : "Null"));
                 }
                 BeldenixDebug.LogWarning("Failed to handle raw impression data: " + rawData);
             }
         }
 
-        IEnumerator ExecuteCallback(string url)
+        IEnumerator SendTrackingRequest(string url)
         {
             // A JSON answer may carry impression data; any other body is discarded. Using disposes
             // the request once it completes.

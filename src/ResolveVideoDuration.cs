@@ -73,9 +73,9 @@ namespace Beldenix
                     {
                         File.Delete(tempFilePath);
                     }
-                    catch (Exception ex4)
+                    catch (Exception deleteEx)
                     {
-                        BeldenixDebug.LogWarning($"BeldenixResolveVideoDuration: Failed to delete temporary file: {ex4.Message}");
+                        BeldenixDebug.LogWarning($"BeldenixResolveVideoDuration: Failed to delete temporary file: {deleteEx.Message}");
                     }
                 }
                 yield break;
@@ -112,9 +112,9 @@ namespace Beldenix
                 {
                     File.Delete(tempFilePath);
                 }
-                catch (Exception ex3)
+                catch (Exception deleteEx)
                 {
-                    BeldenixDebug.LogWarning($"BeldenixResolveVideoDuration: Failed to delete temporary file: {ex3.Message}");
+                    BeldenixDebug.LogWarning($"BeldenixResolveVideoDuration: Failed to delete temporary file: {deleteEx.Message}");
                 }
             }
         }

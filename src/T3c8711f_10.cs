@@ -135,7 +135,7 @@ namespace Beldenix
             SyncPlacements();
 
             /* periodic diagnostic */
-            if (T3c8711f_37.P24 && Time.unscaledTime - lastDiagnosticTime >= 10f)
+            if (BeldenixDiagnosticLog.IsEnabled && Time.unscaledTime - lastDiagnosticTime >= 10f)
             {
                 lastDiagnosticTime = Time.unscaledTime;
                 DumpPlacements();
@@ -162,7 +162,7 @@ namespace Beldenix
                 }
             }
 
-            T3c8711f_37.M366("PLACEMENTS", " ---- Number of placements using pool: " + placements.Count + " ----");
+            BeldenixDiagnosticLog.Info("PLACEMENTS", " ---- Number of placements using pool: " + placements.Count + " ----");
 
             foreach (BeldenixPlacement placement in placements)
             {
@@ -191,7 +191,7 @@ namespace Beldenix
                     }
 
                     // "." stands for a null slot; main shows F73 and F70 of F294.
-                    T3c8711f_37.M366("PLACEMENTS", color0 + "Active Placement (internalId=" + placement.F272 +
+                    BeldenixDiagnosticLog.Info("PLACEMENTS", color0 + "Active Placement (internalId=" + placement.F272 +
                               " main=" + ((placement.F294 != null) ? (string.Empty + placement.F294.F73 + "/" + placement.F294.F70) : ".") +
                               " override=" + ((placement.F295 != null) ? (string.Empty + placement.F295.F73) : ".") +
                               " resolved=" + ((placement.F280 != null) ? (string.Empty + placement.F280.F73) : ".") +
@@ -203,7 +203,7 @@ namespace Beldenix
                 }
                 else
                 {
-                    T3c8711f_37.M366("PLACEMENTS", "- null -");
+                    BeldenixDiagnosticLog.Info("PLACEMENTS", "- null -");
                 }
             }
         }
@@ -223,9 +223,9 @@ namespace Beldenix
             // against the current placements.
             ClearCache();
 
-            if (T3c8711f_37.P24)
+            if (BeldenixDiagnosticLog.IsEnabled)
             {
-                T3c8711f_37.M366("POOL", "Recompute max active ad contents by format");
+                BeldenixDiagnosticLog.Info("POOL", "Recompute max active ad contents by format");
             }
 
             List<T3c8711f_3> deleted = null;
@@ -328,7 +328,7 @@ namespace Beldenix
                     }
                 }
 
-                if (T3c8711f_37.P24)
+                if (BeldenixDiagnosticLog.IsEnabled)
                 {
                     string log = BeldenixAdFormat.GetAdFormatCode(format) + "[";
                     foreach (int useOurAdItemImage in formatContainers[format].values)
@@ -338,7 +338,7 @@ namespace Beldenix
 
                     log += "]";
                     
-                    T3c8711f_37.M366("POOL", log);
+                    BeldenixDiagnosticLog.Info("POOL", log);
                 }
             }
 
@@ -347,9 +347,9 @@ namespace Beldenix
             {
                 foreach (var removedAdContent in deleted)
                 {
-                    if (T3c8711f_37.P24)
+                    if (BeldenixDiagnosticLog.IsEnabled)
                     {
-                        T3c8711f_37.M366("POOL", "Remove ad content");
+                        BeldenixDiagnosticLog.Info("POOL", "Remove ad content");
                     }
                     
                     BeldenixSDK.P26.M109(removedAdContent);
@@ -434,9 +434,9 @@ namespace Beldenix
                 /* select override ad content (high-low priority sorting) */
                 AssignOverrideAdContents();
 
-                if (T3c8711f_37.P24)
+                if (BeldenixDiagnosticLog.IsEnabled)
                 {
-                    T3c8711f_37.M366("POOL", "Sync placements (all=" + BeldenixPlacement.F293.Count + " ordered=" +
+                    BeldenixDiagnosticLog.Info("POOL", "Sync placements (all=" + BeldenixPlacement.F293.Count + " ordered=" +
                                orderedPlacements.Count + " maxActive=" + BeldenixSDK.P34 + ")");
                 }
 
@@ -568,9 +568,9 @@ namespace Beldenix
                     // configured. forceCompute makes a cached 0 be recomputed.
                     if (maxNumContents < 1)
                     {
-                        if (T3c8711f_37.P24)
+                        if (BeldenixDiagnosticLog.IsEnabled)
                         {
-                            T3c8711f_37.M366("POOL", "Max ad content by format (" + format + ") is equal or lower to 0: " + maxNumContents + "; using 1 instead.");
+                            BeldenixDiagnosticLog.Info("POOL", "Max ad content by format (" + format + ") is equal or lower to 0: " + maxNumContents + "; using 1 instead.");
                         }
                         maxNumContents = 1;
                     }
@@ -598,9 +598,9 @@ namespace Beldenix
                         /* create new ad content if total number of ad content for format is below threshold */
                         if (formatContainer.Count < maxNumContents)
                         {
-                            if (T3c8711f_37.P24)
+                            if (BeldenixDiagnosticLog.IsEnabled)
                             {
-                                T3c8711f_37.M366("POOL", "Create new ad content #" + (formatContainer.Count + 1) + " for format " +
+                                BeldenixDiagnosticLog.Info("POOL", "Create new ad content #" + (formatContainer.Count + 1) + " for format " +
                                                placement.adFormat);
                             }
 
@@ -639,9 +639,9 @@ namespace Beldenix
                             if (best != null)
                             {
                                 /* reuse ad content */
-                                if (T3c8711f_37.P24)
+                                if (BeldenixDiagnosticLog.IsEnabled)
                                 {
-                                    T3c8711f_37.M366("POOL", "Reuse ad content #" + (bestIndex + 1) + " for format " +
+                                    BeldenixDiagnosticLog.Info("POOL", "Reuse ad content #" + (bestIndex + 1) + " for format " +
                                                    placement.adFormat);
                                 }
 

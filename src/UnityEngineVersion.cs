@@ -117,17 +117,17 @@ namespace Beldenix
 			// For example, "2021.3.5f1" gives 2021, 3, 5, 'f' and 1. A second letter-number pair
 			// is matched but ignored. Text without three dot-separated numbers makes
 			// Convert.ToInt32 throw FormatException.
-			Match reg = Regex.Match(rawVersion, @"(\d+)\.(\d+)\.(\d+)([a-z])?(\d+)?([a-z])?(\d+)?");
+			Match match = Regex.Match(rawVersion, @"(\d+)\.(\d+)\.(\d+)([a-z])?(\d+)?([a-z])?(\d+)?");
 
-			int year = Convert.ToInt32(reg.Groups[1].Value);
-			int stream = Convert.ToInt32(reg.Groups[2].Value);
-			int update = Convert.ToInt32(reg.Groups[3].Value);
+			int year = Convert.ToInt32(match.Groups[1].Value);
+			int stream = Convert.ToInt32(match.Groups[2].Value);
+			int update = Convert.ToInt32(match.Groups[3].Value);
 			// Groups.Count is always 8 for this pattern, so only the empty-value check decides the
 			// result.
-			char? suffixCharacter = reg.Groups.Count > 4 && reg.Groups[4].Value != null
-				&& reg.Groups[4].Value.Length > 0 ? (char?)reg.Groups[4].Value[0] : null;
-			int? suffixNumber = reg.Groups.Count > 5 && reg.Groups[5].Value != null
-				&& reg.Groups[5].Value.Length > 0 ? (int?)Convert.ToInt32(reg.Groups[5].Value) : null;
+			char? suffixCharacter = match.Groups.Count > 4 && match.Groups[4].Value != null
+				&& match.Groups[4].Value.Length > 0 ? (char?)match.Groups[4].Value[0] : null;
+			int? suffixNumber = match.Groups.Count > 5 && match.Groups[5].Value != null
+				&& match.Groups[5].Value.Length > 0 ? (int?)Convert.ToInt32(match.Groups[5].Value) : null;
 
 			return new UnityEngineVersion(year, stream, update, suffixCharacter, suffixNumber);
 		}

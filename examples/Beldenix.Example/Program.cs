@@ -77,7 +77,7 @@ public static class Program
         Console.WriteLine("-- debug mode gesture");
         DebugGesture();
         BeldenixDebug.Log("diagnostic line");
-        Console.WriteLine("debug mode: " + BeldenixDebugModeWindow.showDebugMode + ", diagnostic log: " + string.Join(" | ", T3c8711f_37.lines));
+        Console.WriteLine("debug mode: " + BeldenixDebugModeWindow.showDebugMode + ", diagnostic log: " + string.Join(" | ", BeldenixDiagnosticLog.lines));
         BeldenixDebugModeWindow.showDebugMode = false;
 
         AdAssets();

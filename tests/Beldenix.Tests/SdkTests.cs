@@ -81,7 +81,7 @@ namespace Beldenix.Tests
             {
                 BeldenixSDK.LogLevel = BeldenixLogLevel.Warning;
                 BeldenixDebugModeWindow.showDebugMode = true;
-                T3c8711f_37.lines.Clear();
+                BeldenixDiagnosticLog.lines.Clear();
                 BeldenixDebug.Log("info");
                 BeldenixDebug.LogWarning("warning");
                 BeldenixSDK.LogLevel = BeldenixLogLevel.None;
@@ -96,7 +96,7 @@ namespace Beldenix.Tests
                 BeldenixSDK.LogLevel = BeldenixLogLevel.Warning;
             }
             Assert.Equal(new[] { "Warning:[Beldenix] warning", "Log:[Beldenix] debug" }, console);
-            Assert.Equal(new[] { "[BELDENIX] info", "[BELDENIX] WARNING warning", "[BELDENIX] ERROR error", "[BELDENIX] debug" }, T3c8711f_37.lines);
+            Assert.Equal(new[] { "[BELDENIX] info", "[BELDENIX] WARNING warning", "[BELDENIX] ERROR error", "[BELDENIX] debug" }, BeldenixDiagnosticLog.lines);
         }
 
         [Fact]

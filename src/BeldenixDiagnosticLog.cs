@@ -3,27 +3,27 @@ using System.Collections.Generic;
 namespace Beldenix
 {
     /// <summary>
-    /// Tagged diagnostic log kept while the debug mode is on (P24); BeldenixDebugModeWindow shows
+    /// Tagged diagnostic log kept while the debug mode is on (IsEnabled); BeldenixDebugModeWindow shows
     /// its last lines.
     /// </summary>
-    internal static class T3c8711f_37
+    internal static class BeldenixDiagnosticLog
     {
         internal const int MaxLines = 50;
         internal static readonly List<string> lines = new List<string>();
 
-        internal static bool P24 => BeldenixDebugModeWindow.showDebugMode;
+        internal static bool IsEnabled => BeldenixDebugModeWindow.showDebugMode;
 
-        internal static void M366(string tag, string message)
+        internal static void Info(string tag, string message)
         {
             Add("[" + tag + "] " + message);
         }
 
-        internal static void M367(string tag, string message)
+        internal static void Warning(string tag, string message)
         {
             Add("[" + tag + "] WARNING " + message);
         }
 
-        internal static void M368(string tag, string message)
+        internal static void Error(string tag, string message)
         {
             Add("[" + tag + "] ERROR " + message);
         }
