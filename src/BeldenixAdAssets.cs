@@ -243,11 +243,9 @@ namespace Beldenix
                         // ad, any other value is a failure.
                         if (adRequestData.settingsRoot.statusCode == 0)
                         {
-                            BeldenixAdResponse adRequestDataPayload = adRequestData.payload;
-
-                            AdRequestSuccess(adAsset, adRequestDataPayload);
+                            AdRequestSuccess(adAsset, adRequestData.payload);
                         }
-                        else if (adRequestData.settingsRoot.statusCode == 204)
+                        else if (adRequestData.settingsRoot.statusCode == BeldenixSDK.HTTP_STATUS_NO_CONTENT)
                         {
                             AdRequestNoAd(adAsset, (int)request.responseCode);
                         }

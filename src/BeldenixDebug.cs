@@ -7,8 +7,8 @@ namespace Beldenix
     {
         public static void Log(string message)
         {            
-            // When IsEnabled is set, Info receives every message. LogLevel filters only the Unity
-            // console output.
+            // While the diagnostic log is enabled, it receives every message. LogLevel filters only
+            // the Unity console output.
             if (IsEnabled)
             {
                 Info("BELDENIX", message);

@@ -247,8 +247,7 @@ namespace Beldenix
             try
             {
                 // Get the drive where cache directory is located
-                string cacheDir = _cacheDirectory;
-                DriveInfo drive = new DriveInfo(Path.GetPathRoot(cacheDir));
+                DriveInfo drive = new DriveInfo(Path.GetPathRoot(_cacheDirectory));
 
                 // Check if there's enough free space
                 return drive.AvailableFreeSpace >= requiredBytes;

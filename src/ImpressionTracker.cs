@@ -79,11 +79,10 @@ namespace Beldenix
             while (impressionDataList.Count > 0 && remaining > 0)
             {
                 remaining--;
-                int firstIndex = 0;
-                BeldenixImpressionData impressionData = impressionDataList[firstIndex];
+                BeldenixImpressionData impressionData = impressionDataList[0];
                 // The item is removed before dispatch, so it is never raised twice, even if the
                 // callback throws.
-                impressionDataList.RemoveAt(firstIndex);
+                impressionDataList.RemoveAt(0);
                 if (BeldenixDiagnosticLog.IsEnabled)
                 {
                     BeldenixDiagnosticLog.Info("PLACEMENT", "IMPRESSION id=" + impressionData.placementId + " gameId=" + impressionData.gameId + " countryCode=" + impressionData.countryCode + " currency=" + impressionData.currency + " netRevenue=" + impressionData.netRevenue + " lineItemType=" + impressionData.lineItemType + " platform=" + impressionData.platform + " adFormat=" + (impressionData.adFormat != null ? impressionData.adFormat.GetId() : null));
