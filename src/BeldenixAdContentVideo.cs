@@ -11,7 +11,7 @@ namespace Beldenix
     /// <summary>
     /// Content for ad with event-based placement - video.
     /// </summary>
-    public sealed partial class BeldenixAdContentVideo : T3c8711f_3
+    public sealed partial class BeldenixAdContentVideo : BeldenixAdContent
     {
         /// <summary>
         /// Distance in world units at which ad audio fades to silence. It is the audio source's max
@@ -19,7 +19,7 @@ namespace Beldenix
         /// </summary>
         internal static float MaxAudioDistance = 15f;
         /// <summary>
-        /// Multiplier applied to every computed ad volume, together with BeldenixSDK.P35.
+        /// Multiplier applied to every computed ad volume, together with BeldenixSDK.VideoVolumeMultiplier.
         /// </summary>
         internal static float AudioVolumeFactor = 0.75f;
         
@@ -62,8 +62,8 @@ namespace Beldenix
                 videoPlayer.renderMode = VideoRenderMode.RenderTexture;
 
                 // target texture
-                renderTexture = new RenderTexture(F58.width, F58.height, 0,
-                    BeldenixSDK.F381 ? RenderTextureFormat.Default : RenderTextureFormat.RGB565);
+                renderTexture = new RenderTexture(adResponse.width, adResponse.height, 0,
+                    BeldenixSDK.DefaultVideoTextureFormat ? RenderTextureFormat.Default : RenderTextureFormat.RGB565);
                 videoPlayer.targetTexture = renderTexture;
                 // Looping keeps loopPointReached firing at the end of each pass. That is where
                 // "complete" is tracked and a deferred reload is started.
@@ -73,7 +73,7 @@ namespace Beldenix
                 videoPlayer.aspectRatio = VideoAspectRatio.FitInside;
 
                 // audio
-                audioObject = new GameObject("BeldenixAdContentVideo Audio " + F45);
+                audioObject = new GameObject("BeldenixAdContentVideo Audio " + placementId);
                 // The audio object is hidden and survives scene loads, so only Unload destroys it.
                 audioObject.hideFlags = HideFlags.HideInHierarchy;
                 GameObject.DontDestroyOnLoad(audioObject);
@@ -103,7 +103,7 @@ namespace Beldenix
         /// </summary>
         internal override void LoadContent()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             base.LoadContent();
 
@@ -125,18 +125,18 @@ namespace Beldenix
 
         private void LoadMedia()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             // Media types are matched against the lowercased enum names, so the value must be
             // lowercase to match.
-            if (F58.mediaType == CreativeType.VIDEO.ToString().ToLower())
+            if (adResponse.mediaType == CreativeType.VIDEO.ToString().ToLower())
             {
-                BeldenixSDK.P26.StartCoroutine(LoadVideo(F58.assetUrl));
+                BeldenixSDK.ContentManager.StartCoroutine(LoadVideo(adResponse.assetUrl));
             }
-            else if (F58.mediaType == CreativeType.VAST.ToString().ToLower())
+            else if (adResponse.mediaType == CreativeType.VAST.ToString().ToLower())
             {
                 // VAST is passed as inline content, not as a URL.
-                BeldenixSDK.P26.StartCoroutine(M174(F58.assetContent, null));
+                BeldenixSDK.ContentManager.StartCoroutine(LoadVast(adResponse.assetContent, null));
             }
             else
             {
@@ -147,7 +147,7 @@ namespace Beldenix
 
         internal override void Update()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             base.Update();
         }
@@ -157,7 +157,7 @@ namespace Beldenix
         /// </summary>
         private void UpdateAudio()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             if (videoPlayer == null)
                 return;
@@ -177,7 +177,7 @@ namespace Beldenix
                     // get max view factor
                     var viewTracker = BeldenixSDK.AdBreaks;
                     float maxViewFactor = 0f;
-                    foreach (BeldenixPlacement placement in F50)
+                    foreach (BeldenixPlacement placement in placements)
                     {
                         if (placement != null)
                         {
@@ -194,7 +194,7 @@ namespace Beldenix
                     }
 
                     // set final
-                    audioSource.volume = (audioSource.volume + maxViewFactor * 0.5f) * AudioVolumeFactor * BeldenixSDK.P35;
+                    audioSource.volume = (audioSource.volume + maxViewFactor * 0.5f) * AudioVolumeFactor * BeldenixSDK.VideoVolumeMultiplier;
 
                     // attach audio to camera's position
                     audioObject.transform.position = camera.transform.position;
@@ -205,17 +205,17 @@ namespace Beldenix
                     Vector3 cameraPos = camera.transform.position;
 
                     // snap attached audio object to camera
-                    float camDistToCenter = M44(cameraPos);
+                    float camDistToCenter = GetNearestPlacementDistance(cameraPos);
                     // The audio starts at the camera and is pulled toward nearby placements below.
                     Vector3 audioSummedPos = cameraPos;
 
                     // max volume
                     float max = Mathf.Max(0f, Mathf.Min(BeldenixAdContentVideo.MaxAudioDistance, BeldenixAdContentVideo.MaxAudioDistance - camDistToCenter));
                     // Example with a 15 unit range: a center distance of 5 gives 10 / 15 = 0.667,
-                    // times 0.75 = 0.5 before P35. A distance of 15 or more gives 0. The Min caps
+                    // times 0.75 = 0.5 before VideoVolumeMultiplier. A distance of 15 or more gives 0. The Min caps
                     // the factor at 1.
                     float finalVol = max / BeldenixAdContentVideo.MaxAudioDistance;
-                    audioSource.volume = finalVol * AudioVolumeFactor * BeldenixSDK.P35;
+                    audioSource.volume = finalVol * AudioVolumeFactor * BeldenixSDK.VideoVolumeMultiplier;
 
                     // Out of range, the audio object is not moved and keeps its last position.
                     if (camDistToCenter <= BeldenixAdContentVideo.MaxAudioDistance)
@@ -226,7 +226,7 @@ namespace Beldenix
                         // of the placements in range. With zero total weight its position is left
                         // unchanged.
                         Vector3 dirsSummed = new Vector3(0f, 0f, 0f);
-                        foreach (BeldenixPlacement placement in F50)
+                        foreach (BeldenixPlacement placement in placements)
                         {
                             if (placement != null)
                             {
@@ -274,7 +274,7 @@ namespace Beldenix
         /// </summary>
         internal override void LateUpdate()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             base.LateUpdate();
 
@@ -294,7 +294,7 @@ namespace Beldenix
                 // trackingStep goes back to 0 only in LoadVideo, so these fire once per loaded
                 // video, not per loop.
                 case 0:
-                    BeldenixSDK.P26.M134(this);
+                    BeldenixSDK.ContentManager.OnContentStart(this);
 
                     // fire impression
                     FireImpression();
@@ -310,7 +310,7 @@ namespace Beldenix
                     // Breaking without incrementing holds the step until progress reaches the
                     // threshold. A jump past several quartiles fires them on consecutive frames.
                     if (videoProgress < 0.25) break;
-                    BeldenixSDK.P26.M135(this);
+                    BeldenixSDK.ContentManager.OnContentFirstQuartile(this);
                     
                     // fire track event for first quartile
                     FireTrackingEvent("firstQuartile");
@@ -321,7 +321,7 @@ namespace Beldenix
                     break;
                 case 2:
                     if (videoProgress < 0.5) break;
-                    BeldenixSDK.P26.M136(this);
+                    BeldenixSDK.ContentManager.OnContentMidpoint(this);
                     
                     // fire track event for midpoint
                     FireTrackingEvent("midpoint");
@@ -333,7 +333,7 @@ namespace Beldenix
                 case 3:
                     // After this, step 4 waits for the loop point to report "complete".
                     if (videoProgress < 0.75) break;
-                    BeldenixSDK.P26.M137(this);
+                    BeldenixSDK.ContentManager.OnContentThirdQuartile(this);
 
                     // fire track event for third quartile
                     FireTrackingEvent("thirdQuartile");
@@ -350,26 +350,26 @@ namespace Beldenix
 
         internal override void OnBecameVisible()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             base.OnBecameVisible();
 
             // start playing
-            if (videoPlayer != null && base.M46())
+            if (videoPlayer != null && base.CanPlay())
             {
-                // Playback starts only when base.M46() also holds.
+                // Playback starts only when base.CanPlay() also holds.
                 videoPlayer.Play();
             }
         }
 
         internal override void OnBecameInvisible()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             base.OnBecameInvisible();
 
             // stop playing
-            if (videoPlayer != null && base.M46())
+            if (videoPlayer != null && base.CanPlay())
             {
                 // Paused, not stopped, so playback resumes at the same time when visible again.
                 videoPlayer.Pause();
@@ -379,27 +379,27 @@ namespace Beldenix
         internal override void Interact(BeldenixPlacement placement, Vector2 hitPoint)
         {
             // Ignored unless P5 is set.
-            if (this.F65 || !this.P5) return;
+            if (this.disposed || !this.IsLoaded) return;
             
-            BeldenixDebug.Log("Interact: " + F45);
+            BeldenixDebug.Log("Interact: " + placementId);
             // The VAST click-through takes precedence over the format's clickUrl. Click tracking
             // fires even when neither URL is present.
             if (!String.IsNullOrEmpty(vastData?.MediaClickThrough))
             {
-                Beldenix.Core.Native.OpenUrl.Open(vastData.MediaClickThrough, F58.skAdNetwork?.Packed);
+                Beldenix.Core.Native.OpenUrl.Open(vastData.MediaClickThrough, adResponse.skAdNetwork?.Packed);
             }
-            else if (!String.IsNullOrEmpty(F58?.clickUrl))
+            else if (!String.IsNullOrEmpty(adResponse?.clickUrl))
             {
-                Beldenix.Core.Native.OpenUrl.Open(F58.clickUrl, F58.skAdNetwork?.Packed);
+                Beldenix.Core.Native.OpenUrl.Open(adResponse.clickUrl, adResponse.skAdNetwork?.Packed);
             }
             FireClickTracking();
         }
 
         private void FireClickTracking()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
-            BeldenixDebug.Log("Fire click tracking event for placement id: " + F45);
+            BeldenixDebug.Log("Fire click tracking event for placement id: " + placementId);
             if (vastData != null && vastData.ClickTrackings != null)
             {
                 foreach (string url in vastData.ClickTrackings)
@@ -416,9 +416,9 @@ namespace Beldenix
 
         private void FireImpression()
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
-            BeldenixDebug.Log("Fire vast impression event for placement id: " + F45);
+            BeldenixDebug.Log("Fire vast impression event for placement id: " + placementId);
             if (vastData != null)
             {
                 foreach (string url in vastData.Impressions)
@@ -433,9 +433,9 @@ namespace Beldenix
 
         private void FireTrackingEvent(string eventName)
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
-            BeldenixDebug.Log("Fire event '" + eventName + "' for placement id: " + F45);
+            BeldenixDebug.Log("Fire event '" + eventName + "' for placement id: " + placementId);
             // Event names missing from Trackings are skipped silently.
             if (vastData != null && vastData.Trackings.ContainsKey(eventName))
             {
@@ -451,7 +451,7 @@ namespace Beldenix
 
         private void OnLoopPointReached(VideoPlayer player)
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             // "complete" needs all three quartiles first. Moving to step 5 stops it from firing on
             // later loops.
@@ -459,7 +459,7 @@ namespace Beldenix
             {
                 trackingStep++;
 
-                BeldenixSDK.P26.M138(this);
+                BeldenixSDK.ContentManager.OnContentComplete(this);
 
                 // fire track event for complete
                 FireTrackingEvent("complete");
@@ -476,7 +476,7 @@ namespace Beldenix
 
         private void OnErrorReceived(VideoPlayer player, string message)
         {
-            if (this.F65) return;
+            if (this.disposed) return;
             
             // Only "Player failed to load" errors report the Errors URLs. Other player errors are
             // ignored.
@@ -520,8 +520,8 @@ namespace Beldenix
                 renderTexture = null;
             }
 
-            // Pairs with M50(renderTexture) in LoadVideo.
-            M50(null);
+            // Pairs with SetShownTexture(renderTexture) in LoadVideo.
+            SetShownTexture(null);
             base.Unload();
         }
 
@@ -534,14 +534,14 @@ namespace Beldenix
         }
 
         /// <summary>
-        /// Coroutine. F65 and videoPlayer are checked again after each yield, because the content
+        /// Coroutine. disposed and videoPlayer are checked again after each yield, because the content
         /// can be disposed or unloaded while waiting.
         /// </summary>
         private IEnumerator LoadVideo(string assetUrl)
         {
-            if (this.F65) yield break;
+            if (this.disposed) yield break;
             
-            this.M48();
+            this.ResetVisibility();
 
             if (String.IsNullOrEmpty(assetUrl))
             {
@@ -601,7 +601,7 @@ namespace Beldenix
 
                         yield return req.SendWebRequest();
 
-                        if (this.F65)
+                        if (this.disposed)
                         {
                             req.Dispose();
                             dH.Dispose();
@@ -675,7 +675,7 @@ namespace Beldenix
             // unset local cache flag
             this.isDownloadingFile = false;
 
-            if (this.F65) yield break;
+            if (this.disposed) yield break;
 
             // remove old src
             if (oldFilePath != null)
@@ -688,7 +688,7 @@ namespace Beldenix
             if (videoPlayer != null)
             {
                 // The content is reported loaded only if the player survived the wait.
-                this.M50(this.renderTexture);
+                this.SetShownTexture(this.renderTexture);
 
                 // set loaded status
                 this.SetContentLoaded(true);
@@ -706,14 +706,14 @@ namespace Beldenix
         /// Coroutine. Parses the VAST document, follows wrappers (their tracking is merged into the
         /// inline ad) up to retryLimit, then loads the media file.
         /// </summary>
-        private IEnumerator M174(string assetContent, BeldenixVast wrapper)
+        private IEnumerator LoadVast(string assetContent, BeldenixVast wrapper)
         {
-            if (this.F65) yield break;
+            if (this.disposed) yield break;
 
             BeldenixVast vast = null;
             try
             {
-                vast = new BeldenixVast(assetContent, F58.width, F58.height, CreativeType.VIDEO);
+                vast = new BeldenixVast(assetContent, adResponse.width, adResponse.height, CreativeType.VIDEO);
             }
             catch (Exception e)
             {
@@ -744,7 +744,7 @@ namespace Beldenix
                 {
                     yield return request.SendWebRequest();
 
-                    if (this.F65) yield break;
+                    if (this.disposed) yield break;
 
                     if (request.isNetworkError || request.isHttpError)
                     {
@@ -753,7 +753,7 @@ namespace Beldenix
                         yield break;
                     }
 
-                    yield return M174(request.downloadHandler.text, vast);
+                    yield return LoadVast(request.downloadHandler.text, vast);
                 }
                 yield break;
             }

@@ -290,7 +290,7 @@ namespace Beldenix
         /// <returns>The valid media types</returns>
         public CreativeType[] GetValidMediaTypes()
         {
-            // IMAGE is never returned. HTML is returned only while BeldenixSDK.F387 is set.
+            // IMAGE is never returned. HTML is returned only while BeldenixSDK.WebviewAvailable is set.
             // UNKNOWN, VIDEO and VAST always pass.
             return Array.FindAll(this.mediaTypes, mediaType =>
             {
@@ -300,7 +300,7 @@ namespace Beldenix
                 if (mediaType == CreativeType.VIDEO)
                     return true;
 
-                if (mediaType == CreativeType.HTML && BeldenixSDK.F387)
+                if (mediaType == CreativeType.HTML && BeldenixSDK.WebviewAvailable)
                     return true;
 
                 if (mediaType == CreativeType.VAST)

@@ -104,7 +104,7 @@ namespace Beldenix {
         }
 
         private void StartLoading() {
-            BeldenixSDK.P26.StartCoroutine(LoadRoutine());
+            BeldenixSDK.ContentManager.StartCoroutine(LoadRoutine());
         }
 
         private IEnumerator LoadRoutine() {

@@ -32,7 +32,7 @@ namespace Beldenix {
         internal int width;
         internal int height;
 
-        internal BeldenixSkAdNetwork adData;
+        internal BeldenixSkAdNetwork skAdNetwork;
 
         internal BeldenixBannerAd() {
         }
@@ -136,7 +136,7 @@ namespace Beldenix {
         internal void Load() {
             if (bannerType == CreativeType.IMAGE && string.IsNullOrEmpty(url) == false)
             {
-                BeldenixSDK.P26.StartCoroutine(LoadImageRoutine());
+                BeldenixSDK.ContentManager.StartCoroutine(LoadImageRoutine());
             }
             else if (bannerType == CreativeType.HTML)
             {
@@ -178,9 +178,9 @@ namespace Beldenix {
                     if (texture != null)
                     {
 
-                        // When F383 is set, the raw downloaded bytes are decoded again into an
+                        // When DecodeBannerTexturesAsRgba32 is set, the raw downloaded bytes are decoded again into an
                         // RGBA32 texture without mipmaps, and the first texture is freed.
-                        if (BeldenixSDK.F383)
+                        if (BeldenixSDK.DecodeBannerTexturesAsRgba32)
                         {
                             Texture2D tempTexture = texture;
                             texture = new Texture2D(texture.width, texture.height, TextureFormat.RGBA32, false);
@@ -207,13 +207,13 @@ namespace Beldenix {
         }
 
         /// <summary>
-        /// An existing web view is normally reused at its original size. With F379 set, it is
+        /// An existing web view is normally reused at its original size. With RecreateWebviewOnSizeMismatch set, it is
         /// rebuilt when the requested size differs.
         /// </summary>
         public void LoadWebview() {
             if (webview != null)
             {
-                if (BeldenixSDK.F379 == true)
+                if (BeldenixSDK.RecreateWebviewOnSizeMismatch == true)
                 {
                     // Check if existing webview is same size
                     if (this.webviewWidth != this.width || this.webviewHeight != this.height)
@@ -233,7 +233,7 @@ namespace Beldenix {
 
                 webview = WebViewFactory.Create(this.width, this.height);
 
-                webview.SetUserAgent(BeldenixSDK.F356);
+                webview.SetUserAgent(BeldenixSDK.UserAgent);
 
                 webview.PageLoadedEvent += OnPageLoaded;
                 webview.PageErrorEvent += OnPageError;
@@ -269,9 +269,9 @@ namespace Beldenix {
 
             // The web view may be reused, so null is passed when there is no ad data. This keeps
             // the previous ad's value from carrying over.
-            if (adData != null)
+            if (skAdNetwork != null)
             {
-                webview.SetSkAdNetworkData(adData.Packed);
+                webview.SetSkAdNetworkData(skAdNetwork.Packed);
             }
             else
             {

@@ -2,25 +2,25 @@ using System.Collections.Generic;
 
 namespace Beldenix
 {
-    internal class BeldenixComparatorAdContentByPriority : IComparer<T3c8711f_3>
+    internal class BeldenixComparatorAdContentByPriority : IComparer<BeldenixAdContent>
     {
         public BeldenixComparatorAdContentByPriority()
         {
         }
 
         /// <summary>
-        /// Sorts by descending F71, higher priority first; equal values compare as 0.
+        /// Sorts by descending priority, higher priority first; equal values compare as 0.
         /// </summary>
-        public int Compare(T3c8711f_3 content1, T3c8711f_3 content2)
+        public int Compare(BeldenixAdContent content1, BeldenixAdContent content2)
         {
-            float w = content1.F71;
-            float w1 = content2.F71;
-            if (w < w1)
+            float priority1 = content1.priority;
+            float priority2 = content2.priority;
+            if (priority1 < priority2)
             {
                 return 1;
             }
 
-            if (w > w1)
+            if (priority1 > priority2)
             {
                 return -1;
             }

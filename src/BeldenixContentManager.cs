@@ -8,16 +8,16 @@ namespace Beldenix
 {
     /// <summary>
     /// Owns every ad content: creates them, starts their requests, updates them each frame, runs
-    /// the ad content pool and raises the placement and ad content events (BeldenixSDK.P26 and
+    /// the ad content pool and raises the placement and ad content events (BeldenixSDK.ContentManager and
     /// BeldenixSDK.Placements).
     /// </summary>
     internal class BeldenixContentManager : MonoBehaviour
     {
-        internal List<T3c8711f_3> F108 = new List<T3c8711f_3>();
+        internal List<BeldenixAdContent> adContents = new List<BeldenixAdContent>();
         internal BeldenixAdContentPool pool;
 
         /// <summary>
-        /// Set by M139 around the visibility render; placements show it instead of their content.
+        /// Set by SetVisibilityBackground around the visibility render; placements show it instead of their content.
         /// </summary>
         internal static Texture2D visibilityBackground;
 
@@ -59,12 +59,12 @@ namespace Beldenix
         {
             pool.Sync();
 
-            foreach (T3c8711f_3 content in F108.ToArray())
+            foreach (BeldenixAdContent content in adContents.ToArray())
             {
                 content.UpdateExpiredStatus();
-                if (content.F68 && !content.F66 && Time.unscaledTime - content.loadStartTime > T3c8711f_3.LoadTimeout)
+                if (content.isLoading && !content.timedOut && Time.unscaledTime - content.loadStartTime > BeldenixAdContent.LoadTimeout)
                 {
-                    content.F66 = true;
+                    content.timedOut = true;
                     content.timeout();
                 }
                 if (content.NeedsLoad() && content.CanLoad() && !IsAtMaxActiveAdContents(content))
@@ -78,7 +78,7 @@ namespace Beldenix
 
         private void LateUpdate()
         {
-            foreach (T3c8711f_3 content in F108.ToArray())
+            foreach (BeldenixAdContent content in adContents.ToArray())
             {
                 content.LateUpdate();
             }
@@ -86,57 +86,57 @@ namespace Beldenix
 
         private void OnDestroy()
         {
-            foreach (T3c8711f_3 content in F108)
+            foreach (BeldenixAdContent content in adContents)
             {
                 content.Dispose();
             }
-            F108.Clear();
+            adContents.Clear();
             visibilityBackground = null;
         }
 
         /// <summary>
-        /// P34 caps the contents that are loaded or loading at once; 0 or less means no cap.
+        /// MaxActiveAdContents caps the contents that are loaded or loading at once; 0 or less means no cap.
         /// </summary>
-        private bool IsAtMaxActiveAdContents(T3c8711f_3 content)
+        private bool IsAtMaxActiveAdContents(BeldenixAdContent content)
         {
-            if (BeldenixSDK.P34 <= 0 || !content.IsAffectedByMaxActiveAdContents())
+            if (BeldenixSDK.MaxActiveAdContents <= 0 || !content.IsAffectedByMaxActiveAdContents())
             {
                 return false;
             }
 
             int active = 0;
-            foreach (T3c8711f_3 other in F108)
+            foreach (BeldenixAdContent other in adContents)
             {
-                if (other != content && other.IsAffectedByMaxActiveAdContents() && (other.P5 || other.F68))
+                if (other != content && other.IsAffectedByMaxActiveAdContents() && (other.IsLoaded || other.isLoading))
                 {
                     active++;
                 }
             }
-            return active >= BeldenixSDK.P34;
+            return active >= BeldenixSDK.MaxActiveAdContents;
         }
 
-        internal void M98(T3c8711f_4 content)
+        internal void RequestLoad(BeldenixAdContentAudio content)
         {
             content.RequestLoad();
         }
 
-        internal void M109(T3c8711f_3 content)
+        internal void RemoveContent(BeldenixAdContent content)
         {
             content.Dispose();
-            F108.Remove(content);
+            adContents.Remove(content);
             pool.RemoveAdContent(content);
         }
 
         /// <summary>
         /// Creates the content that fits the format: audio, video or banner.
         /// </summary>
-        internal T3c8711f_3 M110(BeldenixPlacement placement, string placementId, string adFormatId, int adChannelNumber, bool isPoolAdContent)
+        internal BeldenixAdContent CreateContent(BeldenixPlacement placement, string placementId, string adFormatId, int adChannelNumber, bool isPoolAdContent)
         {
             BeldenixAdFormat format = BeldenixAdFormat.GetAdFormat(adFormatId);
-            T3c8711f_3 content;
+            BeldenixAdContent content;
             if (format.IsAudio())
             {
-                content = new T3c8711f_4(placementId, adFormatId, adChannelNumber, false);
+                content = new BeldenixAdContentAudio(placementId, adFormatId, adChannelNumber, false);
             }
             else if (format.IsVideo())
             {
@@ -144,23 +144,23 @@ namespace Beldenix
             }
             else
             {
-                content = new T3c8711f_5(placementId, adFormatId, adChannelNumber, isPoolAdContent);
+                content = new BeldenixAdContentBanner(placementId, adFormatId, adChannelNumber, isPoolAdContent);
             }
 
             content.CreateVisibilityStats();
-            F108.Add(content);
+            adContents.Add(content);
             return content;
         }
 
-        internal void OnAdRequest(T3c8711f_3 content)
+        internal void OnAdRequest(BeldenixAdContent content)
         {
-            AdRequestEvent.Notify(new BeldenixAdRequestData(content.F46));
+            AdRequestEvent.Notify(new BeldenixAdRequestData(content.adFormat));
         }
 
-        internal void OnContentLoaded(T3c8711f_3 content)
+        internal void OnContentLoaded(BeldenixAdContent content)
         {
             AdContentLoadedEvent.Notify(content.Info());
-            foreach (BeldenixPlacement placement in content.F50.ToArray())
+            foreach (BeldenixPlacement placement in content.placements.ToArray())
             {
                 OnPlacementLoaded(placement);
             }
@@ -176,10 +176,10 @@ namespace Beldenix
             PlacementLoadedEvent.Notify(placement);
         }
 
-        internal void OnContentFailed(T3c8711f_3 content, bool noAd)
+        internal void OnContentFailed(BeldenixAdContent content, bool noAd)
         {
             (noAd ? AdContentNoAdEvent : AdContentFailedEvent).Notify(content.Info());
-            foreach (BeldenixPlacement placement in content.F50.ToArray())
+            foreach (BeldenixPlacement placement in content.placements.ToArray())
             {
                 (noAd ? PlacementNoAdEvent : PlacementFailedEvent).Notify(placement);
             }
@@ -191,31 +191,31 @@ namespace Beldenix
         /// </summary>
         private static void OnPlacementSeen(Action<BeldenixPlacement> placementEvent, BeldenixPlacement placement)
         {
-            if (placement.F280 != null && placement.F280.P5)
+            if (placement.currentContent != null && placement.currentContent.IsLoaded)
             {
                 placementEvent.Notify(placement);
             }
         }
 
-        private void OnContentVisible(T3c8711f_3 content)
+        private void OnContentVisible(BeldenixAdContent content)
         {
-            if (!content.P5)
+            if (!content.IsLoaded)
             {
                 return;
             }
 
-            SendTracking(content.F58?.trackingVisibleUrls);
+            SendTracking(content.adResponse?.trackingVisibleUrls);
             AdContentVisibleEvent.Notify(content.Info());
         }
 
-        private void OnContentViewable(T3c8711f_3 content)
+        private void OnContentViewable(BeldenixAdContent content)
         {
-            if (!content.P5)
+            if (!content.IsLoaded)
             {
                 return;
             }
 
-            SendTracking(content.F58?.trackingViewableUrls);
+            SendTracking(content.adResponse?.trackingViewableUrls);
             AdContentViewableEvent.Notify(content.Info());
         }
 
@@ -232,32 +232,32 @@ namespace Beldenix
             }
         }
 
-        internal void M124(BeldenixAudioAdInfo info)
+        internal void OnLoadAudioAd(BeldenixAudioAdInfo info)
         {
             LoadAudioAdEvent.Notify(info);
         }
 
-        internal void M125(BeldenixAudioAdInfo info)
+        internal void OnAudioAdReadyToPlay(BeldenixAudioAdInfo info)
         {
             AudioAdReadyToPlayEvent.Notify(info);
         }
 
-        internal void M126(BeldenixAudioAdInfo info, BeldenixCancelAudioAdReason reason)
+        internal void OnCancelAudioAd(BeldenixAudioAdInfo info, BeldenixCancelAudioAdReason reason)
         {
             CancelAudioAdEvent.Notify(info, reason);
         }
 
-        internal void M127(BeldenixAudioAdInfo info)
+        internal void OnPlayAudioAd(BeldenixAudioAdInfo info)
         {
             PlayAudioAdEvent.Notify(info);
         }
 
-        internal void M128(BeldenixAudioAdInfo info)
+        internal void OnAudioAdIncompletePlaythrough(BeldenixAudioAdInfo info)
         {
             AudioAdIncompletePlaythroughEvent.Notify(info);
         }
 
-        internal void M129(BeldenixAudioAdInfo info, bool completed)
+        internal void OnFinishAudioAd(BeldenixAudioAdInfo info, bool completed)
         {
             FinishAudioAdEvent.Notify(info, completed);
         }
@@ -265,47 +265,47 @@ namespace Beldenix
         /// <summary>
         /// Clicked: sends the clicked tracking URLs and raises the ad content event.
         /// </summary>
-        internal void M133(T3c8711f_3 content)
+        internal void OnContentClicked(BeldenixAdContent content)
         {
-            SendTracking(content.F58?.trackingClickedUrls);
+            SendTracking(content.adResponse?.trackingClickedUrls);
             AdContentClickedEvent.Notify(content.Info());
         }
 
-        internal void M134(T3c8711f_3 content)
+        internal void OnContentStart(BeldenixAdContent content)
         {
-            SendTracking(content.F58?.trackingStartUrls);
+            SendTracking(content.adResponse?.trackingStartUrls);
         }
 
-        internal void M135(T3c8711f_3 content)
+        internal void OnContentFirstQuartile(BeldenixAdContent content)
         {
-            SendTracking(content.F58?.trackingFirstQuartileUrls);
+            SendTracking(content.adResponse?.trackingFirstQuartileUrls);
         }
 
-        internal void M136(T3c8711f_3 content)
+        internal void OnContentMidpoint(BeldenixAdContent content)
         {
-            SendTracking(content.F58?.trackingMidPointUrls);
+            SendTracking(content.adResponse?.trackingMidPointUrls);
         }
 
-        internal void M137(T3c8711f_3 content)
+        internal void OnContentThirdQuartile(BeldenixAdContent content)
         {
-            SendTracking(content.F58?.trackingThirdQuartileUrls);
+            SendTracking(content.adResponse?.trackingThirdQuartileUrls);
         }
 
-        internal void M138(T3c8711f_3 content)
+        internal void OnContentComplete(BeldenixAdContent content)
         {
-            SendTracking(content.F58?.trackingCompleteUrls);
+            SendTracking(content.adResponse?.trackingCompleteUrls);
         }
 
         /// <summary>
         /// Sets (or with null clears) the background colour every placement shows during the
         /// visibility render; with apply set the placements take it at once.
         /// </summary>
-        internal void M139(Texture2D background, bool apply)
+        internal void SetVisibilityBackground(Texture2D background, bool apply)
         {
             visibilityBackground = background;
             if (apply)
             {
-                foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+                foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
                 {
                     placement.ShowTexture();
                 }

@@ -13,10 +13,10 @@ namespace Beldenix
     public class BeldenixPlacement : MonoBehaviour
     {
         /// <summary>
-        /// Every enabled placement; F296 asks the pool to assign contents again.
+        /// Every enabled placement; PoolSyncNeeded asks the pool to assign contents again.
         /// </summary>
-        internal static List<BeldenixPlacement> F293 = new List<BeldenixPlacement>();
-        internal static bool F296;
+        internal static List<BeldenixPlacement> EnabledPlacements = new List<BeldenixPlacement>();
+        internal static bool PoolSyncNeeded;
 
         public BeldenixAdFormat adFormat;
         public int adChannelNumber;
@@ -27,14 +27,14 @@ namespace Beldenix
         public Axis meshBendAxis = Axis.Y;
         public Curvature meshBendDirection = Curvature.CONCAVE;
 
-        internal string F272;
+        internal string internalId;
         // The content shown: the pool's main or override content, or the placement's own.
-        internal T3c8711f_3 F280;
+        internal BeldenixAdContent currentContent;
         // Registered with the running SDK.
-        internal bool F282;
-        internal Texture F292;
-        internal T3c8711f_3 F294;
-        internal T3c8711f_3 F295;
+        internal bool registered;
+        internal Texture displayedTexture;
+        internal BeldenixAdContent mainAdContent;
+        internal BeldenixAdContent overrideAdContent;
 
         internal bool exists;
         internal bool literallyIgnore;
@@ -44,17 +44,17 @@ namespace Beldenix
         internal bool pointsComputed;
         internal float progress;
 
-        private T3c8711f_3 ownContent;
+        private BeldenixAdContent ownContent;
         private bool renderable;
 
         public event Action<BeldenixPlacement, bool> RenderChangeEvent;
         public event Action<BeldenixPlacement> ContentLoadedEvent;
 
-        internal T3c8711f_3 placementContainer => F280;
+        internal BeldenixAdContent placementContainer => currentContent;
 
         private void Awake()
         {
-            F272 = gameObject.name + "#" + GetInstanceID();
+            internalId = gameObject.name + "#" + GetInstanceID();
             rawImage = GetComponent<RawImage>();
         }
 
@@ -73,14 +73,14 @@ namespace Beldenix
         private void OnEnable()
         {
             exists = true;
-            F293.Add(this);
-            F296 = true;
+            EnabledPlacements.Add(this);
+            PoolSyncNeeded = true;
         }
 
         private void OnDisable()
         {
-            F293.Remove(this);
-            F296 = true;
+            EnabledPlacements.Remove(this);
+            PoolSyncNeeded = true;
             Unregister();
         }
 
@@ -95,42 +95,42 @@ namespace Beldenix
         /// </summary>
         internal void Register()
         {
-            if (F282 || adFormat == null)
+            if (registered || adFormat == null)
             {
                 return;
             }
 
-            F282 = true;
-            F296 = true;
+            registered = true;
+            PoolSyncNeeded = true;
             renderable = false;
             if (!IsPooled())
             {
-                ownContent = BeldenixSDK.P26.M110(this, F272, adFormat.GetId(), adChannelNumber, false);
+                ownContent = BeldenixSDK.ContentManager.CreateContent(this, internalId, adFormat.GetId(), adChannelNumber, false);
             }
             if (IsScreenSpaceCanvas())
             {
                 BeldenixSDK.Instance.GetComponent<BeldenixInputManager>().RegisterCanvasForRaycast(GetComponentInParent<Canvas>());
             }
             BeldenixSDK.api.Add(this);
-            M312();
+            RefreshContent();
         }
 
         internal void Unregister()
         {
-            if (!F282)
+            if (!registered)
             {
                 return;
             }
 
-            F282 = false;
-            F296 = true;
+            registered = false;
+            PoolSyncNeeded = true;
             BeldenixSDK.api.Remove(this);
-            F294 = null;
-            F295 = null;
-            M313();
+            mainAdContent = null;
+            overrideAdContent = null;
+            ClearContent();
             if (ownContent != null)
             {
-                BeldenixSDK.P26.M109(ownContent);
+                BeldenixSDK.ContentManager.RemoveContent(ownContent);
                 ownContent = null;
             }
         }
@@ -138,7 +138,7 @@ namespace Beldenix
         private bool IsPooled()
         {
             return adFormat != null && !adFormat.IsAudio() &&
-                ((UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) || BeldenixSDK.F384 == OverrideMode.Force);
+                ((UseAdContentPool && BeldenixSDK.AdContentPoolMode != OverrideMode.None) || BeldenixSDK.AdContentPoolMode == OverrideMode.Force);
         }
 
         /// <summary>
@@ -147,19 +147,19 @@ namespace Beldenix
         /// </summary>
         private void Update()
         {
-            if (!F282 && BeldenixSDK.IsInitialized)
+            if (!registered && BeldenixSDK.IsInitialized)
             {
                 Register();
             }
-            if (!F282)
+            if (!registered)
             {
                 return;
             }
 
-            M312();
+            RefreshContent();
             ShowTexture();
 
-            bool canRender = M334();
+            bool canRender = CanRender();
             if (canRender != renderable)
             {
                 renderable = canRender;
@@ -170,18 +170,18 @@ namespace Beldenix
         /// <summary>
         /// Eligible for the pool: registered, enabled and with a format.
         /// </summary>
-        internal bool M306()
+        internal bool IsEligibleForPool()
         {
-            return F282 && isActiveAndEnabled && adFormat != null;
+            return registered && isActiveAndEnabled && adFormat != null;
         }
 
         /// <summary>
         /// Resolves the content to show now.
         /// </summary>
-        internal void M312()
+        internal void RefreshContent()
         {
-            T3c8711f_3 content = IsPooled() ? BeldenixSDK.P26.pool.GetEffectiveAdContent(this) : ownContent;
-            if (content != F280)
+            BeldenixAdContent content = IsPooled() ? BeldenixSDK.ContentManager.pool.GetEffectiveAdContent(this) : ownContent;
+            if (content != currentContent)
             {
                 SetContent(content);
             }
@@ -190,23 +190,23 @@ namespace Beldenix
         /// <summary>
         /// Stops showing the current content.
         /// </summary>
-        internal void M313()
+        internal void ClearContent()
         {
             SetContent(null);
             ShowTexture();
         }
 
-        private void SetContent(T3c8711f_3 content)
+        private void SetContent(BeldenixAdContent content)
         {
-            if (F280 != null)
+            if (currentContent != null)
             {
-                F280.F50.Remove(this);
+                currentContent.placements.Remove(this);
             }
-            F280 = content;
+            currentContent = content;
             if (content != null)
             {
-                content.F50.Add(this);
-                if (content.P5)
+                content.placements.Add(this);
+                if (content.IsLoaded)
                 {
                     BeldenixSDK.Placements.OnPlacementLoaded(this);
                 }
@@ -218,7 +218,7 @@ namespace Beldenix
             ContentLoadedEvent?.Invoke(this);
         }
 
-        internal bool M334()
+        internal bool CanRender()
         {
             return rawImage != null || GetComponent<Renderer>() != null;
         }
@@ -230,16 +230,16 @@ namespace Beldenix
         internal void ShowTexture()
         {
             Texture texture = BeldenixContentManager.visibilityBackground;
-            if (texture == null && F280 != null)
+            if (texture == null && currentContent != null)
             {
-                texture = F280.shownTexture;
+                texture = currentContent.shownTexture;
             }
-            if (texture == F292)
+            if (texture == displayedTexture)
             {
                 return;
             }
 
-            F292 = texture;
+            displayedTexture = texture;
             if (rawImage != null)
             {
                 rawImage.texture = texture;
@@ -250,7 +250,7 @@ namespace Beldenix
             }
         }
 
-        internal void M344(float progress)
+        internal void SetProgress(float progress)
         {
             this.progress = progress;
         }
@@ -286,8 +286,8 @@ namespace Beldenix
         /// </summary>
         internal void Interact(Vector2 pixelCoordinate)
         {
-            T3c8711f_3 content = F280;
-            if (content == null || !content.P5)
+            BeldenixAdContent content = currentContent;
+            if (content == null || !content.IsLoaded)
             {
                 return;
             }
@@ -295,9 +295,9 @@ namespace Beldenix
             content.Interact(this, pixelCoordinate);
             if (content.CanFireTrackingClickedUrlsOnClick())
             {
-                BeldenixSDK.P26.M133(content);
+                BeldenixSDK.ContentManager.OnContentClicked(content);
             }
-            BeldenixSDK.P26.OnPlacementClicked(this);
+            BeldenixSDK.ContentManager.OnPlacementClicked(this);
         }
 
         /// <summary>
@@ -306,8 +306,8 @@ namespace Beldenix
         internal Vector2 CalculatePixelCoordinates(Vector3 hitPoint)
         {
             Vector3 local = transform.InverseTransformPoint(hitPoint);
-            float width = F292 != null ? F292.width : adFormat.GetWidth();
-            float height = F292 != null ? F292.height : adFormat.GetHeight();
+            float width = displayedTexture != null ? displayedTexture.width : adFormat.GetWidth();
+            float height = displayedTexture != null ? displayedTexture.height : adFormat.GetHeight();
             return new Vector2((local.x + 0.5f) * width, (0.5f - local.y) * height);
         }
     }

@@ -36,14 +36,14 @@ namespace Beldenix
 
         internal void ToggleMute()
         {
-            T3c8711f_4 audio = F280 as T3c8711f_4;
+            BeldenixAdContentAudio audio = currentContent as BeldenixAdContentAudio;
             if (audio != null)
             {
-                audio.M66();
+                audio.ToggleMute();
             }
         }
 
-        internal void M350(bool mute)
+        internal void SetMuted(bool mute)
         {
             muted = mute;
         }
@@ -51,7 +51,7 @@ namespace Beldenix
         /// <summary>
         /// The progress from which the ad may be skipped; -1 when it may not.
         /// </summary>
-        internal void M351(float skipRatio)
+        internal void SetSkipRatio(float skipRatio)
         {
             this.skipRatio = skipRatio;
         }

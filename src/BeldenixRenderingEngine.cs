@@ -47,7 +47,7 @@ namespace Beldenix
         {
             visibilityMaterial = new Material(Shader.Find("Beldenix/VisibilityShader"));
 
-            if (!BeldenixSDK.F375)
+            if (!BeldenixSDK.DisableComputeShaderVisibility)
             {
                 // Load visibility compute shader
                 visibilityComputeShader = Resources.Load<ComputeShader>("ComputeShaders/BeldenixColorVisibilityComputeShader");
@@ -146,7 +146,7 @@ namespace Beldenix
                 }
                 trackedCamera = mainCamera;
 
-                if (!BeldenixSDK.F375)
+                if (!BeldenixSDK.DisableComputeShaderVisibility)
                 {
                     if (trackedCamera != null)
                     {
@@ -321,7 +321,7 @@ namespace Beldenix
                 }
 
                 ToggleBackgroundColor();
-                BeldenixSDK.P26.M139(SdkUtils.GetColorTexture(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
+                BeldenixSDK.ContentManager.SetVisibilityBackground(SdkUtils.GetColorTexture(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
 
                 if (CustomPipelineRenderCamera != null)
                 {
@@ -336,9 +336,9 @@ namespace Beldenix
             {
                 CustomPipelineAfterRender();
 
-                if(BeldenixSDK.F376 == 1 || BeldenixSDK.F376 == 2)
+                if(BeldenixSDK.VisibilityBackgroundResetMode == 1 || BeldenixSDK.VisibilityBackgroundResetMode == 2)
                 {
-                    BeldenixSDK.P26.M139(null, true);
+                    BeldenixSDK.ContentManager.SetVisibilityBackground(null, true);
                 }
 
                 ReadVisibilityResults();   
@@ -350,13 +350,13 @@ namespace Beldenix
             // Runs inside Render() before drawing, so the backgroundColor used by
             // ReadVisibilityResults matches this render.
             ToggleBackgroundColor();
-            BeldenixSDK.P26.M139(SdkUtils.GetColorTexture(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
+            BeldenixSDK.ContentManager.SetVisibilityBackground(SdkUtils.GetColorTexture(backgroundColor[0], backgroundColor[1], backgroundColor[2]), true);
         }
 
         private void OnVisibilityCameraPostRender()
         {
-            // Undoes the pre-render M139 call before results are read.
-            BeldenixSDK.P26.M139(null, true);
+            // Undoes the pre-render SetVisibilityBackground call before results are read.
+            BeldenixSDK.ContentManager.SetVisibilityBackground(null, true);
             ReadVisibilityResults(); 
         }
 
@@ -556,11 +556,11 @@ namespace Beldenix
         private Camera FindMainCamera()
         {
             // A name match wins immediately. Otherwise the usable camera with the highest depth is
-            // chosen. Cameras that render into a target texture are skipped, while F354 only has
+            // chosen. Cameras that render into a target texture are skipped, while MainCamera only has
             // to be active.
-            if (BeldenixSDK.F354 != null && IsCameraActive(BeldenixSDK.F354))
+            if (BeldenixSDK.MainCamera != null && IsCameraActive(BeldenixSDK.MainCamera))
             {
-                return BeldenixSDK.F354;
+                return BeldenixSDK.MainCamera;
             }
 
             Camera foundCamera = null;

@@ -13,7 +13,7 @@ namespace Beldenix {
     public sealed partial class BeldenixSDK : MonoBehaviour {
 
         internal static bool IsAssetUrlAllowed(string url) {
-            if (!R485)
+            if (!ForbidInsecureHttp)
             {
                 return true;
             }
@@ -58,15 +58,15 @@ namespace Beldenix {
         /// <summary>
         /// Multiplier of every video ad volume.
         /// </summary>
-        public static float P35 = 1f;
+        public static float VideoVolumeMultiplier = 1f;
 
         internal static BeldenixSDK Instance;
         internal static bool IsInitialized { get; private set; }
         internal static event Action ReadyEvent;
         internal static event Action StopEvent;
 
-        internal static BeldenixContentManager P26;
-        internal static BeldenixContentManager Placements => P26;
+        internal static BeldenixContentManager ContentManager;
+        internal static BeldenixContentManager Placements => ContentManager;
         internal static ImpressionTracker HttpProvider;
         internal static ImpressionTracker ConfigSync => HttpProvider;
         internal static BeldenixRenderingEngine RenderingEngine;
@@ -75,20 +75,20 @@ namespace Beldenix {
         internal static BeldenixPlacementManager placementManager => api;
 
         // Chosen main camera, device user agent, compute visibility off, visibility render undo.
-        internal static Camera F354;
-        internal static string F356 = "Beldenix/" + VERSION;
-        internal static bool F375;
-        internal static int F376;
+        internal static Camera MainCamera;
+        internal static string UserAgent = "Beldenix/" + VERSION;
+        internal static bool DisableComputeShaderVisibility;
+        internal static int VisibilityBackgroundResetMode;
         // Values taken from the synced SdkSettings (ApplyConfig).
-        internal static bool F379 = true;
-        internal static int F380 = DefaultPoolUnusedContentTtl;
-        internal static bool F381;
-        internal static bool F383;
-        internal static OverrideMode F384 = OverrideMode.Default;
-        internal static bool F387;
-        internal static Dictionary<string, int> F399 = new Dictionary<string, int>();
-        internal static int P34;
-        internal static bool R485;
+        internal static bool RecreateWebviewOnSizeMismatch = true;
+        internal static int PoolUnusedContentTtl = DefaultPoolUnusedContentTtl;
+        internal static bool DefaultVideoTextureFormat;
+        internal static bool DecodeBannerTexturesAsRgba32;
+        internal static OverrideMode AdContentPoolMode = OverrideMode.Default;
+        internal static bool WebviewAvailable;
+        internal static Dictionary<string, int> ExplicitMaxActiveAdContentsByFormat = new Dictionary<string, int>();
+        internal static int MaxActiveAdContents;
+        internal static bool ForbidInsecureHttp;
         private const int DefaultPoolUnusedContentTtl = 10;
         private Coroutine initialization;
 
@@ -106,7 +106,7 @@ namespace Beldenix {
         /// false when no audio placement exists.
         /// </summary>
         public static bool RequestAudioAd(Vector2 maxSize, bool autoPlay, bool isVoluntary = false, Action<bool> callback = null) {
-            return IsInitialized && T3c8711f_4.M59(maxSize, autoPlay, isVoluntary, callback);
+            return IsInitialized && BeldenixAdContentAudio.RequestAudioAd(maxSize, autoPlay, isVoluntary, callback);
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Beldenix {
         public static void StopAudioAd() {
             if (IsInitialized)
             {
-                T3c8711f_4.M60();
+                BeldenixAdContentAudio.StopAudioAds();
             }
         }
 
@@ -131,7 +131,7 @@ namespace Beldenix {
             }
             LogLevel = Settings.logLevel;
 
-            P26 = gameObject.AddComponent<BeldenixContentManager>();
+            ContentManager = gameObject.AddComponent<BeldenixContentManager>();
             HttpProvider = gameObject.AddComponent<ImpressionTracker>();
             RenderingEngine = gameObject.AddComponent<BeldenixRenderingEngine>();
             AdBreaks = gameObject.AddComponent<ContainerManager>();
@@ -139,11 +139,11 @@ namespace Beldenix {
             gameObject.AddComponent<BeldenixMonoBehaviour>();
             gameObject.AddComponent<BeldenixDebugModeWindow>();
 
-            WebView.requestWebviewAvailability(available => F387 = available);
+            WebView.requestWebviewAvailability(available => WebviewAvailable = available);
             RetrieveUserAgent.requestUserAgent((userAgent, error) => {
                 if (userAgent != null)
                 {
-                    F356 = userAgent;
+                    UserAgent = userAgent;
                 }
             });
             initialization = StartCoroutine(Initialize());
@@ -153,7 +153,7 @@ namespace Beldenix {
             yield return BeldenixConfigSync.Sync(ApplyConfig);
 
             IsInitialized = true;
-            foreach (BeldenixPlacement placement in BeldenixPlacement.F293.ToArray())
+            foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements.ToArray())
             {
                 placement.Register();
             }
@@ -167,18 +167,18 @@ namespace Beldenix {
         /// from the entries the server sent.
         /// </summary>
         internal static void ApplyConfig(SdkSettings settings, ConfigEntry[] entries) {
-            F379 = !settings.disableSizeMismatchWebTextureReCreate;
-            F380 = settings.poolUnusedContentTtl > 0 ? settings.poolUnusedContentTtl : DefaultPoolUnusedContentTtl;
-            F381 = settings.defaultVideoTextureFormat;
-            F384 = Enum.TryParse(settings.adContentPool, true, out OverrideMode mode) ? mode : OverrideMode.Default;
-            P34 = settings.maxActiveAdContents;
-            R485 = settings.forbidInsecureHttp;
-            F399.Clear();
+            RecreateWebviewOnSizeMismatch = !settings.disableSizeMismatchWebTextureReCreate;
+            PoolUnusedContentTtl = settings.poolUnusedContentTtl > 0 ? settings.poolUnusedContentTtl : DefaultPoolUnusedContentTtl;
+            DefaultVideoTextureFormat = settings.defaultVideoTextureFormat;
+            AdContentPoolMode = Enum.TryParse(settings.adContentPool, true, out OverrideMode mode) ? mode : OverrideMode.Default;
+            MaxActiveAdContents = settings.maxActiveAdContents;
+            ForbidInsecureHttp = settings.forbidInsecureHttp;
+            ExplicitMaxActiveAdContentsByFormat.Clear();
             foreach (ConfigEntry entry in entries)
             {
                 if (entry.key.StartsWith("maxActiveAdContents_") && int.TryParse(entry.value, out int max))
                 {
-                    F399[entry.key.Substring("maxActiveAdContents_".Length)] = max;
+                    ExplicitMaxActiveAdContentsByFormat[entry.key.Substring("maxActiveAdContents_".Length)] = max;
                 }
             }
         }
@@ -191,7 +191,7 @@ namespace Beldenix {
             StopCoroutine(initialization);
             bool wasInitialized = IsInitialized;
             IsInitialized = false;
-            foreach (BeldenixPlacement placement in BeldenixPlacement.F293.ToArray())
+            foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements.ToArray())
             {
                 placement.Unregister();
             }
@@ -200,7 +200,7 @@ namespace Beldenix {
                 StopEvent.Notify();
             }
 
-            Destroy(P26);
+            Destroy(ContentManager);
             Destroy(HttpProvider);
             Destroy(RenderingEngine);
             Destroy(AdBreaks);

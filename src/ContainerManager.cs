@@ -43,12 +43,12 @@ namespace Beldenix
 		/// <summary>
 		/// Fired after ad content enters in viewing state
 		/// </summary>
-		public event Action<T3c8711f_3> AdContentVisibleEvent;
+		public event Action<BeldenixAdContent> AdContentVisibleEvent;
 		
 		/// <summary>
 		/// Fired when ad content has been viewed long enough to count as viewable
 		/// </summary>
-		public event Action<T3c8711f_3> AdContentViewableEvent;
+		public event Action<BeldenixAdContent> AdContentViewableEvent;
 
 		private void Awake()
 		{
@@ -211,11 +211,11 @@ namespace Beldenix
 			PlacementViewableEvent.Notify(placement);
 		}
 		
-		public void OnAdContentProgressStart(T3c8711f_3 content) {
+		public void OnAdContentProgressStart(BeldenixAdContent content) {
 			AdContentVisibleEvent.Notify(content);
 		}
 		
-		public void OnAdContentProgressEnd(T3c8711f_3 content) {
+		public void OnAdContentProgressEnd(BeldenixAdContent content) {
 			content.OnViewable();
 			AdContentViewableEvent.Notify(content);
 		}

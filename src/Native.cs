@@ -8,11 +8,11 @@ namespace Beldenix
     internal static class Native
     {
         /// <summary>
-        /// The device user agent, as BeldenixSDK.F356 holds it.
+        /// The device user agent, as BeldenixSDK.UserAgent holds it.
         /// </summary>
         internal static string UserAgent()
         {
-            return BeldenixSDK.F356;
+            return BeldenixSDK.UserAgent;
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Beldenix
                 callback?.Invoke(-1d);
                 return;
             }
-            BeldenixSDK.P26.StartCoroutine(ResolveFromBytesRoutine(videoData, callback));
+            BeldenixSDK.ContentManager.StartCoroutine(ResolveFromBytesRoutine(videoData, callback));
         }
 
         public static void ResolveFromPath(string filePath, DurationCallback callback)
@@ -34,7 +34,7 @@ namespace Beldenix
                 callback?.Invoke(-1d);
                 return;
             }
-            BeldenixSDK.P26.StartCoroutine(ResolveFromPathRoutine(filePath, callback));
+            BeldenixSDK.ContentManager.StartCoroutine(ResolveFromPathRoutine(filePath, callback));
         }
 
         private static IEnumerator ResolveFromBytesRoutine(byte[] videoData, DurationCallback callback)

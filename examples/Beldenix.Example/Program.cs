@@ -45,7 +45,7 @@ public static class Program
 
         GameObject sdk = new GameObject("Beldenix SDK");
         sdk.AddComponent<BeldenixSDK>();
-        if (!EngineHost.RunUntil(() => banner.F280 != null && banner.F280.P5 && html.F280 != null && html.F280.P5, 20f))
+        if (!EngineHost.RunUntil(() => banner.currentContent != null && banner.currentContent.IsLoaded && html.currentContent != null && html.currentContent.IsLoaded, 20f))
         {
             Console.WriteLine("ads did not load");
         }
@@ -53,7 +53,7 @@ public static class Program
 
         Console.WriteLine("-- a late pooled banner takes a loaded ad");
         BeldenixPlacement late = Quad("Banner C", "ckbqmk7h6000201jr92i1ctos", new Vector3(2.5f, -1.2f, 0f), true);
-        EngineHost.RunUntil(() => late.F280 != null && late.F280.P5, 5f);
+        EngineHost.RunUntil(() => late.currentContent != null && late.currentContent.IsLoaded, 5f);
         EngineHost.Run(0.5f);
 
         Console.WriteLine("-- tap the 3D banner and the HTML banner");
@@ -89,7 +89,7 @@ public static class Program
         sdk.GetComponent<BeldenixSDK>().enabled = false;
         EngineHost.Frame();
         sdk.GetComponent<BeldenixSDK>().enabled = true;
-        EngineHost.RunUntil(() => banner.F280 != null && banner.F280.P5, 20f);
+        EngineHost.RunUntil(() => banner.currentContent != null && banner.currentContent.IsLoaded, 20f);
         BeldenixAdAsset later = Asset(BeldenixAdAsset.AdFormat.Banner300x250, BeldenixAdAsset.StorageKind.Memory);
         EngineHost.RunUntil(() => asking.IsReady() && later.IsReady(), 20f);
         BeldenixAdAssets.RemoveAllAdAssets();

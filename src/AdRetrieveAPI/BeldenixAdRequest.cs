@@ -11,13 +11,13 @@ namespace Beldenix.AdRetrieveAPI
     /// </summary>
     internal static class BeldenixAdRequest
     {
-        internal static IEnumerator Send(T3c8711f_3 content)
+        internal static IEnumerator Send(BeldenixAdContent content)
         {
             WWWForm form = new WWWForm();
-            form.AddField("placementId", content.F45 ?? string.Empty);
-            form.AddField("adFormatId", content.F46.GetId());
+            form.AddField("placementId", content.placementId ?? string.Empty);
+            form.AddField("adFormatId", content.adFormat.GetId());
             form.AddField("adChannelNumber", content.adChannelNumber);
-            form.AddField("mediaTypes", string.Join(",", content.F46.GetValidMediaTypes().Select(type => type.ToString().ToLower())));
+            form.AddField("mediaTypes", string.Join(",", content.adFormat.GetValidMediaTypes().Select(type => type.ToString().ToLower())));
             form.AddField("session", SessionId.Value);
             form.AddField("sdkVersion", BeldenixSDK.GetVersion());
             form.AddField("platform", Application.platform.ToString());

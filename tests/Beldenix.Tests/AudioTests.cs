@@ -48,7 +48,7 @@ namespace Beldenix.Tests
             BeldenixPlacementAudio wide = TestHost.CanvasPlacement<BeldenixPlacementAudio>("Wide", "cl627mgs6000109li0o630gm6", new Vector2(900f, 300f), new Vector2(728f, 90f));
             TestHost.StartSdk();
             Assert.True(BeldenixSDK.RequestAudioAd(new Vector2(320f, 50f), false));
-            Assert.True(((T3c8711f_4)wide.F280).F88);
+            Assert.True(((BeldenixAdContentAudio)wide.currentContent).hasPendingRequest);
             Assert.True(BeldenixSDK.RequestAudioAd(new Vector2(300f, 250f), false));
             Assert.True(TestHost.WaitFor("AudioAdReadyToPlay"));
             Assert.True(TestHost.WaitFor("CancelAudioAd:AnotherAudioAdActive"));

@@ -56,11 +56,11 @@ namespace Beldenix.Tests
             Assert.Equal(2, BeldenixAdFormat.GetAdFormatsByMediaType(CreativeType.VIDEO).Length);
             Assert.Equal(11, BeldenixAdFormat.GetAdFormatsByMediaType(null).Length);
             BeldenixAdFormat banner = BeldenixAdFormat.GetAdFormat(TestHost.Banner);
-            BeldenixSDK.F387 = false;
+            BeldenixSDK.WebviewAvailable = false;
             Assert.Empty(banner.GetValidMediaTypes());
-            BeldenixSDK.F387 = true;
+            BeldenixSDK.WebviewAvailable = true;
             Assert.Equal(new[] { CreativeType.HTML }, banner.GetValidMediaTypes());
-            BeldenixSDK.F387 = false;
+            BeldenixSDK.WebviewAvailable = false;
             Rect rect = BeldenixAdFormat.GetAdFormat("ckbqmhu0a000001jr82qeei3p").GetAspectRatioRect(new Rect(0f, 0f, 200f, 100f));
             Assert.Equal(133.33f, rect.width, 2);
             Assert.Equal(33.33f, rect.x, 2);

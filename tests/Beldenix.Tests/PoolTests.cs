@@ -18,7 +18,7 @@ namespace Beldenix.Tests
 
         private static int BannerContents()
         {
-            return BeldenixSDK.P26.F108.Count(c => c.F46.GetId() == TestHost.Banner);
+            return BeldenixSDK.ContentManager.adContents.Count(c => c.adFormat.GetId() == TestHost.Banner);
         }
 
         [Fact]
@@ -30,7 +30,7 @@ namespace Beldenix.Tests
             Assert.True(EngineHost.RunUntil(() => banners.All(TestHost.Loaded), 10f));
             EngineHost.Frame();
             Assert.Equal(2, BannerContents());
-            Assert.Equal(2, banners.Select(b => b.F294).Distinct().Count());
+            Assert.Equal(2, banners.Select(b => b.mainAdContent).Distinct().Count());
             Assert.All(banners, b => Assert.NotNull(b.GetComponent<Renderer>().material.mainTexture));
 
             // A placement that takes a content already loaded reports it once too.
@@ -47,21 +47,21 @@ namespace Beldenix.Tests
         {
             TestHost.NewScene();
             TestHost.StartSdk();
-            BeldenixSDK.F399.Clear();
-            BeldenixSDK.P34 = 2;
+            BeldenixSDK.ExplicitMaxActiveAdContentsByFormat.Clear();
+            BeldenixSDK.MaxActiveAdContents = 2;
             Banners(3, true);
             EngineHost.Run(0.3f);
             Assert.Equal(2, BannerContents());
 
             TestHost.NewScene();
             TestHost.StartSdk();
-            BeldenixSDK.F399.Clear();
-            BeldenixSDK.P34 = 10;
+            BeldenixSDK.ExplicitMaxActiveAdContentsByFormat.Clear();
+            BeldenixSDK.MaxActiveAdContents = 10;
             BeldenixPlacement[] channel = Banners(2, true, 5);
             Banners(1, true);
             EngineHost.Run(0.3f);
             Assert.Equal(2, BannerContents());
-            Assert.Same(channel[0].F294, channel[1].F294);
+            Assert.Same(channel[0].mainAdContent, channel[1].mainAdContent);
         }
 
         [Fact]
@@ -69,14 +69,14 @@ namespace Beldenix.Tests
         {
             TestHost.NewScene();
             TestHost.StartSdk();
-            BeldenixSDK.F384 = OverrideMode.None;
+            BeldenixSDK.AdContentPoolMode = OverrideMode.None;
             Banners(3, true);
             EngineHost.Run(0.3f);
             Assert.Equal(3, BannerContents());
 
             TestHost.NewScene();
             TestHost.StartSdk();
-            BeldenixSDK.F384 = OverrideMode.Force;
+            BeldenixSDK.AdContentPoolMode = OverrideMode.Force;
             Banners(3, false);
             EngineHost.Run(0.3f);
             Assert.Equal(2, BannerContents());

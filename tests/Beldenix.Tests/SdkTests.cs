@@ -14,8 +14,8 @@ namespace Beldenix.Tests
             TestHost.NewScene();
             GameObject sdk = TestHost.StartSdk();
             Assert.Contains("Ready", TestHost.Events);
-            Assert.Equal(4, BeldenixSDK.P34);
-            Assert.Equal(2, BeldenixSDK.F399[TestHost.Banner]);
+            Assert.Equal(4, BeldenixSDK.MaxActiveAdContents);
+            Assert.Equal(2, BeldenixSDK.ExplicitMaxActiveAdContentsByFormat[TestHost.Banner]);
             Assert.Single(TestHost.Requests("/api/v1/apps/demo-app/config"));
 
             bool stopped = false;
@@ -56,18 +56,18 @@ namespace Beldenix.Tests
             Assert.Equal("a \"b\"", settings.country);
 
             BeldenixSDK.ApplyConfig(settings, entries);
-            Assert.Equal(OverrideMode.Force, BeldenixSDK.F384);
-            Assert.True(BeldenixSDK.R485);
-            Assert.Equal(6, BeldenixSDK.P34);
-            Assert.Equal(new Dictionary<string, int> { { TestHost.Video, 0 } }, BeldenixSDK.F399);
-            Assert.Equal(10, BeldenixSDK.F380);
-            Assert.True(BeldenixSDK.F379);
+            Assert.Equal(OverrideMode.Force, BeldenixSDK.AdContentPoolMode);
+            Assert.True(BeldenixSDK.ForbidInsecureHttp);
+            Assert.Equal(6, BeldenixSDK.MaxActiveAdContents);
+            Assert.Equal(new Dictionary<string, int> { { TestHost.Video, 0 } }, BeldenixSDK.ExplicitMaxActiveAdContentsByFormat);
+            Assert.Equal(10, BeldenixSDK.PoolUnusedContentTtl);
+            Assert.True(BeldenixSDK.RecreateWebviewOnSizeMismatch);
             Assert.False(BeldenixSDK.IsAssetUrlAllowed("http://127.0.0.1/a.png"));
 
             BeldenixSDK.ApplyConfig(new SdkSettings { adContentPool = "unknown", disableSizeMismatchWebTextureReCreate = true }, new ConfigEntry[0]);
-            Assert.Equal(OverrideMode.Default, BeldenixSDK.F384);
-            Assert.False(BeldenixSDK.F379);
-            Assert.Empty(BeldenixSDK.F399);
+            Assert.Equal(OverrideMode.Default, BeldenixSDK.AdContentPoolMode);
+            Assert.False(BeldenixSDK.RecreateWebviewOnSizeMismatch);
+            Assert.Empty(BeldenixSDK.ExplicitMaxActiveAdContentsByFormat);
             Assert.True(BeldenixSDK.IsAssetUrlAllowed("http://127.0.0.1/a.png"));
         }
 

@@ -130,7 +130,7 @@ namespace Beldenix.Tests
 
         internal static bool Loaded(BeldenixPlacement placement)
         {
-            return placement.F280 != null && placement.F280.P5;
+            return placement.currentContent != null && placement.currentContent.IsLoaded;
         }
 
         internal static bool WaitFor(string eventName, float seconds = 10f)

@@ -13,7 +13,7 @@ namespace Beldenix.Tests
             BeldenixPlacement video = TestHost.Quad("Video", TestHost.Video, Vector3.zero);
             TestHost.StartSdk();
             Assert.True(TestHost.WaitFor("PlacementLoaded:Video"));
-            BeldenixAdContentVideo content = (BeldenixAdContentVideo)video.F280;
+            BeldenixAdContentVideo content = (BeldenixAdContentVideo)video.currentContent;
             Assert.True(content.videoPlayer.isPlaying);
             Assert.Equal(2.0, content.videoPlayer.length, 3);
             Assert.True(TestHost.WaitForRequest("/track/vast-thirdQuartile", 10f));

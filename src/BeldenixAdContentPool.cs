@@ -22,7 +22,7 @@ namespace Beldenix
         private float lastDiagnosticTime = 0; // used for auto ad content pool check
         
         /* ad content pool by ad format id */
-        private Dictionary<string, List<T3c8711f_3>> adContentsByFormat = new Dictionary<string, List<T3c8711f_3>>();
+        private Dictionary<string, List<BeldenixAdContent>> adContentsByFormat = new Dictionary<string, List<BeldenixAdContent>>();
         
         /* placements using pools, in a stable sorted order */
         private List<BeldenixPlacement> orderedPlacements = new List<BeldenixPlacement>();
@@ -38,89 +38,89 @@ namespace Beldenix
         }
 
         /* get effective adContent */
-        internal T3c8711f_3 GetEffectiveAdContent(BeldenixPlacement placement)
+        internal BeldenixAdContent GetEffectiveAdContent(BeldenixPlacement placement)
         {
             /* update placements */
             SyncPlacements();
             
             /* check override first */
-            if (placement.F295 != null)
+            if (placement.overrideAdContent != null)
             {
                 // SyncPlacements runs first, so the result reflects releases made since the last
-                // call. F295 takes precedence over F294; null when neither is set.
-                return placement.F295;
+                // call. overrideAdContent takes precedence over mainAdContent; null when neither is set.
+                return placement.overrideAdContent;
             }
             
             /* fallback to main ad content */
-            return placement.F294;
+            return placement.mainAdContent;
         }
 
         /* indicates whether we are managing ads with given adContent by pool system */
-        internal bool IsManagedByPool(T3c8711f_3 adContent)
+        internal bool IsManagedByPool(BeldenixAdContent adContent)
         {
-            // F384 set to None turns pooling off for everything; Force applies it to every
+            // AdContentPoolMode set to None turns pooling off for everything; Force applies it to every
             // placement whatever UseAdContentPool says.
-            if (adContent == null || BeldenixSDK.F384 == OverrideMode.None)
+            if (adContent == null || BeldenixSDK.AdContentPoolMode == OverrideMode.None)
             {
                 return false;
             }
 
-            foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+            foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
             {
-                if (placement.UseAdContentPool || BeldenixSDK.F384 == OverrideMode.Force)
+                if (placement.UseAdContentPool || BeldenixSDK.AdContentPoolMode == OverrideMode.Force)
                 {
-                    if (placement.F294 == adContent)
+                    if (placement.mainAdContent == adContent)
                     {
                         return true;
                     }
 
-                    if (placement.F295 == adContent)
+                    if (placement.overrideAdContent == adContent)
                     {
                         return true;
                     }
                 }
             }
 
-            // Only contents held as F294 or F295 by a pooled placement count, so content sitting
+            // Only contents held as mainAdContent or overrideAdContent by a pooled placement count, so content sitting
             // in a format list without any holder reports false.
             return false;
         }
 
         /* delete all references to this adContent */
-        internal void RemoveAdContent(T3c8711f_3 adContent)
+        internal void RemoveAdContent(BeldenixAdContent adContent)
         {
             /* remove from ad content lists */
-            foreach (List<T3c8711f_3> container in adContentsByFormat.Values)
+            foreach (List<BeldenixAdContent> container in adContentsByFormat.Values)
             {
                 container.Remove(adContent);
             }
 
-            // Iterating a copy keeps the loop valid if F293 changes while M313 stops a
+            // Iterating a copy keeps the loop valid if EnabledPlacements changes while ClearContent stops a
             // channel.
             List<BeldenixPlacement> placements = new List<BeldenixPlacement>();
-            foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+            foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
             {
                 placements.Add(placement);
             }
             
-            // M313 is called while F280 still matches, before F294 and F295 are cleared.
+            // ClearContent is called while currentContent still matches, before mainAdContent and overrideAdContent are cleared.
             foreach (BeldenixPlacement placement in placements)
             {
                 /* remove all references to requested ad content */
-                if (placement.F280 == adContent)
+                if (placement.currentContent == adContent)
                 {
                     /* stop channel */
-                    placement.M313();
+                    placement.ClearContent();
                 }
 
-                if (placement.F294 == adContent)
+                if (placement.mainAdContent == adContent)
                 {
-                    placement.F294 = null;
+                    placement.mainAdContent = null;
                 }
 
-                if (placement.F295 == adContent)
+                if (placement.overrideAdContent == adContent)
                 {
-                    placement.F295 = null;
+                    placement.overrideAdContent = null;
                 }
             }
         }
@@ -148,13 +148,13 @@ namespace Beldenix
             // Same filter as ListPlacements, but over the full registry, so placements registered
             // since the last sync also appear.
             List<BeldenixPlacement> placements = new List<BeldenixPlacement>();
-            foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+            foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
             {
                 if (placement != null)
                 {
-                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) || BeldenixSDK.F384 == OverrideMode.Force)
+                    if ((placement.UseAdContentPool && BeldenixSDK.AdContentPoolMode != OverrideMode.None) || BeldenixSDK.AdContentPoolMode == OverrideMode.Force)
                     {
-                        if (placement.M306() && placement.adFormat != null && !placement.adFormat.IsAudio())
+                        if (placement.IsEligibleForPool() && placement.adFormat != null && !placement.adFormat.IsAudio())
                         {
                             placements.Add(placement);
                         }
@@ -170,15 +170,15 @@ namespace Beldenix
                 {
                     string color0 = string.Empty;
                     string color1 = string.Empty;
-                    // Color tags are added only in the editor. Red means F292 is null or M334() is
-                    // false, green means F294 equals F280, yellow covers the rest.
+                    // Color tags are added only in the editor. Red means displayedTexture is null or CanRender() is
+                    // false, green means mainAdContent equals currentContent, yellow covers the rest.
                     if (Application.isEditor)
                     {
-                        if (placement.F292 == null || !placement.M334())
+                        if (placement.displayedTexture == null || !placement.CanRender())
                         {
                             color0 = "<color=#FF0000>";
                         }
-                        else if (placement.F294 == placement.F280)
+                        else if (placement.mainAdContent == placement.currentContent)
                         {
                             color0 = "<color=#00FF00>";
                         }
@@ -190,15 +190,15 @@ namespace Beldenix
                         color1 = "</color>";
                     }
 
-                    // "." stands for a null slot; main shows F73 and F70 of F294.
-                    BeldenixDiagnosticLog.Info("PLACEMENTS", color0 + "Active Placement (internalId=" + placement.F272 +
-                              " main=" + ((placement.F294 != null) ? (string.Empty + placement.F294.F73 + "/" + placement.F294.F70) : ".") +
-                              " override=" + ((placement.F295 != null) ? (string.Empty + placement.F295.F73) : ".") +
-                              " resolved=" + ((placement.F280 != null) ? (string.Empty + placement.F280.F73) : ".") +
+                    // "." stands for a null slot; main shows logId and allowOverride of mainAdContent.
+                    BeldenixDiagnosticLog.Info("PLACEMENTS", color0 + "Active Placement (internalId=" + placement.internalId +
+                              " main=" + ((placement.mainAdContent != null) ? (string.Empty + placement.mainAdContent.logId + "/" + placement.mainAdContent.allowOverride) : ".") +
+                              " override=" + ((placement.overrideAdContent != null) ? (string.Empty + placement.overrideAdContent.logId) : ".") +
+                              " resolved=" + ((placement.currentContent != null) ? (string.Empty + placement.currentContent.logId) : ".") +
                               " format=" + BeldenixAdFormat.GetAdFormatCode(placement.adFormat.id) +
                               " channel=" + placement.adChannelNumber +
-                              " texture=" + (placement.F292 != null) +
-                              " renderer=" + placement.M334() +
+                              " texture=" + (placement.displayedTexture != null) +
+                              " renderer=" + placement.CanRender() +
                               ")" + color1);
                 }
                 else
@@ -228,7 +228,7 @@ namespace Beldenix
                 BeldenixDiagnosticLog.Info("POOL", "Recompute max active ad contents by format");
             }
 
-            List<T3c8711f_3> deleted = null;
+            List<BeldenixAdContent> deleted = null;
             // Priorities are refreshed before the shrink sort, which also drops the per-use
             // decrements left by the last override pass.
             ComputePriorities();
@@ -256,8 +256,8 @@ namespace Beldenix
                         while (numContents > explicitMaxNumContentsForFormat)
                         {
                             /* delete unused ad content */
-                            T3c8711f_3 adContent = adContentsByFormat[format][numContents - 1];
-                            // The list is sorted highest F71 first, so removing from the end drops
+                            BeldenixAdContent adContent = adContentsByFormat[format][numContents - 1];
+                            // The list is sorted highest priority first, so removing from the end drops
                             // the lowest-priority content.
                             adContentsByFormat[format].RemoveAt(numContents - 1);
                             numContents--;
@@ -268,34 +268,34 @@ namespace Beldenix
                                 /* add to list */
                                 if (deleted == null)
                                 {
-                                    deleted = new List<T3c8711f_3>();
+                                    deleted = new List<BeldenixAdContent>();
                                 }
 
-                                // Collected here and handed to M109 only after every format has
+                                // Collected here and handed to RemoveContent only after every format has
                                 // been processed.
                                 deleted.Add(adContent);
 
                                 /* remove all references */
-                                foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+                                foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
                                 {
                                     if (placement != null)
                                     {
-                                        if (placement.F294 == adContent)
+                                        if (placement.mainAdContent == adContent)
                                         {
-                                            // Setting F296 makes the next SyncPlacements reassign
+                                            // Setting PoolSyncNeeded makes the next SyncPlacements reassign
                                             // these placements; in Sync that happens right after
                                             // this method returns.
-                                            BeldenixPlacement.F296 = true;
-                                            // F72 drops once for each placement that held this
-                                            // content as F294.
-                                            adContent.F72--;
-                                            placement.F294 = null;
+                                            BeldenixPlacement.PoolSyncNeeded = true;
+                                            // mainUseCount drops once for each placement that held this
+                                            // content as mainAdContent.
+                                            adContent.mainUseCount--;
+                                            placement.mainAdContent = null;
                                         }
 
-                                        if (placement.F295 == adContent)
+                                        if (placement.overrideAdContent == adContent)
                                         {
-                                            BeldenixPlacement.F296 = true;
-                                            placement.F295 = null;
+                                            BeldenixPlacement.PoolSyncNeeded = true;
+                                            placement.overrideAdContent = null;
                                         }
                                     }
                                 }
@@ -307,7 +307,7 @@ namespace Beldenix
                 // A format seen for the first time gets a container sized to its computed max.
                 if (!formatContainers.ContainsKey(format))
                 {
-                    formatContainers[format] = new MinMaxRingBuffer(BeldenixSDK.F380);
+                    formatContainers[format] = new MinMaxRingBuffer(BeldenixSDK.PoolUnusedContentTtl);
                     formatContainers[format].Fill(maxNumContents);
                 } 
                 else
@@ -331,9 +331,9 @@ namespace Beldenix
                 if (BeldenixDiagnosticLog.IsEnabled)
                 {
                     string log = BeldenixAdFormat.GetAdFormatCode(format) + "[";
-                    foreach (int useOurAdItemImage in formatContainers[format].values)
+                    foreach (int recentMax in formatContainers[format].values)
                     {
-                        log = log + " " + useOurAdItemImage + " ";
+                        log = log + " " + recentMax + " ";
                     }
 
                     log += "]";
@@ -352,7 +352,7 @@ namespace Beldenix
                         BeldenixDiagnosticLog.Info("POOL", "Remove ad content");
                     }
                     
-                    BeldenixSDK.P26.M109(removedAdContent);
+                    BeldenixSDK.ContentManager.RemoveContent(removedAdContent);
                 }
             }
         }
@@ -370,10 +370,10 @@ namespace Beldenix
             
             /* find number of placements using ad contents of requested format */
             int n = 0;
-            // Counts placements in the full registry whose F294 belongs to this format.
-            foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+            // Counts placements in the full registry whose mainAdContent belongs to this format.
+            foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
             {
-                if (placement != null && placement.F294 != null && placement.F294.F46 != null && placement.F294.F46.id == format)
+                if (placement != null && placement.mainAdContent != null && placement.mainAdContent.adFormat != null && placement.mainAdContent.adFormat.id == format)
                 {
                     n++;
                 }
@@ -386,20 +386,20 @@ namespace Beldenix
                 int comp = Mathf.FloorToInt((float) n / (float) maxNumContents);
                 
                 /* check placements and remove ad content that are not safe */
-                foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+                foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
                 {
                     // comp is the fair share per content: n=7 holders and max 3 gives
                     // floor(7/3)=2.
-                    if (placement != null && placement.F294 != null && placement.F294.F46 != null && placement.F294.F46.id == format)
+                    if (placement != null && placement.mainAdContent != null && placement.mainAdContent.adFormat != null && placement.mainAdContent.adFormat.id == format)
                     {
-                        // F72 drops with each release, so releasing stops once it reaches comp.
+                        // mainUseCount drops with each release, so releasing stops once it reaches comp.
                         // With comp=2, content held by 4 loses its first two holders in registry
                         // order and keeps the other two.
-                        if (placement.F294.F72 > comp)
+                        if (placement.mainAdContent.mainUseCount > comp)
                         {
-                            BeldenixPlacement.F296 = true;
-                            placement.F294.F72--;
-                            placement.F294 = null;
+                            BeldenixPlacement.PoolSyncNeeded = true;
+                            placement.mainAdContent.mainUseCount--;
+                            placement.mainAdContent = null;
                         }
                     }
                 }
@@ -409,15 +409,15 @@ namespace Beldenix
         /* ensure ad content references are up-to-date */
         private void SyncPlacements()
         {
-            // Runs only after something set F296. The steps run in a fixed order: list and sort
+            // Runs only after something set PoolSyncNeeded. The steps run in a fixed order: list and sort
             // placements, clear cached maxima, assign main contents, refresh priorities, assign
             // overrides. Maxima depend on the listed placements, and overrides read the
             // priorities.
-            if (BeldenixPlacement.F296)
+            if (BeldenixPlacement.PoolSyncNeeded)
             {
                 // Cleared before the work, so a flag raised during this pass triggers another sync
                 // later.
-                BeldenixPlacement.F296 = false;
+                BeldenixPlacement.PoolSyncNeeded = false;
 
                 /* re-list */
                 ListPlacements();
@@ -436,22 +436,22 @@ namespace Beldenix
 
                 if (BeldenixDiagnosticLog.IsEnabled)
                 {
-                    BeldenixDiagnosticLog.Info("POOL", "Sync placements (all=" + BeldenixPlacement.F293.Count + " ordered=" +
-                               orderedPlacements.Count + " maxActive=" + BeldenixSDK.P34 + ")");
+                    BeldenixDiagnosticLog.Info("POOL", "Sync placements (all=" + BeldenixPlacement.EnabledPlacements.Count + " ordered=" +
+                               orderedPlacements.Count + " maxActive=" + BeldenixSDK.MaxActiveAdContents + ")");
                 }
 
-                // Only placements whose F282 is set are refreshed, in the sorted order.
+                // Only placements whose registered is set are refreshed, in the sorted order.
                 foreach (BeldenixPlacement placement in orderedPlacements)
                 {
-                    if (placement != null && placement.F282)
+                    if (placement != null && placement.registered)
                     {
-                        if ((placement.UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) ||
-                            BeldenixSDK.F384 == OverrideMode.Force)
+                        if ((placement.UseAdContentPool && BeldenixSDK.AdContentPoolMode != OverrideMode.None) ||
+                            BeldenixSDK.AdContentPoolMode == OverrideMode.Force)
                         {
-                            if (placement.M306() && placement.adFormat != null && !placement.adFormat.IsAudio())
+                            if (placement.IsEligibleForPool() && placement.adFormat != null && !placement.adFormat.IsAudio())
                             {
                                 /* refresh placement */
-                                placement.M312();
+                                placement.RefreshContent();
                             }
                         }
                     }
@@ -466,15 +466,15 @@ namespace Beldenix
             orderedPlacements.Clear();
             
             /* filter placements managed by pool */
-            foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+            foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
             {
                 if (placement != null)
                 {
-                    // A placement is pooled when UseAdContentPool is set and F384 is not None, or
-                    // when F384 is Force. It also needs M306() and a non-audio format.
-                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) || BeldenixSDK.F384 == OverrideMode.Force)
+                    // A placement is pooled when UseAdContentPool is set and AdContentPoolMode is not None, or
+                    // when AdContentPoolMode is Force. It also needs IsEligibleForPool() and a non-audio format.
+                    if ((placement.UseAdContentPool && BeldenixSDK.AdContentPoolMode != OverrideMode.None) || BeldenixSDK.AdContentPoolMode == OverrideMode.Force)
                     {
-                        if (placement.M306() && placement.adFormat != null && !placement.adFormat.IsAudio())
+                        if (placement.IsEligibleForPool() && placement.adFormat != null && !placement.adFormat.IsAudio())
                         {
                             orderedPlacements.Add(placement);
                         }
@@ -521,7 +521,7 @@ namespace Beldenix
                 }
                 
                 /* first pass on main ad contents */
-                if (placement.F294 == null)
+                if (placement.mainAdContent == null)
                 {
                     /* get adContent for channel */
                     if (placement.adFormat == null)
@@ -552,12 +552,12 @@ namespace Beldenix
                     }
 
                     // The first placement on a channel decides its content; later placements on
-                    // that channel share it and add to its F72.
+                    // that channel share it and add to its mainUseCount.
                     if (container != null && container.assigned)
                     {
                         /* assigned to this channel in main loop */
-                        placement.F294 = container.mainAdContent;
-                        container.mainAdContent.F72++;
+                        placement.mainAdContent = container.mainAdContent;
+                        container.mainAdContent.mainUseCount++;
                         continue;
                     }
                         
@@ -577,7 +577,7 @@ namespace Beldenix
 
                     if (!formatContainers.ContainsKey(format))
                     {
-                        formatContainers[format] = new MinMaxRingBuffer(BeldenixSDK.F380);
+                        formatContainers[format] = new MinMaxRingBuffer(BeldenixSDK.PoolUnusedContentTtl);
                         formatContainers[format].Fill(maxNumContents);
                     }
                     else
@@ -590,10 +590,10 @@ namespace Beldenix
                     }
 
                     /* still no main ad content */
-                    if (placement.F294 == null)
+                    if (placement.mainAdContent == null)
                     {
                         /* list ad contents */
-                        List<T3c8711f_3> formatContainer = GetAdContents(format);
+                        List<BeldenixAdContent> formatContainer = GetAdContents(format);
 
                         /* create new ad content if total number of ad content for format is below threshold */
                         if (formatContainer.Count < maxNumContents)
@@ -604,13 +604,13 @@ namespace Beldenix
                                                placement.adFormat);
                             }
 
-                            // New content starts with F72 at 1 for this placement.
-                            T3c8711f_3 movingImageContent =
-                                BeldenixSDK.P26.M110(null, null, format, -1, true);
+                            // New content starts with mainUseCount at 1 for this placement.
+                            BeldenixAdContent newAdContent =
+                                BeldenixSDK.ContentManager.CreateContent(null, null, format, -1, true);
                             // The list exists because GetAdContents just created it if missing.
-                            adContentsByFormat[format].Add(movingImageContent);
-                            movingImageContent.F72 = 1;
-                            placement.F294 = movingImageContent;
+                            adContentsByFormat[format].Add(newAdContent);
+                            newAdContent.mainUseCount = 1;
+                            placement.mainAdContent = newAdContent;
                         }
                         else
                         {
@@ -618,13 +618,13 @@ namespace Beldenix
                             int nRef = 999999999;
                             int bestIndex = -1;
 
-                            T3c8711f_3 best = null;
+                            BeldenixAdContent best = null;
                             int index = 0;
-                            foreach (T3c8711f_3 tmp in formatContainer)
+                            foreach (BeldenixAdContent tmp in formatContainer)
                             {
                                 if (tmp != null)
                                 {
-                                    int tmpNRef = tmp.F72;
+                                    int tmpNRef = tmp.mainUseCount;
                                     if (tmpNRef < nRef)
                                     {
                                         best = tmp;
@@ -645,9 +645,9 @@ namespace Beldenix
                                                    placement.adFormat);
                                 }
 
-                                // Same as incrementing F72, since nRef holds its current value.
-                                best.F72 = nRef + 1;
-                                placement.F294 = best;
+                                // Same as incrementing mainUseCount, since nRef holds its current value.
+                                best.mainUseCount = nRef + 1;
+                                placement.mainAdContent = best;
                             }
                             else
                             {
@@ -664,7 +664,7 @@ namespace Beldenix
                     {
                         // Binding the channel lets later placements on it take the shared-content
                         // branch above.
-                        container.mainAdContent = placement.F294;
+                        container.mainAdContent = placement.mainAdContent;
                         container.assigned = true;
                     }
                 }
@@ -690,11 +690,11 @@ namespace Beldenix
                         
                         /* get channel */
                         BeldenixPoolAdContentContainer container = GetChannel(placement);
-                        // Pass 0 only: a placement that keeps its F294 binds its channel to it, so
+                        // Pass 0 only: a placement that keeps its mainAdContent binds its channel to it, so
                         // later placements on that channel share it instead of taking new content.
                         if (container != null)
                         {
-                            container.mainAdContent = placement.F294;
+                            container.mainAdContent = placement.mainAdContent;
                             container.assigned = true;
                         }
                     }
@@ -707,16 +707,16 @@ namespace Beldenix
         {
             foreach (string format in adContentsByFormat.Keys)
             {
-                foreach (T3c8711f_3 adContent in adContentsByFormat[format])
+                foreach (BeldenixAdContent adContent in adContentsByFormat[format])
                 {
-                    // Three tiers: +10000 when P5 is set and F68 is not, 0 when both are set,
+                    // Three tiers: +10000 when P5 is set and isLoading is not, 0 when both are set,
                     // -10000 when P5 is not set. Override choice depends on the sign and on
                     // relative values, and the 1-per-use decrements stay within a tier until 10000
                     // uses.
                     float priority = 0f;
-                    if (adContent.P5)
+                    if (adContent.IsLoaded)
                     {
-                        if (!adContent.F68)
+                        if (!adContent.isLoading)
                         {
                             priority += 10000;
                         }
@@ -727,7 +727,7 @@ namespace Beldenix
                     }
 
                     // Overwriting resets the decrements made by the previous override pass.
-                    adContent.F71 = priority;
+                    adContent.priority = priority;
                 }
             }
         }
@@ -757,7 +757,7 @@ namespace Beldenix
                 }
                 
                 /* only placements with a main ad content */
-                if (placement.F294 != null)
+                if (placement.mainAdContent != null)
                 {
                     /* assign replacement if a larger ad content can be found */
                     if (placement.adFormat == null)
@@ -785,73 +785,73 @@ namespace Beldenix
                     if (container != null && container.assigned)
                     {
                         /* replacement already defined in previous loop */
-                        placement.F295 = container.overrideAdContent;
-                        if (placement.F295 != null)
+                        placement.overrideAdContent = container.overrideAdContent;
+                        if (placement.overrideAdContent != null)
                         {
                             // A placement sharing a channel override also counts as one use,
                             // lowering that content's priority again.
-                            placement.F295.F71--;
+                            placement.overrideAdContent.priority--;
                         }
                         continue;
                     }
 
                     /* lookup the most relevant ad content for override */
                     /* note: channel can have no override (if null) */
-                    if (placement.F294.F70)
+                    if (placement.mainAdContent.allowOverride)
                     {
                         /* negative priority indicates unsafe pool */
-                        float priority = placement.F294.F71;
-                        // An override is sought only when F294.F70 is set and the main content
+                        float priority = placement.mainAdContent.priority;
+                        // An override is sought only when mainAdContent.allowOverride is set and the main content
                         // sits in the negative tier.
                         if (priority < 0)
                         {
                             // Sentinel below every tier, so any content can win.
                             float maxPriority = -1000000000f;
-                            T3c8711f_3 bestContent = null;
+                            BeldenixAdContent bestContent = null;
 
                             /* lookup */
-                            foreach (T3c8711f_3 tmp in adContentsByFormat[format])
+                            foreach (BeldenixAdContent tmp in adContentsByFormat[format])
                             {
                                 // Strict >, so the first of equal priorities wins. With A and B
                                 // both at 10000, the first placement takes A (now 9999), the next
                                 // takes B, the third A again.
-                                if (tmp.F71 > maxPriority)
+                                if (tmp.priority > maxPriority)
                                 {
-                                    maxPriority = tmp.F71;
+                                    maxPriority = tmp.priority;
                                     bestContent = tmp;
                                 }
                             }
 
                             /* assign replacement if required */
-                            if (placement.F294 != bestContent)
+                            if (placement.mainAdContent != bestContent)
                             {
                                 // When the best candidate is the main content itself, no override
                                 // is set.
-                                placement.F295 = bestContent;
+                                placement.overrideAdContent = bestContent;
                                 if (bestContent != null)
                                 {
-                                    bestContent.F71--;
+                                    bestContent.priority--;
                                 }
                             }
                             else
                             {
-                                placement.F295 = null;
+                                placement.overrideAdContent = null;
                             }
                         }
                         else
                         {
-                            placement.F295 = null;
+                            placement.overrideAdContent = null;
                         }
                     }
                     else
                     {
-                        placement.F295 = null;
+                        placement.overrideAdContent = null;
                     }
 
                     /* legacy: assign to channel */
                     if (container != null)
                     {
-                        container.overrideAdContent = placement.F295;
+                        container.overrideAdContent = placement.overrideAdContent;
                         container.assigned = true;
                     }
                 }
@@ -902,9 +902,9 @@ namespace Beldenix
         }
 
         /* lookup ad contents by format */
-        private List<T3c8711f_3> GetAdContents(string format)
+        private List<BeldenixAdContent> GetAdContents(string format)
         {
-            List<T3c8711f_3> container = null;
+            List<BeldenixAdContent> container = null;
             if (adContentsByFormat.ContainsKey(format))
             {
                 container = adContentsByFormat[format];
@@ -913,7 +913,7 @@ namespace Beldenix
             {
                 // An empty list is registered, so callers may add through
                 // adContentsByFormat[format] afterwards.
-                container = new List<T3c8711f_3>();
+                container = new List<BeldenixAdContent>();
                 adContentsByFormat[format] = container;
             }
 
@@ -927,22 +927,22 @@ namespace Beldenix
             // Counts from the full registry. Each placement without a channel counts once, and
             // each channel number counts once modulo 32. E.g. channels 3, 3, 0, 0 give 3, and
             // channels 1 and 33 count once.
-            bool[] usedObj = new bool[32];
+            bool[] usedChannels = new bool[32];
                 
             for (int i = 0; i < 32; i++)
             {
-                usedObj[i] = false;
+                usedChannels[i] = false;
             }
 
-            foreach (BeldenixPlacement placement in BeldenixPlacement.F293)
+            foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
             {
                 if (placement != null)
                 {
-                    if ((placement.UseAdContentPool && BeldenixSDK.F384 != OverrideMode.None) ||
-                        BeldenixSDK.F384 == OverrideMode.Force)
+                    if ((placement.UseAdContentPool && BeldenixSDK.AdContentPoolMode != OverrideMode.None) ||
+                        BeldenixSDK.AdContentPoolMode == OverrideMode.Force)
                     {
                         /* count only placements that are using pools */
-                        if (placement.M306() && placement.adFormat != null && placement.adFormat.id == format)
+                        if (placement.IsEligibleForPool() && placement.adFormat != null && placement.adFormat.id == format)
                         {
                             /* count per ad channel */
                             if (placement.adChannelNumber < 1)
@@ -951,10 +951,10 @@ namespace Beldenix
                             }
                             else
                             {
-                                if (!usedObj[placement.adChannelNumber % 32])
+                                if (!usedChannels[placement.adChannelNumber % 32])
                                 {
                                     ret++;
-                                    usedObj[placement.adChannelNumber % 32] = true;
+                                    usedChannels[placement.adChannelNumber % 32] = true;
                                 }
                             }
                         }
@@ -972,12 +972,12 @@ namespace Beldenix
             int ret = 0;
             // An explicit per-format value wins. It is clamped to 0 or more, returned without the
             // placement cap, and not cached.
-            if (BeldenixSDK.F399.ContainsKey(format))
+            if (BeldenixSDK.ExplicitMaxActiveAdContentsByFormat.ContainsKey(format))
             {
-                ret = BeldenixSDK.F399[format];
+                ret = BeldenixSDK.ExplicitMaxActiveAdContentsByFormat[format];
                 if (ret < 0)
                 {
-                    BeldenixDebug.LogWarning("Invalid explicitMaxActiveAdContentsByFormat[" + format + "] (" + ret + "). Using 0 instead! (global=" + BeldenixSDK.P34 + ")");
+                    BeldenixDebug.LogWarning("Invalid explicitMaxActiveAdContentsByFormat[" + format + "] (" + ret + "). Using 0 instead! (global=" + BeldenixSDK.MaxActiveAdContents + ")");
                     ret = 0;
                 }
 
@@ -990,7 +990,7 @@ namespace Beldenix
                 ret = maxActiveAdContentsByFormat[format];
                 if (ret < 0)
                 {
-                    BeldenixDebug.LogWarning("Invalid maxActiveAdContentsByFormat[" + format + "] (" + ret + "). Using 0 instead! (global=" + BeldenixSDK.P34 + ")");
+                    BeldenixDebug.LogWarning("Invalid maxActiveAdContentsByFormat[" + format + "] (" + ret + "). Using 0 instead! (global=" + BeldenixSDK.MaxActiveAdContents + ")");
                     ret = 0;
                 }
 
@@ -1060,9 +1060,9 @@ namespace Beldenix
             // Stays 0 when the format has no placements in orderedPlacements.
             if (n > 0 && fn > 0)
             {
-                // The P34 total is split by share of placements: fn=2, n=5, P34=8 gives
+                // The MaxActiveAdContents total is split by share of placements: fn=2, n=5, MaxActiveAdContents=8 gives
                 // round(3.2)=3. A share rounding to 0 is raised to 1.
-                ret = Mathf.RoundToInt((float) fn * BeldenixSDK.P34 * 1.0f / n);
+                ret = Mathf.RoundToInt((float) fn * BeldenixSDK.MaxActiveAdContents * 1.0f / n);
                 if (ret < 1)
                 {
                     ret = 1;
@@ -1072,7 +1072,7 @@ namespace Beldenix
             if (ret < 0)
             {
                 BeldenixDebug.LogWarning("Invalid computed maxActiveAdContentsByFormat[" + format + "] (" + ret +
-                                   "). Using 0 instead! (n(format)=" + fn + " n(all)=" + n + " global=" + BeldenixSDK.P34 + ")");
+                                   "). Using 0 instead! (n(format)=" + fn + " n(all)=" + n + " global=" + BeldenixSDK.MaxActiveAdContents + ")");
                 ret = 0;
             }
 
@@ -1113,8 +1113,8 @@ namespace Beldenix
         /// is reset by ResetChannels.
         /// </summary>
         internal string adFormatId;
-        internal T3c8711f_3 mainAdContent;
-        internal T3c8711f_3 overrideAdContent;
+        internal BeldenixAdContent mainAdContent;
+        internal BeldenixAdContent overrideAdContent;
         internal bool assigned = false;
         internal int adChannelNumber = -1;
 

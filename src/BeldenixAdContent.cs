@@ -5,10 +5,10 @@ namespace Beldenix
 {
     /// <summary>
     /// Base of every ad content. It asks the server for an ad for its placement and format, keeps
-    /// the answer in F58 and lets the subclass load it; the subclass reports the result through
-    /// SetContentLoaded or SetContentFailed and hands its texture to the placements through M50.
+    /// the answer in adResponse and lets the subclass load it; the subclass reports the result through
+    /// SetContentLoaded or SetContentFailed and hands its texture to the placements through SetShownTexture.
     /// </summary>
-    public abstract class T3c8711f_3
+    public abstract class BeldenixAdContent
     {
         private static int nextId = 1;
 
@@ -19,31 +19,31 @@ namespace Beldenix
         internal const float LoadTimeout = 30f;
         internal const float RetryDelay = 10f;
 
-        internal string F45;
-        internal BeldenixAdFormat F46;
+        internal string placementId;
+        internal BeldenixAdFormat adFormat;
         internal int adChannelNumber;
         // The last load failed or had no ad.
-        internal bool F49;
-        internal List<BeldenixPlacement> F50 = new List<BeldenixPlacement>();
+        internal bool lastLoadFailed;
+        internal List<BeldenixPlacement> placements = new List<BeldenixPlacement>();
         // Visibility stats of the content as a whole, fed by its placements' observers.
-        internal PlacementObserver<T3c8711f_3> placementFields;
+        internal PlacementObserver<BeldenixAdContent> placementFields;
         // At least one placement showing this content is visible.
-        internal bool F53;
+        internal bool isVisible;
         // Lifetime in seconds of a loaded ad whose response gives no refreshInterval; 0 keeps it.
-        internal float F55;
-        internal BeldenixAdResponse F58;
-        internal bool F64 = true;
-        internal bool F65;
+        internal float defaultLifetime;
+        internal BeldenixAdResponse adResponse;
+        internal bool enabled = true;
+        internal bool disposed;
         // The running load timed out.
-        internal bool F66;
-        internal bool F67;
+        internal bool timedOut;
+        internal bool shouldShow;
         // A load is running.
-        internal bool F68;
-        internal bool F69;
-        internal bool F70 = true;
-        internal float F71;
-        internal int F72;
-        internal string F73;
+        internal bool isLoading;
+        internal bool isPooled;
+        internal bool allowOverride = true;
+        internal float priority;
+        internal int mainUseCount;
+        internal string logId;
 
         internal Texture shownTexture;
         internal float loadStartTime = -1f;
@@ -53,37 +53,37 @@ namespace Beldenix
         private float failedTime;
         private bool forceRedraw;
 
-        internal T3c8711f_3(string placementId, string adFormatId, int adChannelNumber, bool isPoolAdContent)
+        internal BeldenixAdContent(string placementId, string adFormatId, int adChannelNumber, bool isPoolAdContent)
         {
-            F45 = placementId;
-            F46 = BeldenixAdFormat.GetAdFormat(adFormatId);
+            this.placementId = placementId;
+            adFormat = BeldenixAdFormat.GetAdFormat(adFormatId);
             this.adChannelNumber = adChannelNumber;
-            F69 = isPoolAdContent;
-            F73 = "#" + nextId++;
+            isPooled = isPoolAdContent;
+            logId = "#" + nextId++;
         }
 
         /// <summary>
-        /// The loaded ad has outlived its refreshInterval (or F55) and is asked for again.
+        /// The loaded ad has outlived its refreshInterval (or defaultLifetime) and is asked for again.
         /// </summary>
-        internal bool P4 { get; private set; }
+        internal bool IsExpired { get; private set; }
 
         /// <summary>
         /// An ad is loaded and ready to show.
         /// </summary>
-        internal bool P5 { get; private set; }
+        internal bool IsLoaded { get; private set; }
 
         internal BeldenixAdContentInfo Info()
         {
-            return new BeldenixAdContentInfo(F46, adChannelNumber, F58 != null ? F58.lineItemType : null);
+            return new BeldenixAdContentInfo(adFormat, adChannelNumber, adResponse != null ? adResponse.lineItemType : null);
         }
 
         /// <summary>
-        /// True when a new request is due: at first, after M98, when expired, or RetryDelay after a
+        /// True when a new request is due: at first, after RequestLoad, when expired, or RetryDelay after a
         /// failure. CanLoad still decides whether it starts.
         /// </summary>
         internal bool NeedsLoad()
         {
-            return !F65 && !F68 && (loadRequested || P4 || (F49 && Time.unscaledTime - failedTime >= RetryDelay));
+            return !disposed && !isLoading && (loadRequested || IsExpired || (lastLoadFailed && Time.unscaledTime - failedTime >= RetryDelay));
         }
 
         internal void RequestLoad()
@@ -93,7 +93,7 @@ namespace Beldenix
 
         internal virtual bool CanLoad()
         {
-            return !F65 && !F68;
+            return !disposed && !isLoading;
         }
 
         internal virtual bool IsAffectedByMaxActiveAdContents()
@@ -103,8 +103,8 @@ namespace Beldenix
 
         internal virtual void OnStartLoad()
         {
-            F68 = true;
-            F66 = false;
+            isLoading = true;
+            timedOut = false;
             loadRequested = false;
             loadStartTime = Time.unscaledTime;
             BeldenixSDK.Placements.OnAdRequest(this);
@@ -112,11 +112,11 @@ namespace Beldenix
 
         /// <summary>
         /// Answer of the ad request: HTTP 204 is no ad, a transport or HTTP error fails, otherwise
-        /// the response is kept in F58 and the subclass loads it.
+        /// the response is kept in adResponse and the subclass loads it.
         /// </summary>
         internal void OnAdResponse(string error, long responseCode, string body)
         {
-            if (F65)
+            if (disposed)
             {
                 return;
             }
@@ -143,18 +143,18 @@ namespace Beldenix
 
             if (response == null || !string.IsNullOrEmpty(response.error))
             {
-                BeldenixDebug.LogWarning("Ad request failed for placement id: " + F45 + " (" + (error ?? response?.error) + ")");
+                BeldenixDebug.LogWarning("Ad request failed for placement id: " + placementId + " (" + (error ?? response?.error) + ")");
                 SetContentFailed();
                 return;
             }
 
-            F58 = response;
+            adResponse = response;
             LoadContent();
         }
 
         internal virtual void LoadContent()
         {
-            F49 = false;
+            lastLoadFailed = false;
         }
 
         internal virtual void timeout()
@@ -164,18 +164,18 @@ namespace Beldenix
 
         internal void SetContentLoaded(bool notify)
         {
-            if (F65)
+            if (disposed)
             {
                 return;
             }
 
-            F68 = false;
-            F49 = false;
-            P4 = false;
-            P5 = true;
+            isLoading = false;
+            lastLoadFailed = false;
+            IsExpired = false;
+            IsLoaded = true;
             loadedTime = Time.unscaledTime;
             // The pool re-evaluates its priorities, which depend on P5.
-            BeldenixPlacement.F296 = true;
+            BeldenixPlacement.PoolSyncNeeded = true;
 
             if (placementFields != null)
             {
@@ -184,9 +184,9 @@ namespace Beldenix
 
             if (notify)
             {
-                if (F58.trackingLoadedUrls != null)
+                if (adResponse.trackingLoadedUrls != null)
                 {
-                    BeldenixSDK.HttpProvider.EnqueueUrls(F58.trackingLoadedUrls.ToArray());
+                    BeldenixSDK.HttpProvider.EnqueueUrls(adResponse.trackingLoadedUrls.ToArray());
                 }
                 BeldenixSDK.Placements.OnContentLoaded(this);
             }
@@ -198,13 +198,13 @@ namespace Beldenix
         /// </summary>
         internal virtual void SetContentFailed()
         {
-            if (F65)
+            if (disposed)
             {
                 return;
             }
 
-            F68 = false;
-            F49 = true;
+            isLoading = false;
+            lastLoadFailed = true;
             failedTime = Time.unscaledTime;
             BeldenixSDK.Placements.OnContentFailed(this, noAd);
             noAd = false;
@@ -212,19 +212,19 @@ namespace Beldenix
 
         internal void SetContentBecameInvalid()
         {
-            P5 = false;
-            M50(null);
+            IsLoaded = false;
+            SetShownTexture(null);
             loadRequested = true;
         }
 
         internal virtual void UpdateExpiredStatus()
         {
-            if (P5 && !P4 && !F68)
+            if (IsLoaded && !IsExpired && !isLoading)
             {
-                float lifetime = F58 != null && F58.refreshInterval > 0 ? F58.refreshInterval : F55;
+                float lifetime = adResponse != null && adResponse.refreshInterval > 0 ? adResponse.refreshInterval : defaultLifetime;
                 if (lifetime > 0f && Time.unscaledTime - loadedTime >= lifetime)
                 {
-                    P4 = true;
+                    IsExpired = true;
                 }
             }
         }
@@ -236,7 +236,7 @@ namespace Beldenix
         internal virtual void Update()
         {
             bool visible = false;
-            foreach (BeldenixPlacement placement in F50)
+            foreach (BeldenixPlacement placement in placements)
             {
                 PlacementObserver<BeldenixPlacement> observer = placement != null && BeldenixSDK.AdBreaks != null ? BeldenixSDK.AdBreaks.GetPlacementObserver(placement) : null;
                 if (observer != null && observer.IsValidToTraking())
@@ -245,9 +245,9 @@ namespace Beldenix
                 }
             }
 
-            if (visible != F53)
+            if (visible != isVisible)
             {
-                F53 = visible;
+                isVisible = visible;
                 if (visible)
                 {
                     OnBecameVisible();
@@ -278,14 +278,14 @@ namespace Beldenix
 
         internal virtual void CreateVisibilityStats()
         {
-            placementFields = new PlacementObserver<T3c8711f_3>(this);
+            placementFields = new PlacementObserver<BeldenixAdContent>(this);
             placementFields.ProgressStartEvent += BeldenixSDK.AdBreaks.OnAdContentProgressStart;
             placementFields.ProgressEndEvent += BeldenixSDK.AdBreaks.OnAdContentProgressEnd;
         }
 
         internal virtual void Interact(BeldenixPlacement placement, Vector2 hitPoint)
         {
-            BeldenixDebug.Log("Interact: " + F45);
+            BeldenixDebug.Log("Interact: " + placementId);
         }
 
         internal virtual bool CanFireTrackingClickedUrlsOnClick()
@@ -295,29 +295,29 @@ namespace Beldenix
 
         internal virtual void Unload()
         {
-            P5 = false;
-            P4 = false;
-            F68 = false;
+            IsLoaded = false;
+            IsExpired = false;
+            isLoading = false;
         }
 
         internal virtual void Dispose()
         {
-            F65 = true;
-            F50.Clear();
+            disposed = true;
+            placements.Clear();
         }
 
         /// <summary>
         /// Shown on a placement at all.
         /// </summary>
-        internal bool M40()
+        internal bool IsShown()
         {
-            return F50.Count > 0;
+            return placements.Count > 0;
         }
 
         /// <summary>
         /// True once after the content became visible, so a web view redraws then.
         /// </summary>
-        internal bool M41()
+        internal bool ConsumeForceRedraw()
         {
             bool force = forceRedraw;
             forceRedraw = false;
@@ -328,10 +328,10 @@ namespace Beldenix
         /// Distance from position to the nearest placement showing this content; infinite when
         /// none does.
         /// </summary>
-        internal float M44(Vector3 position)
+        internal float GetNearestPlacementDistance(Vector3 position)
         {
             float distance = float.PositiveInfinity;
-            foreach (BeldenixPlacement placement in F50)
+            foreach (BeldenixPlacement placement in placements)
             {
                 if (placement != null)
                 {
@@ -344,26 +344,26 @@ namespace Beldenix
         /// <summary>
         /// Playback may start: there is a response and the content is wanted and not disposed.
         /// </summary>
-        internal bool M46()
+        internal bool CanPlay()
         {
-            return F58 != null && F64 && !F65;
+            return adResponse != null && enabled && !disposed;
         }
 
         /// <summary>
         /// Forgets the visibility state, so a visible content gets OnBecameVisible again on its next
         /// Update (a player that was not ready then can start).
         /// </summary>
-        internal void M48()
+        internal void ResetVisibility()
         {
-            F53 = false;
+            isVisible = false;
         }
 
-        internal int M49()
+        internal int GetPlacementCount()
         {
-            return F50.Count;
+            return placements.Count;
         }
 
-        internal void M50(Texture texture)
+        internal void SetShownTexture(Texture texture)
         {
             shownTexture = texture;
         }

@@ -7,11 +7,11 @@ namespace Beldenix
     public class BeldenixAdContentPerViewSlotContainer
     {
         /* ad content list */
-        private List<T3c8711f_3> adContents;
+        private List<BeldenixAdContent> adContents;
 
         public BeldenixAdContentPerViewSlotContainer()
         {
-            adContents = new List<T3c8711f_3>();
+            adContents = new List<BeldenixAdContent>();
         }
 
         public int Count
@@ -24,7 +24,7 @@ namespace Beldenix
             return adContents.Count == 0;
         }
 
-        public void Add(T3c8711f_3 adContent)
+        public void Add(BeldenixAdContent adContent)
         {
             // Contains keeps each content at most once; the check is linear in the list size.
             if (!adContents.Contains(adContent))
@@ -33,19 +33,19 @@ namespace Beldenix
             }
         }
 
-        public void Remove(T3c8711f_3 adContent)
+        public void Remove(BeldenixAdContent adContent)
         {
             adContents.Remove(adContent);
         }
 
-        public T3c8711f_3 FindNearest(Vector3 position, int maxDistance = 0, bool onlyEnabled = false, bool reserved = false)
+        public BeldenixAdContent FindNearest(Vector3 position, int maxDistance = 0, bool onlyEnabled = false, bool reserved = false)
         {
             return Comparisons.FindNearest(adContents, position, maxDistance, onlyEnabled, reserved);
         }
         
-        public T3c8711f_3 TakeNearest(Vector3 position, int maxDistance = 0, bool onlyEnabled = false, bool reserved = false)
+        public BeldenixAdContent TakeNearest(Vector3 position, int maxDistance = 0, bool onlyEnabled = false, bool reserved = false)
         {
-            T3c8711f_3 content = FindNearest(position, maxDistance, onlyEnabled, reserved);
+            BeldenixAdContent content = FindNearest(position, maxDistance, onlyEnabled, reserved);
             // When nothing matches, Remove(null) removes nothing unless the list holds a null
             // entry.
             adContents.Remove(content);
@@ -58,22 +58,22 @@ namespace Beldenix
      */
     internal static class Comparisons
     {
-        private static T3c8711f_6 distanceComparer = null;
+        private static BeldenixComparatorAdContentByDistance distanceComparer = null;
         private static BeldenixComparatorAdContentByPriority priorityComparer = null;
 
-        internal static void SortByViewSlotDistance(List<T3c8711f_3> adContents, Vector3 position)
+        internal static void SortByViewSlotDistance(List<BeldenixAdContent> adContents, Vector3 position)
         {
             if (distanceComparer == null)
             {
-                distanceComparer = new T3c8711f_6();
+                distanceComparer = new BeldenixComparatorAdContentByDistance();
             }
 
-            // The comparer is shared, so its F106 is set just before each sort.
-            distanceComparer.F106 = position;
+            // The comparer is shared, so its position is set just before each sort.
+            distanceComparer.position = position;
             adContents.Sort(distanceComparer);
         }
 
-        internal static void SortByPriority(List<T3c8711f_3> adContents)
+        internal static void SortByPriority(List<BeldenixAdContent> adContents)
         {
             if (priorityComparer == null)
             {
@@ -83,21 +83,21 @@ namespace Beldenix
             adContents.Sort(priorityComparer);
         }
         
-        internal static T3c8711f_3 FindNearest(IEnumerable<T3c8711f_3> adContents, Vector3 position, int maxDistance = 0, bool onlyEnabled = false, bool reserved = false)
+        internal static BeldenixAdContent FindNearest(IEnumerable<BeldenixAdContent> adContents, Vector3 position, int maxDistance = 0, bool onlyEnabled = false, bool reserved = false)
         {
             /* closest candidates first (lower values indicates nearest) */
             float minDistance = float.MaxValue;
-            T3c8711f_3 ret = null;
+            BeldenixAdContent ret = null;
 
-            foreach (T3c8711f_3 content in adContents)
+            foreach (BeldenixAdContent content in adContents)
             {
-                // onlyEnabled skips contents whose F64 is false.
-                if (onlyEnabled && !content.F64)
+                // onlyEnabled skips contents whose enabled is false.
+                if (onlyEnabled && !content.enabled)
                 {
                     continue;
                 }
 
-                float dist = content.M44(position);
+                float dist = content.GetNearestPlacementDistance(position);
                 if (dist < minDistance)
                 {
                     ret = content;
@@ -106,9 +106,9 @@ namespace Beldenix
                 else
                 {
                     // Reached with ret still null only when dist is not below float.MaxValue, e.g.
-                    // infinity or NaN. An F69 content is then kept, and minDistance is set just
+                    // infinity or NaN. An isPooled content is then kept, and minDistance is set just
                     // under maxDistance so the final cutoff keeps it.
-                    if (content.F69 && ret == null)
+                    if (content.isPooled && ret == null)
                     {
                         ret = content;
                         minDistance = maxDistance - 1; /* no more than nearClip */
@@ -120,20 +120,20 @@ namespace Beldenix
             return (maxDistance > 0 && minDistance > maxDistance) ? null : ret;
         }
 
-        internal static T3c8711f_3 FindFarthest(IEnumerable<T3c8711f_3> adContents, Vector3 position, int maxDistance = 0, bool onlyEnabled = false)
+        internal static BeldenixAdContent FindFarthest(IEnumerable<BeldenixAdContent> adContents, Vector3 position, int maxDistance = 0, bool onlyEnabled = false)
         {
             /* farthest candidate (higher values indicates farthest) */
             float minDistance = -1f;
-            T3c8711f_3 ret = null;
+            BeldenixAdContent ret = null;
 
-            foreach (T3c8711f_3 content in adContents)
+            foreach (BeldenixAdContent content in adContents)
             {
-                if (onlyEnabled && !content.F64)
+                if (onlyEnabled && !content.enabled)
                 {
                     continue;
                 }
 
-                float dist = content.M44(position);
+                float dist = content.GetNearestPlacementDistance(position);
                 // Starting at -1 lets the first non-negative distance win; the strict > keeps the
                 // first of equal distances. A positive maxDistance skips contents beyond it.
                 if (dist > minDistance && (maxDistance <= 0 || dist <= maxDistance))

@@ -5,17 +5,17 @@ using UnityEngine;
 namespace Beldenix
 {
     /// <summary>
-    /// Orders contents by ascending M44 distance to F106, which must be set before sorting. A NaN
+    /// Orders contents by ascending GetNearestPlacementDistance distance to position, which must be set before sorting. A NaN
     /// distance compares equal to everything.
     /// </summary>
-    internal class T3c8711f_6 : IComparer<T3c8711f_3>
+    internal class BeldenixComparatorAdContentByDistance : IComparer<BeldenixAdContent>
     {
-        internal Vector3 F106;
+        internal Vector3 position;
 
-        public int Compare(T3c8711f_3 content1, T3c8711f_3 content2)
+        public int Compare(BeldenixAdContent content1, BeldenixAdContent content2)
         {
-            float d1 = content1.M44(F106);
-            float d2 = content2.M44(F106);
+            float d1 = content1.GetNearestPlacementDistance(position);
+            float d2 = content2.GetNearestPlacementDistance(position);
 
             if (d1 > d2)
             {
