@@ -174,7 +174,7 @@ namespace Beldenix
             IsExpired = false;
             IsLoaded = true;
             loadedTime = Time.unscaledTime;
-            // The pool re-evaluates its priorities, which depend on P5.
+            // The pool re-evaluates its priorities, which depend on IsLoaded.
             BeldenixPlacement.PoolSyncNeeded = true;
 
             if (placementFields != null)

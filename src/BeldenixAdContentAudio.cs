@@ -170,7 +170,7 @@ namespace Beldenix
                     pickedContent.activeCallback = callback;
                 }
 
-                // Update starts playback on the next frame where P5 is set and no audio is
+                // Update starts playback on the next frame where IsLoaded is set and no audio is
                 // playing.
                 if (autoPlay)
                 {
@@ -351,7 +351,7 @@ namespace Beldenix
                 audioAd.UpdatePlaybackState();
 
                 // shouldShow is true before playback first starts or while audio plays, and additionally
-                // only when P4 is false or isVisible is true.
+                // only when IsExpired is false or isVisible is true.
                 shouldShow = (playbackStarted == false || (audioAd != null && audioAd.isPlaying) == true) && (IsExpired == false || isVisible == true);
 
                 if (audioAd != null && audioAd.isPlaying == true)

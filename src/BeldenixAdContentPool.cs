@@ -709,8 +709,8 @@ namespace Beldenix
             {
                 foreach (BeldenixAdContent adContent in adContentsByFormat[format])
                 {
-                    // Three tiers: +10000 when P5 is set and isLoading is not, 0 when both are set,
-                    // -10000 when P5 is not set. Override choice depends on the sign and on
+                    // Three tiers: +10000 when IsLoaded is set and isLoading is not, 0 when both are set,
+                    // -10000 when IsLoaded is not set. Override choice depends on the sign and on
                     // relative values, and the 1-per-use decrements stay within a tier until 10000
                     // uses.
                     float priority = 0f;

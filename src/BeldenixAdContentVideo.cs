@@ -378,7 +378,7 @@ namespace Beldenix
 
         internal override void Interact(BeldenixPlacement placement, Vector2 hitPoint)
         {
-            // Ignored unless P5 is set.
+            // Ignored unless IsLoaded is set.
             if (this.disposed || !this.IsLoaded) return;
             
             BeldenixDebug.Log("Interact: " + placementId);
