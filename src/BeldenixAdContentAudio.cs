@@ -1066,9 +1066,7 @@ namespace Beldenix
 
             ret.isRewardedAd = pendingIsVoluntary;
 
-            Vector2 size = new Vector2(adFormat.GetWidth(), adFormat.GetHeight());
-
-            ret.companionSize = size;
+            ret.companionSize = new Vector2(adFormat.GetWidth(), adFormat.GetHeight());
 
             return ret;
         }
@@ -1079,9 +1077,7 @@ namespace Beldenix
 
             ret.isRewardedAd = activeIsVoluntary;
 
-            Vector2 size = new Vector2(adFormat.GetWidth(), adFormat.GetHeight());
-
-            ret.companionSize = size;
+            ret.companionSize = new Vector2(adFormat.GetWidth(), adFormat.GetHeight());
 
             return ret;
         }

@@ -383,7 +383,7 @@ namespace Beldenix
             if (n > 0)
             {
                 /* compute number of ad contents */
-                int comp = Mathf.FloorToInt((float) n / (float) maxNumContents);
+                int comp = Mathf.FloorToInt((float) n / maxNumContents);
                 
                 /* check placements and remove ad content that are not safe */
                 foreach (BeldenixPlacement placement in BeldenixPlacement.EnabledPlacements)
@@ -1062,7 +1062,7 @@ namespace Beldenix
             {
                 // The MaxActiveAdContents total is split by share of placements: fn=2, n=5, MaxActiveAdContents=8 gives
                 // round(3.2)=3. A share rounding to 0 is raised to 1.
-                ret = Mathf.RoundToInt((float) fn * BeldenixSDK.MaxActiveAdContents * 1.0f / n);
+                ret = Mathf.RoundToInt((float) fn * BeldenixSDK.MaxActiveAdContents / n);
                 if (ret < 1)
                 {
                     ret = 1;

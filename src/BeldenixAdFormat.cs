@@ -31,7 +31,7 @@ namespace Beldenix
             this.height = height;
             // Derived once. For example, 16 / 9 = 1.778 and 300 / 250 = 1.2. A height of 0 would
             // make it infinite; the catalogue has none.
-            this.ratio = width * 1f / height;
+            this.ratio = width / height;
             this.cornerRadius = cornerRadius;
         }
 

@@ -170,7 +170,7 @@ namespace Beldenix {
 
             if (audioSource == null)
             {
-                audioSource = BeldenixSDK.Instance.gameObject.AddComponent<AudioSource>() as AudioSource;
+                audioSource = BeldenixSDK.Instance.gameObject.AddComponent<AudioSource>();
             }
 
             // The source is reused across plays, so every setting is reset each time. Looping
