@@ -107,7 +107,7 @@ namespace Beldenix
             timedOut = false;
             loadRequested = false;
             loadStartTime = Time.unscaledTime;
-            BeldenixSDK.Placements.OnAdRequest(this);
+            BeldenixSDK.ContentManager.OnAdRequest(this);
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace Beldenix
                 {
                     BeldenixSDK.HttpProvider.EnqueueUrls(adResponse.trackingLoadedUrls.ToArray());
                 }
-                BeldenixSDK.Placements.OnContentLoaded(this);
+                BeldenixSDK.ContentManager.OnContentLoaded(this);
             }
         }
 
@@ -206,7 +206,7 @@ namespace Beldenix
             isLoading = false;
             lastLoadFailed = true;
             failedTime = Time.unscaledTime;
-            BeldenixSDK.Placements.OnContentFailed(this, noAd);
+            BeldenixSDK.ContentManager.OnContentFailed(this, noAd);
             noAd = false;
         }
 

@@ -57,28 +57,28 @@ namespace Beldenix
 
             // Placement and ad content callbacks are forwarded one to one to the public events of
             // the same name. Each is attached exactly once per ready cycle.
-            BeldenixSDK.Placements.PlacementLoadedEvent += OnPlacementLoaded;
-            BeldenixSDK.Placements.PlacementClickedEvent += OnPlacementClicked;
-            BeldenixSDK.Placements.PlacementViewableEvent += OnPlacementViewable;
-            BeldenixSDK.Placements.PlacementVisibleEvent += OnPlacementVisible;
-            BeldenixSDK.Placements.PlacementNoAdEvent += OnPlacementNoAd;
-            BeldenixSDK.Placements.PlacementFailedEvent += OnPlacementFailed;
-            BeldenixSDK.Placements.AdContentLoadedEvent += OnAdContentLoaded;
-            BeldenixSDK.Placements.AdContentClickedEvent += OnAdContentClicked;
-            BeldenixSDK.Placements.AdContentViewableEvent += OnAdContentViewable;
-            BeldenixSDK.Placements.AdContentVisibleEvent += OnAdContentVisible;
-            BeldenixSDK.Placements.AdContentNoAdEvent += OnAdContentNoAd;
-            BeldenixSDK.Placements.AdContentFailedEvent += OnAdContentFailed;
-            BeldenixSDK.Placements.LoadAudioAdEvent += OnLoadAudioAd;
-            BeldenixSDK.Placements.CancelAudioAdEvent += OnCancelAudioAd;
-            BeldenixSDK.Placements.AudioAdReadyToPlayEvent += OnAudioAdReadyToPlay;
-            BeldenixSDK.Placements.PlayAudioAdEvent += OnPlayAudioAd;
-            BeldenixSDK.Placements.AudioAdIncompletePlaythroughEvent += OnAudioAdIncompletePlaythrough;
-            BeldenixSDK.Placements.FinishAudioAdEvent += OnFinishAudioAd;
-            BeldenixSDK.Placements.AdRequestEvent += OnAdRequest;
+            BeldenixSDK.ContentManager.PlacementLoadedEvent += OnPlacementLoaded;
+            BeldenixSDK.ContentManager.PlacementClickedEvent += OnPlacementClicked;
+            BeldenixSDK.ContentManager.PlacementViewableEvent += OnPlacementViewable;
+            BeldenixSDK.ContentManager.PlacementVisibleEvent += OnPlacementVisible;
+            BeldenixSDK.ContentManager.PlacementNoAdEvent += OnPlacementNoAd;
+            BeldenixSDK.ContentManager.PlacementFailedEvent += OnPlacementFailed;
+            BeldenixSDK.ContentManager.AdContentLoadedEvent += OnAdContentLoaded;
+            BeldenixSDK.ContentManager.AdContentClickedEvent += OnAdContentClicked;
+            BeldenixSDK.ContentManager.AdContentViewableEvent += OnAdContentViewable;
+            BeldenixSDK.ContentManager.AdContentVisibleEvent += OnAdContentVisible;
+            BeldenixSDK.ContentManager.AdContentNoAdEvent += OnAdContentNoAd;
+            BeldenixSDK.ContentManager.AdContentFailedEvent += OnAdContentFailed;
+            BeldenixSDK.ContentManager.LoadAudioAdEvent += OnLoadAudioAd;
+            BeldenixSDK.ContentManager.CancelAudioAdEvent += OnCancelAudioAd;
+            BeldenixSDK.ContentManager.AudioAdReadyToPlayEvent += OnAudioAdReadyToPlay;
+            BeldenixSDK.ContentManager.PlayAudioAdEvent += OnPlayAudioAd;
+            BeldenixSDK.ContentManager.AudioAdIncompletePlaythroughEvent += OnAudioAdIncompletePlaythrough;
+            BeldenixSDK.ContentManager.FinishAudioAdEvent += OnFinishAudioAd;
+            BeldenixSDK.ContentManager.AdRequestEvent += OnAdRequest;
             // Impressions come from ConfigSync rather than Placements, but they follow the same
             // attach and detach cycle.
-            BeldenixSDK.ConfigSync.ImpressionEvent += OnImpression;
+            BeldenixSDK.HttpProvider.ImpressionEvent += OnImpression;
         }
 
         /// <summary>
@@ -97,26 +97,26 @@ namespace Beldenix
             // This list must mirror the one in ConfigureEvents. A forwarder attached there but not
             // removed here would be attached twice after a restart, and its event would be raised
             // twice per SDK event.
-            BeldenixSDK.Placements.PlacementLoadedEvent -= OnPlacementLoaded;
-            BeldenixSDK.Placements.PlacementClickedEvent -= OnPlacementClicked;
-            BeldenixSDK.Placements.PlacementViewableEvent -= OnPlacementViewable;
-            BeldenixSDK.Placements.PlacementVisibleEvent -= OnPlacementVisible;
-            BeldenixSDK.Placements.PlacementNoAdEvent -= OnPlacementNoAd;
-            BeldenixSDK.Placements.PlacementFailedEvent -= OnPlacementFailed;
-            BeldenixSDK.Placements.AdContentLoadedEvent -= OnAdContentLoaded;
-            BeldenixSDK.Placements.AdContentClickedEvent -= OnAdContentClicked;
-            BeldenixSDK.Placements.AdContentViewableEvent -= OnAdContentViewable;
-            BeldenixSDK.Placements.AdContentVisibleEvent -= OnAdContentVisible;
-            BeldenixSDK.Placements.AdContentNoAdEvent -= OnAdContentNoAd;
-            BeldenixSDK.Placements.AdContentFailedEvent -= OnAdContentFailed;
-            BeldenixSDK.Placements.LoadAudioAdEvent -= OnLoadAudioAd;
-            BeldenixSDK.Placements.CancelAudioAdEvent -= OnCancelAudioAd;
-            BeldenixSDK.Placements.AudioAdReadyToPlayEvent -= OnAudioAdReadyToPlay;
-            BeldenixSDK.Placements.PlayAudioAdEvent -= OnPlayAudioAd;
-            BeldenixSDK.Placements.AudioAdIncompletePlaythroughEvent -= OnAudioAdIncompletePlaythrough;
-            BeldenixSDK.Placements.FinishAudioAdEvent -= OnFinishAudioAd;
-            BeldenixSDK.Placements.AdRequestEvent -= OnAdRequest;
-            BeldenixSDK.ConfigSync.ImpressionEvent -= OnImpression;
+            BeldenixSDK.ContentManager.PlacementLoadedEvent -= OnPlacementLoaded;
+            BeldenixSDK.ContentManager.PlacementClickedEvent -= OnPlacementClicked;
+            BeldenixSDK.ContentManager.PlacementViewableEvent -= OnPlacementViewable;
+            BeldenixSDK.ContentManager.PlacementVisibleEvent -= OnPlacementVisible;
+            BeldenixSDK.ContentManager.PlacementNoAdEvent -= OnPlacementNoAd;
+            BeldenixSDK.ContentManager.PlacementFailedEvent -= OnPlacementFailed;
+            BeldenixSDK.ContentManager.AdContentLoadedEvent -= OnAdContentLoaded;
+            BeldenixSDK.ContentManager.AdContentClickedEvent -= OnAdContentClicked;
+            BeldenixSDK.ContentManager.AdContentViewableEvent -= OnAdContentViewable;
+            BeldenixSDK.ContentManager.AdContentVisibleEvent -= OnAdContentVisible;
+            BeldenixSDK.ContentManager.AdContentNoAdEvent -= OnAdContentNoAd;
+            BeldenixSDK.ContentManager.AdContentFailedEvent -= OnAdContentFailed;
+            BeldenixSDK.ContentManager.LoadAudioAdEvent -= OnLoadAudioAd;
+            BeldenixSDK.ContentManager.CancelAudioAdEvent -= OnCancelAudioAd;
+            BeldenixSDK.ContentManager.AudioAdReadyToPlayEvent -= OnAudioAdReadyToPlay;
+            BeldenixSDK.ContentManager.PlayAudioAdEvent -= OnPlayAudioAd;
+            BeldenixSDK.ContentManager.AudioAdIncompletePlaythroughEvent -= OnAudioAdIncompletePlaythrough;
+            BeldenixSDK.ContentManager.FinishAudioAdEvent -= OnFinishAudioAd;
+            BeldenixSDK.ContentManager.AdRequestEvent -= OnAdRequest;
+            BeldenixSDK.HttpProvider.ImpressionEvent -= OnImpression;
         }
 
         /// <summary>

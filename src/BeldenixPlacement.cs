@@ -111,7 +111,7 @@ namespace Beldenix
             {
                 BeldenixSDK.Instance.GetComponent<BeldenixInputManager>().RegisterCanvasForRaycast(GetComponentInParent<Canvas>());
             }
-            BeldenixSDK.api.Add(this);
+            BeldenixSDK.placementManager.Add(this);
             RefreshContent();
         }
 
@@ -124,7 +124,7 @@ namespace Beldenix
 
             registered = false;
             PoolSyncNeeded = true;
-            BeldenixSDK.api.Remove(this);
+            BeldenixSDK.placementManager.Remove(this);
             mainAdContent = null;
             overrideAdContent = null;
             ClearContent();
@@ -208,7 +208,7 @@ namespace Beldenix
                 content.placements.Add(this);
                 if (content.IsLoaded)
                 {
-                    BeldenixSDK.Placements.OnPlacementLoaded(this);
+                    BeldenixSDK.ContentManager.OnPlacementLoaded(this);
                 }
             }
         }

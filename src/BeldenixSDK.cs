@@ -66,13 +66,10 @@ namespace Beldenix {
         internal static event Action StopEvent;
 
         internal static BeldenixContentManager ContentManager;
-        internal static BeldenixContentManager Placements => ContentManager;
         internal static ImpressionTracker HttpProvider;
-        internal static ImpressionTracker ConfigSync => HttpProvider;
         internal static BeldenixRenderingEngine RenderingEngine;
         internal static ContainerManager AdBreaks;
-        internal static readonly BeldenixPlacementManager api = new BeldenixPlacementManager();
-        internal static BeldenixPlacementManager placementManager => api;
+        internal static readonly BeldenixPlacementManager placementManager = new BeldenixPlacementManager();
 
         // Chosen main camera, device user agent, compute visibility off, visibility render undo.
         internal static Camera MainCamera;

@@ -65,8 +65,8 @@ namespace Beldenix
 				_visibilityStatsUpdater.stopUpdating = false;
 			}
 			
-			BeldenixSDK.api.PlacementAddEvent += OnPlacementAdded;
-			BeldenixSDK.api.PlacementRemoveEvent += OnPlacementRemoved;
+			BeldenixSDK.placementManager.PlacementAddEvent += OnPlacementAdded;
+			BeldenixSDK.placementManager.PlacementRemoveEvent += OnPlacementRemoved;
 			BeldenixSDK.StopEvent += OnStopSDK;
 		}
 
@@ -77,8 +77,8 @@ namespace Beldenix
 				_visibilityStatsUpdater.stopUpdating = true;
 			}
 			BeldenixSDK.StopEvent -= OnStopSDK;
-			BeldenixSDK.api.PlacementAddEvent -= OnPlacementAdded;
-			BeldenixSDK.api.PlacementRemoveEvent -= OnPlacementRemoved;
+			BeldenixSDK.placementManager.PlacementAddEvent -= OnPlacementAdded;
+			BeldenixSDK.placementManager.PlacementRemoveEvent -= OnPlacementRemoved;
 		}
 
 		void Update()
