@@ -8,8 +8,7 @@ namespace Beldenix
 {
     /// <summary>
     /// Owns every ad content: creates them, starts their requests, updates them each frame, runs
-    /// the ad content pool and raises the placement and ad content events (BeldenixSDK.ContentManager and
-    /// BeldenixSDK.ContentManager).
+    /// the ad content pool and raises the placement and ad content events (BeldenixSDK.ContentManager).
     /// </summary>
     internal class BeldenixContentManager : MonoBehaviour
     {
